@@ -1,0 +1,5 @@
+namespace ObnoZa.Model.DataModel;
+
+public class KlipySearchItem : KlipyItem
+{
+}

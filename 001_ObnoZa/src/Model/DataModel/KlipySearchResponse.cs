@@ -1,0 +1,6 @@
+namespace ObnoZa.Model.DataModel;
+
+public class KlipySearchResponse
+{
+    public KlipyData Data { get; set; } = new();
+}

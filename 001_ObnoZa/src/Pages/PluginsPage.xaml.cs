@@ -1,0 +1,8 @@
+using Microsoft.Maui.Controls;
+
+namespace ObnoZa.Pages;
+
+[QueryProperty(nameof(Port), "port")]
+public partial class PluginsPage : ContentPage
+{
+}

@@ -1,0 +1,7 @@
+namespace ObnoZa.Pages;
+
+[QueryProperty(nameof(AutoDownload), "autoDownload")]
+public partial class SettingsPage : ContentPage
+{
+
+}

@@ -1,0 +1,4 @@
+namespace ObnoZa.Plugins
+{
+    public sealed record PluginPlaybackState(PluginPlaybackMode Mode, string PluginId, string DeviceKey);
+}

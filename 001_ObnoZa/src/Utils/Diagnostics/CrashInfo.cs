@@ -1,0 +1,44 @@
+using System;
+using System.Text.Json.Serialization;
+using Microsoft.Maui.ApplicationModel;
+using Microsoft.Maui.Devices;
+
+namespace ObnoZa.Utils.Diagnostics;
+
+/// <summary>
+/// Crash record saved as JSON in a .crashlog file. Its property names must stay stable so older
+/// files still load.
+/// </summary>
+public class CrashInfo
+{
+    [JsonPropertyName("message")]
+    public string Message { get; set; }
+
+    [JsonPropertyName("stackTrace")]
+    public string StackTrace { get; set; }
+
+    [JsonPropertyName("typeName")]
+    public string TypeName { get; set; }
+
+    [JsonPropertyName("innerException")]
+    public string InnerException { get; set; }
+
+    [JsonPropertyName("timestamp")]
+    public DateTimeOffset Timestamp { get; set; }
+    
+    [JsonPropertyName("sessionId")]
+    public string SessionId { get; set; }
+    
+    /// <summary>
+    /// These three read live device and app values, so a record loaded later reports the current
+    /// version, not the version that crashed. Having no setter, they are never read back from JSON.
+    /// </summary>
+    [JsonPropertyName("appVersion")]
+    public string AppVersion => AppInfo.VersionString;
+    
+    [JsonPropertyName("deviceModel")]
+    public string DeviceModel => DeviceInfo.Model;
+    
+    [JsonPropertyName("platform")]
+    public string Platform => DeviceInfo.Platform.ToString();
+}
