@@ -127,7 +127,7 @@ public partial class App : Application
 		base.OnSleep();
 		UserSettings.Instance.SaveAllSettings();
 		EndSession();
-        _ = AnalyticsClient.Instance.FireAndForgetSendEvent("/", "application-sleeping");
+        AnalyticsClient.Instance.FireAndForgetSendEvent("/", "application-sleeping");
 	}
 
 	protected override void OnResume()
@@ -135,7 +135,7 @@ public partial class App : Application
 		base.OnResume();
 		BeginSession();
 		AppReviewService.RecordAppActive();
-		_ = AnalyticsClient.Instance.FireAndForgetSendEvent("/", "application-resumed");
+		AnalyticsClient.Instance.FireAndForgetSendEvent("/", "application-resumed");
 	}
 
 	protected override void OnStart()
@@ -144,7 +144,7 @@ public partial class App : Application
 		BeginSession();
 		AppReviewService.RecordAppActive();
 
-		_ = AnalyticsClient.Instance.FireAndForgetSendProperty("/", new AppInitializedDto
+		AnalyticsClient.Instance.FireAndForgetSendProperty("/", new AppInitializedDto
 		{
 			AppVersion = AppInfo.VersionString,
 			OsVersion = DeviceInfo.VersionString,
@@ -152,11 +152,11 @@ public partial class App : Application
 			DeviceModel = DeviceInfo.Model,
 			Manufacturer = DeviceInfo.Manufacturer
 		});
-		_ = AnalyticsClient.Instance.FireAndForgetSendProperty("/", new DeveloperModeDto
+		AnalyticsClient.Instance.FireAndForgetSendProperty("/", new DeveloperModeDto
 		{
 			DeveloperModeActive = UserSettings.IsDeveloperMode
 		});
-		_ = AnalyticsClient.Instance.FireAndForgetSendEvent("/", "application-opened");
+		AnalyticsClient.Instance.FireAndForgetSendEvent("/", "application-opened");
 	}
 
 	private void BeginSession()
@@ -184,7 +184,7 @@ public partial class App : Application
 		var retained = UserSettings.AppendRecentSessionLength(lengthSeconds);
 		var avgSeconds = retained.Average();
 
-		_ = AnalyticsClient.Instance.FireAndForgetSendProperty("/", new SessionInformationDto
+		AnalyticsClient.Instance.FireAndForgetSendProperty("/", new SessionInformationDto
 		{
 			AverageSessionLength = FormatThirtyMinBucket(avgSeconds),
 			LastSessionLength = FormatExact(lengthSeconds),

@@ -1,4 +1,3 @@
-using ObnoZa.Views;
 using Microsoft.Maui.Controls;
 using System;
 using System.Collections.Generic;

@@ -179,7 +179,7 @@ public partial class AffirmationsEditPage : ContentPage
                 this.ShowPopup(infoPopup);
                 return;
             }
-            _obnoZa.SendNewFileWithProgressEvents(_imagePath);
+            _ = _obnoZa.SendNewFile(_imagePath);
             // The LED colour is sent to the device together with the upload, so the preview shows
             // both the image and the colour.
             _deviceModel?.SetLedColor(_ledColor);
@@ -382,7 +382,7 @@ public partial class AffirmationsEditPage : ContentPage
         device.FileUploadProgress += FileUploadProgress;
         device.ReceivedSolidColor += DeviceOnReceivedSolidColor;
         device.WritingInStorage += WritingInStorage;
-        device.ShowingNewPicture += ShowingNewPicture;
+        device.ReceivedShowingPicture += ShowingNewPicture;
         // The current solid colour is requested once the callbacks are attached, so the reply
         // reaches the subscribed handler.
         device.GetSolidColor();
@@ -394,14 +394,14 @@ public partial class AffirmationsEditPage : ContentPage
         device.FileUploadProgress -= FileUploadProgress;
         device.ReceivedSolidColor -= DeviceOnReceivedSolidColor;
         device.WritingInStorage -= WritingInStorage;
-        device.ShowingNewPicture -= ShowingNewPicture;
+        device.ReceivedShowingPicture -= ShowingNewPicture;
     }
 
     private void DeviceOnReceivedSolidColor(object? sender, Lib.Util.DevEventArgs.LedArgs e)
     {
     }
 
-    private void FileUploadFinished(object? sender, bool data)
+    private void FileUploadFinished(object? sender, Lib.Util.DevEventArgs.FileUploadFinishedArgs data)
     {
         MainThread.BeginInvokeOnMainThread(() =>
         {
@@ -447,7 +447,7 @@ public partial class AffirmationsEditPage : ContentPage
             // Only the file name is sent, so the device is expected to hold the upload under the
             // same name as the local file produced by the preview.
             var fileName = Path.GetFileName(_imagePath);
-            _obnoZa?.ShowPicture(fileName);
+            _obnoZa?.ShowPictureAsync(fileName);
         }
     }
 
@@ -502,7 +502,7 @@ public partial class AffirmationsEditPage : ContentPage
 
     private void PatternChanged(object? sender, string name)
     {
-        var pattern = PatternListCommands.PatternListByName(name)?.PatternLines;
+        var pattern = Lib.Util.PatternListCommands.PatternListByName(name)?.PatternLines;
         if (pattern is not null)
         {
             _obnoZa?.SetNewCustomPattern(pattern, true);

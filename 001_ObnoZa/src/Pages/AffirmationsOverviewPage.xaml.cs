@@ -241,7 +241,7 @@ public partial class AffirmationsOverviewPage : ContentPage
         if (_obnoZa == null) return;
 
         var fileName = Path.GetFileName(path);
-        if (_obnoZa.FileExists(fileName)) _obnoZa.DeleteFile(fileName);
+        if (_obnoZa.GetFileInfo(fileName) != null) _obnoZa.DeleteFile(fileName);
     }
 
     private void PlayCustomImage(string path)
@@ -260,19 +260,19 @@ public partial class AffirmationsOverviewPage : ContentPage
 
         // Only the byte length is compared. A device file with the same name and size is shown as
         // is; any other size triggers a new upload.
-        if (_obnoZa.FileExists(_playFileName))
+        if (_obnoZa.GetFileInfo(_playFileName) != null)
         {
             var fileLength = new FileInfo(path).Length;
-            var devLength = _obnoZa?.GetFileInfo(_playFileName)?.Length;
+            var devLength = _obnoZa?.GetFileInfo(_playFileName)?.Size;
 
             if (fileLength == devLength)
-                _obnoZa?.ShowPicture(_playFileName);
+                _obnoZa?.ShowPictureAsync(_playFileName);
             else
-                _obnoZa?.SendNewFileWithProgressEvents(path);
+                _obnoZa?.SendNewFile(path);
         }
         else
         {
-            _obnoZa?.SendNewFileWithProgressEvents(path);
+            _obnoZa?.SendNewFile(path);
         }
     }
 
@@ -335,7 +335,7 @@ public partial class AffirmationsOverviewPage : ContentPage
         device.FileUploadFinished += FileUploadFinished;
         device.FileUploadProgress += FileUploadProgress;
         device.WritingInStorage += WritingInStorage;
-        device.ShowingNewPicture += ShowingNewPicture;
+        device.ReceivedShowingPicture += ShowingNewPicture;
     }
 
     private void DeInitObnoZaCallbacks(ObnoZaDevice device)
@@ -343,13 +343,13 @@ public partial class AffirmationsOverviewPage : ContentPage
         device.FileUploadFinished -= FileUploadFinished;
         device.FileUploadProgress -= FileUploadProgress;
         device.WritingInStorage -= WritingInStorage;
-        device.ShowingNewPicture -= ShowingNewPicture;
+        device.ReceivedShowingPicture -= ShowingNewPicture;
     }
 
     /// <summary>
     /// Upload events come from the device, so UI updates are marshalled to the main thread.
     /// </summary>
-    private void FileUploadFinished(object sender, bool data)
+    private void FileUploadFinished(object sender, FileUploadFinishedArgs data)
     {
         MainThread.BeginInvokeOnMainThread(() =>
         {
@@ -392,7 +392,7 @@ public partial class AffirmationsOverviewPage : ContentPage
         // Runs on the device's event thread, not the UI thread. A false flag means the storage
         // write has ended, so the file uploaded by the last PlayCustomImage call is shown by the
         // name stored in _playFileName.
-        if (!data) _obnoZa?.ShowPicture(_playFileName);
+        if (!data) _obnoZa?.ShowPictureAsync(_playFileName);
     }
 
     private void ShowingNewPicture(object sender, string pictureName)

@@ -611,7 +611,7 @@ public partial class DeviceSettings : ContentPage
             {
                 MainThread.BeginInvokeOnMainThread(() =>
                 {
-                    FirmwareDropArea.SetUploadingState(true, args.Progress);
+                    FirmwareDropArea.SetUploadingState(true, args.ProgressLevel / 100);
                 });
             };
 

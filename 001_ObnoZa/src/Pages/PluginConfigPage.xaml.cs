@@ -7,7 +7,6 @@ using ObnoZa.Utils.CustomPopups;
 using ObnoZa.Plugins;
 using ObnoZa.Components;
 using ObnoZa.Model.DataModel;
-using ObnoZa.Lib.Models;
 
 namespace ObnoZa.Pages;
 

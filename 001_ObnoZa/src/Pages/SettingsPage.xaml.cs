@@ -1,7 +1,6 @@
 using ObnoZa.Helpers;
 using System.Net.Http.Json;
 using ObnoZa.Lib;
-using ObnoZa.Lib.Managements.Messages;
 using ObnoZa.Lib.Util;
 using ObnoZa.Model.DataModel;
 using ObnoZa.Plugins.Util;

@@ -1,7 +1,9 @@
+#if WINDOWS
 using Windows.ApplicationModel;
 using Windows.Services.Store;
 using WinRT.Interop;
 using Window = Microsoft.UI.Xaml.Window;
+#endif
 
 namespace ObnoZa.Services;
 
@@ -10,6 +12,7 @@ namespace ObnoZa.Services;
 /// </summary>
 public static class AppStoreReview
 {
+#if WINDOWS
     public static bool IsSupported => IsStoreInstall();
 
     public static Task RequestReviewAsync() =>
@@ -47,4 +50,10 @@ public static class AppStoreReview
             return false;
         }
     }
+#else
+    // Without the Store there is no review prompt.
+    public static bool IsSupported => false;
+
+    public static Task RequestReviewAsync() => Task.CompletedTask;
+#endif
 }

@@ -32,11 +32,11 @@ public static class ControllerEnrollment
             using var reg = new BridgeRegistrationClient("https://iot.obnoza.example/api/v1", null);
             var ok = await reg.RegisterDeviceKeyAsync(
                 deviceId, deviceSigner.PublicKey,
-                transport: "wifi",
-                name: string.IsNullOrEmpty(deviceName) ? null : deviceName,
+                connectionKind: "wifi",
+                deviceName: string.IsNullOrEmpty(deviceName) ? null : deviceName,
                 firmwareVersion: string.IsNullOrEmpty(firmwareVersion) ? null : firmwareVersion,
-                controller: controllerPair,
-                discoveryIdentity: deviceId);
+                autoAddController: controllerPair,
+                deviceKey: deviceId);
 
             // When plain registration is refused, a rebind is tried, signed with the device key,
             // to move the existing key to this controller.
@@ -45,9 +45,9 @@ public static class ControllerEnrollment
                 // Registration failed; try rebinding the device key to this controller.
                 ok = await reg.RebindDeviceKeyAsync(
                     deviceId, deviceSigner.PublicKey, deviceSigner,
-                    transport: "wifi",
-                    controller: controllerPair,
-                    discoveryIdentity: deviceId);
+                    connectionKind: "wifi",
+                    autoAddController: controllerPair,
+                    deviceKey: deviceId);
             }
 
             return ok;

@@ -2,7 +2,9 @@ using System.Text.Json;
 
 using ObnoZa.Model.Enum;
 
+#if WINDOWS
 using Microsoft.Windows.AppLifecycle;
+#endif
 
 namespace ObnoZa.Services;
 

@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using System.Diagnostics.CodeAnalysis;
 using System.Text.RegularExpressions;
-using ObnoZa.Lib.Operations;
 using ImageMagick;
 using ImageMagick.Drawing;
 using Microsoft.Maui.Storage;

@@ -13,5 +13,6 @@ Fill,
 /// <summary>
 /// Fit within the container, preserving aspect ratio without cropping.
 /// </summary>
-Fit
+Fit,
+CropToFill
 }

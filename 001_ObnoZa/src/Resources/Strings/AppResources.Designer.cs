@@ -5794,5 +5794,197 @@ namespace ObnoZa.Resources.Strings {
                 return ResourceManager.GetString("FocusSession_MobileForegroundNotice", resourceCulture);
             }
         }
+
+        internal static string Acc_AddDevice {
+            get {
+                return ResourceManager.GetString("Acc_AddDevice", resourceCulture);
+            }
+        }
+
+        internal static string Acc_DeviceId {
+            get {
+                return ResourceManager.GetString("Acc_DeviceId", resourceCulture);
+            }
+        }
+
+        internal static string Acc_HintAddToList {
+            get {
+                return ResourceManager.GetString("Acc_HintAddToList", resourceCulture);
+            }
+        }
+
+        internal static string Acc_HintDeviceIdFormat {
+            get {
+                return ResourceManager.GetString("Acc_HintDeviceIdFormat", resourceCulture);
+            }
+        }
+
+        internal static string Acc_IntegrationName {
+            get {
+                return ResourceManager.GetString("Acc_IntegrationName", resourceCulture);
+            }
+        }
+
+        internal static string Btn_Install {
+            get {
+                return ResourceManager.GetString("Btn_Install", resourceCulture);
+            }
+        }
+
+        internal static string Gallery_ContextShare {
+            get {
+                return ResourceManager.GetString("Gallery_ContextShare", resourceCulture);
+            }
+        }
+
+        internal static string Info_InstallIntegrationName {
+            get {
+                return ResourceManager.GetString("Info_InstallIntegrationName", resourceCulture);
+            }
+        }
+
+        internal static string Info_IntegrationCreatedAtDate {
+            get {
+                return ResourceManager.GetString("Info_IntegrationCreatedAtDate", resourceCulture);
+            }
+        }
+
+        internal static string Info_IntegrationUpdatedAtDate {
+            get {
+                return ResourceManager.GetString("Info_IntegrationUpdatedAtDate", resourceCulture);
+            }
+        }
+
+        internal static string ManualSetup_AddById {
+            get {
+                return ResourceManager.GetString("ManualSetup_AddById", resourceCulture);
+            }
+        }
+
+        internal static string ManualSetup_AddByIdDesc {
+            get {
+                return ResourceManager.GetString("ManualSetup_AddByIdDesc", resourceCulture);
+            }
+        }
+
+        internal static string ManualSetup_AddDevice {
+            get {
+                return ResourceManager.GetString("ManualSetup_AddDevice", resourceCulture);
+            }
+        }
+
+        internal static string ManualSetup_DefaultSettings {
+            get {
+                return ResourceManager.GetString("ManualSetup_DefaultSettings", resourceCulture);
+            }
+        }
+
+        internal static string ManualSetup_DeviceAddedSuccess {
+            get {
+                return ResourceManager.GetString("ManualSetup_DeviceAddedSuccess", resourceCulture);
+            }
+        }
+
+        internal static string ManualSetup_DeviceAlreadyExists {
+            get {
+                return ResourceManager.GetString("ManualSetup_DeviceAlreadyExists", resourceCulture);
+            }
+        }
+
+        internal static string ManualSetup_DeviceFound {
+            get {
+                return ResourceManager.GetString("ManualSetup_DeviceFound", resourceCulture);
+            }
+        }
+
+        internal static string ManualSetup_DeviceIdPlaceholder {
+            get {
+                return ResourceManager.GetString("ManualSetup_DeviceIdPlaceholder", resourceCulture);
+            }
+        }
+
+        internal static string ManualSetup_DeviceInfo {
+            get {
+                return ResourceManager.GetString("ManualSetup_DeviceInfo", resourceCulture);
+            }
+        }
+
+        internal static string ManualSetup_ErrorAdding {
+            get {
+                return ResourceManager.GetString("ManualSetup_ErrorAdding", resourceCulture);
+            }
+        }
+
+        internal static string ManualSetup_FailedToAdd {
+            get {
+                return ResourceManager.GetString("ManualSetup_FailedToAdd", resourceCulture);
+            }
+        }
+
+        internal static string ManualSetup_FromOwner {
+            get {
+                return ResourceManager.GetString("ManualSetup_FromOwner", resourceCulture);
+            }
+        }
+
+        internal static string ManualSetup_InfoFromCloud {
+            get {
+                return ResourceManager.GetString("ManualSetup_InfoFromCloud", resourceCulture);
+            }
+        }
+
+        internal static string ManualSetup_StatusAdding {
+            get {
+                return ResourceManager.GetString("ManualSetup_StatusAdding", resourceCulture);
+            }
+        }
+
+        internal static string ManualSetup_StatusCheckingCloud {
+            get {
+                return ResourceManager.GetString("ManualSetup_StatusCheckingCloud", resourceCulture);
+            }
+        }
+
+        internal static string ManualSetup_StatusCouldNotCheckCloud {
+            get {
+                return ResourceManager.GetString("ManualSetup_StatusCouldNotCheckCloud", resourceCulture);
+            }
+        }
+
+        internal static string ManualSetup_StatusNotFoundCloud {
+            get {
+                return ResourceManager.GetString("ManualSetup_StatusNotFoundCloud", resourceCulture);
+            }
+        }
+
+        internal static string ManualSetup_StatusSaving {
+            get {
+                return ResourceManager.GetString("ManualSetup_StatusSaving", resourceCulture);
+            }
+        }
+
+        internal static string ManualSetup_Title {
+            get {
+                return ResourceManager.GetString("ManualSetup_Title", resourceCulture);
+            }
+        }
+
+        internal static string Plugins_AuthorURL {
+            get {
+                return ResourceManager.GetString("Plugins_AuthorURL", resourceCulture);
+            }
+        }
+
+        internal static string Plugins_Created {
+            get {
+                return ResourceManager.GetString("Plugins_Created", resourceCulture);
+            }
+        }
+
+        internal static string Plugins_Updated {
+            get {
+                return ResourceManager.GetString("Plugins_Updated", resourceCulture);
+            }
+        }
     }
 }

@@ -3,7 +3,6 @@ using ObnoZa.Model.DataModel;
 using System.Collections.ObjectModel;
 using SkiaToMaui = SkiaSharp.Views.Maui.Extensions;
 using MauiColors = Microsoft.Maui.Graphics.Colors;
-using ObnoZa.Lib.Logic;
 using ObnoZa.Controls;
 using static ObnoZa.Lib.Util.PatternListCommands;
 

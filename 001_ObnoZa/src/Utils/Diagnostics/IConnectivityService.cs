@@ -1,0 +1,6 @@
+namespace ObnoZa.Utils.Diagnostics;
+
+public interface IConnectivityService
+{
+    Task<bool> HasInternetConnectionAsync();
+}

@@ -1,0 +1,104 @@
+using System.Collections.ObjectModel;
+using System.Text.Json;
+using ObnoZa.Model.DataModel;
+using ObnoZa.ViewModel;
+
+namespace ObnoZa.Utils;
+
+/// <summary>
+/// The user's saved data. Lists are JSON files in the app data folder; single flags are
+/// Preferences.
+/// </summary>
+public class UserSettings
+{
+    private const string DesignsFileName = "Designs.json";
+    private const string AppThemeKey = "AppTheme";
+    private const string DeveloperModeKey = "IsDeveloperMode";
+    private const string RecentSessionLengthsKey = "RecentSessionLengths";
+    private const string TemplatesConvertedKey = "TemplatesConvertedToDesigns";
+    private const int RetainedSessionLengths = 10;
+
+    private static readonly Lazy<UserSettings> LazyInstance = new(() => new UserSettings());
+    private static readonly JsonSerializerOptions JsonOptions = new() { WriteIndented = true };
+
+    private DesignTemplatesItemContainerViewModel? _designTemplates;
+
+    public static UserSettings Instance => LazyInstance.Value;
+
+    public static bool IsDeveloperMode
+    {
+        get => Preferences.Get(DeveloperModeKey, false);
+        set => Preferences.Set(DeveloperModeKey, value);
+    }
+
+    public ObservableCollection<ObnoZaImageModel> DesignsImageList { get; }
+
+    public DesignTemplatesItemContainerViewModel DesignTemplates => _designTemplates ??= new DesignTemplatesItemContainerViewModel();
+
+    private UserSettings()
+    {
+        DesignsImageList = new ObservableCollection<ObnoZaImageModel>(Load<List<ObnoZaImageModel>>(DesignsFileName) ?? []);
+    }
+
+    public static AppTheme GetAppTheme() => (AppTheme)Preferences.Get(AppThemeKey, (int)AppTheme.Unspecified);
+
+    /// <summary>
+    /// Adds a session length and keeps only the newest ones; returns the retained lengths.
+    /// </summary>
+    public static IReadOnlyList<double> AppendRecentSessionLength(double seconds)
+    {
+        var lengths = JsonSerializer.Deserialize<List<double>>(Preferences.Get(RecentSessionLengthsKey, "[]")) ?? [];
+        lengths.Add(seconds);
+        if (lengths.Count > RetainedSessionLengths)
+            lengths.RemoveRange(0, lengths.Count - RetainedSessionLengths);
+        Preferences.Set(RecentSessionLengthsKey, JsonSerializer.Serialize(lengths));
+        return lengths;
+    }
+
+    /// <summary>
+    /// One-time migration: the built-in templates become the user's designs, once.
+    /// </summary>
+    public void ConvertTemplatesToDesigns()
+    {
+        if (Preferences.Get(TemplatesConvertedKey, false))
+            return;
+
+        foreach (var template in DesignTemplates.Items.Where(t => !t.IsFirstItem))
+        {
+            if (DesignsImageList.Any(d => d.Name == template.Name))
+                continue;
+            var design = new ObnoZaImageModel();
+            design.Assign(template);
+            DesignsImageList.Add(design);
+        }
+
+        SaveDesignsImageList();
+        Preferences.Set(TemplatesConvertedKey, true);
+    }
+
+    public void SaveDesignsImageList() => Save(DesignsFileName, DesignsImageList);
+
+    public void SaveAllSettings()
+    {
+        SaveDesignsImageList();
+    }
+
+    private static T? Load<T>(string fileName)
+    {
+        try
+        {
+            var path = Path.Combine(CustomAppInfoService.CustomAppDataDirectory(), fileName);
+            return File.Exists(path) ? JsonSerializer.Deserialize<T>(File.ReadAllText(path), JsonOptions) : default;
+        }
+        catch (Exception)
+        {
+            return default;
+        }
+    }
+
+    private static void Save<T>(string fileName, T value)
+    {
+        var path = Path.Combine(CustomAppInfoService.CustomAppDataDirectory(), fileName);
+        File.WriteAllText(path, JsonSerializer.Serialize(value, JsonOptions));
+    }
+}

@@ -1,0 +1,228 @@
+// Stand-in for the MAUI platform layer, which does not exist for Linux. It does the host's part and
+// no more: a main-thread loop, the Essentials the app calls (Essentials.cs), the window and its
+// lifecycle, answers to alerts, action sheets and prompts (from standard input or a test's queue),
+// printing the Shell location after each navigation, and handing a URL or file to the app's handlers
+// as AppDelegate.OpenUrl does on macOS.
+using System.Collections.Concurrent;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Maui.Controls.Internals;
+using Microsoft.Maui.Dispatching;
+using Microsoft.Maui.Handlers;
+
+namespace MauiHost;
+
+public sealed class HostRunner
+{
+    private readonly HostDispatcher _dispatcher = new();
+    private readonly object _sync = new();
+    private TaskCompletionSource<string>? _pendingAnswer;
+    private Shell? _watchedShell;
+    private IMauiContext _context = null!;
+    private Page? _shownPage;
+
+    /// <summary>Answers that tests queue for the next alerts, action sheets and prompts.</summary>
+    public ConcurrentQueue<string> Answers { get; } = new();
+
+    public IApplication Application { get; private set; } = null!;
+
+    public Window Window { get; private set; } = null!;
+
+    public static HostRunner Start()
+    {
+        var host = new HostRunner();
+        var ready = new TaskCompletionSource();
+        var thread = new Thread(() => host._dispatcher.Run(() =>
+        {
+            try
+            {
+                host.Boot();
+                ready.SetResult();
+            }
+            catch (Exception ex)
+            {
+                ready.SetException(ex);
+            }
+        })) { Name = "MainThread" };
+        thread.Start();
+        ready.Task.GetAwaiter().GetResult();
+        return host;
+    }
+
+    private void Boot()
+    {
+        DispatcherProvider.SetCurrent(new HostDispatcherProvider(_dispatcher));
+        Essentials.Install(_dispatcher, Ask);
+
+        var app = ObnoZa.MauiProgram.CreateMauiApp();
+        var services = new HostServices(app.Services);
+        services.Add("Microsoft.Maui.Controls.DisplayAlert", new Func<Page, AlertArguments, Task<bool>>(async (_, a) =>
+            await Ask($"ALERT {a.Title}: {a.Message} [{a.Accept}/{a.Cancel}]") is var s && (s == a.Accept || s is "y" or "yes" or "ok")));
+        services.Add("Microsoft.Maui.Controls.DisplayActionSheet", new Func<Page, ActionSheetArguments, Task<string>>((_, a) =>
+            Ask($"ACTIONSHEET {a.Title}: {string.Join(" | ", a.Buttons)} [{a.Cancel}]")));
+        services.Add("Microsoft.Maui.Controls.DisplayPrompt", new Func<Page, PromptArguments, Task<string>>((_, a) =>
+            Ask($"PROMPT {a.Title}: {a.Message} [{a.InitialValue}]")));
+        _context = new MauiContext(services);
+
+        Application = app.Services.GetRequiredService<IApplication>();
+        Window = (Window)Application.CreateWindow(null);
+        Window.Handler = new HostHandler(_context);
+        Window.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName == nameof(Window.Page))
+                WatchShell();
+        };
+        WatchShell();
+        ((IWindow)Window).Created();
+        ((IWindow)Window).Activated();
+    }
+
+    private void WatchShell()
+    {
+        if (_watchedShell != null)
+            _watchedShell.Navigated -= OnNavigated;
+        if (Window.Page is { Handler: null } page)
+            page.Handler = new HostViewHandler(_context);
+        _watchedShell = Window.Page as Shell;
+        if (_watchedShell == null)
+            return;
+        _watchedShell.Navigated += OnNavigated;
+        _watchedShell.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName == nameof(Shell.CurrentState))
+                ShowCurrentContent();
+        };
+        ShowCurrentContent();
+    }
+
+    /// <summary>
+    /// Creates the page of the current Shell item and lets it appear, as the platform's Shell
+    /// renderer does when it shows that item.
+    /// </summary>
+    private void ShowCurrentContent()
+    {
+        if (_watchedShell?.CurrentItem?.CurrentItem?.CurrentItem is not IShellContentController content)
+            return;
+        var page = _watchedShell.CurrentPage ?? content.GetOrCreateContent();
+        if (_shownPage == page)
+            return;
+        page.Handler ??= new HostViewHandler(_context);
+        (_shownPage as IPageController)?.SendDisappearing();
+        _shownPage = page;
+        ((IPageController)page).SendAppearing();
+    }
+
+    private static void OnNavigated(object? sender, ShellNavigatedEventArgs e) =>
+        Console.WriteLine($"LOCATION {e.Current.Location}");
+
+    /// <summary>
+    /// Prints a question and ends with the next queued answer, or with the next line typed.
+    /// </summary>
+    private Task<string> Ask(string question)
+    {
+        Console.WriteLine(question);
+        if (Answers.TryDequeue(out var queued))
+            return Task.FromResult(queued);
+        lock (_sync)
+        {
+            _pendingAnswer = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+            return _pendingAnswer.Task;
+        }
+    }
+
+    /// <summary>
+    /// A typed line answers the open question; otherwise it is a Shell route to go to.
+    /// </summary>
+    public void HandleLine(string line)
+    {
+        TaskCompletionSource<string>? pending;
+        lock (_sync)
+        {
+            pending = _pendingAnswer;
+            _pendingAnswer = null;
+        }
+        if (pending != null)
+        {
+            pending.SetResult(line);
+            return;
+        }
+        if (string.IsNullOrWhiteSpace(line))
+            return;
+        Invoke(async () =>
+        {
+            try
+            {
+                await Shell.Current.GoToAsync(line.Trim());
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine($"ERROR {ex.Message}");
+            }
+        }).GetAwaiter().GetResult();
+    }
+
+    /// <summary>A file goes to the design-bundle import, as AppDelegate.OpenUrl does with a file URL.</summary>
+    public void OpenUrl(string urlOrFile)
+    {
+        if (File.Exists(urlOrFile))
+            Invoke(() => ObnoZa.Services.DesignBundleImportHandler.HandleFileAsync(Path.GetFullPath(urlOrFile))).GetAwaiter().GetResult();
+    }
+
+    /// <summary>Runs the function on the main thread and waits for it.</summary>
+    public Task<T> Invoke<T>(Func<Task<T>> func)
+    {
+        var done = new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously);
+        _dispatcher.Dispatch(async () =>
+        {
+            try { done.SetResult(await func()); }
+            catch (Exception ex) { done.SetException(ex); }
+        });
+        return done.Task;
+    }
+
+    public Task Invoke(Func<Task> func) => Invoke(async () => { await func(); return true; });
+
+    /// <summary>Closes the window as the platform does at exit, so Destroying and OnSleep run.</summary>
+    public void Stop()
+    {
+        Invoke(() =>
+        {
+            ((IWindow)Window).Deactivated();
+            ((IWindow)Window).Stopped();
+            ((IWindow)Window).Destroying();
+            return Task.CompletedTask;
+        }).GetAwaiter().GetResult();
+    }
+
+    /// <summary>Handlers with no native view, so MAUI finds the host's services.</summary>
+    private sealed class HostHandler : ElementHandler<IElement, object>
+    {
+        public HostHandler(IMauiContext context) : base(new PropertyMapper<IElement>()) => SetMauiContext(context);
+
+        protected override object CreatePlatformElement() => new();
+    }
+
+    private sealed class HostViewHandler : ViewHandler<IView, object>
+    {
+        public HostViewHandler(IMauiContext context) : base(new PropertyMapper<IView>()) => SetMauiContext(context);
+
+        protected override object CreatePlatformView() => new();
+    }
+
+    /// <summary>The app's services plus the keyed dialog answers MAUI looks up.</summary>
+    private sealed class HostServices(IServiceProvider inner) : IServiceProvider, IKeyedServiceProvider
+    {
+        private readonly Dictionary<string, object> _keyed = new();
+
+        public void Add(string key, object service) => _keyed[key] = service;
+
+        public object? GetService(Type serviceType) => inner.GetService(serviceType);
+
+        public object? GetKeyedService(Type serviceType, object? serviceKey) =>
+            serviceKey is string key && _keyed.TryGetValue(key, out var s) && serviceType.IsInstanceOfType(s)
+                ? s
+                : (inner as IKeyedServiceProvider)?.GetKeyedService(serviceType, serviceKey);
+
+        public object GetRequiredKeyedService(Type serviceType, object? serviceKey) =>
+            GetKeyedService(serviceType, serviceKey) ?? throw new InvalidOperationException($"No service {serviceType} '{serviceKey}'");
+    }
+}
