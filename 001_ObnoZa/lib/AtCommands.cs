@@ -56,6 +56,8 @@ public static class AtCommands
 
     // ---- Commands of this library ----
 
+    /// <summary>"AT+GHV" → "+HV: hardware version".</summary>
+    public const string GetHardwareVersion = "AT+GHV";
     /// <summary>"AT+UFS=size,name": starts a file upload; ERROR when storage lacks room.</summary>
     public const string UploadStart = "AT+UFS";
     /// <summary>"AT+UFD=n" followed by n raw bytes → OK. When the announced size is reached the device

@@ -1,4 +1,4 @@
-// Stands in for the settings the ObnoZa device's firmware keeps in flash: identity, shown picture,
+// Stands in for the settings the ObnoZa device's firmware keeps in flash: identity, soft-AP token, shown picture,
 // LEDs, display, status overlay and Wi-Fi, saved as state.json in the state folder. Networks is the
 // radio environment the simulated Wi-Fi sees (edit it to change what a scan finds).
 using System.Security.Cryptography;
@@ -13,6 +13,9 @@ internal sealed class DeviceState
     public string Id { get; set; } = Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(6));
     public string Name { get; set; } = "";
     public string Firmware { get; set; } = "3.2.0";
+    public string Hardware { get; set; } = "V3";
+    /// <summary>The token the soft-AP's HTTP API asks for; null for none.</summary>
+    public string? HttpToken { get; set; } = Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(8));
     public long Capacity { get; set; } = 8 * 1024 * 1024;
     public string? ShownPicture { get; set; }
     public int LedBits { get; set; } = 127;
@@ -50,5 +53,5 @@ internal sealed class DeviceState
 
     /// <summary>Factory settings: only the identity, firmware, storage size and surroundings stay.</summary>
     public DeviceState FactoryReset() =>
-        new() { Id = Id, Name = Name, Firmware = Firmware, Capacity = Capacity, Networks = Networks };
+        new() { Id = Id, Name = Name, Firmware = Firmware, Hardware = Hardware, HttpToken = HttpToken, Capacity = Capacity, Networks = Networks };
 }

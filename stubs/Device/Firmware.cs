@@ -1,5 +1,5 @@
 // Stands in for the ObnoZa device's firmware: it answers the AT commands of ObnoZa.Lib.AtCommands on
-// the pseudo-terminal, storing uploaded files in the state folder and keeping the shown picture, LEDs,
+// the pseudo-terminal and from the soft-AP (SoftAp.cs), storing uploaded files in the state folder and keeping the shown picture, LEDs,
 // brightness, status overlay and Wi-Fi in DeviceState. A firmware image found by AT+AFSS (or uploaded
 // after AT+SAD=1) is "flashed": progress pushes, then a restart on a new pseudo-terminal.
 using System.Text;
@@ -19,6 +19,9 @@ internal sealed class Firmware
     private bool _attached;
     private bool _applyAfterDownload;
     private DateTime? _scanDone;
+    // The serial loop and the soft-AP's requests take turns; a soft-AP command's reply is caught here.
+    private readonly object _gate = new();
+    private StringBuilder? _capture;
 
     // The upload in progress: its file, announced size, and the bytes of the current AT+UFD chunk
     // still to come.
@@ -55,7 +58,8 @@ internal sealed class Firmware
                 continue;
             }
             _attached = true;
-            Feed(buffer.AsSpan(0, count));
+            lock (_gate)
+                Feed(buffer.AsSpan(0, count));
         }
     }
 
@@ -115,8 +119,44 @@ internal sealed class Firmware
         }
     }
 
-    private void Send(params string[] lines) =>
-        _pty.Write(Encoding.UTF8.GetBytes(string.Concat(lines.Select(l => l + "\r\n"))));
+    private void Send(params string[] lines)
+    {
+        var text = string.Concat(lines.Select(l => l + "\r\n"));
+        if (_capture != null)
+            _capture.Append(text);
+        else
+            _pty.Write(Encoding.UTF8.GetBytes(text));
+    }
+
+    /// <summary>Runs one AT command from the soft-AP as if it came over serial; returns its reply lines.</summary>
+    public string[] Execute(string line)
+    {
+        lock (_gate)
+        {
+            _capture = new StringBuilder();
+            try
+            {
+                Command(line);
+                return _capture.ToString().Split("\r\n", StringSplitOptions.RemoveEmptyEntries);
+            }
+            finally
+            {
+                _capture = null;
+            }
+        }
+    }
+
+    /// <summary>The soft-AP's auth token; null when none is set.</summary>
+    public string? HttpToken
+    {
+        get { lock (_gate) return _state.HttpToken; }
+    }
+
+    /// <summary>When the running Wi-Fi scan ends; null or past when none runs.</summary>
+    public DateTime? ScanDone
+    {
+        get { lock (_gate) return _scanDone; }
+    }
 
     private void Ok(params string[] lines) => Send([.. lines, AtCommands.Ok]);
 
@@ -139,6 +179,7 @@ internal sealed class Firmware
             case AtCommands.GetDeviceName: Ok(Reply(name, _state.Name)); break;
             case AtCommands.GetDeviceId: Ok(Reply(name, _state.Id)); break;
             case AtCommands.GetFirmwareVersion: Ok(Reply(name, _state.Firmware)); break;
+            case AtCommands.GetHardwareVersion: Ok(Reply(name, _state.Hardware)); break;
             case AtCommands.GetTotalStorage: Ok(Reply(name, _state.Capacity.ToString())); break;
             case AtCommands.GetFreeStorage: Ok(Reply(name, FreeBytes().ToString())); break;
             case AtCommands.FileList:

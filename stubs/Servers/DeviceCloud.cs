@@ -1,6 +1,6 @@
 // Stands in for the device cloud (the app's iot.*.example/api/v1 and /realtime/ws addresses): the
 // key registration and pairing endpoints that BridgeRegistrationClient calls, and the realtime
-// bridge that ObnoZaBridgeClient speaks. The real cloud passes commands on to devices; this one
+// bridge that ObnoZaBridgeClient speaks (the REST API of ObnoZaCloudClient is in DeviceCloud.Rest.cs). The real cloud passes commands on to devices; this one
 // runs them on simulated device records kept in memory.
 using System.Net.WebSockets;
 using System.Security.Cryptography;
@@ -24,9 +24,14 @@ public sealed class DeviceRecord
     public Dictionary<string, DeviceCloud.Controller> Controllers { get; } = new();
     /// <summary>The device's settings by AT name: DB brightness, SP picture shown, SC "ledBits,rrggbb".</summary>
     public Dictionary<string, string> Settings { get; } = new() { ["DB"] = "100" };
+    /// <summary>Images uploaded for the device by file name, and the name of the latest.</summary>
+    public Dictionary<string, byte[]> Images { get; } = new();
+    public string? LatestImage { get; set; }
+    /// <summary>Commands sent through the REST API by id: status and the device's reply.</summary>
+    public Dictionary<string, (string Status, string Response)> Commands { get; } = new();
 }
 
-public sealed class DeviceCloud
+public sealed partial class DeviceCloud
 {
     public sealed record Controller(byte[] Key, string? Label, DateTimeOffset AddedAt);
     private sealed record ControllerEntry(string ControllerId, string PublicKey, string? Label);
@@ -102,8 +107,9 @@ public sealed class DeviceCloud
                 if (rebind) return Results.NotFound();
                 Devices[body.DeviceId] = d = new DeviceRecord { Id = body.DeviceId, PublicKey = Convert.FromBase64String(body.PublicKey) };
             }
-            // A known device changes only when its current key signs the request.
-            else if (!rebind) return Results.Conflict();
+            // A known device changes only when its current key signs the request; one registered
+            // without a key (ObnoZaCloudClient.RegisterDeviceAsync) takes its first key unsigned.
+            else if (!rebind) { if (d.PublicKey.Length > 0) return Results.Conflict(); }
             else if (!SignedBy(req, d, null)) return Results.Unauthorized();
             d.PublicKey = Convert.FromBase64String(body.PublicKey);
             d.Name = body.DeviceName ?? d.Name;
@@ -309,6 +315,9 @@ public sealed class DeviceCloud
                 // "AT+NAME=value" stores a setting; "AT+NAME?" reads it back as "+NAME: value".
                 var t = c.RawAtCommand.Text.Trim();
                 if (!t.StartsWith("AT+")) return "ERROR";
+                // The identity queries answer from the record: "AT+GFV" → "+FV: version".
+                if (t is "AT+GFV" or "AT+GDN" or "AT+GID")
+                    return $"+{t[4..]}: {(t[4] == 'F' ? d.FirmwareVersion : t[4] == 'D' ? d.Name : d.Id)}\r\nOK";
                 var eq = t.IndexOf('=');
                 if (eq > 0) { d.Settings[t[3..eq]] = t[(eq + 1)..]; return "OK"; }
                 if (!t.EndsWith('?')) return "OK";

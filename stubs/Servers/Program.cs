@@ -13,7 +13,9 @@ public static class Program
         builder.WebHost.UseUrls($"http://127.0.0.1:{builder.Configuration.GetValue("port", 5080)}");
         var app = builder.Build();
         app.UseWebSockets();
-        new DeviceCloud().Map(app);
+        var cloud = new DeviceCloud();
+        cloud.Map(app);
+        cloud.MapRest(app);
         return app;
     }
 }

@@ -372,7 +372,7 @@ public partial class DesignsEditPage : ContentPage
             var imageData = await File.ReadAllBytesAsync(path);
             var fileName = Path.GetFileName(path);
 
-            using var cloudClient = new ObnoZaCloudClient("https://iot.example/api/v1", _deviceModel.DeviceId);
+            using var cloudClient = new ObnoZaCloudClient(ApiConfig.CloudApiBaseUrl, _deviceModel.DeviceId);
             
             FileUploadStatusView.SetProgressMessage(string.Format(AppResources.Upload_UploadingFile, fileName));
             var uploadResult = await cloudClient.UploadImageAsync(imageData, fileName);

@@ -187,7 +187,7 @@ namespace ObnoZa.Pages
                 var fileName = Path.GetFileName(path);
 
                 // Upload via cloud API
-                const string cloudApiUrl = "https://iot.example/api/v1";
+                string cloudApiUrl = ApiConfig.CloudApiBaseUrl;
                 // The client is disposed when this method exits, including on exceptions.
                 using var cloudClient = new ObnoZaCloudClient(cloudApiUrl, _deviceModel.DeviceId);
                  FileUploadStatusView.SetProgressMessage(

@@ -147,7 +147,7 @@ public partial class DeviceSettings : ContentPage
 				{
 					// Cloud sync runs only when a DeviceId exists and the device is either on the
 					// cloud or on USB with cloud sync turned on.
-					using (var cloudClient = new Lib.ObnoZaCloudClient("https://iot.statuslight.example/api/v1", _deviceModel.DeviceId))
+					using (var cloudClient = new Lib.ObnoZaCloudClient(ApiConfig.CloudApiBaseUrl, _deviceModel.DeviceId))
 					{
 						await cloudClient.RegisterDeviceAsync(_deviceModel.Name, _deviceModel.FirmwareVersion ?? "");
 					}
@@ -367,7 +367,7 @@ public partial class DeviceSettings : ContentPage
 			{
 				if (_deviceModel?.ConnectionType == ConnectionTypeEnum.Cloud && !string.IsNullOrEmpty(_deviceModel.DeviceId))
 				{
-					using (var cloudClient = new Lib.ObnoZaCloudClient("https://iot.statuslight.example/api/v1", _deviceModel.DeviceId))
+					using (var cloudClient = new Lib.ObnoZaCloudClient(ApiConfig.CloudApiBaseUrl, _deviceModel.DeviceId))
 					{
 						var status = await cloudClient.GetDeviceStatusAsync();
 						if (status == null || !status.Online)

@@ -743,7 +743,7 @@ public partial class DeviceSettings : ContentPage
         {
             // Query cloud API for device status including firmware version
             using var cloudClient = new ObnoZa.Lib.ObnoZaCloudClient(
-                "https://iot.device-vendor.example/api/v1",
+                ApiConfig.CloudApiBaseUrl,
                 _deviceModel.DeviceId);
             
             var deviceStatus = await cloudClient.GetDeviceStatusAsync();
@@ -780,7 +780,7 @@ public partial class DeviceSettings : ContentPage
         try
         {
             using var cloudClient = new ObnoZa.Lib.ObnoZaCloudClient(
-                "https://iot.device-vendor.example/api/v1",
+                ApiConfig.CloudApiBaseUrl,
                 _deviceModel.DeviceId);
             
             var deviceStatus = await cloudClient.GetDeviceStatusAsync();

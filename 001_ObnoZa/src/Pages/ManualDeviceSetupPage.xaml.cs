@@ -131,7 +131,7 @@ public partial class ManualDeviceSetupPage : ContentPage, INotifyPropertyChanged
             // its name and the defaults above.
             try
             {
-                using var cloudClient = new ObnoZaCloudClient("https://devicecloud.example/api/obnoza", deviceId);
+                using var cloudClient = new ObnoZaCloudClient(ApiConfig.CloudApiBaseUrl, deviceId);
                 var status = await cloudClient.GetDeviceStatusAsync();
                 
                 if (status != null)

@@ -33,7 +33,7 @@ public partial class OnlineGalleryPage : ContentPage
         {
             var imageData = await File.ReadAllBytesAsync(tempPath, ct);
             
-            using var cloudClient = new ObnoZaCloudClient("https://iot.devicecloud.example/api/v1", _deviceModel.DeviceId);
+            using var cloudClient = new ObnoZaCloudClient(ApiConfig.CloudApiBaseUrl, _deviceModel.DeviceId);
             ct.ThrowIfCancellationRequested();
             
             await MainThread.InvokeOnMainThreadAsync(() =>

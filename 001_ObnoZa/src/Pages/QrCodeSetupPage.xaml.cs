@@ -265,8 +265,8 @@ public partial class QrCodeSetupPage : ContentPage, INotifyPropertyChanged, IQue
 
             // Step 2: Create HTTP client to device (hardcoded - ESP32 AP is always this IP)
             // Can't use mDNS resolution since the connection is from the app side, not device side
-            const string deviceHost = "192.168.4.1";
-            httpClient = new ObnoZaHttpClient(deviceHost, 80);
+            string deviceHost = ObnoZa.Utils.ApiConfig.DeviceAp.Host;
+            httpClient = new ObnoZaHttpClient(deviceHost, ObnoZa.Utils.ApiConfig.DeviceAp.Port);
 
             // Step 2.5: Fetch auth token
             StatusMessage = AppResources.QrSetup_StatusFetchingToken;
@@ -276,7 +276,7 @@ public partial class QrCodeSetupPage : ContentPage, INotifyPropertyChanged, IQue
             if (!string.IsNullOrEmpty(authToken))
             {
                 httpClient.Dispose();
-                httpClient = new ObnoZaHttpClient(deviceHost, 80, authToken);
+                httpClient = new ObnoZaHttpClient(deviceHost, ObnoZa.Utils.ApiConfig.DeviceAp.Port, authToken);
             }
 
             // Step 3: Test connection to device with retries (device AP may need time to stabilize)

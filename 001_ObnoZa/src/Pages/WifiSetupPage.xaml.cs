@@ -380,10 +380,10 @@ public partial class WifiSetupPage : ContentPage, INotifyPropertyChanged, IQuery
     {
         // Every path returns a new client that the caller must dispose.
         if (!string.IsNullOrEmpty(_authToken))
-            return new ObnoZaHttpClient("192.168.4.1", 80, _authToken);
+            return new ObnoZaHttpClient(ApiConfig.DeviceAp.Host, ApiConfig.DeviceAp.Port, _authToken);
 
         // No token provided — fetch one from the device
-        var tempClient = new ObnoZaHttpClient("192.168.4.1", 80);
+        var tempClient = new ObnoZaHttpClient(ApiConfig.DeviceAp.Host, ApiConfig.DeviceAp.Port);
         var token = await tempClient.FetchAuthTokenAsync();
         if (!string.IsNullOrEmpty(token))
         {
@@ -391,7 +391,7 @@ public partial class WifiSetupPage : ContentPage, INotifyPropertyChanged, IQuery
             // later calls skip the fetch.
             tempClient.Dispose();
             _authToken = token;
-            return new ObnoZaHttpClient("192.168.4.1", 80, token);
+            return new ObnoZaHttpClient(ApiConfig.DeviceAp.Host, ApiConfig.DeviceAp.Port, token);
         }
 
         // Device has no token set — use the client without one
@@ -489,7 +489,7 @@ public partial class WifiSetupPage : ContentPage, INotifyPropertyChanged, IQuery
 
             // Test connection to device with retries
             StatusMessage = AppResources.QrSetup_StatusTestingConnection;
-            var deviceIp = "192.168.4.1";
+            var deviceIp = ApiConfig.DeviceAp.Host;
             bool isReachable = false;
 
             // Up to 5 tries, 1.5 s apart with no pause after the last: about 6 s of waiting plus
@@ -736,7 +736,7 @@ public partial class WifiSetupPage : ContentPage, INotifyPropertyChanged, IQuery
                 {
                     using var testClient = new System.Net.Http.HttpClient();
                     testClient.Timeout = TimeSpan.FromSeconds(3);
-                    var testResponse = await testClient.GetAsync("https://iot.devicecloud.example/api/v1/health");
+                    var testResponse = await testClient.GetAsync($"{ApiConfig.CloudApiBaseUrl}/health");
                     if (testResponse.IsSuccessStatusCode)
                     {
                         hasInternet = true;
@@ -785,7 +785,7 @@ public partial class WifiSetupPage : ContentPage, INotifyPropertyChanged, IQuery
 
             try
             {
-                using var cloudClient = new ObnoZaCloudClient("https://iot.devicecloud.example/api/v1", deviceId);
+                using var cloudClient = new ObnoZaCloudClient(ApiConfig.CloudApiBaseUrl, deviceId);
 
                 var registerSuccess = await cloudClient.RegisterDeviceAsync(deviceName, firmwareVersion);
 
@@ -807,7 +807,7 @@ public partial class WifiSetupPage : ContentPage, INotifyPropertyChanged, IQuery
 
                 try
                 {
-                    using var cloudClient = new ObnoZaCloudClient("https://iot.devicecloud.example/api/v1", deviceId);
+                    using var cloudClient = new ObnoZaCloudClient(ApiConfig.CloudApiBaseUrl, deviceId);
 
                     // Wait for device to come online by polling device status
                     StatusMessage = AppResources.QrSetup_StatusWaitingOnline;

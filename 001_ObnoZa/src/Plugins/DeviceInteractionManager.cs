@@ -730,7 +730,7 @@ public class DeviceInteractionManager
             }
 
             // A new client is created and disposed for each upload.
-            using var cloudClient = new ObnoZaCloudClient("https://iot.status-light.example/api/v1", _currentDevice.DeviceId);
+            using var cloudClient = new ObnoZaCloudClient(ObnoZa.Utils.ApiConfig.CloudApiBaseUrl, _currentDevice.DeviceId);
 
             // Upload image to cloud
             var uploadResult = await cloudClient.UploadImageAsync(processedData, filename);

@@ -79,7 +79,7 @@ public partial class ShareDevicePopup : Popup
         {
             var keyStore = new SecureBridgeKeyStore();
             var (controllerIdHex, controllerSigner) = await keyStore.GetOrCreateControllerKeyAsync();
-            using var client = new BridgeRegistrationClient("https://iot.devshare.example/api/v1", null);
+            using var client = new BridgeRegistrationClient(ObnoZa.Utils.ApiConfig.CloudApiBaseUrl, null);
 
             var result = await client.MintPairingTokenAsync(_device.DeviceId, controllerSigner, false, controllerIdHex, ShareLinkTtlSeconds);
 

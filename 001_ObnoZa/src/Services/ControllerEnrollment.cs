@@ -29,7 +29,7 @@ public static class ControllerEnrollment
 
             // Disposed at the end of this call, so each enrollment uses its own registration
             // client.
-            using var reg = new BridgeRegistrationClient("https://iot.obnoza.example/api/v1", null);
+            using var reg = new BridgeRegistrationClient(ObnoZa.Utils.ApiConfig.CloudApiBaseUrl, null);
             var ok = await reg.RegisterDeviceKeyAsync(
                 deviceId, deviceSigner.PublicKey,
                 connectionKind: "wifi",

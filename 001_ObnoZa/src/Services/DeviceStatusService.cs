@@ -17,7 +17,7 @@ public class DeviceStatusService : IDisposable
 	private Timer? _statusCheckTimer;
 	private bool _isRunning;
 	private bool _isChecking;
-	private const string CloudBaseUrl = "https://iot.device-cloud.example/api/v1";
+	private static readonly string CloudBaseUrl = ApiConfig.CloudApiBaseUrl;
 	private ObnoZaBridgeClient? _bridgeClient;
 	/// <summary>
 	/// Device ids the bridge has accepted a subscription for. Ids are compared without case, and
@@ -111,7 +111,7 @@ public class DeviceStatusService : IDisposable
 			var label = Microsoft.Maui.Devices.DeviceInfo.Current.Name;
 
 			var bridgeClient = ObnoZaBridgeClient.ForController(
-				new Uri("wss://iot.device-cloud.example/realtime/ws"),
+				new Uri(ApiConfig.BridgeWsUrl),
 				controllerIdHex,
 				signer,
 				label

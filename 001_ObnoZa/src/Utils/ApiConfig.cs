@@ -2,9 +2,24 @@ namespace ObnoZa.Utils;
 
 public static class ApiConfig
 {
-    /// <summary>Hosted cloud API base URL.</summary>
-    public const string CloudApiBaseUrl = "https://iot.statuscloud.example/api/v1";
-    public const string BridgeWsUrl = "wss://iot.statuscloud.example/realtime/ws";
+    /// <summary>Hosted cloud API base URL. Here and in BridgeWsUrl, OBNOZA_SERVER_URL (for example
+    /// http://127.0.0.1:5080), when set, takes the place of the scheme and host (ws/wss for the bridge).</summary>
+    public static readonly string CloudApiBaseUrl = OnServer("https://iot.statuscloud.example/api/v1");
+    public static readonly string BridgeWsUrl = OnServer("wss://iot.statuscloud.example/realtime/ws");
+
+    /// <summary>The web server on the device's own access point, or OBNOZA_DEVICE_AP (host:port) when set.</summary>
+    public static readonly (string Host, int Port) DeviceAp =
+        Environment.GetEnvironmentVariable("OBNOZA_DEVICE_AP")?.Split(':') is [var host, var port] ? (host, int.Parse(port)) : ("192.168.4.1", 80);
+
+    private static string OnServer(string url)
+    {
+        var server = Environment.GetEnvironmentVariable("OBNOZA_SERVER_URL")?.TrimEnd('/');
+        if (string.IsNullOrEmpty(server))
+            return url;
+        if (url.StartsWith("ws"))
+            server = "ws" + server[4..]; // http → ws, https → wss
+        return server + new Uri(url).PathAndQuery;
+    }
 
     public static string GetUploadUrl(string deviceId, string fileName)
     {

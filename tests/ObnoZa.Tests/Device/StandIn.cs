@@ -10,7 +10,7 @@ internal sealed class StandIn : IDisposable
     private const int SigStop = 19;
     private readonly Process _process;
 
-    public StandIn()
+    public StandIn(params string[] options)
     {
         StateDir = Directory.CreateTempSubdirectory("obnoza-device-").FullName;
         var start = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
@@ -18,6 +18,8 @@ internal sealed class StandIn : IDisposable
             ArgumentList = { Path.Combine(AppContext.BaseDirectory, "Device.dll"), "--state", StateDir },
             RedirectStandardOutput = true,
         };
+        foreach (var option in options)
+            start.ArgumentList.Add(option);
         _process = Process.Start(start)!;
         var port = Task.Run(() =>
         {
