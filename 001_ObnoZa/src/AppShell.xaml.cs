@@ -1,21 +1,137 @@
+using CommunityToolkit.Maui.Extensions;
+using ObnoZa.Lib;
+using ObnoZa.Model.DataModel;
+using ObnoZa.Model.Enum;
 using ObnoZa.Pages;
+using ObnoZa.Popups;
+using ObnoZa.Services;
+using ObnoZa.Utils;
 using ObnoZa.Utils.Analytics;
 
 namespace ObnoZa;
 
 public partial class AppShell : Shell
 {
+	// One USB scan for the whole run: a recreated shell takes over the same one.
+	private static readonly ObnoZaManager SharedManager = new();
+	private static readonly HashSet<string> Connecting = [];
+	private static bool _started;
+
+	private DeviceModel? _selectedDevice;
+
 	public AppShell()
 	{
 		InitializeComponent();
+		BindingContext = this;
 
 		Routing.RegisterRoute("DeviceSetup", typeof(DeviceSetupPage));
 		Routing.RegisterRoute("DeveloperLogs", typeof(DeveloperLogsPage));
+		Routing.RegisterRoute("QrCodeSetup", typeof(QrCodeSetupPage));
+
+		_selectedDevice = UserSettings.Instance.DeviceList.FirstOrDefault(d => d.Connected) ?? UserSettings.Instance.DeviceList.FirstOrDefault();
+
+		if (!_started)
+		{
+			_started = true;
+			SharedManager.FoundObnoZaDevicesDetailed += OnFoundObnoZaDevices;
+			SharedManager.Start();
+			DeviceStatusService.Instance.Start();
+		}
+	}
+
+	public ObnoZaManager ObnoZaManager => SharedManager;
+
+	public DeviceModel? SelectedDevice
+	{
+		get => _selectedDevice;
+		set
+		{
+			_selectedDevice = value;
+			OnPropertyChanged();
+		}
+	}
+
+	/// <summary>Set by the set-up pages while the device's own Wi-Fi takes the network away.</summary>
+	public bool SuppressOfflineBanner { get; set; }
+
+	public async Task EnsureCloudSyncSubscriptionAsync(string deviceId)
+	{
+		DeviceStatusService.Instance.Start();
+		await DeviceStatusService.Instance.SubscribeToDeviceAsync(deviceId);
+	}
+
+	public Task NavigateAfterDeviceAddedAsync(bool ownerCanManage) =>
+		GoToAsync(SelectedDevice == null ? "//Designs" : $"//Designs?port={Uri.EscapeDataString(SelectedDevice.Key)}");
+
+	public Task OpenDesignsForDeviceAsync(DeviceModel device)
+	{
+		SelectedDevice = device;
+		return GoToAsync($"//Designs?port={Uri.EscapeDataString(device.Key)}");
+	}
+
+	/// <summary>Keeps the selection on a device that is still in the list.</summary>
+	public void RefreshDeviceList()
+	{
+		if (SelectedDevice == null || !UserSettings.Instance.DeviceList.Contains(SelectedDevice))
+			SelectedDevice = UserSettings.Instance.DeviceList.FirstOrDefault();
 	}
 
 	protected override void OnNavigated(ShellNavigatedEventArgs args)
 	{
 		base.OnNavigated(args);
 		AnalyticsClient.Instance.FireAndForgetVisitRoute(args.Current.Location.OriginalString);
+	}
+
+	/// <summary>
+	/// A device the scan finds in normal mode is connected and listed as a USB device keyed by its
+	/// port; a listed USB device whose port is gone is marked disconnected.
+	/// </summary>
+	private static void OnFoundObnoZaDevices(object? sender, List<ObnoZaDeviceInfo> found)
+	{
+		MainThread.BeginInvokeOnMainThread(async () =>
+		{
+			var settings = UserSettings.Instance;
+			foreach (var model in settings.DeviceList.Where(d => d.ConnectionType == ConnectionTypeEnum.USB && d.IsDeviceConnected
+				&& !found.Any(f => f.PortName == d.Key)).ToList())
+			{
+				model.SerialDevice = null;
+				model.Connected = false;
+			}
+
+			foreach (var info in found.Where(f => f.Mode == ObnoZaDeviceMode.Normal))
+			{
+				var model = settings.GetDeviceModel(info.PortName);
+				if (model?.IsDeviceConnected == true || !Connecting.Add(info.PortName))
+					continue;
+				var device = new ObnoZaDevice(info.PortName);
+				var connected = await device.ConnectAsync();
+				Connecting.Remove(info.PortName);
+				if (!connected)
+					continue;
+				if (model == null)
+				{
+					model = new DeviceModel(info.PortName, DeviceEnum.ObnoZaDevice, device.DeviceName ?? info.PortName, null, ConnectionTypeEnum.USB, "obnoza_device.png");
+					settings.DeviceList.Add(model);
+				}
+				model.SerialDevice = device;
+				model.Connected = true;
+				settings.SaveDeviceList();
+				if (Current is AppShell shell && shell.SelectedDevice == null)
+					shell.SelectedDevice = model;
+			}
+		});
+	}
+
+	private async void OnSelectDeviceTapped(object? sender, TappedEventArgs e)
+	{
+		var popup = new DeviceNavPopup(UserSettings.Instance.DeviceList);
+		popup.SelectedDeviceModel += (_, device) => SelectedDevice = device;
+		await CurrentPage.ShowPopupAsync(popup);
+	}
+
+	private async void OnPreviewDeviceClicked(object? sender, EventArgs e)
+	{
+		if (SelectedDevice != null)
+			await CurrentPage.ShowPopupAsync(new DevicePreviewPopup(SelectedDevice));
 	}
 }

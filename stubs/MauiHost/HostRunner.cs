@@ -147,6 +147,11 @@ public sealed class HostRunner
         }
         if (string.IsNullOrWhiteSpace(line))
             return;
+        if (line.Trim() == "?")
+        {
+            Invoke(() => Task.FromResult(Show(Shell.Current?.CurrentPage))).GetAwaiter().GetResult();
+            return;
+        }
         Invoke(async () =>
         {
             try
@@ -158,6 +163,28 @@ public sealed class HostRunner
                 Console.WriteLine($"ERROR {ex.Message}");
             }
         }).GetAwaiter().GetResult();
+    }
+
+    /// <summary>
+    /// Prints the texts the current page shows, in tree order: the screen a person would read.
+    /// </summary>
+    private static bool Show(Element? element)
+    {
+        if (element is VisualElement { IsVisible: false })
+            return false;
+        var text = element switch
+        {
+            Page page => page.Title,
+            Label label => label.Text ?? label.FormattedText?.ToString(),
+            Button button => button.Text,
+            InputView input => input.Text,
+            _ => null,
+        };
+        if (!string.IsNullOrWhiteSpace(text))
+            Console.WriteLine($"TEXT {text}");
+        foreach (var child in (element as IVisualTreeElement)?.GetVisualChildren() ?? [])
+            Show(child as Element);
+        return true;
     }
 
     /// <summary>A file goes to the design-bundle import, as AppDelegate.OpenUrl does with a file URL.</summary>

@@ -190,7 +190,7 @@ public partial class DesignsOverviewPage : ContentPage
                 {
                         // With no port given, cloud devices are skipped, so only a locally
                         // connected device is used as the target.
-                        var firstDevice = UserSettings.Instance.DeviceList.FirstOrDefault(d => d.Type != ObnoZaType.WiFiCloud);
+                        var firstDevice = UserSettings.Instance.DeviceList.FirstOrDefault(d => d.ConnectionType != Model.Enum.ConnectionTypeEnum.Cloud);
                         if (firstDevice != null)
                         {
                                 _deviceModel = firstDevice;

@@ -23,7 +23,7 @@ namespace ObnoZa.Pages
             // puts connected devices first, and the sort is stable so order within each group is
             // kept.
             var devices = UserSettings.Instance.DeviceList
-                .Where(d => d != null && d.Type != DeviceType.Unknown)
+                .Where(d => d != null && d.Type != Model.Enum.DeviceEnum.Default)
                 .OrderByDescending(d => d.Connected)
                 .ToList();
 

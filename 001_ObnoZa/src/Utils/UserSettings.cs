@@ -12,6 +12,7 @@ namespace ObnoZa.Utils;
 public class UserSettings
 {
     private const string DesignsFileName = "Designs.json";
+    private const string DevicesFileName = "Devices.json";
     private const string AppThemeKey = "AppTheme";
     private const string DeveloperModeKey = "IsDeveloperMode";
     private const string RecentSessionLengthsKey = "RecentSessionLengths";
@@ -33,11 +34,14 @@ public class UserSettings
 
     public ObservableCollection<ObnoZaImageModel> DesignsImageList { get; }
 
+    public ObservableCollection<DeviceModel> DeviceList { get; }
+
     public DesignTemplatesItemContainerViewModel DesignTemplates => _designTemplates ??= new DesignTemplatesItemContainerViewModel();
 
     private UserSettings()
     {
         DesignsImageList = new ObservableCollection<ObnoZaImageModel>(Load<List<ObnoZaImageModel>>(DesignsFileName) ?? []);
+        DeviceList = new ObservableCollection<DeviceModel>(Load<List<DeviceModel>>(DevicesFileName) ?? []);
     }
 
     public static AppTheme GetAppTheme() => (AppTheme)Preferences.Get(AppThemeKey, (int)AppTheme.Unspecified);
@@ -78,9 +82,23 @@ public class UserSettings
 
     public void SaveDesignsImageList() => Save(DesignsFileName, DesignsImageList);
 
+    /// <summary>The device with this key (a USB port) or, failing that, this cloud device id.</summary>
+    public DeviceModel? GetDeviceModel(string keyOrDeviceId) =>
+        DeviceList.FirstOrDefault(d => d.Key == keyOrDeviceId) ?? DeviceList.FirstOrDefault(d => d.DeviceId == keyOrDeviceId);
+
+    public void RemoveDeviceModel(string key)
+    {
+        if (DeviceList.FirstOrDefault(d => d.Key == key) is { } device)
+            DeviceList.Remove(device);
+        SaveDeviceList();
+    }
+
+    public void SaveDeviceList() => Save(DevicesFileName, DeviceList.ToList());
+
     public void SaveAllSettings()
     {
         SaveDesignsImageList();
+        SaveDeviceList();
     }
 
     private static T? Load<T>(string fileName)

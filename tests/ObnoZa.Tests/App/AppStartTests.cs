@@ -1,22 +1,51 @@
 using MauiHost;
 using Microsoft.Maui.Controls;
 using ObnoZa.Pages;
+using ObnoZa.Services;
 using Xunit;
+
+// The app's USB scan runs while the app tests do: the device tests' stand-ins must not be
+// running at the same time, or the app would take their ports.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace ObnoZa.Tests.App;
 
-/// <summary>The MAUI host can run only once in a process; the app tests share it.</summary>
+/// <summary>
+/// The MAUI host can run only once in a process; the app tests share it, with stubs/Servers as
+/// its cloud.
+/// </summary>
 public sealed class HostFixture : IDisposable
 {
     public HostFixture()
     {
+        Server = ServerStandIn.StartAsync().GetAwaiter().GetResult();
+        Environment.SetEnvironmentVariable("OBNOZA_SERVER_URL", Server.Url);
         Environment.SetEnvironmentVariable("OBNOZA_HOME", Directory.CreateTempSubdirectory("obnoza-home").FullName);
         Host = HostRunner.Start();
     }
 
     public HostRunner Host { get; }
 
-    public void Dispose() => Host.Stop();
+    internal ServerStandIn Server { get; }
+
+    /// <summary>Waits for a condition read on the main thread.</summary>
+    public async Task WaitUntil(Func<bool> condition, int seconds = 20)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(seconds);
+        while (!await Host.Invoke(() => Task.FromResult(condition())))
+        {
+            Assert.True(DateTime.UtcNow < deadline, "timed out");
+            await Task.Delay(200);
+        }
+    }
+
+    public void Dispose()
+    {
+        ((AppShell)Host.Window.Page!).ObnoZaManager.Stop();
+        DeviceStatusService.Instance.Stop();
+        Host.Stop();
+        Server.DisposeAsync().AsTask().GetAwaiter().GetResult();
+    }
 }
 
 [CollectionDefinition("App")]

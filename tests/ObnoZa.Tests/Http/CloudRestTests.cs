@@ -1,7 +1,3 @@
-using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Hosting.Server;
-using Microsoft.AspNetCore.Hosting.Server.Features;
-using Microsoft.Extensions.DependencyInjection;
 using ObnoZa.Lib;
 using Xunit;
 
@@ -9,14 +5,13 @@ namespace ObnoZa.Tests.Http;
 
 public sealed class CloudRestTests : IAsyncLifetime
 {
-    private WebApplication _server = null!;
+    private ServerStandIn _server = null!;
     private string _url = null!;
 
     public async Task InitializeAsync()
     {
-        _server = Servers.Program.Build(["--port", "0", "--Logging:LogLevel:Default", "Warning"]);
-        await _server.StartAsync();
-        _url = _server.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
+        _server = await ServerStandIn.StartAsync();
+        _url = _server.Url;
     }
 
     public async Task DisposeAsync() => await _server.DisposeAsync();
