@@ -52,6 +52,8 @@ public sealed class HostRunner
     {
         DispatcherProvider.SetCurrent(new HostDispatcherProvider(_dispatcher));
         Essentials.Install(_dispatcher, Ask);
+        // The save dialog: an empty answer keeps the suggested path.
+        CommunityToolkit.Maui.Storage.FileSaver.PickPath = async path => await Ask($"SAVEFILE {path}") is { Length: > 0 } answer ? answer : path;
 
         var app = ObnoZa.MauiProgram.CreateMauiApp();
         var services = new HostServices(app.Services);
@@ -149,7 +151,7 @@ public sealed class HostRunner
             return;
         if (line.Trim() == "?")
         {
-            Invoke(() => Task.FromResult(Show(Shell.Current?.CurrentPage))).GetAwaiter().GetResult();
+            Invoke(() => Task.FromResult(Show(Shell.Current?.CurrentPage) && CommunityToolkit.Maui.Views.Popup.OpenPopups.All(Show))).GetAwaiter().GetResult();
             return;
         }
         Invoke(async () =>
@@ -166,7 +168,8 @@ public sealed class HostRunner
     }
 
     /// <summary>
-    /// Prints the texts the current page shows, in tree order: the screen a person would read.
+    /// Prints the texts the current page and its open popups show, in tree order: the screen a
+    /// person would read.
     /// </summary>
     private static bool Show(Element? element)
     {

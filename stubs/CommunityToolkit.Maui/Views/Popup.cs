@@ -38,15 +38,6 @@ public class Popup : ContentView
         return Task.CompletedTask;
     }
 
-    /// <summary>A tap outside the popup, as the host delivers it; it closes the popup only while allowed.</summary>
-    public bool TapOutside()
-    {
-        if (!CanBeDismissedByTappingOutsideOfPopup)
-            return false;
-        Dismiss(null);
-        return true;
-    }
-
     void Dismiss(object? result)
     {
         if (page is null)
