@@ -1,7 +1,7 @@
 // Stand-in for the platform implementations of MAUI Essentials on Linux: preferences and secure
 // storage in JSON files, the app folders under $OBNOZA_HOME, the built Resources/Raw as the app
-// package, and the user's side of clipboard, launcher, browser, share and file picker through the
-// console.
+// package, a silent screen reader, and the user's side of clipboard, launcher, browser, share and
+// file picker through the console.
 using System.Reflection;
 using System.Text.Json;
 using Microsoft.Maui.ApplicationModel.DataTransfer;
@@ -30,10 +30,19 @@ internal static class Essentials
         SetInternal(typeof(Browser), "SetDefault", new HostLauncher());
         SetInternal(typeof(Share), "SetDefault", new HostShare());
         SetInternal(typeof(FilePicker), "SetDefault", new HostFilePicker(ask));
+        SetInternal(typeof(Microsoft.Maui.Accessibility.SemanticScreenReader), "SetDefault", new HostScreenReader());
     }
 
     private static void SetInternal(Type type, string method, params object[] args) =>
         type.GetMethod(method, BindingFlags.Static | BindingFlags.NonPublic)!.Invoke(null, args);
+
+    /// <summary>No screen reader runs here: announcements are dropped.</summary>
+    private sealed class HostScreenReader : Microsoft.Maui.Accessibility.ISemanticScreenReader
+    {
+        public void Announce(string text)
+        {
+        }
+    }
 
     private sealed class JsonPreferences(string path) : IPreferences
     {

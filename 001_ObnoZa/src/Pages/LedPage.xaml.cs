@@ -309,7 +309,7 @@ public partial class LedPage : ContentPage
         catch (Exception ex)
         {
             // Report unexpected errors for diagnostics but allow UI to continue
-            SentryHelper.CaptureManualException(ex, "LED color change failed", isUserVisible: true, resolution: "continue");
+            SentryHelper.CaptureManualException(ex, "LED color change failed", showPopup: true, defaultAction: "continue");
         }
     }
 
@@ -342,7 +342,7 @@ public partial class LedPage : ContentPage
         catch (Exception ex)
         {
             // Report unexpected errors for diagnostics but allow UI to continue
-            SentryHelper.CaptureManualException(ex, "LED preset color selection failed", isUserVisible: true, resolution: "continue");
+            SentryHelper.CaptureManualException(ex, "LED preset color selection failed", showPopup: true, defaultAction: "continue");
         }
     }
 
@@ -383,7 +383,7 @@ public partial class LedPage : ContentPage
         catch (Exception ex)
         {
             // Report unexpected errors for diagnostics but allow UI to continue
-            SentryHelper.CaptureManualException(ex, "LED pattern selection failed", isUserVisible: true, resolution: "continue");
+            SentryHelper.CaptureManualException(ex, "LED pattern selection failed", showPopup: true, defaultAction: "continue");
         }
     }
 
@@ -474,7 +474,7 @@ public partial class LedPage : ContentPage
         }
         catch (Exception ex)
         {
-            SentryHelper.CaptureManualException(ex, "LED pattern play failed", isUserVisible: true, resolution: "continue");
+            SentryHelper.CaptureManualException(ex, "LED pattern play failed", showPopup: true, defaultAction: "continue");
             ShowStatusWithAutoHide(AppResources.Error_PatternPlayFailed, 2000);
         }
     }
@@ -494,7 +494,7 @@ public partial class LedPage : ContentPage
         catch (Exception ex)
         {
             // Report unexpected errors for diagnostics but allow UI to continue
-            SentryHelper.CaptureManualException(ex, "LED pattern stop failed", isUserVisible: true, resolution: "continue");
+            SentryHelper.CaptureManualException(ex, "LED pattern stop failed", showPopup: true, defaultAction: "continue");
         }
     }
 
@@ -591,7 +591,7 @@ public partial class LedPage : ContentPage
                         TimeSpan.FromSeconds(15)); // Cloud commands take longer
 
                     // A null result is reported as "timeout". Any status other than "completed"
-                    // uses result.error as the message. The model's colours change only on a
+                    // uses result.response as the message. The model's colours change only on a
                     // "completed" result, so a failed send leaves the last confirmed colour in
                     // place.
                     if (result != null && result.Value.status == "completed")
@@ -605,7 +605,7 @@ public partial class LedPage : ContentPage
                     }
                     else
                     {
-                        ShowStatusWithAutoHide(string.Format(AppResources.Led_Failed, result?.error ?? "timeout"), 2000);
+                        ShowStatusWithAutoHide(string.Format(AppResources.Led_Failed, result?.response ?? "timeout"), 2000);
                     }
                 }
                 catch (Exception ex)
