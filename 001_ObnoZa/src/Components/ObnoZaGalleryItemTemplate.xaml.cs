@@ -1,4 +1,3 @@
-using ObnoZa.Model.AppManagers;
 using ObnoZa.Model.DataModel;
 using Microsoft.Maui.Controls.Shapes;
 

@@ -1,8 +1,10 @@
 using ObnoZa.Utils.Analytics;
 using Microsoft.Maui.Devices;
 using Microsoft.Maui.Storage;
+#if WINDOWS
 using Microsoft.UI.Xaml;
 using Windows.Storage;
+#endif
 using Application = Microsoft.Maui.Controls.Application;
 using View = Microsoft.Maui.Controls.View;
 using DragEventArgs = Microsoft.Maui.Controls.DragEventArgs;
@@ -220,6 +222,7 @@ public partial class DragDropArea
 
     private void OnDragOver(object sender, DragEventArgs e)
     {
+#if WINDOWS
         var args = e.PlatformArgs?.DragEventArgs;
         var dragUiOverride = args?.DragUIOverride;
         // The caption and glyph are hidden only when the drag shows content, which leaves just the
@@ -233,6 +236,7 @@ public partial class DragDropArea
         // With None, no drop is offered to the system, and the drag stays in the hover state until
         // it leaves.
         e.AcceptedOperation = DataPackageOperation.None;
+#endif
         IsUploadMode = true;
         if (Application.Current != null)
         {
@@ -242,6 +246,7 @@ public partial class DragDropArea
 
     private async void OnDragLeave(object sender, DragEventArgs e)
     {
+#if WINDOWS
         var args = e.PlatformArgs?.DragEventArgs;
         var dragUiOverride = args?.DragUIOverride;
         if (dragUiOverride is { IsContentVisible: true })
@@ -251,11 +256,13 @@ public partial class DragDropArea
         }
 
         e.AcceptedOperation = DataPackageOperation.None;
+#endif
 
         if (Application.Current != null)
         {
             BorderColor = (Color)Application.Current.Resources["White500"];
         }
+#if WINDOWS
 
         // Files are only handled when the pointer leaves the area, since OnDrop is empty and
         // drag-over accepts no operation. Each dropped file is handled in turn, so a later file
@@ -290,6 +297,7 @@ public partial class DragDropArea
                 }
             }
         }
+#endif
     }
 
     /// <summary>

@@ -8,7 +8,6 @@ using ObnoZa.Lib;
 using ObnoZa.Lib.Util;
 using ObnoZa.Model.DataModel;
 using ObnoZa.Model.Enum;
-using ObnoZa.OsSpecific;
 using ObnoZa.Pages.Designs.TabContents;
 using ObnoZa.Popups;
 using ObnoZa.Resources.Strings;
@@ -23,6 +22,7 @@ using Microsoft.Maui.Controls;
 using Microsoft.Maui.Dispatching;
 using Microsoft.Maui.Graphics;
 using ShellNavigationQueryParameters = Microsoft.Maui.Controls.ShellNavigationQueryParameters;
+using DisplayTabContent = ObnoZa.Pages.Affirmations.TabContents.DisplayTabContent;
 
 namespace ObnoZa.Pages;
 

@@ -1,7 +1,6 @@
 using ObnoZa.Lib;
 using ObnoZa.Lib.Util;
 using ObnoZa.Lib.Util.DevEventArgs;
-using ObnoZa.LocalDeviceAccess;
 using ObnoZa.Model.DataModel;
 using ObnoZa.Model.Enum;
 using ObnoZa.Popups;
@@ -114,7 +113,7 @@ namespace ObnoZa.Pages
             this.FileUploadStatusView.SetProgressMessage(
                 AppResources.Status_PreparingDisplay,
                 isVisible: true,
-                showProgressBar: true
+                announce: true
                   );
             FileUploadStatusView.SetFileInfoTooltip(path);
 
@@ -137,7 +136,7 @@ namespace ObnoZa.Pages
                     FileUploadStatusView.SetProgressMessage(
                         AppResources.FocusSession_SwitchingImage,
                         isVisible: true,
-                        showProgressBar: true);
+                        announce: true);
 
                     await _deviceModel.ShowPictureAsync(_playFileName);
                     // Shows are confirmed through ShowingPictureReceived. The 8-second switch
@@ -178,7 +177,7 @@ namespace ObnoZa.Pages
                 FileUploadStatusView.SetProgressMessage(
                     AppResources.Status_PreparingDisplay,
                     isVisible: true,
-                    showProgressBar: true
+                    announce: true
                 );
                 FileUploadStatusView.SetFileInfoTooltip(path);
 
@@ -193,7 +192,7 @@ namespace ObnoZa.Pages
                  FileUploadStatusView.SetProgressMessage(
                      string.Format(AppResources.Upload_UploadingFile, fileName),
                      isVisible: true,
-                     showProgressBar: true
+                     announce: true
                  );
                 var uploadResponse = await cloudClient.UploadImageAsync(imageData, fileName);
 
@@ -220,7 +219,7 @@ namespace ObnoZa.Pages
                     FileUploadStatusView.SetProgressMessage(
                         AppResources.FocusSession_SwitchingImage,
                         isVisible: true,
-                        showProgressBar: true
+                        announce: true
                     );
 
                     // Set pending show filename - lock is released when the device confirms the shown picture
@@ -388,7 +387,7 @@ namespace ObnoZa.Pages
                             FileUploadStatusView.SetProgressMessage(
                                 AppResources.FocusSession_SavingToDevice,
                                 isVisible: true,
-                                showProgressBar: true);
+                                announce: true);
                         }
                         else
                         {
@@ -419,7 +418,7 @@ namespace ObnoZa.Pages
                             data.FileName,
                             StringUtils.FormatUploadSpeed(data.SpeedBytesPerSecond)),
                         isVisible: true,
-                        showProgressBar: true));
+                        announce: true));
             }
         }
 
@@ -439,7 +438,7 @@ namespace ObnoZa.Pages
                     FileUploadStatusView.SetProgressMessage(
                         AppResources.FocusSession_SwitchingImage,
                         isVisible: true,
-                        showProgressBar: true);
+                        announce: true);
                     StartSwitchImageTimer();
                     _deviceModel?.ShowPictureAsync(fileToShow);
                 });
@@ -585,7 +584,7 @@ namespace ObnoZa.Pages
 
         private void OnMobileDragOver(object sender, DragEventArgs e)
         {
-            e.AcceptedOperation = DataPackageOperation.Move;
+            e.AcceptedOperation = DataPackageOperation.Copy;
         }
 
         private void OnMobileDrop(object sender, DropEventArgs e)
@@ -648,7 +647,7 @@ namespace ObnoZa.Pages
                     FileUploadStatusView.SetProgressMessage(
                         AppResources.Upload_DeviceDownloading,
                         isVisible: true,
-                        showProgressBar: true);
+                        announce: true);
                 }
                 else
                 {

@@ -1,9 +1,4 @@
 using ObnoZa.Components;
-using ObnoZa.Lib.Extensions;
-using ObnoZa.Lib.Logging;
-using ObnoZa.Logging;
-using ObnoZa.Lib.UserDataFolder.ObnoZa;
-using ObnoZa.Managers;
 using ObnoZa.Model.DataModel;
 using ObnoZa.Services;
 

@@ -93,15 +93,4 @@ public partial class DesignsOverviewPage : ContentPage
 
         return layout;
     });
-
-    /// <summary>
-    /// Page resources win over application resources. A key found in neither makes the application
-    /// indexer throw.
-    /// </summary>
-    private object FindStaticResource(string key)
-    {
-        if (Resources.TryGetValue(key, out var value))
-            return value;
-        return Application.Current.Resources[key];
-    }
 }

@@ -23,6 +23,11 @@ public partial class DesignsOverviewPage : ContentPage
 
                 InitializeComponent();
 
+                // The gallery's first tile creates a new design; the others are the designs.
+                BindableLayout.SetItemTemplateSelector(DesignsGallery, DeviceInfo.Idiom == DeviceIdiom.Phone
+                        ? new GalleryItemTemplateSelector { CreateNewTemplate = new DataTemplate(LoadDataTemplate), DesignItemTemplate = CreateMobileDesignItemTemplate() }
+                        : new GalleryItemTemplateSelector { CreateNewTemplate = (DataTemplate)Resources["CreateNewTileTemplate"], DesignItemTemplate = CreateGalleryItemTemplate() });
+
                 // The handler rebuilds both display collections whenever the stored design list
                 // changes, including changes made while the page is off screen. The lambda is
                 // never unsubscribed, so the shared list keeps this page alive.
@@ -288,7 +293,7 @@ public partial class DesignsOverviewPage : ContentPage
                 {
                         // Failures are recorded locally only (sendToServer false), and the page
                         // carries on.
-                        SentryHelper.CaptureManualException(ex, contentMessage: null, sendToServer: false, consequencesMessage: "continue");
+                        SentryHelper.CaptureManualException(ex, null, false, "continue");
                 }
         }
         private void OnAddNewItemTapped(object sender, EventArgs e)
@@ -369,7 +374,7 @@ public partial class DesignsOverviewPage : ContentPage
                 }
                 catch (Exception ex)
                 {
-                        SentryHelper.CaptureManualException(ex, contentMessage: null, sendToServer: false, consequencesMessage: "continue");
+                        SentryHelper.CaptureManualException(ex, null, false, "continue");
                 }
         }
         private async void OnCustomImageListItemDownloadClicked(object sender, ObnoZaImageModel? model)
@@ -390,7 +395,7 @@ public partial class DesignsOverviewPage : ContentPage
                 }
                 catch (Exception ex)
                 {
-                        SentryHelper.CaptureManualException(ex, contentMessage: null, sendToServer: false, consequencesMessage: "continue");
+                        SentryHelper.CaptureManualException(ex, null, false, "continue");
                 }
         }
         /// <summary>
@@ -463,7 +468,7 @@ public partial class DesignsOverviewPage : ContentPage
                 }
                 catch (Exception ex)
                 {
-                        SentryHelper.CaptureManualException(ex, contentMessage: null, sendToServer: false, consequencesMessage: "continue");
+                        SentryHelper.CaptureManualException(ex, null, false, "continue");
                 }
         }
         /// <summary>
@@ -528,7 +533,7 @@ public partial class DesignsOverviewPage : ContentPage
                 }
                 catch (Exception ex)
                 {
-                        SentryHelper.CaptureManualException(ex, contentMessage: null, sendToServer: false, consequencesMessage: "continue");
+                        SentryHelper.CaptureManualException(ex, null, false, "continue");
                 }
         }
 
@@ -633,7 +638,7 @@ public partial class DesignsOverviewPage : ContentPage
         }
         catch (Exception ex)
         {
-                SentryHelper.CaptureManualException(ex, contentMessage: null, sendToServer: false, consequencesMessage: "continue");
+                SentryHelper.CaptureManualException(ex, null, false, "continue");
                 await DisplayAlertAsync(AppResources.Common_Error, AppResources.Designs_ExportAll_Failed, AppResources.Button_OK);
         }
         }

@@ -13,6 +13,8 @@ public class UserSettings
 {
     private const string DesignsFileName = "Designs.json";
     private const string DevicesFileName = "Devices.json";
+    private const string AffirmationsFileName = "Affirmations.json";
+    private const string DesignShareRecordsFileName = "DesignShareRecords.json";
     private const string AppThemeKey = "AppTheme";
     private const string DeveloperModeKey = "IsDeveloperMode";
     private const string RecentSessionLengthsKey = "RecentSessionLengths";
@@ -36,12 +38,20 @@ public class UserSettings
 
     public ObservableCollection<DeviceModel> DeviceList { get; }
 
+    /// <summary>The saved phrases the display editor offers.</summary>
+    public ObservableCollection<AffirmationListItem> AffirmationsList { get; }
+
+    /// <summary>The live share links of designs, one per design file name.</summary>
+    private readonly List<DesignShareRecord> _designShareRecords;
+
     public DesignTemplatesItemContainerViewModel DesignTemplates => _designTemplates ??= new DesignTemplatesItemContainerViewModel();
 
     private UserSettings()
     {
         DesignsImageList = new ObservableCollection<ObnoZaImageModel>(Load<List<ObnoZaImageModel>>(DesignsFileName) ?? []);
         DeviceList = new ObservableCollection<DeviceModel>(Load<List<DeviceModel>>(DevicesFileName) ?? []);
+        AffirmationsList = new ObservableCollection<AffirmationListItem>(Load<List<AffirmationListItem>>(AffirmationsFileName) ?? []);
+        _designShareRecords = Load<List<DesignShareRecord>>(DesignShareRecordsFileName) ?? [];
     }
 
     public static AppTheme GetAppTheme() => (AppTheme)Preferences.Get(AppThemeKey, (int)AppTheme.Unspecified);
@@ -81,6 +91,24 @@ public class UserSettings
     }
 
     public void SaveDesignsImageList() => Save(DesignsFileName, DesignsImageList);
+
+    public void SaveAffirmationsList() => Save(AffirmationsFileName, AffirmationsList);
+
+    public DesignShareRecord? GetDesignShareRecord(string designFileName) =>
+        _designShareRecords.FirstOrDefault(r => r.DesignFileName == designFileName);
+
+    public void SetDesignShareRecord(DesignShareRecord record)
+    {
+        _designShareRecords.RemoveAll(r => r.DesignFileName == record.DesignFileName);
+        _designShareRecords.Add(record);
+        Save(DesignShareRecordsFileName, _designShareRecords);
+    }
+
+    public void RemoveDesignShareRecord(string designFileName)
+    {
+        _designShareRecords.RemoveAll(r => r.DesignFileName == designFileName);
+        Save(DesignShareRecordsFileName, _designShareRecords);
+    }
 
     /// <summary>The device with this key (a USB port) or, failing that, this cloud device id.</summary>
     public DeviceModel? GetDeviceModel(string keyOrDeviceId) =>

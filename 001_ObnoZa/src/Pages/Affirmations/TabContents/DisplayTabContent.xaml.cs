@@ -25,6 +25,15 @@ public partial class DisplayTabContent
 
     public event EventHandler<string>? ImageSourceChanged;
 
+    /// <summary>Raised on the main thread when a preview render starts and when it ends.</summary>
+    public event EventHandler? ImageGenerationStarted;
+    public event EventHandler? ImageGenerationCompleted;
+
+    /// <summary>The text, or else the background picture's name: the name offered when saving.</summary>
+    public string SuggestedDesignName => string.IsNullOrWhiteSpace(_textImageSettings.Text)
+        ? Path.GetFileNameWithoutExtension(_imageSource)
+        : _textImageSettings.Text.Trim();
+
     /// <summary>
     /// Static, so one preview render at a time across every instance of this tab. Requests that
     /// arrive while a render runs are dropped, not queued; the preview catches up only on the next
@@ -259,6 +268,7 @@ public partial class DisplayTabContent
         }
 
         _generatingNewImage = true;
+        ImageGenerationStarted?.Invoke(this, EventArgs.Empty);
         Task.Run(() =>
         {
             // Settings are read when the task runs, not when the call was made, so it uses
@@ -274,6 +284,7 @@ public partial class DisplayTabContent
             ImageSourceChanged?.Invoke(this, imageSource);
             // Cleared only after the subscribers return, so renders stay blocked until then.
             _generatingNewImage = false;
+            MainThread.BeginInvokeOnMainThread(() => ImageGenerationCompleted?.Invoke(this, EventArgs.Empty));
         });
     }
 }
