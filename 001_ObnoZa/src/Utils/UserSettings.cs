@@ -14,6 +14,7 @@ public class UserSettings
     private const string DesignsFileName = "Designs.json";
     private const string DevicesFileName = "Devices.json";
     private const string AffirmationsFileName = "Affirmations.json";
+    private const string AffirmationsImagesFileName = "AffirmationsImages.json";
     private const string DesignShareRecordsFileName = "DesignShareRecords.json";
     private const string AppThemeKey = "AppTheme";
     private const string DeveloperModeKey = "IsDeveloperMode";
@@ -41,6 +42,9 @@ public class UserSettings
     /// <summary>The saved phrases the display editor offers.</summary>
     public ObservableCollection<AffirmationListItem> AffirmationsList { get; }
 
+    /// <summary>The affirmation images the user saved.</summary>
+    public ObservableCollection<ObnoZaImageModel> AffirmationsImageList { get; }
+
     /// <summary>The live share links of designs, one per design file name.</summary>
     private readonly List<DesignShareRecord> _designShareRecords;
 
@@ -51,6 +55,7 @@ public class UserSettings
         DesignsImageList = new ObservableCollection<ObnoZaImageModel>(Load<List<ObnoZaImageModel>>(DesignsFileName) ?? []);
         DeviceList = new ObservableCollection<DeviceModel>(Load<List<DeviceModel>>(DevicesFileName) ?? []);
         AffirmationsList = new ObservableCollection<AffirmationListItem>(Load<List<AffirmationListItem>>(AffirmationsFileName) ?? []);
+        AffirmationsImageList = new ObservableCollection<ObnoZaImageModel>(Load<List<ObnoZaImageModel>>(AffirmationsImagesFileName) ?? []);
         _designShareRecords = Load<List<DesignShareRecord>>(DesignShareRecordsFileName) ?? [];
     }
 
@@ -93,6 +98,8 @@ public class UserSettings
     public void SaveDesignsImageList() => Save(DesignsFileName, DesignsImageList);
 
     public void SaveAffirmationsList() => Save(AffirmationsFileName, AffirmationsList);
+
+    public void SaveAffirmationsImageList() => Save(AffirmationsImagesFileName, AffirmationsImageList);
 
     public DesignShareRecord? GetDesignShareRecord(string designFileName) =>
         _designShareRecords.FirstOrDefault(r => r.DesignFileName == designFileName);

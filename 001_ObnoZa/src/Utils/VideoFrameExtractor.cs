@@ -1,9 +1,13 @@
+#if WINDOWS
 using System.Runtime.InteropServices;
 using System.Runtime.InteropServices.WindowsRuntime;
 using Windows.Media.Editing;
 using Windows.Graphics.Imaging;
 using Windows.Storage;
 using Windows.Storage.Streams;
+#else
+using FFMpegCore;
+#endif
 using SkiaSharp;
 
 namespace ObnoZa.Utils;
@@ -12,9 +16,13 @@ public static class VideoFrameExtractor
 {
     public static async Task<TimeSpan> GetDurationAsync(string videoPath)
     {
+#if WINDOWS
         var file = await StorageFile.GetFileFromPathAsync(videoPath);
         var clip = await MediaClip.CreateFromFileAsync(file);
         return clip.OriginalDuration;
+#else
+        return (await FFProbe.AnalyseAsync(videoPath)).Duration;
+#endif
     }
 
     /// <summary>
@@ -27,6 +35,7 @@ public static class VideoFrameExtractor
         IReadOnlyList<TimeSpan> positions,
         CancellationToken ct = default)
     {
+#if WINDOWS
         var file = await StorageFile.GetFileFromPathAsync(videoPath);
         var clip = await MediaClip.CreateFromFileAsync(file);
 
@@ -59,7 +68,30 @@ public static class VideoFrameExtractor
         }
 
         return frames;
+#else
+        // Decoded by Debian's ffmpeg: one PNG snapshot per position, read back and deleted.
+        var frames = new List<SKBitmap>(positions.Count);
+        foreach (var position in positions)
+        {
+            ct.ThrowIfCancellationRequested();
+            var png = Path.Combine(Path.GetTempPath(), $"frame_{Guid.NewGuid():N}.png");
+            try
+            {
+                await FFMpeg.Snapshot(videoPath, png, captureTime: position).ProcessAsynchronously(cancellationToken: ct);
+                var bmp = File.Exists(png) ? SKBitmap.Decode(png) : null;
+                if (bmp != null)
+                    frames.Add(bmp);
+            }
+            finally
+            {
+                File.Delete(png);
+            }
+        }
+
+        return frames;
+#endif
     }
+#if WINDOWS
 
     /// <summary>
     /// Decode a WinRT image stream into SKBitmap via SKBitmap.Decode.
@@ -109,4 +141,5 @@ public static class VideoFrameExtractor
             return null;
         }
     }
+#endif
 }
