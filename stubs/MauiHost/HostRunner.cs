@@ -1,8 +1,8 @@
 // Stand-in for the MAUI platform layer, which does not exist for Linux. It does the host's part and
 // no more: a main-thread loop, the Essentials the app calls (Essentials.cs), the window and its
-// lifecycle, answers to alerts, action sheets and prompts (from standard input or a test's queue),
-// printing the Shell location after each navigation, and handing a URL or file to the app's handlers
-// as AppDelegate.OpenUrl does on macOS.
+// lifecycle, a person's input (HostInput.cs), answers to alerts, action sheets and prompts (from
+// standard input or a test's queue), printing the Shell location after each navigation, and handing
+// a URL or file to the app's handlers as AppDelegate.OpenUrl does on macOS.
 using System.Collections.Concurrent;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui.Controls.Internals;
@@ -11,7 +11,7 @@ using Microsoft.Maui.Handlers;
 
 namespace MauiHost;
 
-public sealed class HostRunner
+public sealed partial class HostRunner
 {
     private readonly HostDispatcher _dispatcher = new();
     private readonly object _sync = new();
@@ -42,7 +42,7 @@ public sealed class HostRunner
             {
                 ready.SetException(ex);
             }
-        })) { Name = "MainThread" };
+        })) { Name = "MainThread", IsBackground = true };
         thread.Start();
         ready.Task.GetAwaiter().GetResult();
         return host;
@@ -132,7 +132,8 @@ public sealed class HostRunner
     }
 
     /// <summary>
-    /// A typed line answers the open question; otherwise it is a Shell route to go to.
+    /// A typed line answers the open question; otherwise it is '?', an input command (HostInput.cs)
+    /// or a Shell route to go to. A failure prints an ERROR line.
     /// </summary>
     public void HandleLine(string line)
     {
@@ -149,46 +150,20 @@ public sealed class HostRunner
         }
         if (string.IsNullOrWhiteSpace(line))
             return;
-        if (line.Trim() == "?")
+        try
         {
-            Invoke(() => Task.FromResult(Show(Shell.Current?.CurrentPage) && CommunityToolkit.Maui.Views.Popup.OpenPopups.All(Show))).GetAwaiter().GetResult();
-            return;
+            if (line.Trim() == "?")
+                Read().ToList().ForEach(Console.WriteLine);
+            else if (!Command(line.Trim()))
+                GoTo(line.Trim());
         }
-        Invoke(async () =>
+        catch (Exception ex)
         {
-            try
-            {
-                await Shell.Current.GoToAsync(line.Trim());
-            }
-            catch (Exception ex)
-            {
-                Console.WriteLine($"ERROR {ex.Message}");
-            }
-        }).GetAwaiter().GetResult();
+            Console.WriteLine($"ERROR {ex.Message}");
+        }
     }
 
-    /// <summary>
-    /// Prints the texts the current page and its open popups show, in tree order: the screen a
-    /// person would read.
-    /// </summary>
-    private static bool Show(Element? element)
-    {
-        if (element is VisualElement { IsVisible: false })
-            return false;
-        var text = element switch
-        {
-            Page page => page.Title,
-            Label label => label.Text ?? label.FormattedText?.ToString(),
-            Button button => button.Text,
-            InputView input => input.Text,
-            _ => null,
-        };
-        if (!string.IsNullOrWhiteSpace(text))
-            Console.WriteLine($"TEXT {text}");
-        foreach (var child in (element as IVisualTreeElement)?.GetVisualChildren() ?? [])
-            Show(child as Element);
-        return true;
-    }
+    private void GoTo(string route) => Invoke(() => Shell.Current.GoToAsync(route)).GetAwaiter().GetResult();
 
     /// <summary>A file goes to the design-bundle import, as AppDelegate.OpenUrl does with a file URL.</summary>
     public void OpenUrl(string urlOrFile)
