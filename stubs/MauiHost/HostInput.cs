@@ -31,7 +31,7 @@ public sealed partial class HostRunner
     {
         Focus(null);
         var tapped = false;
-        for (var e = Find(what); e != null; e = e.Parent)
+        for (var e = Find(what); e is not null and not Page; e = e.Parent)
         {
             if (e is VisualElement { IsEnabled: false })
                 throw new InvalidOperationException($"{what} is disabled");
@@ -133,7 +133,8 @@ public sealed partial class HostRunner
         SendDropCompleted.Invoke(drag, [new DropCompletedEventArgs()]);
     }).GetAwaiter().GetResult();
 
-    private T OnMain<T>(Func<T> func) => Invoke(() => Task.FromResult(func())).GetAwaiter().GetResult();
+    private T OnMain<T>(Func<T> func) =>
+        _dispatcher.IsDispatchRequired ? Invoke(() => Task.FromResult(func())).GetAwaiter().GetResult() : func();
 
     private void Focus(IView? view)
     {
@@ -285,7 +286,7 @@ public sealed partial class HostRunner
 
     private (View, T) Gesture<T>(string what, Func<T, bool> enabled) where T : GestureRecognizer
     {
-        for (var e = Find(what); e != null; e = e.Parent)
+        for (var e = Find(what); e is not null and not Page; e = e.Parent)
             if (e is View view && view.GestureRecognizers.OfType<T>().FirstOrDefault(enabled) is { } gesture)
                 return (view, gesture);
         throw new InvalidOperationException($"{what} has no {typeof(T).Name}");

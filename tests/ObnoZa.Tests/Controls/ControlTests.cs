@@ -35,8 +35,8 @@ public class ControlTests(HostFixture fixture)
             var shown = CrashReportPopup.ShowCrashReportAsync(new InvalidOperationException("boom"), canIgnore: true);
             var popup = Popup.OpenPopups.OfType<CrashReportPopup>().Single();
             Assert.False(shown.IsCompleted);
-            popup.FindByName<Editor>("UserCommentEditor").Text = " too slow ";
-            ((IButtonController)popup.FindByName<Button>("IgnoreButton")).SendClicked();
+            fixture.Host.Type("UserCommentEditor", " too slow ");
+            fixture.Host.Tap("IgnoreButton");
             return await shown.WaitAsync(TimeSpan.FromSeconds(10));
         });
         Assert.False(result.ShouldExit);
