@@ -24,9 +24,13 @@ public sealed partial class HostRunner
 
     /// <summary>What the screen shows, front first, one line each (what '?' prints).</summary>
     public IReadOnlyList<string> Read() => OnMain(() =>
-        Screen(out var flyout).Select(Line).Concat(flyout.Count > 0 ? ["FLYOUT"] : []).Concat(flyout.Select(Line)).OfType<string>().ToList());
+        Screen(out var flyout).Select(Line).Concat(flyout.Count > 0 ? ["FLYOUT"] : []).Concat(flyout.Select(Line))
+            .OfType<string>().ToList());
 
-    /// <summary>Clicks the first visible match, as a person would: the click reaches the match or the nearest view around it that takes it.</summary>
+    /// <summary>
+    /// Clicks the first visible match, as a person would: the click reaches the match or the nearest
+    /// view around it that takes one.
+    /// </summary>
     public void Tap(string what) => OnMain(() =>
     {
         Focus(null);
@@ -112,7 +116,9 @@ public sealed partial class HostRunner
                 break;
             case Picker picker:
                 var index = picker.Items.ToList().FindIndex(i => string.Equals(i, value, StringComparison.OrdinalIgnoreCase));
-                picker.SelectedIndex = index >= 0 ? index : int.TryParse(value, out var n) && n < picker.Items.Count ? n : throw new InvalidOperationException($"{what} has no item {value}");
+                picker.SelectedIndex = index >= 0 ? index
+                    : int.TryParse(value, out var n) && n < picker.Items.Count ? n
+                    : throw new InvalidOperationException($"{what} has no item {value}");
                 break;
         }
         return true;
@@ -194,7 +200,8 @@ public sealed partial class HostRunner
             list.RemoveLogicalChild(views[gone]);
             views.Remove(gone);
         }
-        return items.Select(item => views.TryGetValue(item, out var view) ? view : views[item] = Realize(list, item)).ToList<Element>();
+        return items.Select(item => views.TryGetValue(item, out var view) ? view : views[item] = Realize(list, item))
+            .ToList<Element>();
     }
 
     private static View Realize(ItemsView list, object item)
@@ -259,7 +266,7 @@ public sealed partial class HostRunner
             RadioButton radio => $"RADIO {names}: {radio.IsChecked}",
             Slider slider => $"SLIDER {names}: {slider.Value.ToString(CultureInfo.InvariantCulture)}",
             Stepper stepper => $"STEPPER {names}: {stepper.Value.ToString(CultureInfo.InvariantCulture)}",
-            Picker picker => $"PICKER {names}: {picker.SelectedItem ?? picker.Items.ElementAtOrDefault(picker.SelectedIndex)} ({string.Join(" | ", picker.Items)})",
+            Picker picker => $"PICKER {names}: {picker.Items.ElementAtOrDefault(picker.SelectedIndex)} ({string.Join(" | ", picker.Items)})",
             Label label when (label.Text ?? label.FormattedText?.ToString()) is { Length: > 0 } text => $"TEXT {text}",
             Page { Title.Length: > 0 } page => $"TEXT {page.Title}",
             _ => null,
@@ -282,7 +289,8 @@ public sealed partial class HostRunner
 
     /// <summary>The match itself or the first visible one inside it that is a T.</summary>
     private T Find<T>(string what, Func<T, bool>? accepts = null) where T : Element =>
-        Walk(Find(what)).OfType<T>().FirstOrDefault(accepts ?? (_ => true)) ?? throw new InvalidOperationException($"{what} is no {typeof(T).Name}");
+        Walk(Find(what)).OfType<T>().FirstOrDefault(accepts ?? (_ => true))
+            ?? throw new InvalidOperationException($"{what} is no {typeof(T).Name}");
 
     private (View, T) Gesture<T>(string what, Func<T, bool> enabled) where T : GestureRecognizer
     {
