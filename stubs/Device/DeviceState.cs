@@ -48,8 +48,12 @@ internal sealed class DeviceState
         return state;
     }
 
-    public void Save(string path) =>
-        File.WriteAllText(path, JsonSerializer.Serialize(this, new JsonSerializerOptions { WriteIndented = true }));
+    /// <summary>Written beside and moved into place, so a reader never sees a half-written file.</summary>
+    public void Save(string path)
+    {
+        File.WriteAllText(path + ".tmp", JsonSerializer.Serialize(this, new JsonSerializerOptions { WriteIndented = true }));
+        File.Move(path + ".tmp", path, overwrite: true);
+    }
 
     /// <summary>Factory settings: only the identity, firmware, storage size and surroundings stay.</summary>
     public DeviceState FactoryReset() =>
