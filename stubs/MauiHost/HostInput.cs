@@ -17,10 +17,13 @@ public sealed partial class HostRunner
     private static readonly MethodInfo NameOf = typeof(NameScope).GetMethod("NameOf", Internal)!;
     private static readonly MethodInfo SendTapped = typeof(TapGestureRecognizer).GetMethod("SendTapped", Internal)!;
     private static readonly MethodInfo SendDragStarting = typeof(DragGestureRecognizer).GetMethod("SendDragStarting", Internal)!;
+    private static readonly MethodInfo SendPointerPressed = typeof(PointerGestureRecognizer).GetMethod("SendPointerPressed", Internal)!;
+    private static readonly MethodInfo SendPointerReleased = typeof(PointerGestureRecognizer).GetMethod("SendPointerReleased", Internal)!;
     private static readonly MethodInfo SendDrop = typeof(DropGestureRecognizer).GetMethod("SendDrop", Internal)!;
     private static readonly MethodInfo SendDropCompleted = typeof(DragGestureRecognizer).GetMethod("SendDropCompleted", Internal)!;
     private readonly ConditionalWeakTable<ItemsView, Dictionary<object, View>> _itemViews = new();
     private IView? _focused;
+    private MenuFlyout? _menu;
 
     /// <summary>What the screen shows, front first, one line each (what '?' prints).</summary>
     public IReadOnlyList<string> Read() => OnMain(() =>
@@ -35,7 +38,10 @@ public sealed partial class HostRunner
     {
         Focus(null);
         var tapped = false;
-        for (var e = Find(what); e is not null and not Page; e = e.Parent)
+        var found = Find(what);
+        // A click anywhere closes the open context menu.
+        _menu = null;
+        for (var e = found; e is not null and not Page; e = e.Parent)
         {
             if (e is VisualElement { IsEnabled: false })
                 throw new InvalidOperationException($"{what} is disabled");
@@ -62,6 +68,10 @@ public sealed partial class HostRunner
                     ((IShellController)Shell.Current).OnFlyoutItemSelected(item);
                     return true;
                 case View view when Taps(view).ToList() is { Count: > 0 } taps:
+                    // A mouse click presses and releases the pointer there before the tap.
+                    foreach (var pointer in view.GestureRecognizers.OfType<PointerGestureRecognizer>())
+                        foreach (var send in new[] { SendPointerPressed, SendPointerReleased })
+                            send.Invoke(pointer, [view, null, .. send.GetParameters().Skip(2).Select(p => p.DefaultValue)]);
                     taps.ForEach(tap => SendTapped.Invoke(tap, [view, null]));
                     tapped = true;
                     break;
@@ -139,6 +149,15 @@ public sealed partial class HostRunner
         SendDropCompleted.Invoke(drag, [new DropCompletedEventArgs()]);
     }).GetAwaiter().GetResult();
 
+    /// <summary>Right-clicks the first visible match: the context menu of the nearest view around it opens.</summary>
+    public void Menu(string what) => OnMain(() =>
+    {
+        for (var e = Find(what); e != null; e = e.Parent)
+            if (FlyoutBase.GetContextFlyout(e) is MenuFlyout menu)
+                return _menu = menu;
+        throw new InvalidOperationException($"{what} has no context menu");
+    });
+
     private T OnMain<T>(Func<T> func) =>
         _dispatcher.IsDispatchRequired ? Invoke(() => Task.FromResult(func())).GetAwaiter().GetResult() : func();
 
@@ -156,7 +175,7 @@ public sealed partial class HostRunner
     /// <summary>The popups (newest first) and the page; the flyout's header and items when the flyout shows.</summary>
     private List<Element> Screen(out List<Element> flyout)
     {
-        var roots = Popup.OpenPopups.Reverse().Cast<Element>().ToList();
+        var roots = (_menu?.OfType<Element>() ?? []).Concat(Popup.OpenPopups.Reverse()).ToList();
         flyout = [];
         if (Shell.Current is not { } shell)
             return roots.SelectMany(Walk).ToList();
@@ -315,6 +334,7 @@ public sealed partial class HostRunner
             case "type": Type(first, Unquote(rest)); break;
             case "set": Set(first, Unquote(rest)); break;
             case "drag": Drag(first, Unquote(rest)); break;
+            case "menu": Menu(Unquote(line[4..].Trim())); break;
             default: return false;
         }
         return true;

@@ -2,7 +2,9 @@ using ObnoZa.Controls;
 using ObnoZa.Helpers;
 using ObnoZa.Model.DataModel;
 using ObnoZa.Model.Enum;
+using ObnoZa.Popups;
 using ObnoZa.Utils;
+using CommunityToolkit.Maui.Views;
 using CommunityToolkit.Maui.Converters;
 using SkiaSharp;
 
@@ -150,6 +152,15 @@ public partial class DisplayTabContent
         _imageSource = e;
 
         GenerateNewImage(e);
+    }
+
+    /// <summary>A video becomes a GIF in VideoToGifPopup, which is then the background picture.</summary>
+    private async void OnVideoSourceChanged(object? sender, string e)
+    {
+        var popup = new VideoToGifPopup(e);
+        await Shell.Current.CurrentPage.ShowPopupAsync(popup);
+        if (!string.IsNullOrEmpty(popup.ResultGifPath))
+            OnImageSourceChanged(sender, popup.ResultGifPath);
     }
 
     private void OnBackgroundColorChanged(object? sender, Color e)
