@@ -1,25 +1,18 @@
-using ObnoZa.Constants;
 using ObnoZa.Controls;
 using ObnoZa.Model.DataModel;
 using ObnoZa.Model.Enum;
+using Microsoft.Maui.Layouts;
 using ObnoZa.Popups;
 using ObnoZa.Resources.Strings;
 using ObnoZa.Services;
 using ObnoZa.Utils;
-using ObnoZa.ViewModels;
 using CommunityToolkit.Maui.Alerts;
 using CommunityToolkit.Maui.Views;
 using System.Collections.ObjectModel;
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
-using System.Runtime.InteropServices.WindowsRuntime;
 using System.Text.Json;
-using Windows.Graphics.Imaging;
-using Windows.Storage;
-using Windows.Storage.FileProperties;
-using Windows.Storage.Streams;
-using WinRT;
 
 namespace ObnoZa.Pages
 {
@@ -599,7 +592,7 @@ namespace ObnoZa.Pages
                 {
                     // Recording the download is not awaited, so playback does not wait on it.
                     _ = _igService.RecordDownloadAsync(item.Id);
-                    DownloadAndDisplayImage(item.DownloadUrl);
+                    UploadAndDisplayImageFromUrlAsync(item.DownloadUrl);
                 }
             }
         }
@@ -632,7 +625,7 @@ namespace ObnoZa.Pages
                 !_operationInProgress)
             {
                 _ = _igService.RecordDownloadAsync(item.Id);
-                DownloadAndDisplayImage(item.DownloadUrl);
+                UploadAndDisplayImageFromUrlAsync(item.DownloadUrl);
             }
         }
 
@@ -652,7 +645,7 @@ namespace ObnoZa.Pages
                 menuItem.BindingContext is IgImage item)
             {
                 _ = _igService.RecordDownloadAsync(item.Id);
-                await SaveIgAsNewDesign(item);
+                await SaveAsNewDesignAsync(item);
             }
         }
 

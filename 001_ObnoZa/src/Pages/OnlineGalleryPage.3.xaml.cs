@@ -3,19 +3,248 @@ using ObnoZa.Components;
 using ObnoZa.Lib;
 using ObnoZa.Lib.Util.DevEventArgs;
 using ObnoZa.Model.DataModel;
+using ObnoZa.Model.Enum;
 using ObnoZa.Popups;
 using ObnoZa.Resources.Strings;
 using ObnoZa.Services;
 using Color = Microsoft.Maui.Graphics.Color;
 using CommunityToolkit.Maui.Extensions;
-using ObnoZa.Settings;
 using ObnoZa.Utils;
+using ObnoZa.Utils.Analytics;
 
 
 namespace ObnoZa.Pages;
 
 public partial class OnlineGalleryPage : ContentPage
 {
+    /// <summary>
+    /// Async void, so every failure must be handled inside; anything thrown past the catches cannot
+    /// be observed by a caller.
+    /// </summary>
+    private async void UploadAndDisplayImageFromUrlAsync(string url)
+    {
+        try
+        {
+            _operationInProgress = true;
+            _cancelButtonPressed = false;
+
+            // Cancel any previous operation
+            _operationCts?.Cancel();
+            _operationCts = new CancellationTokenSource();
+
+            var ct = _operationCts.Token;
+
+            // Restart the timeout timer (in case device is locked for contition checks)
+            RestartLockReleaseTimer();
+
+            await MainThread.InvokeOnMainThreadAsync(() =>
+            {
+                ProgressStatus.ShowCancelButton = true;
+                ProgressStatus.ContentAlignment = LayoutOptions.End;
+                ProgressStatus.SetProgressMessage(AppResources.Progress_Downloading, true, true);
+            });
+
+            // Get filename from URL
+            var fileName = Path.GetFileName(url);
+            var nameWithoutExt = Path.GetFileNameWithoutExtension(fileName);
+            var ext = Path.GetExtension(fileName);
+
+            // Truncate filename if it is too long
+            if (nameWithoutExt.Length > 20)
+                fileName = nameWithoutExt.Substring(0, 20) + ext;
+
+            // Create a temp file path
+            var tempPath = Path.Combine(FileSystem.Current.CacheDirectory, fileName);
+
+            // Download the image manually with cancellation support
+            using (var httpClient = new HttpClient())
+            {
+                // The token is checked by the download and the copy, and after that only at the
+                // explicit checks below, so cancelling during formatting or sending does not stop
+                // those steps.
+                var response = await httpClient.GetAsync(url, ct);
+                if (response.IsSuccessStatusCode)
+                {
+                    // Restart the timeout timer (in case device is locked for contition checks)
+                    RestartLockReleaseTimer();
+
+                    using var fileStream = new FileStream(tempPath, FileMode.Create);
+                    await response.Content.CopyToAsync(fileStream, ct);
+
+                    await MainThread.InvokeOnMainThreadAsync(() =>
+                    {
+                        ProgressStatus.SetProgressMessage(AppResources.Progress_Preparing, true, true);
+                    });
+                }
+                else
+                {
+                    // Error
+                    ReleaseLock();
+                    await MainThread.InvokeOnMainThreadAsync(() =>
+                    {
+                        ProgressStatus.SetProgressVisibility(false);
+                        // Shows the numeric HTTP status, for example 404, in the message.
+                        var errorPopup = new InfoPopup(string.Format(AppResources.Upload_FailedDownloadImage, (int)response.StatusCode));
+                        this.ShowPopup(errorPopup);
+                    });
+                    return;
+                }
+            }
+
+            // Returns without releasing the lock or hiding progress, so that is left to the cancel
+            // path or the lock timer.
+            if (ct.IsCancellationRequested) return;
+
+            // Auto-format/crop image for display
+            var formattedPath = await FormatImageForDevice(tempPath);
+            // An empty result keeps the downloaded file and its name unchanged.
+            if (!string.IsNullOrEmpty(formattedPath))
+            {
+                fileName = Path.GetFileName(formattedPath);
+                tempPath = formattedPath;
+            }
+
+            // If cancel was pressed, return
+            if (ct.IsCancellationRequested) return;
+
+            await MainThread.InvokeOnMainThreadAsync(() =>
+            {
+                ProgressStatus.SetFileInfoTooltip(tempPath);
+            });
+
+            // Default color: black
+            Color color = Colors.Black;
+            // Try to extract color=xxxxxx from query string (if present)
+            try
+            {
+                // Throws for a relative link, and the catch below then keeps the default colour.
+                var query = new Uri(url).Query;
+                if (!string.IsNullOrWhiteSpace(query))
+                {
+                    if (query.StartsWith("?"))
+                        query = query.Substring(1);
+
+                    // Only the first "color" key is used. The loop stops there even when its value
+                    // is rejected.
+                    foreach (var pair in query.Split('&', StringSplitOptions.RemoveEmptyEntries))
+                    {
+                        var kv = pair.Split('=', 2);
+                        if (kv.Length == 2 && kv[0].Equals("color", StringComparison.OrdinalIgnoreCase))
+                        {
+                            // Unescaped first, so "%23ff0000" is read as "#ff0000".
+                            var colorValue = Uri.UnescapeDataString(kv[1]);
+                            // Only the "#" form with six hex digits is accepted. Short forms like
+                            // "#f00" and names like "red" keep the default.
+                            if (!string.IsNullOrEmpty(colorValue) && colorValue.StartsWith("#") && colorValue.Length == 7)
+                            {
+                                var c = System.Drawing.ColorTranslator.FromHtml(colorValue);
+                                color = Color.FromRgba(c.R / 255f, c.G / 255f, c.B / 255f, 1f);
+                            }
+                            break;
+                        }
+                    }
+                }
+            }
+            catch
+            {
+                // ignore parse failures, keep default
+            }
+
+            // If no explicit color, use dominant color of image
+            if (color == Colors.Black)
+                color = ColorUtils.GetDominantColor(tempPath);
+
+
+            // Device calls run on the main thread. A return inside this lambda only leaves the
+            // lambda, so the analytics event below is still sent.
+            await MainThread.InvokeOnMainThreadAsync(async () =>
+            {
+                // Restart the timeout timer (in case device is locked for contition checks)
+                RestartLockReleaseTimer();
+
+                // Represent main field text for active page
+                _playFileName = fileName; ;
+
+                // For cloud devices, upload image to cloud service and set device to cloud mode
+                if (_deviceModel?.ConnectionType == ConnectionTypeEnum.Cloud && !string.IsNullOrEmpty(_deviceModel.DeviceId))
+                {
+                    // Upload and set to display
+                    await UploadAndDisplayImageCloud(tempPath, fileName, color, ct);
+                    return;
+                }
+
+                if (_deviceModel == null || _deviceModel.IsDeviceConnected == false)
+                {
+                    ReleaseLock();
+
+                    // Error: no device selected
+                    ProgressStatus.SetProgressVisibility(false);
+                    var errorPopup = new InfoPopup(AppResources.Error_ActivationFailed);
+                    this.ShowPopup(errorPopup);
+                    return;
+                }
+
+                // The LED colour is set before the file check, so it changes even when only the
+                // picture is switched.
+                await _deviceModel.SetLedColor(color);
+
+                // Check if the same file is already on device
+                if (await _deviceModel.FileExistsInDeviceStorageAsync(fileName))
+                {
+                    var LocalFileSize = new FileInfo(tempPath).Length;
+                    var existingFileSize = _deviceModel.GetFileInfo(fileName)?.Size;
+
+                    // Name and byte size together are treated as the same picture. A file with a
+                    // different size but the same name is uploaded again.
+                    if (LocalFileSize == existingFileSize)    // same size and name: switch image, no flash
+                    {
+                        ProgressStatus.SetProgressMessage(AppResources.FocusSession_SwitchingImage, true, true);
+
+                        await _deviceModel.ShowPictureAsync(fileName);      // switch image
+                        // Here the lock is handled by the switch timer rather than by ReleaseLock.
+                        StartSwitchImageTimer();
+                        return;
+                    }
+                    else    // same file name, but different content: upload new
+                    {
+                        await _deviceModel.SendNewFileAsync(tempPath);   // Upload new file
+                    }
+                }
+                else    // new file
+                {
+                    await _deviceModel.SendNewFileAsync(tempPath);   // Upload new file
+                }
+            });
+
+        }
+        catch (OperationCanceledException)
+        {
+            // Cancel pressed: release lock and revert UI
+            ReleaseLock();
+            await MainThread.InvokeOnMainThreadAsync(() =>
+            {
+                ProgressStatus.SetProgressVisibility(false);
+            });
+        }
+        catch (Exception ex)
+        {
+            // Reported to Sentry before the lock is released and the message is shown.
+            Utils.SentryHelper.CaptureManualException(ex, "Online gallery image download failed", true, "continue");
+            // Error: release lock and revert UI
+            ReleaseLock();
+            await MainThread.InvokeOnMainThreadAsync(() =>
+            {
+                ProgressStatus.SetProgressVisibility(false);
+                var errorPopup = new InfoPopup(string.Format(AppResources.Upload_FailedDownloadImageError, ex.Message));
+                this.ShowPopup(errorPopup);
+            });
+        }
+
+        // Sent after success, cancel and failure alike, but not after the early returns inside the
+        // try.
+        AnalyticsClient.Instance.FireAndForgetSendEvent("/OnlineGallery", "download-and-display-clicked");
+    }
+
     private async Task UploadAndDisplayImageCloud(string tempPath, string fileName, Color color, CancellationToken ct = default)
     {
         // Without a device id nothing can be activated, so the lock is released at once and the
@@ -110,7 +339,7 @@ public partial class OnlineGalleryPage : ContentPage
                 {
                     try
                     {
-                        await Helpers.api.DeviceManager.Instance.SendInitBluetooth(deviceId, adjustedHex);
+                        await DeviceStatusService.Instance.SetSolidColorAsync(deviceId, adjustedHex);
                         deviceModel.LastSentColor = color;
                     }
                     catch (Exception e)

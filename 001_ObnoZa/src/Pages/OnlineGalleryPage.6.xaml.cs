@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using ObnoZa.Model.DataModel;
 using ObnoZa.Model.Enum;
 using ObnoZa.Popups;
+using ObnoZa.Resources.Strings;
 using ObnoZa.Utils;
 using CommunityToolkit.Maui;
 using CommunityToolkit.Maui.Extensions;
@@ -117,5 +118,8 @@ namespace ObnoZa.Pages
             {
             }
         }
+
+        private void OnDesignSaved(string designName) =>
+            this.ShowPopup(new InfoPopup(string.Format(AppResources.Gallery_DesignSaved, designName)));
     }
 }

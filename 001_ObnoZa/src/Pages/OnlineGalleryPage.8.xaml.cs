@@ -11,6 +11,8 @@ namespace ObnoZa.Pages
     {
         private sealed partial class KlipyCardTemplate
         {
+            internal OnlineGalleryPage root;
+
             /// <summary>
             /// Builds a new card for each call and returns its outer stack layout.
             /// </summary>

@@ -90,6 +90,8 @@ public partial class OnlineGalleryPage : ContentPage
 
     public OnlineGalleryPage()
     {
+        // The Klipy card is built in code (OnlineGalleryPage.8.xaml.cs); the XAML finds it here.
+        Resources.Add("KlipyCardTemplate", new DataTemplate(() => new KlipyCardTemplate { root = this }.LoadDataTemplate()));
         InitializeComponent();
 
         GifsResults.SizeChanged += OnResultsContainerSizeChanged;
@@ -223,6 +225,19 @@ public partial class OnlineGalleryPage : ContentPage
     }
 
     // --- KLIPY gallery logic ---
+
+    // Persisted state across refreshes
+    private class KlipySectionState
+    {
+        public KlipyContentType ContentType;
+        public VerticalStackLayout? Section;
+        public FlexLayout? Results;
+        public PaginationControl? Pager;
+        public PaginationControl? PagerBottom;
+        public int Page = 1;
+        public ObservableCollection<KlipyImage> Items = new();
+        public bool HasNext = false;
+    }
 
     private void InitSections()
     {
@@ -413,7 +428,7 @@ public partial class OnlineGalleryPage : ContentPage
             _operationInProgress)
             return;
 
-        DownloadAndDisplayImage(item.OriginalUrl);
+        UploadAndDisplayImageFromUrlAsync(item.OriginalUrl);
     }
 
     private bool ConsumeLongPress()
@@ -440,7 +455,7 @@ public partial class OnlineGalleryPage : ContentPage
                 return;
 
             if (action == playLabel)
-                DownloadAndDisplayImage(klipy.OriginalUrl);
+                UploadAndDisplayImageFromUrlAsync(klipy.OriginalUrl);
             else if (action == downloadLabel)
             {
                 // Animated items are saved as .gif and still ones as .webp, named after the slug.
@@ -460,7 +475,7 @@ public partial class OnlineGalleryPage : ContentPage
             {
                 // The download count is recorded without awaiting, so playback starts at once.
                 _igService.RecordDownloadAsync(ig.Id);
-                DownloadAndDisplayImage(ig.DownloadUrl);
+                UploadAndDisplayImageFromUrlAsync(ig.DownloadUrl);
             }
             else if (action == downloadLabel)
             {
@@ -472,7 +487,7 @@ public partial class OnlineGalleryPage : ContentPage
             else if (action == saveAsDesignLabel)
             {
                 _igService.RecordDownloadAsync(ig.Id);
-                await SaveIgAsNewDesign(ig);
+                await SaveAsNewDesignAsync(ig);
             }
         }
     }
@@ -519,7 +534,7 @@ public partial class OnlineGalleryPage : ContentPage
             menuItem.BindingContext is KlipyImage item &&
             !_operationInProgress)
         {
-            DownloadAndDisplayImage(item.OriginalUrl);
+            UploadAndDisplayImageFromUrlAsync(item.OriginalUrl);
         }
     }
 

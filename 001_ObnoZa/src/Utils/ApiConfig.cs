@@ -21,6 +21,14 @@ public static class ApiConfig
         return server + new Uri(url).PathAndQuery;
     }
 
+    /// <summary>The gallery's image library: categories, their images, search and the download count.</summary>
+    public static string GalleryApiBaseUrl => $"{CloudApiBaseUrl}/gallery";
+
+    /// <summary>Klipy's GIF search. Its app key is a part of the path, read from OBNOZA_KLIPY_KEY: no key
+    /// is written into the code.</summary>
+    public static readonly string KlipyApiBaseUrl =
+        OnServer("https://api.klipy.com/api/v1") + "/" + Environment.GetEnvironmentVariable("OBNOZA_KLIPY_KEY");
+
     public static string GetUploadUrl(string deviceId, string fileName)
     {
         return $"{CloudApiBaseUrl}/uploads/{deviceId}/{fileName}";

@@ -20,6 +20,7 @@ public sealed class HostFixture : IDisposable
     {
         Server = ServerStandIn.StartAsync().GetAwaiter().GetResult();
         Environment.SetEnvironmentVariable("OBNOZA_SERVER_URL", Server.Url);
+        Environment.SetEnvironmentVariable("OBNOZA_KLIPY_KEY", "test");
         Environment.SetEnvironmentVariable("OBNOZA_HOME", Directory.CreateTempSubdirectory("obnoza-home").FullName);
         Host = HostRunner.Start();
     }
