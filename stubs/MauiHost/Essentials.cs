@@ -1,7 +1,7 @@
 // Stand-in for the platform implementations of MAUI Essentials on Linux: preferences and secure
 // storage in JSON files, the app folders under $OBNOZA_HOME, the built Resources/Raw as the app
-// package, and the user's side of clipboard, launcher, browser, share and file picker through the
-// console.
+// package, and the user's side of clipboard, launcher, browser, share, file picker and screen reader
+// through the console.
 using System.Reflection;
 using System.Text.Json;
 using Microsoft.Maui.ApplicationModel.DataTransfer;
@@ -30,10 +30,17 @@ internal static class Essentials
         SetInternal(typeof(Browser), "SetDefault", new HostLauncher());
         SetInternal(typeof(Share), "SetDefault", new HostShare());
         SetInternal(typeof(FilePicker), "SetDefault", new HostFilePicker(ask));
+        SetInternal(typeof(SemanticScreenReader), "SetDefault", new HostScreenReader());
     }
 
     private static void SetInternal(Type type, string method, params object[] args) =>
         type.GetMethod(method, BindingFlags.Static | BindingFlags.NonPublic)!.Invoke(null, args);
+
+    /// <summary>What a screen reader would say is printed.</summary>
+    private sealed class HostScreenReader : ISemanticScreenReader
+    {
+        public void Announce(string text) => Console.WriteLine($"ANNOUNCE {text}");
+    }
 
     private sealed class JsonPreferences(string path) : IPreferences
     {
