@@ -64,7 +64,7 @@ internal sealed class SoftAp(Firmware firmware, int port)
         if (firmware.ScanDone > DateTime.UtcNow)
             return (503, null);
         firmware.Execute(AtCommands.WifiScan);
-        if (firmware.ScanDone - DateTime.UtcNow is { } wait && wait > TimeSpan.Zero)
+        while (firmware.ScanDone - DateTime.UtcNow is { } wait && wait > TimeSpan.Zero)
             await Task.Delay(wait);
         var prefix = AtCommands.ReplyOf(AtCommands.WifiScanResults) + " ";
         var networks = firmware.Execute(AtCommands.WifiScanResults + "?")
