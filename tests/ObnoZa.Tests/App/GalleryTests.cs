@@ -1,12 +1,14 @@
 using System.Net.Http.Json;
-using System.Reflection;
+using System.Text.Json;
 using CommunityToolkit.Maui.Views;
 using Microsoft.Maui.Controls;
 using ObnoZa.Controls;
 using ObnoZa.Lib;
 using ObnoZa.Model.DataModel;
+using ObnoZa.Model.Enum;
 using ObnoZa.Pages;
 using ObnoZa.Popups;
+using ObnoZa.Services;
 using ObnoZa.Tests.Device;
 using ObnoZa.Utils;
 using SkiaSharp;
@@ -14,32 +16,29 @@ using Xunit;
 
 namespace ObnoZa.Tests.App;
 
+/// <summary>
+/// The gallery's jobs on stubs/Servers. "Play", "Download" and "Save as new design" are the context
+/// menu of the first card shown: Red ball, the first image of Shapes.
+/// </summary>
 [Collection("App")]
 public class GalleryTests(HostFixture fixture)
 {
-    private static readonly MethodInfo SendTapped = typeof(TapGestureRecognizer).GetMethod("SendTapped", BindingFlags.Instance | BindingFlags.NonPublic)!;
-
     [Fact]
     public async Task CategoriesAndTheirImagesComeFromTheGalleryAndFromTheCacheWhenItIsDown()
     {
         var page = await OpenAsync();
         await fixture.WaitUntil(() => Sections(page).Count == 1);
         Assert.Equal(["Red ball", "Green box", "Blue star"], Titles(Sections(page)["Shapes"]));
-
         // Scrolling to the end loads the next category.
-        await fixture.Host.Invoke(() => Task.FromResult(Scroll(page)));
+        await ScrollAsync(page);
         await fixture.WaitUntil(() => Sections(page).ContainsKey("Sky"));
 
         await fixture.Server.DisposeAsync();
         try
         {
-            await fixture.Host.Invoke(() =>
-            {
-                Reload(page);
-                return Task.FromResult(true);
-            });
+            fixture.Host.Tap("Reload");
             await fixture.WaitUntil(() => Sections(page).ContainsKey("Shapes"));
-            await fixture.Host.Invoke(() => Task.FromResult(Scroll(page)));
+            await ScrollAsync(page);
             await fixture.WaitUntil(() => Sections(page).ContainsKey("Sky"));
             Assert.Equal("Yellow sun", Titles(Sections(page)["Sky"])[0]);
         }
@@ -53,25 +52,20 @@ public class GalleryTests(HostFixture fixture)
     public async Task SearchFindsMatchingImagesAndGifsAndTheNextPage()
     {
         var page = await OpenAsync();
-        await fixture.Host.Invoke(() =>
-        {
-            var bar = page.FindByName<StyledSearchBar>("GallerySearchBar");
-            bar.Text = "ball";
-            ((ISearchBarController)bar).OnSearchButtonPressed();
-            return Task.FromResult(true);
-        });
+        fixture.Host.Type("GallerySearchBar", "ball");
+        fixture.Host.Enter("GallerySearchBar");
         var gifs = page.FindByName<FlexLayout>("GifsResults");
         await fixture.WaitUntil(() => Titles(page.FindByName<FlexLayout>("IgSearchResults")).Count == 2 && Titles(gifs).Count == 30);
         Assert.Equal(["Red ball", "Sea ball"], Titles(page.FindByName<FlexLayout>("IgSearchResults")));
         Assert.Equal("Bouncing ball 1", Titles(gifs)[0]);
 
-        await fixture.Host.Invoke(() => Task.FromResult(Click(page.FindByName<PaginationControl>("GifsPagerTop").FindByName<Button>("NextBtn"))));
+        fixture.Host.Tap("Next page");
         await fixture.WaitUntil(() => Titles(gifs).Count == 6);
         Assert.Equal("Bouncing ball 31", Titles(gifs)[0]);
     }
 
     [Fact]
-    public async Task ImageSentToTheDeviceIsShownThereInItsColour()
+    public async Task ImageSentToTheDeviceIsShownThereInItsColourAndCounted()
     {
         using var standIn = new StandIn();
         Environment.SetEnvironmentVariable(ObnoZaManager.PortsVariable, standIn.Port);
@@ -80,16 +74,17 @@ public class GalleryTests(HostFixture fixture)
             await fixture.WaitUntil(() => UserSettings.Instance.GetDeviceModel(standIn.Port)?.IsDeviceConnected == true);
             var page = await OpenAsync(standIn.Port);
             await fixture.WaitUntil(() => Sections(page).ContainsKey("Shapes"));
-            await fixture.Host.Invoke(() => Task.FromResult(Tap(Card(Sections(page)["Shapes"], "Red ball"))));
+            fixture.Host.Tap("Play");
 
             await fixture.WaitUntil(() => standIn.State.GetProperty("ShownPicture").GetString() != null, seconds: 60);
             var shown = standIn.State.GetProperty("ShownPicture").GetString()!;
             using (var picture = SKBitmap.Decode(Path.Combine(standIn.StateDir, "files", shown)))
                 Assert.Equal(SKColors.Red, picture.GetPixel(2, 2));
+            // The colour comes from the image address's ?color=.
             Assert.Equal("ff0000", standIn.State.GetProperty("LedColor").GetString());
             using var http = new HttpClient();
-            var counted = await http.GetFromJsonAsync<Dictionary<string, int>>($"{fixture.Server.Url}/api/v1/gallery/images/1/downloads");
-            Assert.True(counted!["downloads"] > 0);
+            var counted = await http.GetFromJsonAsync<JsonElement>($"{fixture.Server.Url}/api/v1/gallery/images/1/downloads");
+            Assert.True(counted.GetProperty("downloads").GetInt32() > 0);
         }
         finally
         {
@@ -102,41 +97,82 @@ public class GalleryTests(HostFixture fixture)
     }
 
     [Fact]
+    public async Task ImageSentToACloudDeviceIsUploadedAndShownOverTheBridgeInItsColour()
+    {
+        var id = "dev-" + Guid.NewGuid().ToString("N")[..8];
+        Assert.True(await ControllerEnrollment.TryEnrollAsync(id, "Wall", "3.2.0"));
+        var device = await fixture.Host.Invoke(async () =>
+        {
+            var model = new DeviceModel(id, DeviceEnum.ObnoZaDevice, "Wall", null, ConnectionTypeEnum.Cloud, "obnoza_device.png") { DeviceId = id };
+            UserSettings.Instance.DeviceList.Add(model);
+            await ((AppShell)Shell.Current).EnsureCloudSyncSubscriptionAsync(id);
+            return model;
+        });
+        await fixture.WaitUntil(() => device.Connected);
+        var page = await OpenAsync(id);
+        await fixture.WaitUntil(() => Sections(page).ContainsKey("Shapes"));
+        fixture.Host.Tap("Play");
+
+        using var http = new HttpClient { BaseAddress = new Uri($"{fixture.Server.Url}/api/v1/device/{id}/") };
+        JsonElement status;
+        string shown;
+        var deadline = DateTime.UtcNow.AddSeconds(30);
+        do
+        {
+            await Task.Delay(300);
+            status = await http.GetFromJsonAsync<JsonElement>("status");
+            var reply = await http.PostAsJsonAsync("commands", new { command = "AT+SP?" });
+            shown = (await reply.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("response").GetString()!;
+        } while ((!shown.StartsWith("+SP: SkiaSharpExample") || status.GetProperty("led_color_r").ValueKind == JsonValueKind.Null)
+                 && DateTime.UtcNow < deadline);
+        var latest = await http.GetFromJsonAsync<JsonElement>("image/latest");
+        Assert.StartsWith($"+SP: {latest.GetProperty("filename").GetString()}", shown);
+        Assert.True(status.GetProperty("led_color_r").GetInt32() > 0);
+        Assert.Equal(0, status.GetProperty("led_color_g").GetInt32());
+    }
+
+    [Fact]
     public async Task ImageSavedAsDesignIsInTheDesignsListWithTheChosenNameAndColour()
     {
         var page = await OpenAsync();
         await fixture.WaitUntil(() => Sections(page).ContainsKey("Shapes"));
-        await fixture.Host.Invoke(() =>
-        {
-            var menu = (MenuFlyout)FlyoutBase.GetContextFlyout(Card(Sections(page)["Shapes"], "Blue star"));
-            ((IMenuItemController)menu.OfType<MenuFlyoutItem>().Last()).Activate();
-            return Task.FromResult(true);
-        });
+        fixture.Host.Tap("Save as new design");
         await fixture.WaitUntil(() => Popup.OpenPopups.OfType<SaveAsNewDesignPopup>().Any(), seconds: 30);
-        await fixture.Host.Invoke(() =>
-        {
-            var popup = Popup.OpenPopups.OfType<SaveAsNewDesignPopup>().Single();
-            // The popup offers the image's ambient colour and its title.
-            Assert.Equal(SKColors.Blue, popup.FindByName<HsvColorPicker>("ColorPicker").SelectedColor);
-            popup.FindByName<Entry>("NameEntry").Text = "My star";
-            popup.FindByName<HsvColorPicker>("ColorPicker").SelectedColor = SKColors.Lime;
-            // Save is the last button, after Skip.
-            return Task.FromResult(Click(((IVisualTreeElement)popup).GetVisualTreeDescendants().OfType<Button>().Last()));
-        });
+        // The popup offers the image's title and ambient colour.
+        Assert.Contains("ENTRY Enter a name | Design name | NameEntry: Red ball", fixture.Host.Read());
+        Assert.Contains("ENTRY #FF0000 | Hex color code: #FF0000", fixture.Host.Read());
+        fixture.Host.Type("NameEntry", "My ball");
+        fixture.Host.Type("Hex color code", "#00FF00");
+        fixture.Host.Tap("Apply");
+        fixture.Host.Tap("Save");
         await fixture.WaitUntil(() => Popup.OpenPopups.OfType<InfoPopup>().Any());
         await fixture.Host.Invoke(async () => await Popup.OpenPopups.OfType<InfoPopup>().Single().CloseAsync());
 
         var saved = (UserSettings)Activator.CreateInstance(typeof(UserSettings), nonPublic: true)!;
-        var design = saved.DesignsImageList.Single(d => d.Name == "My star");
-        Assert.Equal("00FF00", design.LedColor);
+        var design = saved.DesignsImageList.Last();
+        Assert.Equal(("My ball", "00FF00"), (design.Name, design.LedColor));
         Assert.True(File.Exists(design.ImagePath));
+    }
+
+    [Fact]
+    public async Task DownloadedImageIsWrittenWhereTheSaveDialogSays()
+    {
+        var page = await OpenAsync();
+        await fixture.WaitUntil(() => Sections(page).ContainsKey("Shapes"));
+        var path = Path.Combine(Directory.CreateTempSubdirectory("obnoza-download").FullName, "ball.png");
+        fixture.Host.Answers.Enqueue(path);
+        fixture.Host.Tap("Download");
+        await fixture.WaitUntil(() => File.Exists(path) && new FileInfo(path).Length > 0);
+        using var http = new HttpClient();
+        Assert.Equal(await http.GetByteArrayAsync($"{fixture.Server.Url}/api/v1/gallery/files/red-ball.png"), File.ReadAllBytes(path));
     }
 
     [Fact]
     public async Task TooManyRequestsBacksOffAndThenLoads()
     {
-        if (Directory.Exists(Path.Combine(FileSystem.CacheDirectory, "gallery")))
-            Directory.Delete(Path.Combine(FileSystem.CacheDirectory, "gallery"), recursive: true);
+        var cache = Path.Combine(FileSystem.CacheDirectory, "gallery");
+        if (Directory.Exists(cache))
+            Directory.Delete(cache, recursive: true);
         // The first three categories are fetched together first, then the first one again.
         using var http = new HttpClient();
         (await http.PostAsync($"{fixture.Server.Url}/api/v1/gallery/rate-limit?requests=4", null)).EnsureSuccessStatusCode();
@@ -144,20 +180,23 @@ public class GalleryTests(HostFixture fixture)
         await Task.Delay(1500);
         Assert.Empty(Sections(page));
 
-        await fixture.Host.Invoke(() => Task.FromResult(Scroll(page)));
+        await ScrollAsync(page);
         await fixture.WaitUntil(() => Sections(page).ContainsKey("Shapes"));
     }
 
     /// <summary>Opens the gallery with no search, loaded again.</summary>
-    private Task<OnlineGalleryPage> OpenAsync(string? port = null) => fixture.Host.Invoke(async () =>
+    private async Task<OnlineGalleryPage> OpenAsync(string? port = null)
     {
-        await Shell.Current.GoToAsync("//Help");
-        await Shell.Current.GoToAsync(port == null ? "//OnlineGallery" : $"//OnlineGallery?port={Uri.EscapeDataString(port)}");
-        var page = (OnlineGalleryPage)Shell.Current.CurrentPage;
-        page.FindByName<StyledSearchBar>("GallerySearchBar").Text = "";
-        Reload(page);
+        var page = await fixture.Host.Invoke(async () =>
+        {
+            await Shell.Current.GoToAsync("//Help");
+            await Shell.Current.GoToAsync(port == null ? "//OnlineGallery" : $"//OnlineGallery?port={Uri.EscapeDataString(port)}");
+            return (OnlineGalleryPage)Shell.Current.CurrentPage;
+        });
+        fixture.Host.Type("GallerySearchBar", "");
+        fixture.Host.Tap("Reload");
         return page;
-    });
+    }
 
     /// <summary>The category sections shown, by name.</summary>
     private static Dictionary<string, FlexLayout> Sections(OnlineGalleryPage page) =>
@@ -167,33 +206,11 @@ public class GalleryTests(HostFixture fixture)
     private static List<string> Titles(FlexLayout results) =>
         results.Children.Select(c => ((BindableObject)c).BindingContext switch { IgImage i => i.Title, KlipyImage k => k.Title, _ => "" }).ToList();
 
-    /// <summary>The card's border, which takes the taps and holds the context menu.</summary>
-    private static Border Card(FlexLayout results, string title) =>
-        results.Children.OfType<Layout>().Single(c => ((IgImage)c.BindingContext).Title == title).Children.OfType<Border>().Single();
-
-    private static bool Tap(View view)
+    /// <summary>Scrolls the gallery, as the platform reports it.</summary>
+    private Task ScrollAsync(OnlineGalleryPage page) => fixture.Host.Invoke(() =>
     {
-        foreach (var tap in view.GestureRecognizers.OfType<TapGestureRecognizer>())
-            SendTapped.Invoke(tap, [view, null]);
-        return true;
-    }
-
-    private static bool Click(IView? button)
-    {
-        ((IButtonController)button!).SendClicked();
-        return true;
-    }
-
-    private static bool Scroll(OnlineGalleryPage page)
-    {
-        var scroll = (IScrollViewController)page.FindByName<ScrollView>("GalleryScrollView");
-        scroll.SetScrolledPosition(0, ((ScrollView)scroll).ScrollY + 1);
-        return true;
-    }
-
-    private static void Reload(OnlineGalleryPage page) =>
-        Click(Find<ImageButton>(page, b => b.Source is FileImageSource { File: "refresh_circle.png" }));
-
-    private static T Find<T>(Element root, Func<T, bool> match) where T : Element =>
-        ((IVisualTreeElement)root).GetVisualTreeDescendants().OfType<T>().First(match);
+        var scroll = page.FindByName<ScrollView>("GalleryScrollView");
+        ((IScrollViewController)scroll).SetScrolledPosition(0, scroll.ScrollY + 1);
+        return Task.CompletedTask;
+    });
 }
