@@ -1,13 +1,13 @@
 using ObnoZa.Controls;
 using ObnoZa.Model.DataModel;
 using ObnoZa.Model.Enum;
-using Microsoft.Maui.Layouts;
 using ObnoZa.Popups;
 using ObnoZa.Resources.Strings;
 using ObnoZa.Services;
 using ObnoZa.Utils;
 using CommunityToolkit.Maui.Alerts;
 using CommunityToolkit.Maui.Views;
+using Microsoft.Maui.Layouts;
 using System.Collections.ObjectModel;
 using System.Diagnostics;
 using System.Net;
