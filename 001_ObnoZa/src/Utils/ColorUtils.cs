@@ -1,10 +1,16 @@
 using SkiaSharp;
-using Color = Microsoft.Maui.Graphics.Color;
 
 namespace ObnoZa.Utils;
 
 public static class ColorUtils
 {
+    public static SKColor ConvertToSkColor(this Color color) =>
+        new((byte)(color.Red * 255), (byte)(color.Green * 255), (byte)(color.Blue * 255), (byte)(color.Alpha * 255));
+
+    /// <summary>The colour's brightness as a percentage, the value of its brightest channel: #800000 gives 50.</summary>
+    public static double GetBrightness(Color color) =>
+        Math.Round(Math.Max(color.Red, Math.Max(color.Green, color.Blue)) * 100);
+
     /// <summary>
     /// The most common colour of the image (its first frame for a GIF): opaque pixels are sampled
     /// on a grid of at most 64×64, counted in buckets of 32 levels per channel, and the fullest
@@ -35,11 +41,5 @@ public static class ColorUtils
             return Colors.Black;
         var best = buckets.Values.MaxBy(b => b.Count);
         return Color.FromRgb((int)(best.R / best.Count), (int)(best.G / best.Count), (int)(best.B / best.Count));
-    }
-
-    public static SKColor ConvertToSkColor(Color color)
-    {
-        color.ToRgba(out var r, out var g, out var b, out var a);
-        return new SKColor(r, g, b, a);
     }
 }
