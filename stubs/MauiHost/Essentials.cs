@@ -30,6 +30,7 @@ internal static class Essentials
         SetInternal(typeof(Browser), "SetDefault", new HostLauncher());
         SetInternal(typeof(Share), "SetDefault", new HostShare());
         SetInternal(typeof(FilePicker), "SetDefault", new HostFilePicker(ask));
+        SetInternal(typeof(Microsoft.Maui.Accessibility.SemanticScreenReader), "SetDefault", new HostScreenReader());
     }
 
     private static void SetInternal(Type type, string method, params object[] args) =>
@@ -162,6 +163,14 @@ internal static class Essentials
         public IEnumerable<ConnectionProfile> ConnectionProfiles => [ConnectionProfile.Ethernet];
         public NetworkAccess NetworkAccess => NetworkAccess.Internet;
         public event EventHandler<ConnectivityChangedEventArgs>? ConnectivityChanged { add { } remove { } }
+    }
+
+    /// <summary>No screen reader runs here, so announcements are not spoken.</summary>
+    private sealed class HostScreenReader : Microsoft.Maui.Accessibility.ISemanticScreenReader
+    {
+        public void Announce(string text)
+        {
+        }
     }
 
     private sealed class HostClipboard : IClipboard

@@ -18,7 +18,7 @@ public class DeepLinkEventArgs : EventArgs
 
 public static class DeepLinkHandler
 {
-    private const string UniversalLinkHost = "iot.obnoza.example";
+    private static readonly string[] UniversalLinkHosts = ["iot.obnoza.example", DesignBundleService.ShareLinkHost, "iot.devshare.example", "setup.devicelink.example"];
     private const string SetupLinkPath = "/s";
     private const string SharePath = "/sd";
     private const string DesignSharePath = "/d";
@@ -36,7 +36,7 @@ public static class DeepLinkHandler
             // counts over https and on one of the three exact paths.
             var isCustomScheme = uri.Scheme.Equals("obnoza", StringComparison.OrdinalIgnoreCase);
             var isUniversalHost = uri.Scheme.Equals("https", StringComparison.OrdinalIgnoreCase)
-                                  && uri.Host.Equals(UniversalLinkHost, StringComparison.OrdinalIgnoreCase);
+                                  && UniversalLinkHosts.Contains(uri.Host, StringComparer.OrdinalIgnoreCase);
             var isSetupLink = isUniversalHost && IsExactPath(uri.AbsolutePath, SetupLinkPath);
             var isShareLink = isUniversalHost && IsExactPath(uri.AbsolutePath, SharePath);
             var isDesignShareLink = isUniversalHost && IsExactPath(uri.AbsolutePath, DesignSharePath);
