@@ -244,7 +244,7 @@ public class DeviceInteractionManager
                 int repeats = loop ? 255 : 5;
                 try
                 {
-                    await ObnoZa.Services.DeviceStatusService.Instance.SendPatternAsync(_currentDevice.DeviceId, patternLines, pushing: true, repeats);
+                    await ObnoZa.Services.DeviceStatusService.Instance.SendPatternAsync(_currentDevice.DeviceId, patternLines, playAfterSending: true, repeats);
                 }
                 catch (Exception)
                 {

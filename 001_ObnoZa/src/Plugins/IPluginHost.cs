@@ -9,7 +9,8 @@ namespace ObnoZa.Plugins;
 public enum PluginPlaybackMode
 {
     Plugin,
-    Playlist
+    Playlist,
+    Single
 }
 
 public interface IPluginHost

@@ -17,6 +17,7 @@ public class UserSettings
     private const string DeveloperModeKey = "IsDeveloperMode";
     private const string RecentSessionLengthsKey = "RecentSessionLengths";
     private const string TemplatesConvertedKey = "TemplatesConvertedToDesigns";
+    private const string PluginPlaybackKey = "PluginPlayback";
     private const int RetainedSessionLengths = 10;
 
     private static readonly Lazy<UserSettings> LazyInstance = new(() => new UserSettings());
@@ -79,6 +80,24 @@ public class UserSettings
         SaveDesignsImageList();
         Preferences.Set(TemplatesConvertedKey, true);
     }
+
+    /// <summary>The plugin or playlist last playing on a device, restored when it reconnects.</summary>
+    public static ObnoZa.Plugins.PluginPlaybackState? GetPluginPlayback()
+    {
+        try
+        {
+            return JsonSerializer.Deserialize<ObnoZa.Plugins.PluginPlaybackState>(Preferences.Get(PluginPlaybackKey, "null"));
+        }
+        catch (JsonException)
+        {
+            return null;
+        }
+    }
+
+    public static void SetPluginPlayback(ObnoZa.Plugins.PluginPlaybackState state) =>
+        Preferences.Set(PluginPlaybackKey, JsonSerializer.Serialize(state));
+
+    public static void ClearPluginPlayback() => Preferences.Remove(PluginPlaybackKey);
 
     public void SaveDesignsImageList() => Save(DesignsFileName, DesignsImageList);
 
