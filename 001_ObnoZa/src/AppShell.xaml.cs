@@ -27,6 +27,7 @@ public partial class AppShell : Shell
 		Routing.RegisterRoute("DeviceSetup", typeof(DeviceSetupPage));
 		Routing.RegisterRoute("DeveloperLogs", typeof(DeveloperLogsPage));
 		Routing.RegisterRoute("QrCodeSetup", typeof(QrCodeSetupPage));
+		Routing.RegisterRoute("PluginInteraction", typeof(PluginInteractionPage));
 
 		_selectedDevice = UserSettings.Instance.DeviceList.FirstOrDefault(d => d.Connected) ?? UserSettings.Instance.DeviceList.FirstOrDefault();
 

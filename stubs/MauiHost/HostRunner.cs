@@ -2,7 +2,9 @@
 // no more: a main-thread loop, the Essentials the app calls (Essentials.cs), the window and its
 // lifecycle, answers to alerts, action sheets and prompts (from standard input or a test's queue),
 // printing the Shell location after each navigation, and handing a URL or file to the app's handlers
-// as AppDelegate.OpenUrl does on macOS.
+// as AppDelegate.OpenUrl does on macOS. A web view has no renderer here: it reports each page as
+// loaded, prints the script the app evaluates in it (WEBVIEW-JS, with an empty result), and a typed
+// "webview: URL" becomes a navigation of the plugin's web view that the app intercepts.
 using System.Collections.Concurrent;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui.Controls.Internals;
@@ -19,6 +21,7 @@ public sealed class HostRunner
     private Shell? _watchedShell;
     private IMauiContext _context = null!;
     private Page? _shownPage;
+    private readonly List<WebView> _webViews = [];
 
     /// <summary>Answers that tests queue for the next alerts, action sheets and prompts.</summary>
     public ConcurrentQueue<string> Answers { get; } = new();
@@ -68,6 +71,14 @@ public sealed class HostRunner
         Application = app.Services.GetRequiredService<IApplication>();
         Window = (Window)Application.CreateWindow(null);
         Window.Handler = new HostHandler(_context);
+        Window.DescendantAdded += (_, e) =>
+        {
+            if (e.Element is WebView { Handler: null } webView)
+            {
+                webView.Handler = new HostWebViewHandler(_context);
+                _webViews.Add(webView);
+            }
+        };
         Window.PropertyChanged += (_, e) =>
         {
             if (e.PropertyName == nameof(Window.Page))
@@ -149,6 +160,11 @@ public sealed class HostRunner
         }
         if (string.IsNullOrWhiteSpace(line))
             return;
+        if (line.StartsWith("webview:"))
+        {
+            Invoke(() => Task.FromResult(NavigateWebView(line["webview:".Length..].Trim()))).GetAwaiter().GetResult();
+            return;
+        }
         if (line.Trim() == "?")
         {
             Invoke(() => Task.FromResult(Show(Shell.Current?.CurrentPage) && CommunityToolkit.Maui.Views.Popup.OpenPopups.All(Show))).GetAwaiter().GetResult();
@@ -188,6 +204,35 @@ public sealed class HostRunner
         foreach (var child in (element as IVisualTreeElement)?.GetVisualChildren() ?? [])
             Show(child as Element);
         return true;
+    }
+
+    /// <summary>
+    /// Navigates the web view the user sees on the current page, or else the active plugin's, to
+    /// the URL, as the plugin's script would.
+    /// </summary>
+    public bool NavigateWebView(string url)
+    {
+        var webView = _webViews.FirstOrDefault(IsShown)
+            ?? _webViews.FirstOrDefault(w => w.ClassId == ObnoZa.Plugins.PluginManager.Instance.ActivePluginId);
+        if (webView == null)
+        {
+            Console.WriteLine("ERROR no plugin web view");
+            return false;
+        }
+        ((IWebView)webView).Navigating(WebNavigationEvent.NewPage, url);
+        return true;
+    }
+
+    private static bool IsShown(Element element)
+    {
+        for (var e = element; e != null; e = e.Parent)
+        {
+            if (e is VisualElement { IsVisible: false } or VisualElement { Opacity: 0 })
+                return false;
+            if (e is Page)
+                return e == Shell.Current?.CurrentPage;
+        }
+        return false;
     }
 
     /// <summary>A file goes to the design-bundle import, as AppDelegate.OpenUrl does with a file URL.</summary>
@@ -236,6 +281,34 @@ public sealed class HostRunner
         public HostViewHandler(IMauiContext context) : base(new PropertyMapper<IView>()) => SetMauiContext(context);
 
         protected override object CreatePlatformView() => new();
+    }
+
+    /// <summary>
+    /// The platform's web view without a renderer: a page set as its source counts as loaded, and
+    /// script evaluated in it is printed and gives an empty result.
+    /// </summary>
+    private sealed class HostWebViewHandler : ViewHandler<IWebView, object>
+    {
+        public HostWebViewHandler(IMauiContext context)
+            : base(new PropertyMapper<IWebView> { [nameof(IWebView.Source)] = MapSource },
+                new CommandMapper<IWebView> { [nameof(IWebView.EvaluateJavaScriptAsync)] = MapEvaluateJavaScript })
+            => SetMauiContext(context);
+
+        protected override object CreatePlatformView() => new();
+
+        private static void MapSource(IElementHandler handler, IWebView webView)
+        {
+            if (webView.Source is UrlWebViewSource { Url: { Length: > 0 } url })
+                webView.Navigated(WebNavigationEvent.NewPage, url, WebNavigationResult.Success);
+        }
+
+        private static void MapEvaluateJavaScript(IElementHandler handler, IWebView webView, object? args)
+        {
+            if (args is not EvaluateJavaScriptAsyncRequest request)
+                return;
+            Console.WriteLine($"WEBVIEW-JS {request.Script}");
+            request.SetResult(string.Empty);
+        }
     }
 
     /// <summary>The app's services plus the keyed dialog answers MAUI looks up.</summary>

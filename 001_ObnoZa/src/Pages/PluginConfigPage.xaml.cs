@@ -3,7 +3,6 @@ using CommunityToolkit.Maui.Views;
 using ObnoZa.Utils;
 using ObnoZa.Model;
 using ObnoZa.Resources.Strings;
-using ObnoZa.Utils.CustomPopups;
 using ObnoZa.Plugins;
 using ObnoZa.Components;
 using ObnoZa.Model.DataModel;

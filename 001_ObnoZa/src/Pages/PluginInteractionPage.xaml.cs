@@ -5,7 +5,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Controls;
-using Microsoft.Maui.Controls.Shapes;
 using Microsoft.Maui.Graphics;
 using Microsoft.Maui.Devices;
 using SkiaSharp;
@@ -201,7 +200,7 @@ public partial class PluginInteractionPage : ContentPage
 
         try
         {
-            await PluginManager.Instance.ActivatePlugin(_pluginInstance, keepImageOnDevice: false);
+            await PluginManager.Instance.ActivatePlugin(_pluginInstance, forConfiguration: false);
         }
         catch (Exception ex)
         {
@@ -426,8 +425,8 @@ public partial class PluginInteractionPage : ContentPage
                     data.ProgressLevel.ToString("0"),
                     data.FileName,
                     data.SpeedBytesPerSecond.FormatUploadSpeed()),
-                showProgress: true,
-                showCancelButton: true);
+                isVisible: true,
+                announce: true);
         });
     }
 

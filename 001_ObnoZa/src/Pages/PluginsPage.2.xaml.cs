@@ -164,7 +164,7 @@ public partial class PluginsPage : ContentPage
         }
         // The option text becomes the event name, e.g. "Move Up" gives
         // "menu-option-move-up-selected".
-        _ = AnalyticsClient.Instance.FireAndForgetSendEvent("/Integrations",
+        AnalyticsClient.Instance.FireAndForgetSendEvent("/Integrations",
                        $"menu-option-{option.ToLower().Replace(" ", "-")}-selected");
     }
 
