@@ -27,6 +27,9 @@ public partial class AppShell : Shell
 		Routing.RegisterRoute("DeviceSetup", typeof(DeviceSetupPage));
 		Routing.RegisterRoute("DeveloperLogs", typeof(DeveloperLogsPage));
 		Routing.RegisterRoute("QrCodeSetup", typeof(QrCodeSetupPage));
+		Routing.RegisterRoute("WifiSetup", typeof(WifiSetupPage));
+		Routing.RegisterRoute("SharedDeviceSetup", typeof(SharedDeviceSetupPage));
+		Routing.RegisterRoute("ManualDeviceSetup", typeof(ManualDeviceSetupPage));
 
 		_selectedDevice = UserSettings.Instance.DeviceList.FirstOrDefault(d => d.Connected) ?? UserSettings.Instance.DeviceList.FirstOrDefault();
 

@@ -1,7 +1,9 @@
 // Stands in for the ObnoZa device's firmware: it answers the AT commands of ObnoZa.Lib.AtCommands on
 // the pseudo-terminal and from the soft-AP (SoftAp.cs), storing uploaded files in the state folder and keeping the shown picture, LEDs,
-// brightness, status overlay and Wi-Fi in DeviceState. A firmware image found by AT+AFSS (or uploaded
+// brightness, status overlay and Wi-Fi in DeviceState; on a home network it reports itself online to the cloud
+// at --cloud-url. A firmware image found by AT+AFSS (or uploaded
 // after AT+SAD=1) is "flashed": progress pushes, then a restart on a new pseudo-terminal.
+using System.Net.Http.Json;
 using System.Text;
 using ObnoZa.Lib;
 
@@ -44,6 +46,8 @@ internal sealed class Firmware
     {
         Console.WriteLine($"DEVICE {_state.Name} id {_state.Id} firmware {_state.Firmware}");
         Console.WriteLine($"LINK {_link}");
+        lock (_gate)
+            ReportPresence();
         Open();
         var buffer = new byte[8192];
         while (true)
@@ -162,7 +166,33 @@ internal sealed class Firmware
 
     private void Fail() => Send(AtCommands.Error);
 
-    private void Save() => _state.Save(_statePath);
+    private void Save()
+    {
+        _state.Save(_statePath);
+        ReportPresence();
+    }
+
+    /// <summary>The cloud the device reaches once it is on a home network (--cloud-url); null for none.</summary>
+    public string? CloudUrl { get; init; }
+
+    private bool? _reportedOnline;
+
+    /// <summary>Tells the cloud when the device comes onto a home network or leaves it, as its cloud link does.</summary>
+    private void ReportPresence()
+    {
+        var online = ConnectedNetwork() != null;
+        if (CloudUrl == null || online == _reportedOnline)
+            return;
+        _reportedOnline = online;
+        var url = $"{CloudUrl.TrimEnd('/')}/api/v1/device/{Uri.EscapeDataString(_state.Id)}/presence";
+        var body = JsonContent.Create(new { online, name = _state.Name, firmware_version = _state.Firmware });
+        new HttpClient().PostAsync(url, body).ContinueWith(t =>
+        {
+            Console.WriteLine($"CLOUD {(t.IsCompletedSuccessfully && t.Result.IsSuccessStatusCode ? online ? "online" : "offline" : "unreachable")}");
+            if (!t.IsCompletedSuccessfully || !t.Result.IsSuccessStatusCode)
+                lock (_gate) _reportedOnline = null; // told again at the next change
+        });
+    }
 
     private void Command(string line)
     {

@@ -10,6 +10,7 @@ public sealed partial class DeviceCloud
 {
     private sealed record RegisterRequest(string DeviceId, string? Name, string? FirmwareVersion);
     private sealed record CommandRequest(string Command);
+    private sealed record PresenceRequest(bool Online, string? Name, string? FirmwareVersion);
 
     public void MapRest(WebApplication app)
     {
@@ -21,20 +22,31 @@ public sealed partial class DeviceCloud
             lock (_gate)
             {
                 if (!Devices.TryGetValue(body.DeviceId, out var d))
-                    Devices[body.DeviceId] = d = new DeviceRecord { Id = body.DeviceId, PublicKey = [] };
+                    Devices[body.DeviceId] = d = new DeviceRecord { Id = body.DeviceId, PublicKey = [], Online = false };
                 d.Name = body.Name ?? d.Name;
                 d.FirmwareVersion = body.FirmwareVersion ?? d.FirmwareVersion;
             }
             return Results.Ok();
         });
-        // The simulated device is always connected to its cloud.
+        // The device's side: it comes online when it reaches a home network, and goes offline when it leaves it.
+        api.MapPost("/device/{id}/presence", async (string id, HttpRequest req) =>
+        {
+            var body = (await req.ReadFromJsonAsync<PresenceRequest>(Json))!;
+            lock (_gate)
+            {
+                if (!Devices.TryGetValue(id, out var d))
+                    Devices[id] = d = new DeviceRecord { Id = id, PublicKey = [] };
+                (d.Online, d.Name, d.FirmwareVersion) = (body.Online, body.Name ?? d.Name, body.FirmwareVersion ?? d.FirmwareVersion);
+            }
+            return Results.Ok();
+        });
         api.MapGet("/device/{id}/status", (string id) => OnDevice(id, d =>
         {
             var led = d.Settings.GetValueOrDefault("SC")?.Split(',');
             int? Channel(int i) => led == null ? null : Convert.ToInt32(led[1].Substring(i * 2, 2), 16);
             return Results.Json(new
             {
-                Online = true, DeviceId = d.Id, DeviceName = d.Name, d.FirmwareVersion, LastSeen = DateTimeOffset.UtcNow.ToString("O"),
+                d.Online, DeviceId = d.Id, DeviceName = d.Name, d.FirmwareVersion, LastSeen = DateTimeOffset.UtcNow.ToString("O"),
                 Brightness = int.Parse(d.Settings["DB"]), LedBits = led == null ? (int?)null : int.Parse(led[0]),
                 LedColorR = Channel(0), LedColorG = Channel(1), LedColorB = Channel(2),
             }, Json);

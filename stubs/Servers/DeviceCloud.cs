@@ -21,6 +21,11 @@ public sealed class DeviceRecord
     public required byte[] PublicKey { get; set; }
     public string? Name { get; set; }
     public string? FirmwareVersion { get; set; }
+    /// <summary>
+    /// A simulated device is always connected. One the app registers through device/register connects
+    /// by itself: it is online while the device says so (stubs/Device --cloud-url, device/{id}/presence).
+    /// </summary>
+    public bool Online { get; set; } = true;
     public Dictionary<string, DeviceCloud.Controller> Controllers { get; } = new();
     /// <summary>The device's settings by AT name: DB brightness, SP picture shown, SC "ledBits,rrggbb".</summary>
     public Dictionary<string, string> Settings { get; } = new() { ["DB"] = "100" };
@@ -235,8 +240,9 @@ public sealed partial class DeviceCloud
                 }
                 lock (_gate) s.Subscribed.Add(deviceId);
                 await s.SendAsync(new WebSocketServerMessage { Ok = new Ok() });
-                // The simulated device is always connected to its cloud.
-                await s.SendAsync(DeviceEvent(deviceId, new ServerDeviceEvent { DeviceStatusChanged = new DeviceStatusChanged { Online = true } }));
+                bool online;
+                lock (_gate) online = Devices[deviceId].Online;
+                await s.SendAsync(DeviceEvent(deviceId, new ServerDeviceEvent { DeviceStatusChanged = new DeviceStatusChanged { Online = online } }));
                 break;
 
             case WebSocketClientMessage.ContentOneofCase.RequestCommand:

@@ -100,7 +100,7 @@ public partial class ManualDeviceSetupPage : ContentPage, INotifyPropertyChanged
         {
             IsLoading = true;
             ErrorMessage = string.Empty;
-            StatusMessage = Resources.Strings.AppResources.ManualSetup_StatusAdding;
+            StatusMessage = ObnoZa.Resources.Strings.AppResources.ManualSetup_StatusAdding;
 
             var deviceId = ManualDeviceId.Trim();
             
@@ -112,12 +112,12 @@ public partial class ManualDeviceSetupPage : ContentPage, INotifyPropertyChanged
             // An existing ID ends the add here. The finally block still clears IsLoading.
             if (userSettings.GetDeviceModel(deviceId) != null)
             {
-                ErrorMessage = Resources.Strings.AppResources.ManualSetup_DeviceAlreadyExists;
+                ErrorMessage = ObnoZa.Resources.Strings.AppResources.ManualSetup_DeviceAlreadyExists;
                 return;
             }
 
             // Query cloud for device information
-            StatusMessage = Resources.Strings.AppResources.ManualSetup_StatusCheckingCloud;
+            StatusMessage = ObnoZa.Resources.Strings.AppResources.ManualSetup_StatusCheckingCloud;
             
             // "unknown" doubles as a marker: the firmware query below runs only while it is still
             // this value, meaning the cloud status gave no version.
@@ -148,7 +148,7 @@ public partial class ManualDeviceSetupPage : ContentPage, INotifyPropertyChanged
                         firmwareVersion = status.FirmwareVersion;
                     }
                     
-                    StatusMessage = string.Format(Resources.Strings.AppResources.ManualSetup_DeviceFound, deviceName);
+                    StatusMessage = string.Format(ObnoZa.Resources.Strings.AppResources.ManualSetup_DeviceFound, deviceName);
                 }
 
                 // Check if device is online (for LAN access). Some cloud responses may include an Online flag;
@@ -191,17 +191,17 @@ public partial class ManualDeviceSetupPage : ContentPage, INotifyPropertyChanged
                 else if (!isOnline && !deviceFound)
                 {
                     // Device is offline and not found in cloud
-                    StatusMessage = Resources.Strings.AppResources.ManualSetup_StatusNotFoundCloud;
+                    StatusMessage = ObnoZa.Resources.Strings.AppResources.ManualSetup_StatusNotFoundCloud;
                 }
             }
             catch (Exception)
             {
                 // Cloud query failed, continue with defaults
-                StatusMessage = Resources.Strings.AppResources.ManualSetup_StatusCouldNotCheckCloud;
+                StatusMessage = ObnoZa.Resources.Strings.AppResources.ManualSetup_StatusCouldNotCheckCloud;
             }
 
             // Create device model with cloud data (or defaults if cloud query failed)
-            StatusMessage = Resources.Strings.AppResources.ManualSetup_StatusSaving;
+            StatusMessage = ObnoZa.Resources.Strings.AppResources.ManualSetup_StatusSaving;
             
             var deviceModel = new ObnoZa.Model.DataModel.DeviceModel(
                 deviceId,
@@ -237,14 +237,14 @@ public partial class ManualDeviceSetupPage : ContentPage, INotifyPropertyChanged
                 userSettings.SaveDeviceList();
             }
 
-            StatusMessage = string.Format(Resources.Strings.AppResources.ManualSetup_DeviceAddedSuccess, deviceName);
+            StatusMessage = string.Format(ObnoZa.Resources.Strings.AppResources.ManualSetup_DeviceAddedSuccess, deviceName);
             if (deviceFound)
             {
-                StatusMessage += Resources.Strings.AppResources.ManualSetup_InfoFromCloud;
+                StatusMessage += ObnoZa.Resources.Strings.AppResources.ManualSetup_InfoFromCloud;
             }
             else
             {
-                StatusMessage += Resources.Strings.AppResources.ManualSetup_DefaultSettings;
+                StatusMessage += ObnoZa.Resources.Strings.AppResources.ManualSetup_DefaultSettings;
             }
 
             // Navigate back to Settings page and select the newly added device
@@ -265,15 +265,15 @@ public partial class ManualDeviceSetupPage : ContentPage, INotifyPropertyChanged
         {
             // Every failure, including save and navigation, is shown both inline and in an alert.
             // The progress text is cleared so only the error shows.
-            ErrorMessage = string.Format(Resources.Strings.AppResources.ManualSetup_FailedToAdd, ex.Message);
+            ErrorMessage = string.Format(ObnoZa.Resources.Strings.AppResources.ManualSetup_FailedToAdd, ex.Message);
             StatusMessage = string.Empty;
             
             await MainThread.InvokeOnMainThreadAsync(async () =>
             {
                 await DisplayAlert(
-                    Resources.Strings.AppResources.Common_Error, 
-                    string.Format(Resources.Strings.AppResources.ManualSetup_ErrorAdding, ex.Message),
-                    Resources.Strings.AppResources.Button_OK);
+                    ObnoZa.Resources.Strings.AppResources.Common_Error, 
+                    string.Format(ObnoZa.Resources.Strings.AppResources.ManualSetup_ErrorAdding, ex.Message),
+                    ObnoZa.Resources.Strings.AppResources.Button_OK);
             });
         }
         finally
