@@ -10,7 +10,8 @@ internal sealed record Network(string Ssid, string Auth, int Rssi, string Passwo
 
 internal sealed class DeviceState
 {
-    public string Id { get; set; } = Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(6));
+    /// <summary>Upper-case hex: the app upper-cases a device id typed by hand.</summary>
+    public string Id { get; set; } = Convert.ToHexString(RandomNumberGenerator.GetBytes(6));
     public string Name { get; set; } = "";
     public string Firmware { get; set; } = "3.2.0";
     public string Hardware { get; set; } = "V3";

@@ -175,7 +175,7 @@ internal sealed class Firmware
     /// <summary>The cloud the device reaches once it is on a home network (--cloud-url); null for none.</summary>
     public string? CloudUrl { get; init; }
 
-    private bool? _reportedOnline;
+    private bool _reportedOnline;
 
     /// <summary>Tells the cloud when the device comes onto a home network or leaves it, as its cloud link does.</summary>
     private void ReportPresence()
@@ -190,7 +190,7 @@ internal sealed class Firmware
         {
             Console.WriteLine($"CLOUD {(t.IsCompletedSuccessfully && t.Result.IsSuccessStatusCode ? online ? "online" : "offline" : "unreachable")}");
             if (!t.IsCompletedSuccessfully || !t.Result.IsSuccessStatusCode)
-                lock (_gate) _reportedOnline = null; // told again at the next change
+                lock (_gate) _reportedOnline = !online; // told again at the next change
         });
     }
 

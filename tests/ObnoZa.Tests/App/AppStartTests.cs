@@ -21,12 +21,16 @@ public sealed class HostFixture : IDisposable
         Server = ServerStandIn.StartAsync().GetAwaiter().GetResult();
         Environment.SetEnvironmentVariable("OBNOZA_SERVER_URL", Server.Url);
         Environment.SetEnvironmentVariable("OBNOZA_HOME", Directory.CreateTempSubdirectory("obnoza-home").FullName);
+        Environment.SetEnvironmentVariable("OBNOZA_DEVICE_AP", $"127.0.0.1:{SoftApPort}");
         Host = HostRunner.Start();
     }
 
     public HostRunner Host { get; }
 
     internal ServerStandIn Server { get; }
+
+    /// <summary>The port of the device's soft-AP (OBNOZA_DEVICE_AP), for a stubs/Device started with --http-port.</summary>
+    public int SoftApPort { get; } = Http.SoftApTests.FreePort();
 
     /// <summary>Waits for a condition read on the main thread.</summary>
     public async Task WaitUntil(Func<bool> condition, int seconds = 20)

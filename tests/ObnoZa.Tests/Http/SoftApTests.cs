@@ -15,7 +15,7 @@ public sealed class SoftApTests : IDisposable
 
     public void Dispose() => _device.Dispose();
 
-    private static int FreePort()
+    internal static int FreePort()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
