@@ -25,6 +25,7 @@ public partial class AppShell : Shell
 		BindingContext = this;
 
 		Routing.RegisterRoute("DeviceSetup", typeof(DeviceSetupPage));
+		Routing.RegisterRoute("DesignsEdit", typeof(DesignsEditPage));
 		Routing.RegisterRoute("DeveloperLogs", typeof(DeveloperLogsPage));
 		Routing.RegisterRoute("QrCodeSetup", typeof(QrCodeSetupPage));
 		Routing.RegisterRoute("PluginInteraction", typeof(PluginInteractionPage));

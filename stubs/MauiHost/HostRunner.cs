@@ -235,12 +235,17 @@ public sealed class HostRunner
         return false;
     }
 
-    /// <summary>A file goes to the design-bundle import, as AppDelegate.OpenUrl does with a file URL.</summary>
-    public void OpenUrl(string urlOrFile)
-    {
-        if (File.Exists(urlOrFile))
-            Invoke(() => ObnoZa.Services.DesignBundleImportHandler.HandleFileAsync(Path.GetFullPath(urlOrFile))).GetAwaiter().GetResult();
-    }
+    /// <summary>
+    /// A file goes to the design-bundle import and a URL to the deep-link handler, as AppDelegate.OpenUrl
+    /// does. Neither is waited for, so the alerts they show can be answered from standard input.
+    /// </summary>
+    public Task OpenUrl(string urlOrFile) => File.Exists(urlOrFile)
+        ? Invoke(() => ObnoZa.Services.DesignBundleImportHandler.HandleFileAsync(Path.GetFullPath(urlOrFile)))
+        : Invoke(() =>
+        {
+            ObnoZa.Services.DeepLinkHandler.HandleDeepLink(urlOrFile);
+            return Task.CompletedTask;
+        });
 
     /// <summary>Runs the function on the main thread and waits for it.</summary>
     public Task<T> Invoke<T>(Func<Task<T>> func)
