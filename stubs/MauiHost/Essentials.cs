@@ -1,7 +1,7 @@
 // Stand-in for the platform implementations of MAUI Essentials on Linux: preferences and secure
 // storage in JSON files, the app folders under $OBNOZA_HOME, the built Resources/Raw as the app
-// package, a silent screen reader, and the user's side of clipboard, launcher, browser, share and
-// file picker through the console.
+// package, and the user's side of clipboard, launcher, browser, share and file picker through the
+// console.
 using System.Reflection;
 using System.Text.Json;
 using Microsoft.Maui.ApplicationModel.DataTransfer;
@@ -35,14 +35,6 @@ internal static class Essentials
 
     private static void SetInternal(Type type, string method, params object[] args) =>
         type.GetMethod(method, BindingFlags.Static | BindingFlags.NonPublic)!.Invoke(null, args);
-
-    /// <summary>No screen reader runs here: announcements are dropped.</summary>
-    private sealed class HostScreenReader : Microsoft.Maui.Accessibility.ISemanticScreenReader
-    {
-        public void Announce(string text)
-        {
-        }
-    }
 
     private sealed class JsonPreferences(string path) : IPreferences
     {
@@ -171,6 +163,14 @@ internal static class Essentials
         public IEnumerable<ConnectionProfile> ConnectionProfiles => [ConnectionProfile.Ethernet];
         public NetworkAccess NetworkAccess => NetworkAccess.Internet;
         public event EventHandler<ConnectivityChangedEventArgs>? ConnectivityChanged { add { } remove { } }
+    }
+
+    /// <summary>No screen reader runs here, so announcements are not spoken.</summary>
+    private sealed class HostScreenReader : Microsoft.Maui.Accessibility.ISemanticScreenReader
+    {
+        public void Announce(string text)
+        {
+        }
     }
 
     private sealed class HostClipboard : IClipboard

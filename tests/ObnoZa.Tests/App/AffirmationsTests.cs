@@ -20,6 +20,7 @@ public class AffirmationsTests(HostFixture fixture)
         try
         {
             await fixture.WaitUntil(() => UserSettings.Instance.GetDeviceModel(standIn.Port)?.IsDeviceConnected == true);
+            await fixture.ClosePopups();
             fixture.Host.HandleLine("//Help");
             fixture.Host.HandleLine($"//Affirmations?port={Uri.EscapeDataString(standIn.Port)}");
             await job(standIn);
@@ -77,6 +78,7 @@ public class AffirmationsTests(HostFixture fixture)
     [Fact]
     public async Task PhraseAddedToTheListComesBackAfterARestart()
     {
+        await fixture.ClosePopups();
         fixture.Host.HandleLine("//Affirmations");
         NewAffirmation("Breathe");
         fixture.Host.Tap("arrow_square_right.png");
@@ -91,6 +93,7 @@ public class AffirmationsTests(HostFixture fixture)
         var video = Path.Combine(Directory.CreateTempSubdirectory().FullName, "clip.mp4");
         using (var ffmpeg = Process.Start("ffmpeg", ["-loglevel", "error", "-f", "lavfi", "-i", "testsrc=duration=2:size=320x240:rate=25", "-pix_fmt", "yuv420p", video]))
             await ffmpeg.WaitForExitAsync();
+        await fixture.ClosePopups();
         fixture.Host.HandleLine("//Affirmations");
         NewAffirmation("Moving on");
 
@@ -112,6 +115,7 @@ public class AffirmationsTests(HostFixture fixture)
     {
         var notVideo = Path.Combine(Directory.CreateTempSubdirectory().FullName, "notes.mp4");
         await File.WriteAllTextAsync(notVideo, "not a video");
+        await fixture.ClosePopups();
         fixture.Host.HandleLine("//Affirmations");
         fixture.Host.Tap("Create new");
 
@@ -120,4 +124,11 @@ public class AffirmationsTests(HostFixture fixture)
         await fixture.WaitUntil(() => fixture.Host.Read().Contains("TEXT The video could not be loaded."));
         fixture.Host.Tap("Close popup");
     }
+}
+
+internal static class HostFixtureExtensions
+{
+    /// <summary>Closes the popups that an earlier test left open, as a person would before going on.</summary>
+    public static Task ClosePopups(this HostFixture fixture) =>
+        fixture.Host.Invoke(() => Task.WhenAll(Popup.OpenPopups.ToList().Select(p => p.CloseAsync())));
 }

@@ -24,6 +24,7 @@ public class LedPageTests(HostFixture fixture)
         {
             await fixture.WaitUntil(() => UserSettings.Instance.GetDeviceModel(standIn.Port)?.IsDeviceConnected == true);
             var host = fixture.Host;
+            await fixture.ClosePopups();
             host.HandleLine("//Help");
             host.HandleLine($"//LED?port={Uri.EscapeDataString(standIn.Port)}");
 
@@ -70,6 +71,7 @@ public class LedPageTests(HostFixture fixture)
         });
         await fixture.WaitUntil(() => device.Connected);
         var host = fixture.Host;
+        await fixture.ClosePopups();
         host.HandleLine("//Help");
         host.HandleLine($"//LED?port={id}");
 
