@@ -1,4 +1,6 @@
 using CommunityToolkit.Maui;
+using ObnoZa.Services;
+using ObnoZa.Utils;
 using ObnoZa.Utils.Diagnostics;
 using SkiaSharp.Views.Maui.Controls.Hosting;
 
@@ -6,8 +8,20 @@ namespace ObnoZa;
 
 public static class MauiProgram
 {
+	public static IServiceProvider Services { get; private set; } = null!;
+
 	public static MauiApp CreateMauiApp()
 	{
+		// Sentry and Application Insights send only when they have an address (ApiConfig).
+		if (ApiConfig.SentryDsn is { } dsn)
+			SentrySdk.Init(options =>
+			{
+				options.Dsn = dsn;
+				// The dialog waits for the main thread, so an event raised there is sent without it.
+				options.SetBeforeSend((sentryEvent, _) =>
+					MainThread.IsMainThread ? sentryEvent : SentryHelper.HandleCrashWithDialog(sentryEvent).GetAwaiter().GetResult());
+			});
+
 		var builder = MauiApp.CreateBuilder();
 		builder
 			.UseMauiApp<App>()
@@ -18,9 +32,16 @@ public static class MauiProgram
 				fonts.AddFont("OpenSans-Regular.ttf", "OpenSansRegular");
 				fonts.AddFont("OpenSans-Semibold.ttf", "OpenSansSemiBold");
 				fonts.AddFont("OpenSans-Bold.ttf", "OpenSansBold");
-			})
-			.AddCrashLogging();
+			});
+		if (ApiConfig.AppInsightsConnectionString is { } connectionString)
+			builder.AddCrashLoggingWithAppInsights(connectionString);
+		else
+			builder.AddCrashLogging();
+		// Created here, so the saved language applies before the first page is built.
+		builder.Services.AddSingleton<ILocalizationService>(new LocalizationService());
 
-		return builder.Build();
+		var app = builder.Build();
+		Services = app.Services;
+		return app;
 	}
 }

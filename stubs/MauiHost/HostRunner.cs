@@ -1,6 +1,6 @@
 // Stand-in for the MAUI platform layer, which does not exist for Linux. It does the host's part and
 // no more: a main-thread loop, the Essentials the app calls (Essentials.cs), the window and its
-// lifecycle, answers to alerts, action sheets and prompts (from standard input or a test's queue),
+// lifecycle (and further windows the app opens), answers to alerts, action sheets and prompts (from standard input or a test's queue),
 // printing the Shell location after each navigation, and handing a URL or file to the app's handlers
 // as AppDelegate.OpenUrl does on macOS.
 using System.Collections.Concurrent;
@@ -66,6 +66,7 @@ public sealed class HostRunner
         _context = new MauiContext(services);
 
         Application = app.Services.GetRequiredService<IApplication>();
+        ((Application)Application).Handler = new HostAppHandler(_context);
         Window = (Window)Application.CreateWindow(null);
         Window.Handler = new HostHandler(_context);
         Window.PropertyChanged += (_, e) =>
@@ -229,6 +230,33 @@ public sealed class HostRunner
         public HostHandler(IMauiContext context) : base(new PropertyMapper<IElement>()) => SetMauiContext(context);
 
         protected override object CreatePlatformElement() => new();
+    }
+
+    /// <summary>Opens and closes the app's further windows, as the platform does; prints each one.</summary>
+    private sealed class HostAppHandler : ElementHandler<IApplication, object>
+    {
+        public HostAppHandler(IMauiContext context) : base(new PropertyMapper<IElement>(), new CommandMapper<IApplication, HostAppHandler>
+        {
+            [nameof(IApplication.OpenWindow)] = (handler, app, request) => handler.Open(app, (OpenWindowRequest)request!),
+            [nameof(IApplication.CloseWindow)] = (_, _, window) =>
+            {
+                ((IWindow)window!).Destroying();
+                Console.WriteLine($"WINDOW CLOSED {((Window)window).Page?.GetType().Name}");
+            },
+        }) => SetMauiContext(context);
+
+        protected override object CreatePlatformElement() => new();
+
+        private void Open(IApplication app, OpenWindowRequest request)
+        {
+            var window = (Window)app.CreateWindow(new ActivationState(MauiContext!, request.State!));
+            window.Handler = new HostHandler(MauiContext!);
+            if (window.Page is { Handler: null } page)
+                page.Handler = new HostViewHandler(MauiContext!);
+            ((IWindow)window).Created();
+            ((IWindow)window).Activated();
+            Console.WriteLine($"WINDOW OPENED {window.Page?.GetType().Name}");
+        }
     }
 
     private sealed class HostViewHandler : ViewHandler<IView, object>

@@ -1,5 +1,7 @@
 // Stands in for the web servers the app names: one program on 127.0.0.1 serving each of them,
-// one file per server (DeviceCloud.cs: the device cloud). Start: dotnet run --project stubs/Servers -- --port 5080
+// one file per server (DeviceCloud.cs: the device cloud; Analytics.cs: the analytics collector;
+// AppUpdates.cs: the app-update feed; CrashReports.cs: Sentry and Application Insights ingestion).
+// Start: dotnet run --project stubs/Servers -- --port 5080
 namespace Servers;
 
 public static class Program
@@ -16,6 +18,9 @@ public static class Program
         var cloud = new DeviceCloud();
         cloud.Map(app);
         cloud.MapRest(app);
+        new Analytics().Map(app);
+        new AppUpdates(builder.Configuration.GetValue("latest-app-version", "1.1.0")!).Map(app);
+        new CrashReports().Map(app);
         return app;
     }
 }

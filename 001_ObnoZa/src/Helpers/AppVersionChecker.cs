@@ -24,7 +24,7 @@ public class AppVersionChecker
         RuntimeInformation.OSArchitecture == Architecture.Arm64 ? "arm64" : "x64";
 
     private static string ApiEndpoint =>
-        "https://app-updates.example/api/obnoza-version/get-latest-app-version.php"
+        ApiConfig.OnServer("https://app-updates.example/api/obnoza-version/get-latest-app-version.php")
         + "?platform=win"
         + "&installer=" + InstallerTypeHelper.GetInstallerTypeString()
         + "&arch=" + WindowsArch;
@@ -82,6 +82,7 @@ public class AppVersionChecker
                 fileName
             );
 
+            Directory.CreateDirectory(Path.GetDirectoryName(downloadPath)!);
             using var response = await _httpClient.GetAsync(DownloadUrl, HttpCompletionOption.ResponseHeadersRead);
             response.EnsureSuccessStatusCode();
 
@@ -107,10 +108,12 @@ public class AppVersionChecker
                 }
             }
 
+#if WINDOWS
             if (autoInstall)
             {
                 TriggerInstallation(downloadPath);
             }
+#endif
         }
         catch (Exception)
         {

@@ -288,7 +288,7 @@ public partial class DesignsOverviewPage : ContentPage
                 {
                         // Failures are recorded locally only (sendToServer false), and the page
                         // carries on.
-                        SentryHelper.CaptureManualException(ex, contentMessage: null, sendToServer: false, consequencesMessage: "continue");
+                        SentryHelper.CaptureManualException(ex, null, false, "continue");
                 }
         }
         private void OnAddNewItemTapped(object sender, EventArgs e)
@@ -369,7 +369,7 @@ public partial class DesignsOverviewPage : ContentPage
                 }
                 catch (Exception ex)
                 {
-                        SentryHelper.CaptureManualException(ex, contentMessage: null, sendToServer: false, consequencesMessage: "continue");
+                        SentryHelper.CaptureManualException(ex, null, false, "continue");
                 }
         }
         private async void OnCustomImageListItemDownloadClicked(object sender, ObnoZaImageModel? model)
@@ -390,7 +390,7 @@ public partial class DesignsOverviewPage : ContentPage
                 }
                 catch (Exception ex)
                 {
-                        SentryHelper.CaptureManualException(ex, contentMessage: null, sendToServer: false, consequencesMessage: "continue");
+                        SentryHelper.CaptureManualException(ex, null, false, "continue");
                 }
         }
         /// <summary>
@@ -463,7 +463,7 @@ public partial class DesignsOverviewPage : ContentPage
                 }
                 catch (Exception ex)
                 {
-                        SentryHelper.CaptureManualException(ex, contentMessage: null, sendToServer: false, consequencesMessage: "continue");
+                        SentryHelper.CaptureManualException(ex, null, false, "continue");
                 }
         }
         /// <summary>
@@ -528,7 +528,7 @@ public partial class DesignsOverviewPage : ContentPage
                 }
                 catch (Exception ex)
                 {
-                        SentryHelper.CaptureManualException(ex, contentMessage: null, sendToServer: false, consequencesMessage: "continue");
+                        SentryHelper.CaptureManualException(ex, null, false, "continue");
                 }
         }
 
@@ -633,7 +633,7 @@ public partial class DesignsOverviewPage : ContentPage
         }
         catch (Exception ex)
         {
-                SentryHelper.CaptureManualException(ex, contentMessage: null, sendToServer: false, consequencesMessage: "continue");
+                SentryHelper.CaptureManualException(ex, null, false, "continue");
                 await DisplayAlertAsync(AppResources.Common_Error, AppResources.Designs_ExportAll_Failed, AppResources.Button_OK);
         }
         }

@@ -344,7 +344,7 @@ public partial class DeviceSettings : ContentPage
 		}
 		catch (Exception ex)
 		{
-			SentryHelper.CaptureManualException(ex, "Device file selection failed", capture: true, fallbackAction: "continue");
+			SentryHelper.CaptureManualException(ex, "Device file selection failed", true, "continue");
 		}
 	}
 
@@ -439,7 +439,7 @@ public partial class DeviceSettings : ContentPage
 		}
 		catch (Exception ex)
 		{
-			SentryHelper.CaptureManualException(ex, "Device file delete failed", capture: true, fallbackAction: "continue");
+			SentryHelper.CaptureManualException(ex, "Device file delete failed", true, "continue");
 		}
 	}
 
@@ -461,7 +461,7 @@ public partial class DeviceSettings : ContentPage
 					}
 					catch (Exception ex)
 					{
-						SentryHelper.CaptureManualException(ex, "WiFi refresh failed", capture: false, fallbackAction: "continue");
+						SentryHelper.CaptureManualException(ex, "WiFi refresh failed", false, "continue");
 					}
 				});
 			}
@@ -495,7 +495,7 @@ public partial class DeviceSettings : ContentPage
 		}
 		catch (Exception ex)
 		{
-			SentryHelper.CaptureManualException(ex, "Device file list refresh failed", capture: true, fallbackAction: "continue");
+			SentryHelper.CaptureManualException(ex, "Device file list refresh failed", true, "continue");
 		}
 	}
 
@@ -512,7 +512,7 @@ public partial class DeviceSettings : ContentPage
 		}
 		catch (Exception ex)
 		{
-			SentryHelper.CaptureManualException(ex, "Device share failed", capture: true, fallbackAction: "continue");
+			SentryHelper.CaptureManualException(ex, "Device share failed", true, "continue");
 		}
 	}
 
@@ -541,7 +541,7 @@ public partial class DeviceSettings : ContentPage
 		}
 		catch (Exception ex)
 		{
-			SentryHelper.CaptureManualException(ex, "Device restart failed", capture: true, fallbackAction: "continue");
+			SentryHelper.CaptureManualException(ex, "Device restart failed", true, "continue");
 		}
 	}
 
@@ -558,7 +558,7 @@ public partial class DeviceSettings : ContentPage
 		}
 		catch (Exception ex)
 		{
-			SentryHelper.CaptureManualException(ex, "Device format failed", capture: true, fallbackAction: "continue");
+			SentryHelper.CaptureManualException(ex, "Device format failed", true, "continue");
 		}
 	}
 
@@ -598,7 +598,7 @@ public partial class DeviceSettings : ContentPage
 					{
 						// A failed reset is logged and the disconnect still goes ahead, so the
 						// device leaves the list either way.
-						SentryHelper.CaptureManualException(ex, "Factory reset on disconnect failed", capture: true, fallbackAction: "continue");
+						SentryHelper.CaptureManualException(ex, "Factory reset on disconnect failed", true, "continue");
 					}
 				}
 				else
@@ -611,7 +611,7 @@ public partial class DeviceSettings : ContentPage
 					}
 					catch (Exception ex)
 					{
-						SentryHelper.CaptureManualException(ex, "Factory reset on disconnect failed (cloud)", capture: true, fallbackAction: "continue");
+						SentryHelper.CaptureManualException(ex, "Factory reset on disconnect failed (cloud)", true, "continue");
 					}
 				}
 			}
@@ -644,7 +644,7 @@ public partial class DeviceSettings : ContentPage
 		}
 		catch (Exception ex)
 		{
-			SentryHelper.CaptureManualException(ex, "Device disconnect failed", capture: true, fallbackAction: "continue");
+			SentryHelper.CaptureManualException(ex, "Device disconnect failed", true, "continue");
 		}
 	}
 
@@ -820,7 +820,7 @@ public partial class DeviceSettings : ContentPage
 		}
 		catch (Exception ex)
 		{
-			SentryHelper.CaptureManualException(ex, "Open WiFi settings failed", capture: false, fallbackAction: "continue");
+			SentryHelper.CaptureManualException(ex, "Open WiFi settings failed", false, "continue");
 		}
 	}
 

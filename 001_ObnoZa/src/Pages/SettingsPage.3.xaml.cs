@@ -1,12 +1,9 @@
 namespace ObnoZa.Pages;
 
-using ObnoZa.Drivers;
 using System.Linq;
 using Microsoft.Maui.Controls;
 using CommunityToolkit.Maui.Core;
-using ObnoZa.Dialogs;
 using ObnoZa.Resources.Strings;
-using ObnoZa.Windows;
 using System;
 using System.Timers;
 using ObnoZa.Helpers;
@@ -18,7 +15,6 @@ using ByteSizeLib;
 using System.Runtime.CompilerServices;
 using System.Net.Sockets;
 using System.Text.Json;
-using Microsoft.UI.Windowing;
 using ObnoZa.Controls;
 using Microsoft.Maui;
 using Microsoft.Maui.Devices;

@@ -1,10 +1,6 @@
 using ObnoZa.Components;
-using ObnoZa.Converter;
 using ObnoZa.Model.DataModel;
-using ObnoZa.Model.DataStorage;
 using ObnoZa.Resources.Strings;
-using ObnoZa.Service;
-using ObnoZa.Util;
 using CommunityToolkit.Maui.Views;
 using Microsoft.Maui.Controls.Shapes;
 
@@ -12,8 +8,20 @@ namespace ObnoZa.Pages;
 
 public partial class SettingsPage : ContentPage
 {
+    private object LoadDeviceItemTemplate() => new aew { root = this }.LoadDataTemplate();
+
+    /// <summary>A row of the recovery list: the port of a device in boot mode.</summary>
+    private object LoadBootDeviceItemTemplate()
+    {
+        var label = new Label { Padding = new Thickness(8, 4) };
+        label.SetBinding(Label.TextProperty, ".");
+        return label;
+    }
+
     private sealed partial class aew
     {
+        internal SettingsPage root = null!;
+
         /// <summary>
         /// Builds a fresh row view on every call. All bindings are by DeviceModel property name
         /// against the row's BindingContext, so renaming a model property silently breaks the

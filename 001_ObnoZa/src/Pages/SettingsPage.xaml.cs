@@ -3,7 +3,6 @@ using System.Net.Http.Json;
 using ObnoZa.Lib;
 using ObnoZa.Lib.Util;
 using ObnoZa.Model.DataModel;
-using ObnoZa.Plugins.Util;
 using ObnoZa.Utils;
 using CommunityToolkit.Maui.Alerts;
 using CommunityToolkit.Maui.Core;
@@ -203,7 +202,7 @@ public partial class SettingsPage
             
             AnalyticsClient.Instance.FireAndForgetSendEvent("/Settings", "downloading-firmware-clicked");
 
-            await _appVersionChecker.DownloadNewVersionAsync(autoUpdate: true, progress);
+            await _appVersionChecker.DownloadNewVersionAsync(autoInstall: true, progress);
 
         }
         catch (Exception)

@@ -11,7 +11,16 @@ public static class ApiConfig
     public static readonly (string Host, int Port) DeviceAp =
         Environment.GetEnvironmentVariable("OBNOZA_DEVICE_AP")?.Split(':') is [var host, var port] ? (host, int.Parse(port)) : ("192.168.4.1", 80);
 
-    private static string OnServer(string url)
+    /// <summary>Crash reports go to OBNOZA_SERVER_URL when it is set; unset, there is no DSN or
+    /// connection string and nothing is sent.</summary>
+    public static readonly string? SentryDsn = Server is { } server ? $"{server.Scheme}://obnoza@{server.Authority}/1" : null;
+    public static readonly string? AppInsightsConnectionString = Server is { } server
+        ? $"InstrumentationKey=00000000-0000-0000-0000-000000000000;IngestionEndpoint={server}" : null;
+
+    private static Uri? Server => Environment.GetEnvironmentVariable("OBNOZA_SERVER_URL") is { Length: > 0 } url ? new Uri(url) : null;
+
+    /// <summary>The address with OBNOZA_SERVER_URL in place of its scheme and host, when that is set.</summary>
+    public static string OnServer(string url)
     {
         var server = Environment.GetEnvironmentVariable("OBNOZA_SERVER_URL")?.TrimEnd('/');
         if (string.IsNullOrEmpty(server))

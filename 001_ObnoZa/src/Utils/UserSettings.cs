@@ -101,6 +101,17 @@ public class UserSettings
         SaveDeviceList();
     }
 
+    /// <summary>Forgets the preferences, designs and devices; connected devices are let go, so the scan finds them anew.</summary>
+    public void ClearAllSettings()
+    {
+        Preferences.Clear();
+        foreach (var device in DeviceList)
+            device.Disconnect();
+        DeviceList.Clear();
+        DesignsImageList.Clear();
+        SaveAllSettings();
+    }
+
     private static T? Load<T>(string fileName)
     {
         try

@@ -27,9 +27,9 @@ public class AnalyticsClient
     /// <summary>
     /// These full URLs are used for posting; BaseUrl is not combined with a path here.
     /// </summary>
-    private const string AddRouteUrl = "https://analytics.example/data/add/route";
-    private const string AddEventUrl = "https://analytics.example/data/add/event";
-    private const string AddPropertyUrl = "https://analytics.example/data/add/property";
+    private static readonly string AddRouteUrl = ApiConfig.OnServer("https://analytics.example/data/add/route");
+    private static readonly string AddEventUrl = ApiConfig.OnServer("https://analytics.example/data/add/event");
+    private static readonly string AddPropertyUrl = ApiConfig.OnServer("https://analytics.example/data/add/property");
 
     public AnalyticsClient()
     {

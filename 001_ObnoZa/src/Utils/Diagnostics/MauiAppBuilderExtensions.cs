@@ -73,6 +73,9 @@ public static class MauiAppBuilderExtensions
         {
         });
 
+        // Crash logs saved at an earlier run are sent now.
+        CheckForCrashReportsAsync(serviceProvider, appInsightsConnectionString);
+
         return builder;
     }    
     /// <summary>
