@@ -1,5 +1,5 @@
 // Stands in for the web servers the app names: one program on 127.0.0.1 serving each of them,
-// one file per server (DeviceCloud.cs: the device cloud). Start: dotnet run --project stubs/Servers -- --port 5080
+// one file per server (DeviceCloud.cs: the device cloud; FirmwareFeed.cs: firmware versioning). Start: dotnet run --project stubs/Servers -- --port 5080
 namespace Servers;
 
 public static class Program
@@ -16,6 +16,7 @@ public static class Program
         var cloud = new DeviceCloud();
         cloud.Map(app);
         cloud.MapRest(app);
+        new FirmwareFeed(builder.Configuration.GetValue("firmware-version", "3.3.0")!).Map(app);
         return app;
     }
 }

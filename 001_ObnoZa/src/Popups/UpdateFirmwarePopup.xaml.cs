@@ -386,7 +386,7 @@ public partial class UpdateFirmwarePopup : Popup
             {
                 using var httpClient = new HttpClient();
                 var response = await httpClient.GetAsync(
-                    $"https://api.vendor.example/versioning/api/{LatestDeviceFirmwareHelper.GetProductId(_currentFirmwareVersion)}/latest", ct);
+                    $"{ApiConfig.FirmwareVersioningBaseUrl}/api/{LatestDeviceFirmwareHelper.GetProductId(_currentFirmwareVersion)}/latest", ct);
                 var jsonString = await response.Content.ReadAsStringAsync(ct);
                 var responseData = System.Text.Json.JsonSerializer.Deserialize<FirmwareResponse>(jsonString, JsonOptions);
 
@@ -432,7 +432,7 @@ public partial class UpdateFirmwarePopup : Popup
             {
                 using var httpClient = new HttpClient();
                 var firmwareDownloadUrl =
-                    $"https://api.vendor.example/versioning/download/{LatestDeviceFirmwareHelper.GetProductId(_currentFirmwareVersion)}/{newVersion}/{FileServerName}";
+                    $"{ApiConfig.FirmwareVersioningBaseUrl}/download/{LatestDeviceFirmwareHelper.GetProductId(_currentFirmwareVersion)}/{newVersion}/{FileServerName}";
                 using var downloadResponse = await httpClient.GetAsync(firmwareDownloadUrl, ct);
                 downloadResponse.EnsureSuccessStatusCode();
                 var stream = await downloadResponse.Content.ReadAsStreamAsync(ct);

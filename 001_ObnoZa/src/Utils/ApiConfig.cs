@@ -6,6 +6,8 @@ public static class ApiConfig
     /// http://127.0.0.1:5080), when set, takes the place of the scheme and host (ws/wss for the bridge).</summary>
     public static readonly string CloudApiBaseUrl = OnServer("https://iot.statuscloud.example/api/v1");
     public static readonly string BridgeWsUrl = OnServer("wss://iot.statuscloud.example/realtime/ws");
+    /// <summary>The device firmware versioning feed: api/{productId}/latest and download/{productId}/{version}/{file}.</summary>
+    public static readonly string FirmwareVersioningBaseUrl = OnServer("https://api.vendor.example/versioning");
 
     /// <summary>The web server on the device's own access point, or OBNOZA_DEVICE_AP (host:port) when set.</summary>
     public static readonly (string Host, int Port) DeviceAp =
