@@ -23,6 +23,11 @@ public partial class DesignsOverviewPage : ContentPage
 
                 InitializeComponent();
 
+                // The gallery's first tile creates a new design; the others are the designs.
+                BindableLayout.SetItemTemplateSelector(DesignsGallery, DeviceInfo.Idiom == DeviceIdiom.Phone
+                        ? new GalleryItemTemplateSelector { CreateNewTemplate = new DataTemplate(LoadDataTemplate), DesignItemTemplate = CreateMobileDesignItemTemplate() }
+                        : new GalleryItemTemplateSelector { CreateNewTemplate = (DataTemplate)Resources["CreateNewTileTemplate"], DesignItemTemplate = CreateGalleryItemTemplate() });
+
                 // The handler rebuilds both display collections whenever the stored design list
                 // changes, including changes made while the page is off screen. The lambda is
                 // never unsubscribed, so the shared list keeps this page alive.

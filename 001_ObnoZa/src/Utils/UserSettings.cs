@@ -13,10 +13,13 @@ public class UserSettings
 {
     private const string DesignsFileName = "Designs.json";
     private const string DevicesFileName = "Devices.json";
+    private const string AffirmationsFileName = "Affirmations.json";
+    private const string DesignShareRecordsFileName = "DesignShareRecords.json";
     private const string AppThemeKey = "AppTheme";
     private const string DeveloperModeKey = "IsDeveloperMode";
     private const string RecentSessionLengthsKey = "RecentSessionLengths";
     private const string TemplatesConvertedKey = "TemplatesConvertedToDesigns";
+    private const string PluginPlaybackKey = "PluginPlayback";
     private const int RetainedSessionLengths = 10;
 
     private static readonly Lazy<UserSettings> LazyInstance = new(() => new UserSettings());
@@ -36,12 +39,20 @@ public class UserSettings
 
     public ObservableCollection<DeviceModel> DeviceList { get; }
 
+    /// <summary>The saved phrases the display editor offers.</summary>
+    public ObservableCollection<AffirmationListItem> AffirmationsList { get; }
+
+    /// <summary>The live share links of designs, one per design file name.</summary>
+    private readonly List<DesignShareRecord> _designShareRecords;
+
     public DesignTemplatesItemContainerViewModel DesignTemplates => _designTemplates ??= new DesignTemplatesItemContainerViewModel();
 
     private UserSettings()
     {
         DesignsImageList = new ObservableCollection<ObnoZaImageModel>(Load<List<ObnoZaImageModel>>(DesignsFileName) ?? []);
         DeviceList = new ObservableCollection<DeviceModel>(Load<List<DeviceModel>>(DevicesFileName) ?? []);
+        AffirmationsList = new ObservableCollection<AffirmationListItem>(Load<List<AffirmationListItem>>(AffirmationsFileName) ?? []);
+        _designShareRecords = Load<List<DesignShareRecord>>(DesignShareRecordsFileName) ?? [];
     }
 
     public static AppTheme GetAppTheme() => (AppTheme)Preferences.Get(AppThemeKey, (int)AppTheme.Unspecified);
@@ -80,7 +91,43 @@ public class UserSettings
         Preferences.Set(TemplatesConvertedKey, true);
     }
 
+    /// <summary>The plugin or playlist last playing on a device, restored when it reconnects.</summary>
+    public static ObnoZa.Plugins.PluginPlaybackState? GetPluginPlayback()
+    {
+        try
+        {
+            return JsonSerializer.Deserialize<ObnoZa.Plugins.PluginPlaybackState>(Preferences.Get(PluginPlaybackKey, "null"));
+        }
+        catch (JsonException)
+        {
+            return null;
+        }
+    }
+
+    public static void SetPluginPlayback(ObnoZa.Plugins.PluginPlaybackState state) =>
+        Preferences.Set(PluginPlaybackKey, JsonSerializer.Serialize(state));
+
+    public static void ClearPluginPlayback() => Preferences.Remove(PluginPlaybackKey);
+
     public void SaveDesignsImageList() => Save(DesignsFileName, DesignsImageList);
+
+    public void SaveAffirmationsList() => Save(AffirmationsFileName, AffirmationsList);
+
+    public DesignShareRecord? GetDesignShareRecord(string designFileName) =>
+        _designShareRecords.FirstOrDefault(r => r.DesignFileName == designFileName);
+
+    public void SetDesignShareRecord(DesignShareRecord record)
+    {
+        _designShareRecords.RemoveAll(r => r.DesignFileName == record.DesignFileName);
+        _designShareRecords.Add(record);
+        Save(DesignShareRecordsFileName, _designShareRecords);
+    }
+
+    public void RemoveDesignShareRecord(string designFileName)
+    {
+        _designShareRecords.RemoveAll(r => r.DesignFileName == designFileName);
+        Save(DesignShareRecordsFileName, _designShareRecords);
+    }
 
     /// <summary>The device with this key (a USB port) or, failing that, this cloud device id.</summary>
     public DeviceModel? GetDeviceModel(string keyOrDeviceId) =>
