@@ -1,0 +1,137 @@
+using System.Globalization;
+using System.Net.Http.Json;
+using System.Text.Json.Nodes;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Maui.Controls;
+using ObnoZa.Pages;
+using ObnoZa.Services;
+using ObnoZa.Utils;
+using ObnoZa.Utils.Diagnostics;
+using Xunit;
+
+namespace ObnoZa.Tests.App;
+
+/// <summary>The Settings page and the app-wide services it reaches, used as a person uses them.</summary>
+[Collection("App")]
+public class SettingsTests(HostFixture fixture)
+{
+    private async Task<JsonArray> Records(string path)
+    {
+        using var http = new HttpClient();
+        return (await http.GetFromJsonAsync<JsonArray>(fixture.Server.Url + path))!;
+    }
+
+    private async Task OpenSettings()
+    {
+        fixture.Host.HandleLine("//Help");
+        fixture.Host.HandleLine("//Settings");
+        await fixture.WaitUntil(() => Shell.Current.CurrentPage is SettingsPage);
+    }
+
+    [Fact]
+    public async Task ChosenLanguageRebuildsTheShellAndIsKeptForTheNextStart()
+    {
+        var host = fixture.Host;
+        // Saved by a build that had Latvian strings; this one offers English only.
+        await host.Invoke(() =>
+        {
+            Preferences.Set("AppLanguage", "lv");
+            ObnoZa.App.RecreateShell();
+            return Task.CompletedTask;
+        });
+        await OpenSettings();
+        var shell = host.Window.Page;
+        Assert.Contains("PICKER Select the app language:  (English)", host.Read());
+
+        host.Set("Select the app language", "English");
+        await fixture.WaitUntil(() => host.Window.Page != shell && Shell.Current.CurrentPage is SettingsPage);
+        Assert.Contains("PICKER Select the app language: English (English)", host.Read());
+
+        CultureInfo.DefaultThreadCurrentUICulture = null;
+        Assert.Equal("en", new LocalizationService().CurrentLanguage);
+        Assert.Equal("en", CultureInfo.DefaultThreadCurrentUICulture?.Name);
+    }
+
+    [Fact]
+    public async Task StartOnLoginWritesAndRemovesTheAutostartEntry()
+    {
+        var config = Directory.CreateTempSubdirectory("obnoza-config").FullName;
+        var entry = Path.Combine(config, "autostart", "ObnoZa.desktop");
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config);
+        await OpenSettings();
+
+        fixture.Host.Set("Start the app when you log in", "true");
+        await fixture.WaitUntil(() => File.Exists(entry) && File.ReadAllText(entry).Contains($"Exec=\"{Environment.ProcessPath}\""));
+
+        fixture.Host.Set("Start the app when you log in", "false");
+        await fixture.WaitUntil(() => !File.Exists(entry));
+    }
+
+    [Fact]
+    public async Task NewerVersionFromTheFeedIsShownAndDownloaded()
+    {
+        var home = Environment.GetEnvironmentVariable("HOME");
+        Environment.SetEnvironmentVariable("HOME", Directory.CreateTempSubdirectory("obnoza-user").FullName);
+        try
+        {
+            await OpenSettings();
+            await fixture.WaitUntil(() => fixture.Host.Read().Contains("TEXT New version available: 1.1.0"));
+
+            fixture.Host.Tap("Download the new version");
+            await fixture.WaitUntil(() => fixture.Host.Read().Contains("TEXT Download complete"));
+            var file = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads", "ObnoZa-1.1.0-win.exe");
+            Assert.StartsWith("ObnoZa 1.1.0 installer", File.ReadAllText(file));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("HOME", home);
+        }
+    }
+
+    [Fact]
+    public async Task FiveTapsOnTheVersionTurnDeveloperModeOnAndOff()
+    {
+        var host = fixture.Host;
+        await OpenSettings();
+        var before = UserSettings.IsDeveloperMode;
+        foreach (var expected in new[] { !before, before })
+        {
+            host.Answers.Enqueue("OK");
+            for (var i = 0; i < 5; i++)
+                host.Tap("Current app version");
+            await fixture.WaitUntil(() => UserSettings.IsDeveloperMode == expected);
+            Assert.Equal(expected, host.Read().Contains("TAP View logs"));
+        }
+    }
+
+    [Fact]
+    public async Task CrashLogSavedAtOneStartIsSentAtTheNextAndDeleted()
+    {
+        var logger = MauiProgram.Services.GetRequiredService<CrashLogger>();
+        var message = "crash " + Guid.NewGuid();
+        logger.LogException(new InvalidOperationException(message));
+
+        // The next start.
+        MauiProgram.CreateMauiApp();
+        var deadline = DateTime.UtcNow.AddSeconds(20);
+        while (!(await Records("/crash-reports")).ToJsonString().Contains(message))
+        {
+            Assert.True(DateTime.UtcNow < deadline, "not sent");
+            await Task.Delay(200);
+        }
+        Assert.Empty(await logger.GetCrashLogsAsync());
+    }
+
+    [Fact]
+    public async Task AnalyticsCollectorReceivesTheStartEvents()
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(20);
+        JsonArray records;
+        while (!(records = await Records("/data/records")).Any(r => (string?)r!["eventName"] == "application-opened"))
+        {
+            Assert.True(DateTime.UtcNow < deadline, "not received");
+            await Task.Delay(200);
+        }
+        Assert.Contains(records, r => (string?)r!["kind"] == "property" && (string?)r["data"]?["app-version"] == "1.0.0");
+    }
+}
