@@ -344,7 +344,7 @@ public partial class DeviceSettings : ContentPage
 		}
 		catch (Exception ex)
 		{
-			SentryHelper.CaptureManualException(ex, "Device file selection failed", true, "continue");
+			SentryHelper.CaptureManualException(ex, "Device file selection failed", showPopup: true, defaultAction: "continue");
 		}
 	}
 
@@ -439,7 +439,7 @@ public partial class DeviceSettings : ContentPage
 		}
 		catch (Exception ex)
 		{
-			SentryHelper.CaptureManualException(ex, "Device file delete failed", true, "continue");
+			SentryHelper.CaptureManualException(ex, "Device file delete failed", showPopup: true, defaultAction: "continue");
 		}
 	}
 
@@ -461,7 +461,7 @@ public partial class DeviceSettings : ContentPage
 					}
 					catch (Exception ex)
 					{
-						SentryHelper.CaptureManualException(ex, "WiFi refresh failed", false, "continue");
+						SentryHelper.CaptureManualException(ex, "WiFi refresh failed", showPopup: false, defaultAction: "continue");
 					}
 				});
 			}
@@ -495,7 +495,7 @@ public partial class DeviceSettings : ContentPage
 		}
 		catch (Exception ex)
 		{
-			SentryHelper.CaptureManualException(ex, "Device file list refresh failed", true, "continue");
+			SentryHelper.CaptureManualException(ex, "Device file list refresh failed", showPopup: true, defaultAction: "continue");
 		}
 	}
 
@@ -512,7 +512,7 @@ public partial class DeviceSettings : ContentPage
 		}
 		catch (Exception ex)
 		{
-			SentryHelper.CaptureManualException(ex, "Device share failed", true, "continue");
+			SentryHelper.CaptureManualException(ex, "Device share failed", showPopup: true, defaultAction: "continue");
 		}
 	}
 
@@ -541,7 +541,7 @@ public partial class DeviceSettings : ContentPage
 		}
 		catch (Exception ex)
 		{
-			SentryHelper.CaptureManualException(ex, "Device restart failed", true, "continue");
+			SentryHelper.CaptureManualException(ex, "Device restart failed", showPopup: true, defaultAction: "continue");
 		}
 	}
 
@@ -558,7 +558,7 @@ public partial class DeviceSettings : ContentPage
 		}
 		catch (Exception ex)
 		{
-			SentryHelper.CaptureManualException(ex, "Device format failed", true, "continue");
+			SentryHelper.CaptureManualException(ex, "Device format failed", showPopup: true, defaultAction: "continue");
 		}
 	}
 
@@ -598,7 +598,7 @@ public partial class DeviceSettings : ContentPage
 					{
 						// A failed reset is logged and the disconnect still goes ahead, so the
 						// device leaves the list either way.
-						SentryHelper.CaptureManualException(ex, "Factory reset on disconnect failed", true, "continue");
+						SentryHelper.CaptureManualException(ex, "Factory reset on disconnect failed", showPopup: true, defaultAction: "continue");
 					}
 				}
 				else
@@ -611,7 +611,7 @@ public partial class DeviceSettings : ContentPage
 					}
 					catch (Exception ex)
 					{
-						SentryHelper.CaptureManualException(ex, "Factory reset on disconnect failed (cloud)", true, "continue");
+						SentryHelper.CaptureManualException(ex, "Factory reset on disconnect failed (cloud)", showPopup: true, defaultAction: "continue");
 					}
 				}
 			}
@@ -644,7 +644,7 @@ public partial class DeviceSettings : ContentPage
 		}
 		catch (Exception ex)
 		{
-			SentryHelper.CaptureManualException(ex, "Device disconnect failed", true, "continue");
+			SentryHelper.CaptureManualException(ex, "Device disconnect failed", showPopup: true, defaultAction: "continue");
 		}
 	}
 
@@ -820,7 +820,7 @@ public partial class DeviceSettings : ContentPage
 		}
 		catch (Exception ex)
 		{
-			SentryHelper.CaptureManualException(ex, "Open WiFi settings failed", false, "continue");
+			SentryHelper.CaptureManualException(ex, "Open WiFi settings failed", showPopup: false, defaultAction: "continue");
 		}
 	}
 

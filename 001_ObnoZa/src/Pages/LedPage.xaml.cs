@@ -309,7 +309,7 @@ public partial class LedPage : ContentPage
         catch (Exception ex)
         {
             // Report unexpected errors for diagnostics but allow UI to continue
-            SentryHelper.CaptureManualException(ex, "LED color change failed", true, "continue");
+            SentryHelper.CaptureManualException(ex, "LED color change failed", showPopup: true, defaultAction: "continue");
         }
     }
 
@@ -342,7 +342,7 @@ public partial class LedPage : ContentPage
         catch (Exception ex)
         {
             // Report unexpected errors for diagnostics but allow UI to continue
-            SentryHelper.CaptureManualException(ex, "LED preset color selection failed", true, "continue");
+            SentryHelper.CaptureManualException(ex, "LED preset color selection failed", showPopup: true, defaultAction: "continue");
         }
     }
 
@@ -383,7 +383,7 @@ public partial class LedPage : ContentPage
         catch (Exception ex)
         {
             // Report unexpected errors for diagnostics but allow UI to continue
-            SentryHelper.CaptureManualException(ex, "LED pattern selection failed", true, "continue");
+            SentryHelper.CaptureManualException(ex, "LED pattern selection failed", showPopup: true, defaultAction: "continue");
         }
     }
 
@@ -474,7 +474,7 @@ public partial class LedPage : ContentPage
         }
         catch (Exception ex)
         {
-            SentryHelper.CaptureManualException(ex, "LED pattern play failed", true, "continue");
+            SentryHelper.CaptureManualException(ex, "LED pattern play failed", showPopup: true, defaultAction: "continue");
             ShowStatusWithAutoHide(AppResources.Error_PatternPlayFailed, 2000);
         }
     }
@@ -494,7 +494,7 @@ public partial class LedPage : ContentPage
         catch (Exception ex)
         {
             // Report unexpected errors for diagnostics but allow UI to continue
-            SentryHelper.CaptureManualException(ex, "LED pattern stop failed", true, "continue");
+            SentryHelper.CaptureManualException(ex, "LED pattern stop failed", showPopup: true, defaultAction: "continue");
         }
     }
 
