@@ -125,13 +125,14 @@ public class SettingsTests(HostFixture fixture)
     [Fact]
     public async Task AnalyticsCollectorReceivesTheStartEvents()
     {
+        // Each is sent on its own, so they arrive in any order.
         var deadline = DateTime.UtcNow.AddSeconds(20);
-        JsonArray records;
-        while (!(records = await Records("/data/records")).Any(r => (string?)r!["eventName"] == "application-opened"))
+        while (await Records("/data/records") is var records
+               && !(records.Any(r => (string?)r!["eventName"] == "application-opened")
+                    && records.Any(r => (string?)r!["kind"] == "property" && (string?)r["data"]?["app-version"] == "1.0.0")))
         {
             Assert.True(DateTime.UtcNow < deadline, "not received");
             await Task.Delay(200);
         }
-        Assert.Contains(records, r => (string?)r!["kind"] == "property" && (string?)r["data"]?["app-version"] == "1.0.0");
     }
 }
