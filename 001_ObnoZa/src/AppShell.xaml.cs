@@ -25,8 +25,10 @@ public partial class AppShell : Shell
 		BindingContext = this;
 
 		Routing.RegisterRoute("DeviceSetup", typeof(DeviceSetupPage));
+		Routing.RegisterRoute("DesignsEdit", typeof(DesignsEditPage));
 		Routing.RegisterRoute("DeveloperLogs", typeof(DeveloperLogsPage));
 		Routing.RegisterRoute("QrCodeSetup", typeof(QrCodeSetupPage));
+		Routing.RegisterRoute("PluginInteraction", typeof(PluginInteractionPage));
 		Routing.RegisterRoute("WifiSetup", typeof(WifiSetupPage));
 		Routing.RegisterRoute("SharedDeviceSetup", typeof(SharedDeviceSetupPage));
 		Routing.RegisterRoute("ManualDeviceSetup", typeof(ManualDeviceSetupPage));
