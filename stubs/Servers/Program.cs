@@ -1,7 +1,8 @@
 // Stands in for the web servers the app names: one program on 127.0.0.1 serving each of them,
-// one file per server (DeviceCloud.cs: the device cloud; DesignShare.cs: design sharing; FirmwareFeed.cs:
-// firmware versioning; Analytics.cs: the analytics collector; AppUpdates.cs: the app-update feed;
-// CrashReports.cs: Sentry and Application Insights ingestion). Start: dotnet run --project stubs/Servers -- --port 5080
+// one file per server (DeviceCloud.cs: the device cloud; DesignShare.cs: design sharing; Gallery.cs: the
+// gallery's image library and GIF search; FirmwareFeed.cs: firmware versioning; Analytics.cs: the
+// analytics collector; AppUpdates.cs: the app-update feed; CrashReports.cs: Sentry and Application
+// Insights ingestion). Start: dotnet run --project stubs/Servers -- --port 5080
 namespace Servers;
 
 public static class Program
@@ -19,6 +20,7 @@ public static class Program
         cloud.Map(app);
         cloud.MapRest(app);
         new DesignShare().Map(app);
+        new Gallery().Map(app);
         new FirmwareFeed(builder.Configuration.GetValue("firmware-version", "3.3.0")!).Map(app);
         new Analytics().Map(app);
         new AppUpdates(builder.Configuration.GetValue("latest-app-version", "1.1.0")!).Map(app);

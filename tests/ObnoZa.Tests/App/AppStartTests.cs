@@ -20,6 +20,7 @@ public sealed class HostFixture : IDisposable
     {
         Server = ServerStandIn.StartAsync().GetAwaiter().GetResult();
         Environment.SetEnvironmentVariable("OBNOZA_SERVER_URL", Server.Url);
+        Environment.SetEnvironmentVariable("OBNOZA_KLIPY_KEY", "test");
         Environment.SetEnvironmentVariable("OBNOZA_HOME", Directory.CreateTempSubdirectory("obnoza-home").FullName);
         Environment.SetEnvironmentVariable("OBNOZA_DEVICE_AP", $"127.0.0.1:{SoftApPort}");
         Host = HostRunner.Start();
