@@ -106,8 +106,9 @@ public partial class SettingsPage
     {
         base.OnDisappearing();
 
-        // Unsubscribe from device scan events
-        if (Shell.Current is AppShell appShell)
+        // Unsubscribe from device scan events (the page's own window: while the floating preview is
+        // open, Shell.Current throws once the main window is no longer active, as when it closes)
+        if (Window?.Page is AppShell appShell)
         {
             // Handlers added in OnAppearing are removed here so a hidden page does not keep
             // receiving events or stay referenced by the manager.
