@@ -30,6 +30,8 @@ public partial class AppShell : Shell
 		Routing.RegisterRoute("WifiSetup", typeof(WifiSetupPage));
 		Routing.RegisterRoute("SharedDeviceSetup", typeof(SharedDeviceSetupPage));
 		Routing.RegisterRoute("ManualDeviceSetup", typeof(ManualDeviceSetupPage));
+		Routing.RegisterRoute("DeviceSettings", typeof(DeviceSettings));
+		Routing.RegisterRoute("WiFiSettings", typeof(WiFiSettingsPage));
 
 		_selectedDevice = UserSettings.Instance.DeviceList.FirstOrDefault(d => d.Connected) ?? UserSettings.Instance.DeviceList.FirstOrDefault();
 

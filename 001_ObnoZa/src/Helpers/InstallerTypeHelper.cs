@@ -61,6 +61,7 @@ public static class InstallerTypeHelper
 
     private static InstallerType DetectInstallerType()
     {
+#if WINDOWS
         // Check for MSIX first (most specific)
         try
         {
@@ -74,6 +75,7 @@ public static class InstallerTypeHelper
         {
             // Not running as MSIX
         }
+#endif
 
         // Read marker file written by the installer
         try

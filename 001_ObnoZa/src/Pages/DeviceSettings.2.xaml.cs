@@ -344,7 +344,7 @@ public partial class DeviceSettings : ContentPage
 		}
 		catch (Exception ex)
 		{
-			SentryHelper.CaptureManualException(ex, "Device file selection failed", capture: true, fallbackAction: "continue");
+			SentryHelper.CaptureManualException(ex, "Device file selection failed", showPopup: true, defaultAction: "continue");
 		}
 	}
 
@@ -439,7 +439,7 @@ public partial class DeviceSettings : ContentPage
 		}
 		catch (Exception ex)
 		{
-			SentryHelper.CaptureManualException(ex, "Device file delete failed", capture: true, fallbackAction: "continue");
+			SentryHelper.CaptureManualException(ex, "Device file delete failed", showPopup: true, defaultAction: "continue");
 		}
 	}
 
@@ -461,7 +461,7 @@ public partial class DeviceSettings : ContentPage
 					}
 					catch (Exception ex)
 					{
-						SentryHelper.CaptureManualException(ex, "WiFi refresh failed", capture: false, fallbackAction: "continue");
+						SentryHelper.CaptureManualException(ex, "WiFi refresh failed", showPopup: false, defaultAction: "continue");
 					}
 				});
 			}
@@ -495,7 +495,7 @@ public partial class DeviceSettings : ContentPage
 		}
 		catch (Exception ex)
 		{
-			SentryHelper.CaptureManualException(ex, "Device file list refresh failed", capture: true, fallbackAction: "continue");
+			SentryHelper.CaptureManualException(ex, "Device file list refresh failed", showPopup: true, defaultAction: "continue");
 		}
 	}
 
@@ -512,7 +512,7 @@ public partial class DeviceSettings : ContentPage
 		}
 		catch (Exception ex)
 		{
-			SentryHelper.CaptureManualException(ex, "Device share failed", capture: true, fallbackAction: "continue");
+			SentryHelper.CaptureManualException(ex, "Device share failed", showPopup: true, defaultAction: "continue");
 		}
 	}
 
@@ -541,7 +541,7 @@ public partial class DeviceSettings : ContentPage
 		}
 		catch (Exception ex)
 		{
-			SentryHelper.CaptureManualException(ex, "Device restart failed", capture: true, fallbackAction: "continue");
+			SentryHelper.CaptureManualException(ex, "Device restart failed", showPopup: true, defaultAction: "continue");
 		}
 	}
 
@@ -558,7 +558,7 @@ public partial class DeviceSettings : ContentPage
 		}
 		catch (Exception ex)
 		{
-			SentryHelper.CaptureManualException(ex, "Device format failed", capture: true, fallbackAction: "continue");
+			SentryHelper.CaptureManualException(ex, "Device format failed", showPopup: true, defaultAction: "continue");
 		}
 	}
 
@@ -598,7 +598,7 @@ public partial class DeviceSettings : ContentPage
 					{
 						// A failed reset is logged and the disconnect still goes ahead, so the
 						// device leaves the list either way.
-						SentryHelper.CaptureManualException(ex, "Factory reset on disconnect failed", capture: true, fallbackAction: "continue");
+						SentryHelper.CaptureManualException(ex, "Factory reset on disconnect failed", showPopup: true, defaultAction: "continue");
 					}
 				}
 				else
@@ -611,7 +611,7 @@ public partial class DeviceSettings : ContentPage
 					}
 					catch (Exception ex)
 					{
-						SentryHelper.CaptureManualException(ex, "Factory reset on disconnect failed (cloud)", capture: true, fallbackAction: "continue");
+						SentryHelper.CaptureManualException(ex, "Factory reset on disconnect failed (cloud)", showPopup: true, defaultAction: "continue");
 					}
 				}
 			}
@@ -644,7 +644,7 @@ public partial class DeviceSettings : ContentPage
 		}
 		catch (Exception ex)
 		{
-			SentryHelper.CaptureManualException(ex, "Device disconnect failed", capture: true, fallbackAction: "continue");
+			SentryHelper.CaptureManualException(ex, "Device disconnect failed", showPopup: true, defaultAction: "continue");
 		}
 	}
 
@@ -820,8 +820,50 @@ public partial class DeviceSettings : ContentPage
 		}
 		catch (Exception ex)
 		{
-			SentryHelper.CaptureManualException(ex, "Open WiFi settings failed", capture: false, fallbackAction: "continue");
+			SentryHelper.CaptureManualException(ex, "Open WiFi settings failed", showPopup: false, defaultAction: "continue");
 		}
+	}
+
+	// Cloud sync on registers the device's bridge key with this controller (ControllerEnrollment);
+	// off keeps the device local, and UpdateWifiSectionAsync then turns its Wi-Fi off.
+	private async void OnCloudSyncToggled(object? sender, ToggledEventArgs e)
+	{
+		if (_suppressCloudSyncToggle || _deviceModel is null)
+			return;
+		try
+		{
+			if (e.Value)
+			{
+				CloudSyncStatusLabel.Text = AppResources.DeviceSettings_Registering;
+				string? failure = string.IsNullOrEmpty(_deviceModel.DeviceId) ? AppResources.DeviceSettings_FailedDeviceId
+					: !await Services.ControllerEnrollment.TryEnrollAsync(_deviceModel.DeviceId, _deviceModel.Name, _deviceModel.FirmwareVersion) ? AppResources.DeviceSettings_FailedRegister
+					: null;
+				if (failure != null)
+				{
+					_suppressCloudSyncToggle = true;
+					CloudSyncSwitch.IsToggled = false;
+					_suppressCloudSyncToggle = false;
+					CloudSyncStatusLabel.Text = AppResources.DeviceSettings_SyncFailed;
+					await DisplayAlertAsync(AppResources.Common_Error, failure, AppResources.Button_OK);
+					return;
+				}
+			}
+			_deviceModel.CloudSyncEnabled = e.Value;
+			UserSettings.Instance.SaveDeviceList();
+			UpdateCloudSyncStatusLabel(e.Value);
+			ShareDeviceButton.IsVisible = e.Value;
+			await UpdateWifiSectionAsync();
+			AnalyticsClient.Instance.FireAndForgetSendEvent("/DeviceSettings", e.Value ? "cloud-sync-enabled" : "cloud-sync-disabled");
+		}
+		catch (Exception ex)
+		{
+			SentryHelper.CaptureManualException(ex, "Cloud sync toggle failed", showPopup: false, defaultAction: "continue");
+		}
+	}
+
+	private void UpdateCloudSyncStatusLabel(bool cloudSyncEnabled)
+	{
+		CloudSyncStatusLabel.Text = cloudSyncEnabled ? AppResources.DeviceSettings_Syncing : AppResources.DeviceSettings_SyncDescription;
 	}
 
 	private static async void GoBack()

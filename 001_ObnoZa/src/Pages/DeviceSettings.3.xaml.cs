@@ -825,4 +825,48 @@ public partial class DeviceSettings : ContentPage
         }
     }
 
+    private void ReplaceFileListItems(IEnumerable<FileListItem> items)
+    {
+        _fileListsItems.Clear();
+        foreach (var item in items)
+            _fileListsItems.Add(item);
+    }
+
+    // The cloud device's file list: "AT+FL?" answers one "+FL: size,name" line per file.
+    private async Task LoadFileListForWiFiDevice()
+    {
+        var deviceModel = _deviceModel;
+        if (deviceModel == null || string.IsNullOrEmpty(deviceModel.DeviceId))
+            return;
+
+        var commandId = await DeviceStatusService.Instance.SendRawCommandAsync(deviceModel.DeviceId, "AT+FL?");
+        var result = await DeviceStatusService.Instance.WaitForCommandAsync(commandId, TimeSpan.FromSeconds(10));
+        if (result is not { status: "completed" } completed)
+            return;
+
+        var items = completed.response.Split('\n')
+            .Select(line => line.Trim())
+            .Where(line => line.StartsWith("+FL:") && line.Contains(','))
+            .Select(line => line[4..].Split(',', 2))
+            .Where(parts => parts[1].EndsWith("gif", StringComparison.OrdinalIgnoreCase) ||
+                            parts[1].EndsWith("png", StringComparison.OrdinalIgnoreCase))
+            .Select(parts => new FileListItem(parts[1], ApiConfig.GetDeviceImageUrl(deviceModel.DeviceId, parts[1]),
+                $"{ByteSize.FromBytes(long.TryParse(parts[0].Trim(), out var size) ? size : 0)}", true))
+            .ToList();
+        await MainThread.InvokeOnMainThreadAsync(() => ReplaceFileListItems(items));
+    }
+
+    // Fills the storage label a "+TSS: bytes" (total) or "+FSS: bytes" (free) reply is about.
+    private void ParseStorageInfoFromResponse(string response)
+    {
+        var total = ParseAtInt(response, "+TSS:");
+        var free = ParseAtInt(response, "+FSS:");
+        MainThread.BeginInvokeOnMainThread(() =>
+        {
+            if (total.HasValue)
+                TotalSpaceLabel.Text = string.Format(AppResources.DeviceSettings_TotalSpaceValue, ByteSize.FromBytes(total.Value));
+            if (free.HasValue)
+                FreeSpaceLabel.Text = string.Format(AppResources.DeviceSettings_FreeSpaceValue, ByteSize.FromBytes(free.Value));
+        });
+    }
 }

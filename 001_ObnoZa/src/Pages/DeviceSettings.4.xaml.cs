@@ -1,10 +1,7 @@
 using CommunityToolkit.Maui.Converters;
 using ObnoZa.Controls;
-using ObnoZa.Lib.BtModels;
 using ObnoZa.Lib.Util.DevEventArgs;
 using ObnoZa.Popups;
-using ObnoZa.Pages.ViewModel;
-using ObnoZa.Services.Interface;
 using ObnoZa.Model.DataModel;
 using SkiaSharp.Views.Maui;
 using System;
@@ -21,11 +18,8 @@ using System.Diagnostics.Tracing;
 using CommunityToolkit.Maui.ApplicationModel;
 using SkiaSharp;
 using SkiaSharp.Views.Maui.Controls;
-using ObnoZa.Data.Enums;
 using ObnoZa.Lib;
-using ObnoZa.Lib.PojoModels;
 using ObnoZa.Lib.Util;
-using ObnoZa.PlatformCode;
 using QRCoder;
 #if IOS
 using ObnoZa.PlatformCode.MessageCenter;
@@ -90,37 +84,13 @@ public partial class DeviceSettings : ContentPage
         }
     }
 
-    private async void UpdateFirmwareButton_Clicked(object sender, EventArgs e)
-    {        if(_deviceModel!=null)
-        {
-            string currentVersion = await _deviceModel.FirmwareVersion();
-            bool openUpdatePopup = false;
-            _deviceModel.AddUpdatedListener(new EventHandler((a, b) => { openUpdatePopup = true; }));
-            _deviceModel.AddDataFetchedListener(new EventHandler((a, b) =>
-            {
-                if (openUpdatePopup)
-                {
-                    MainThread.BeginInvokeOnMainThread( () =>
-                    {
-                        if (_deviceModel?.SerialDevice is ObnoZaDevice d)
-                        {
-                            UpdateFirmwarePopup popup = new UpdateFirmwarePopup(d, currentVersion);
-                            this.ShowPopup(popup);
-                        }
-                    });
-                    
-                }
-            }));
-        }
-    }
-
     private void OnFirmwareUploadFinished(object s, FileUploadFinishedArgs args)
     {
         MainThread.BeginInvokeOnMainThread(async () =>
         {
             if (args.Success)
             {
-                await obnoZa.ActivateFileStorageScanAsync();
+                await ((ObnoZaDevice)s).ActivateFileStorageScanAsync();
                 await DisplayAlertAsync(AppResources.Common_Success, AppResources.DeviceSettings_FirmwareSuccess, AppResources.Button_OK);
             }
             else
@@ -132,6 +102,8 @@ public partial class DeviceSettings : ContentPage
             FirmwareDropArea.ResetState();
         });
     }
+
+    private Task LoadStatusOverlaySettingsAsync() => SyncStatusOverlayToggles();
 
     private async Task SyncStatusOverlayToggles()
     {

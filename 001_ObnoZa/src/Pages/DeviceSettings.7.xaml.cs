@@ -1,11 +1,9 @@
-using ObnoZa.Lib.Core;
-using ObnoZa.Lib.Device.List;
 using ObnoZa.Model.DataModel;
-using ObnoZa.Pages.Sds;
 using ObnoZa.Popups;
-using ObnoZa.Util;
 using ObnoZa.Resources.Strings;
+#if WINDOWS
 using Windows.Storage;
+#endif
 
 namespace ObnoZa.Pages;
 
@@ -13,6 +11,8 @@ public partial class DeviceSettings: ContentPage
 {
     private sealed partial class ys
     {
+        internal DeviceSettings root;
+
         /// <summary>
         /// Builds one file-list row per call, so each row gets its own controls and bindings.
         /// </summary>

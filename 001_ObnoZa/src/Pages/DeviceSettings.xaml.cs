@@ -1,5 +1,4 @@
 using System.Collections.ObjectModel;
-using ObnoZa.Features.Signage.Adapters;
 using ObnoZa.Lib;
 using ObnoZa.Lib.Util;
 using ObnoZa.Model.DataModel;
@@ -65,6 +64,8 @@ public partial class DeviceSettings
     public DeviceSettings()
     {
         InitializeComponent();
+        FileListView.ItemsSource = _fileListsItems;
+        FileListView.ItemTemplate = new DataTemplate(() => new ys { root = this }.LoadDataTemplate());
         BarOpacityLabel.Text = string.Format(AppResources.DeviceSettings_BarOpacity, 0);
         ApplyDeveloperModeVisibility();
     }
