@@ -1,6 +1,6 @@
 // Stand-in for the platform implementations of MAUI Essentials on Linux: preferences and secure
 // storage in JSON files, the app folders under $OBNOZA_HOME, the built Resources/Raw as the app
-// package, and the user's side of clipboard, launcher, browser, share and file picker through the
+// package, the screen reader's announcements, and the user's side of clipboard, launcher, browser, share and file picker through the
 // console.
 using System.Reflection;
 using System.Text.Json;
@@ -29,6 +29,7 @@ internal static class Essentials
         SetInternal(typeof(Launcher), "SetDefault", new HostLauncher());
         SetInternal(typeof(Browser), "SetDefault", new HostLauncher());
         SetInternal(typeof(Share), "SetDefault", new HostShare());
+        SetInternal(typeof(Microsoft.Maui.Accessibility.SemanticScreenReader), "SetDefault", new HostScreenReader());
         SetInternal(typeof(FilePicker), "SetDefault", new HostFilePicker(ask));
     }
 
@@ -162,6 +163,12 @@ internal static class Essentials
         public IEnumerable<ConnectionProfile> ConnectionProfiles => [ConnectionProfile.Ethernet];
         public NetworkAccess NetworkAccess => NetworkAccess.Internet;
         public event EventHandler<ConnectivityChangedEventArgs>? ConnectivityChanged { add { } remove { } }
+    }
+
+    /// <summary>The screen reader's announcements are printed as ANNOUNCE lines.</summary>
+    private sealed class HostScreenReader : Microsoft.Maui.Accessibility.ISemanticScreenReader
+    {
+        public void Announce(string text) => Console.WriteLine($"ANNOUNCE {text}");
     }
 
     private sealed class HostClipboard : IClipboard

@@ -58,6 +58,12 @@ public sealed partial class HostRunner
                     ((IShellController)Shell.Current).OnFlyoutItemSelected(item);
                     return true;
                 case View view when Taps(view).ToList() is { Count: > 0 } taps:
+                    // A desktop click also presses and releases the pointer on the view.
+                    foreach (var pointer in view.GestureRecognizers.OfType<PointerGestureRecognizer>())
+                    {
+                        SendPointer(pointer, view, "SendPointerPressed");
+                        SendPointer(pointer, view, "SendPointerReleased");
+                    }
                     taps.ForEach(tap => SendTapped.Invoke(tap, [view, null]));
                     tapped = true;
                     break;
@@ -204,6 +210,12 @@ public sealed partial class HostRunner
         view.BindingContext = item;
         list.AddLogicalChild(view);
         return view;
+    }
+
+    private static void SendPointer(PointerGestureRecognizer pointer, View view, string name)
+    {
+        var send = typeof(PointerGestureRecognizer).GetMethod(name, Internal)!;
+        send.Invoke(pointer, send.GetParameters().Select((p, i) => i == 0 ? view : p.HasDefaultValue ? p.DefaultValue : null).ToArray());
     }
 
     private static bool IsItem(Element e) =>

@@ -631,6 +631,8 @@ public partial class DeviceSettings : ContentPage
 
             obnoZa.FileUploadProgress += progressHandler;
             obnoZa.FileUploadFinished += finishedHandler;
+            // The device applies the uploaded image on a storage scan (OnFirmwareUploadFinished).
+            obnoZa.FileUploadFinished += OnFirmwareUploadFinished;
             void OnFirmwareUpdateStatusChanged(object? sender, float statusPercentage)
             {
                 MainThread.BeginInvokeOnMainThread(() =>
@@ -654,6 +656,7 @@ public partial class DeviceSettings : ContentPage
                 // Ensure events are always unsubscribed
                 obnoZa.FileUploadProgress -= progressHandler;
                 obnoZa.FileUploadFinished -= finishedHandler;
+                obnoZa.FileUploadFinished -= OnFirmwareUploadFinished;
                 obnoZa.FirmwareUpdateStatus -= OnFirmwareUpdateStatusChanged;
             }
 
