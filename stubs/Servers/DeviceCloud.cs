@@ -32,6 +32,9 @@ public sealed class DeviceRecord
     /// <summary>Images uploaded for the device by file name, and the name of the latest.</summary>
     public Dictionary<string, byte[]> Images { get; } = new();
     public string? LatestImage { get; set; }
+    /// <summary>The storage the images share (AT+GTSS), and how often the device was restarted.</summary>
+    public const long Capacity = 8 * 1024 * 1024;
+    public int Restarts { get; set; }
     /// <summary>Commands sent through the REST API by id: status and the device's reply.</summary>
     public Dictionary<string, (string Status, string Response)> Commands { get; } = new();
 }
@@ -317,6 +320,7 @@ public sealed partial class DeviceCloud
             case DeviceCommand.IntentOneofCase.SetImage: d.Settings["SP"] = c.SetImage.Image?.FileName ?? ""; return "OK";
             case DeviceCommand.IntentOneofCase.SetBrightness: d.Settings["DB"] = c.SetBrightness.Value.ToString(); return "OK";
             case DeviceCommand.IntentOneofCase.SetLedColor: d.Settings["SC"] = $"{c.SetLedColor.LedBits},{c.SetLedColor.Rgb:x6}"; return "OK";
+            case DeviceCommand.IntentOneofCase.RestartDevice: Console.WriteLine($"RESTART {d.Id}"); d.Restarts++; return "OK";
             case DeviceCommand.IntentOneofCase.RawAtCommand:
                 // "AT+NAME=value" stores a setting; "AT+NAME?" reads it back as "+NAME: value".
                 var t = c.RawAtCommand.Text.Trim();
@@ -324,6 +328,18 @@ public sealed partial class DeviceCloud
                 // The identity queries answer from the record: "AT+GFV" → "+FV: version".
                 if (t is "AT+GFV" or "AT+GDN" or "AT+GID")
                     return $"+{t[4..]}: {(t[4] == 'F' ? d.FirmwareVersion : t[4] == 'D' ? d.Name : d.Id)}\r\nOK";
+                // The images uploaded for the device are its files; a factory reset clears the settings.
+                switch (t)
+                {
+                    case "AT+GTSS": return $"+TSS: {DeviceRecord.Capacity}\r\nOK";
+                    case "AT+GFSS": return $"+FSS: {DeviceRecord.Capacity - d.Images.Values.Sum(i => (long)i.Length)}\r\nOK";
+                    case "AT+FL?": return string.Concat(d.Images.Select(i => $"+FL: {i.Value.Length},{i.Key}\r\n")) + "OK";
+                    case "AT+FR": d.Settings.Clear(); d.Settings["DB"] = "100"; return "OK";
+                    case var _ when t.StartsWith("AT+DF="):
+                        if (!d.Images.Remove(t[6..])) return "ERROR";
+                        if (d.LatestImage == t[6..]) d.LatestImage = null;
+                        return "OK";
+                }
                 var eq = t.IndexOf('=');
                 if (eq > 0) { d.Settings[t[3..eq]] = t[(eq + 1)..]; return "OK"; }
                 if (!t.EndsWith('?')) return "OK";

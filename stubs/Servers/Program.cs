@@ -11,9 +11,10 @@ public static class Program
     {
         var builder = WebApplication.CreateBuilder(args);
         builder.WebHost.UseUrls($"http://127.0.0.1:{builder.Configuration.GetValue("port", 5080)}");
+        var cloud = new DeviceCloud();
+        builder.Services.AddSingleton(cloud);
         var app = builder.Build();
         app.UseWebSockets();
-        var cloud = new DeviceCloud();
         cloud.Map(app);
         cloud.MapRest(app);
         new FirmwareFeed(builder.Configuration.GetValue("firmware-version", "3.3.0")!).Map(app);

@@ -22,6 +22,9 @@ internal sealed class ServerStandIn : IAsyncDisposable
     /// <summary>Starts it again on the same port, with no records.</summary>
     public Task RestartAsync() => StartAsync(new Uri(Url).Port.ToString());
 
+    /// <summary>The cloud's device records.</summary>
+    public Dictionary<string, Servers.DeviceRecord> Devices => _app.Services.GetRequiredService<Servers.DeviceCloud>().Devices;
+
     public ValueTask DisposeAsync() => _app.DisposeAsync();
 
     private async Task StartAsync(string port)
