@@ -25,6 +25,26 @@ public sealed class DeviceTests : IDisposable
     }
 
     [Fact]
+    public async Task ScanTellsADeviceInItsBootloader()
+    {
+        using var rom = new StandIn("--bootloader");
+        Environment.SetEnvironmentVariable(ObnoZaManager.PortsVariable, rom.Port);
+        var manager = new ObnoZaManager();
+        var scanned = new TaskCompletionSource<List<ObnoZaDeviceInfo>>();
+        manager.FoundObnoZaDevicesDetailed += (_, devices) => scanned.TrySetResult(devices);
+        manager.Start();
+        try
+        {
+            Assert.Contains(new ObnoZaDeviceInfo(rom.Port, ObnoZaDeviceMode.Bootloader), await scanned.Task.WaitAsync(Timeout));
+        }
+        finally
+        {
+            manager.Stop();
+            Environment.SetEnvironmentVariable(ObnoZaManager.PortsVariable, null);
+        }
+    }
+
+    [Fact]
     public async Task ScanFindsTheDeviceWhoseIdentityIsRead()
     {
         string missing = Path.Combine(_standIn.StateDir, "no-such-port");
