@@ -13,7 +13,9 @@ public sealed record FlashProgressInfo(int Percent);
 /// <summary>
 /// Runs Espressif's esptool (a separate program: the copy bundled with the macOS app, one on the
 /// PATH or in the usual install folders, or one installed with pip) against a device in its ROM
-/// bootloader. Every line esptool prints is raised through OutputReceived.
+/// bootloader. The port is already in download mode (the scan found it there), so esptool connects
+/// without a reset, and resets the chip only after the firmware is written. Every line esptool prints
+/// is raised through OutputReceived.
 /// </summary>
 public sealed partial class EspToolRunner(string esptoolPath)
 {
@@ -56,7 +58,7 @@ public sealed partial class EspToolRunner(string esptoolPath)
     /// <summary>Connects to the chip; its "Features:" line, an empty one when esptool printed none, or null when it failed.</summary>
     public async Task<ChipFeatures?> DetectChipFeaturesAsync(string port)
     {
-        var (exitCode, output) = await RunEsptoolAsync(["--port", port, "--baud", Baud, "--after", "no_reset", "flash_id"], null);
+        var (exitCode, output) = await RunEsptoolAsync(["--port", port, "--baud", Baud, "--before", "no_reset", "--after", "no_reset", "flash_id"], null);
         if (exitCode != 0)
             return null;
         var line = output.FirstOrDefault(l => l.StartsWith("Features:", StringComparison.OrdinalIgnoreCase)) ?? "";
@@ -65,13 +67,13 @@ public sealed partial class EspToolRunner(string esptoolPath)
 
     public async Task<bool> EraseFlashAsync(string port)
     {
-        return (await RunEsptoolAsync(["--port", port, "--baud", Baud, "--after", "no_reset", "erase_flash"], null)).ExitCode == 0;
+        return (await RunEsptoolAsync(["--port", port, "--baud", Baud, "--before", "no_reset", "--after", "no_reset", "erase_flash"], null)).ExitCode == 0;
     }
 
     /// <summary>Writes the package's image; progress follows the percentages esptool prints.</summary>
     public async Task<bool> FlashFirmwareAsync(string port, FirmwarePackage firmware, IProgress<FlashProgressInfo> progress)
     {
-        var args = new[] { "--port", port, "--baud", Baud, "--after", "hard_reset", "write_flash", $"0x{FirmwarePackage.FlashOffset:x}", firmware.ImagePath };
+        var args = new[] { "--port", port, "--baud", Baud, "--before", "no_reset", "--after", "hard_reset", "write_flash", $"0x{FirmwarePackage.FlashOffset:x}", firmware.ImagePath };
         var (exitCode, _) = await RunEsptoolAsync(args, line =>
         {
             if (PercentPattern().Match(line) is { Success: true } match)

@@ -45,10 +45,23 @@ public class DeviceSettingsTests(HostFixture fixture)
         device.Dispose();
     }
 
+    /// <summary>Waits for the device's state.json to meet the condition (it may be read while being written).</summary>
     private async Task WaitForDevice(StandIn device, Func<System.Text.Json.JsonElement, bool> condition)
     {
+        bool Met()
+        {
+            try
+            {
+                return condition(device.State);
+            }
+            catch (System.Text.Json.JsonException)
+            {
+                return false;
+            }
+        }
+
         var deadline = DateTime.UtcNow.AddSeconds(20);
-        while (!condition(device.State))
+        while (!Met())
         {
             Assert.True(DateTime.UtcNow < deadline, "timed out");
             await Task.Delay(200);
@@ -94,9 +107,13 @@ public class DeviceSettingsTests(HostFixture fixture)
             await OpenAsync(device);
             fixture.Host.Tap("Delete file");
 
-            await WaitForDevice(device, _ => !File.Exists(Path.Combine(device.StateDir, "files", "cat.png")));
+            for (var tries = 0; fixture.Host.Read().Contains("TEXT cat.png"); tries++)
+            {
+                Assert.True(tries < 50, "cat.png still listed");
+                await Task.Delay(200);
+            }
+            Assert.False(File.Exists(Path.Combine(device.StateDir, "files", "cat.png")));
             Assert.True(File.Exists(Path.Combine(device.StateDir, "files", "dog.gif")));
-            Assert.DoesNotContain(fixture.Host.Read(), line => line == "TEXT cat.png");
         }
         finally
         {
@@ -159,7 +176,7 @@ public class DeviceSettingsTests(HostFixture fixture)
             fixture.Host.Tap("ActionButton");
 
             await fixture.WaitUntil(() => model.FirmwareVersion == "3.3.0" && model.IsDeviceConnected, seconds: 60);
-            Assert.Equal("3.3.0", device.State.GetProperty("Firmware").GetString());
+            await WaitForDevice(device, s => s.GetProperty("Firmware").GetString() == "3.3.0");
         }
         finally
         {
@@ -207,8 +224,8 @@ public class DeviceSettingsTests(HostFixture fixture)
             host.Answers.Enqueue("OK");
             host.Tap("ConnectButton");
 
-            await WaitForDevice(device, s => s.GetProperty("WifiSsid").GetString() == "ObnoZa-Lab" && s.GetProperty("WifiMode").GetInt32() == 1);
-            Assert.Equal("obnoza-lab", device.State.GetProperty("WifiPassword").GetString());
+            await WaitForDevice(device, s => s.GetProperty("WifiSsid").GetString() == "ObnoZa-Lab" && s.GetProperty("WifiMode").GetInt32() == 1 &&
+                                            s.GetProperty("WifiPassword").GetString() == "obnoza-lab");
             Assert.Equal("obnoza-lab", await WifiCredentialStore.GetPasswordAsync("ObnoZa-Lab"));
         }
         finally
