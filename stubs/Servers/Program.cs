@@ -1,7 +1,7 @@
 // Stands in for the web servers the app names: one program on 127.0.0.1 serving each of them,
-// one file per server (DeviceCloud.cs: the device cloud; FirmwareFeed.cs: firmware versioning;
-// Analytics.cs: the analytics collector; AppUpdates.cs: the app-update feed; CrashReports.cs: Sentry
-// and Application Insights ingestion). Start: dotnet run --project stubs/Servers -- --port 5080
+// one file per server (DeviceCloud.cs: the device cloud; DesignShare.cs: design sharing;
+// FirmwareFeed.cs: firmware versioning; Analytics.cs: the analytics collector; AppUpdates.cs: the
+// app-update feed; CrashReports.cs: Sentry and Application Insights ingestion). Start: dotnet run --project stubs/Servers -- --port 5080
 namespace Servers;
 
 public static class Program
@@ -23,6 +23,7 @@ public static class Program
         new Analytics().Map(app);
         new AppUpdates(builder.Configuration.GetValue("latest-app-version", "1.1.0")!).Map(app);
         new CrashReports().Map(app);
+        new DesignShare().Map(app);
         return app;
     }
 }
