@@ -44,7 +44,7 @@ public partial class UpdateFirmwarePopup : Popup
         BindingContext = this;
 
         _obnoZa = obnoZa;
-        _currentFirmwareVersion = currentFirmwareVersion;
+        CurrentFirmwareVersion = currentFirmwareVersion;
 
         // Hook to events
         InitObnoZaCallbacks(_obnoZa);
