@@ -49,6 +49,7 @@ public sealed partial class DeviceCloud
     private sealed record PairingToken(string DeviceId, DateTimeOffset ExpiresAt) { public bool Used { get; set; } }
 
     private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web) { PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower };
+    private static readonly TimeSpan DeviceRoundTrip = TimeSpan.FromMilliseconds(100);
     private readonly object _gate = new();
     private readonly Dictionary<string, PairingToken> _tokens = new();
     private readonly List<Session> _sessions = new();
@@ -257,6 +258,8 @@ public sealed partial class DeviceCloud
                 }
                 var commandId = Guid.NewGuid().ToString("N");
                 await s.SendAsync(new WebSocketServerMessage { CommandAccepted = new CommandAccepted { RequestId = request.RequestId, CommandId = commandId } });
+                // The device's reply comes a round trip after the acceptance, as it does through the real cloud.
+                await Task.Delay(DeviceRoundTrip);
                 // The device reports the picture or colour it now shows, as its firmware does.
                 var shown = request.Intent?.IntentCase switch
                 {

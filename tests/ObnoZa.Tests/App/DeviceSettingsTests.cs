@@ -235,10 +235,12 @@ public class DeviceSettingsTests(HostFixture fixture)
     }
 
     [Fact]
-    public async Task CloudDeviceRenameAndRestartReachTheCloud()
+    public async Task CloudDeviceRenameRestartAndFileDeleteReachTheCloud()
     {
         var id = "dev-" + Guid.NewGuid().ToString("N")[..8];
         Assert.True(await ControllerEnrollment.TryEnrollAsync(id, "Desk", "3.3.0"));
+        var record = fixture.Server.Devices[id];
+        record.Images["sky.png"] = [1, 2, 3];
         var model = await fixture.Host.Invoke(async () =>
         {
             var device = new DeviceModel(id, DeviceEnum.ObnoZaDevice, "Desk", null, ConnectionTypeEnum.Cloud, "obnoza_device.png") { DeviceId = id };
@@ -246,6 +248,7 @@ public class DeviceSettingsTests(HostFixture fixture)
             await ((AppShell)Shell.Current).EnsureCloudSyncSubscriptionAsync(id);
             return device;
         });
+        UserSettings.IsDeveloperMode = true;
         try
         {
             await fixture.WaitUntil(() => model.Connected);
@@ -254,12 +257,25 @@ public class DeviceSettingsTests(HostFixture fixture)
             host.Type("DeviceNameEntry", "Hall");
             host.Tap("SaveDeviceNameButton");
             host.Tap("Restart device");
-
-            var record = fixture.Server.Devices[id];
             await fixture.WaitUntil(() => record.Name == "Hall" && record.Restarts == 1);
+
+            // The file list comes from the device over the bridge.
+            for (var tries = 0; !host.Read().Contains("TEXT sky.png"); tries++)
+            {
+                Assert.True(tries < 50, "sky.png not listed");
+                await Task.Delay(200);
+            }
+            host.Tap("Delete file");
+            for (var tries = 0; host.Read().Contains("TEXT sky.png"); tries++)
+            {
+                Assert.True(tries < 50, "sky.png still listed");
+                await Task.Delay(200);
+            }
+            Assert.Empty(record.Images);
         }
         finally
         {
+            UserSettings.IsDeveloperMode = false;
             await fixture.Host.Invoke(async () =>
             {
                 UserSettings.Instance.RemoveDeviceModel(id);
