@@ -14,17 +14,18 @@ public static class Program
     {
         var builder = WebApplication.CreateBuilder(args);
         builder.WebHost.UseUrls($"http://127.0.0.1:{builder.Configuration.GetValue("port", 5080)}");
+        var cloud = new DeviceCloud();
+        builder.Services.AddSingleton(cloud);
         var app = builder.Build();
         app.UseWebSockets();
-        var cloud = new DeviceCloud();
         cloud.Map(app);
         cloud.MapRest(app);
-        new DesignShare().Map(app);
-        new Gallery().Map(app);
         new FirmwareFeed(builder.Configuration.GetValue("firmware-version", "3.3.0")!).Map(app);
         new Analytics().Map(app);
         new AppUpdates(builder.Configuration.GetValue("latest-app-version", "1.1.0")!).Map(app);
         new CrashReports().Map(app);
+        new DesignShare().Map(app);
+        new Gallery().Map(app);
         return app;
     }
 }

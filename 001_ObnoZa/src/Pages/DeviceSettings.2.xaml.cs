@@ -824,6 +824,48 @@ public partial class DeviceSettings : ContentPage
 		}
 	}
 
+	// Cloud sync on registers the device's bridge key with this controller (ControllerEnrollment);
+	// off keeps the device local, and UpdateWifiSectionAsync then turns its Wi-Fi off.
+	private async void OnCloudSyncToggled(object? sender, ToggledEventArgs e)
+	{
+		if (_suppressCloudSyncToggle || _deviceModel is null)
+			return;
+		try
+		{
+			if (e.Value)
+			{
+				CloudSyncStatusLabel.Text = AppResources.DeviceSettings_Registering;
+				string? failure = string.IsNullOrEmpty(_deviceModel.DeviceId) ? AppResources.DeviceSettings_FailedDeviceId
+					: !await Services.ControllerEnrollment.TryEnrollAsync(_deviceModel.DeviceId, _deviceModel.Name, _deviceModel.FirmwareVersion) ? AppResources.DeviceSettings_FailedRegister
+					: null;
+				if (failure != null)
+				{
+					_suppressCloudSyncToggle = true;
+					CloudSyncSwitch.IsToggled = false;
+					_suppressCloudSyncToggle = false;
+					CloudSyncStatusLabel.Text = AppResources.DeviceSettings_SyncFailed;
+					await DisplayAlertAsync(AppResources.Common_Error, failure, AppResources.Button_OK);
+					return;
+				}
+			}
+			_deviceModel.CloudSyncEnabled = e.Value;
+			UserSettings.Instance.SaveDeviceList();
+			UpdateCloudSyncStatusLabel(e.Value);
+			ShareDeviceButton.IsVisible = e.Value;
+			await UpdateWifiSectionAsync();
+			AnalyticsClient.Instance.FireAndForgetSendEvent("/DeviceSettings", e.Value ? "cloud-sync-enabled" : "cloud-sync-disabled");
+		}
+		catch (Exception ex)
+		{
+			SentryHelper.CaptureManualException(ex, "Cloud sync toggle failed", showPopup: false, defaultAction: "continue");
+		}
+	}
+
+	private void UpdateCloudSyncStatusLabel(bool cloudSyncEnabled)
+	{
+		CloudSyncStatusLabel.Text = cloudSyncEnabled ? AppResources.DeviceSettings_Syncing : AppResources.DeviceSettings_SyncDescription;
+	}
+
 	private static async void GoBack()
 	{
 		try
