@@ -190,11 +190,17 @@ public sealed class HostRunner
         return true;
     }
 
-    /// <summary>A file goes to the design-bundle import, as AppDelegate.OpenUrl does with a file URL.</summary>
+    /// <summary>A file goes to the design-bundle import and any other URL to the deep-link handler, as AppDelegate.OpenUrl does.</summary>
     public void OpenUrl(string urlOrFile)
     {
         if (File.Exists(urlOrFile))
             Invoke(() => ObnoZa.Services.DesignBundleImportHandler.HandleFileAsync(Path.GetFullPath(urlOrFile))).GetAwaiter().GetResult();
+        else
+            Invoke(() =>
+            {
+                ObnoZa.Services.DeepLinkHandler.HandleDeepLink(urlOrFile);
+                return Task.CompletedTask;
+            }).GetAwaiter().GetResult();
     }
 
     /// <summary>Runs the function on the main thread and waits for it.</summary>

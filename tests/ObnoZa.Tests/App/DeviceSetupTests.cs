@@ -18,7 +18,7 @@ public class DeviceSetupTests(HostFixture fixture)
         using var device = new StandIn("--http-port", fixture.SoftApPort.ToString(), "--cloud-url", fixture.Server.Url);
         var id = device.State.GetProperty("Id").GetString()!;
         fixture.Host.Answers.Enqueue("ObnoZa-Lab (-47 dBm)");
-        await fixture.Host.Invoke(() => Shell.Current.GoToAsync($"QrCodeSetup?ssid=ObnoZa-Setup&pwd=setup&id={id}&n=Desk&fw=3.2.0"));
+        fixture.Host.OpenUrl($"https://iot.obnoza.example/s?v=1&id={id}&ssid=ObnoZa-Setup&pwd=setup&n=Desk&fw=3.2.0");
 
         await fixture.WaitUntil(() => Shell.Current.CurrentPage is WifiSetupPage { RouterSsid: "ObnoZa-Lab", IsNotLoading: true });
         var page = await fixture.Host.Invoke(() =>
