@@ -66,6 +66,22 @@ public class DeviceSetupTests(HostFixture fixture)
         Assert.Single(UserSettings.Instance.DeviceList, d => d.DeviceId == id);
     }
 
+    [Fact]
+    public async Task OutdatedShareLinkGetsItsMessage()
+    {
+        var page = await fixture.Host.Invoke(async () =>
+        {
+            await Shell.Current.GoToAsync("//MyDevices");
+            await Shell.Current.GoToAsync("SharedDeviceSetup");
+            var page = (SharedDeviceSetupPage)Shell.Current.CurrentPage;
+            page.FindByName<Entry>("ShareLinkEntry").Text = "https://iot.devshare.example/sd?v=1&id=DEV-OLD&n=Desk";
+            Click(page, "Add");
+            return page;
+        });
+        await fixture.WaitUntil(() => page.ErrorMessage.StartsWith("This share link was made with an older version of the app."));
+        Assert.Null(UserSettings.Instance.GetDeviceModel("DEV-OLD"));
+    }
+
     private static void Click(Element root, string text) =>
         ((IButtonController)root.GetVisualTreeDescendants().OfType<Button>().First(b => b.Text == text)).SendClicked();
 }
