@@ -55,8 +55,8 @@ internal sealed class SoftAp(Firmware firmware, int port)
         response.Close();
     }
 
-    /// <summary>A setting command: 200 when the firmware answers OK, else 400.</summary>
-    private (int, string?) Run(string command) => (firmware.Execute(command).LastOrDefault() == AtCommands.Ok ? 200 : 400, null);
+    /// <summary>A setting command: 200 when the firmware answers OK (a push may follow it), else 400.</summary>
+    private (int, string?) Run(string command) => (firmware.Execute(command).Contains(AtCommands.Ok) ? 200 : 400, null);
 
     /// <summary>Scans as AT+WSC then AT+WSR? do; 503 while a scan already runs.</summary>
     private async Task<(int, string?)> ScanAsync()
