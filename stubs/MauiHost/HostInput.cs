@@ -17,8 +17,6 @@ public sealed partial class HostRunner
     private static readonly MethodInfo NameOf = typeof(NameScope).GetMethod("NameOf", Internal)!;
     private static readonly MethodInfo SendTapped = typeof(TapGestureRecognizer).GetMethod("SendTapped", Internal)!;
     private static readonly MethodInfo SendDragStarting = typeof(DragGestureRecognizer).GetMethod("SendDragStarting", Internal)!;
-    private static readonly MethodInfo SendPointerPressed = typeof(PointerGestureRecognizer).GetMethod("SendPointerPressed", Internal)!;
-    private static readonly MethodInfo SendPointerReleased = typeof(PointerGestureRecognizer).GetMethod("SendPointerReleased", Internal)!;
     private static readonly MethodInfo SendDrop = typeof(DropGestureRecognizer).GetMethod("SendDrop", Internal)!;
     private static readonly MethodInfo SendDropCompleted = typeof(DragGestureRecognizer).GetMethod("SendDropCompleted", Internal)!;
     private readonly ConditionalWeakTable<ItemsView, Dictionary<object, View>> _itemViews = new();
@@ -68,10 +66,12 @@ public sealed partial class HostRunner
                     ((IShellController)Shell.Current).OnFlyoutItemSelected(item);
                     return true;
                 case View view when Taps(view).ToList() is { Count: > 0 } taps:
-                    // A mouse click presses and releases the pointer there before the tap.
+                    // A desktop click also presses and releases the pointer on the view.
                     foreach (var pointer in view.GestureRecognizers.OfType<PointerGestureRecognizer>())
-                        foreach (var send in new[] { SendPointerPressed, SendPointerReleased })
-                            send.Invoke(pointer, [view, null, .. send.GetParameters().Skip(2).Select(p => p.DefaultValue)]);
+                    {
+                        SendPointer(pointer, view, "SendPointerPressed");
+                        SendPointer(pointer, view, "SendPointerReleased");
+                    }
                     taps.ForEach(tap => SendTapped.Invoke(tap, [view, null]));
                     tapped = true;
                     break;
@@ -230,6 +230,12 @@ public sealed partial class HostRunner
         view.BindingContext = item;
         list.AddLogicalChild(view);
         return view;
+    }
+
+    private static void SendPointer(PointerGestureRecognizer pointer, View view, string name)
+    {
+        var send = typeof(PointerGestureRecognizer).GetMethod(name, Internal)!;
+        send.Invoke(pointer, send.GetParameters().Select((p, i) => i == 0 ? view : p.HasDefaultValue ? p.DefaultValue : null).ToArray());
     }
 
     private static bool IsItem(Element e) =>
