@@ -69,7 +69,7 @@ public class LedPageTests(HostFixture fixture)
             await ((AppShell)Shell.Current).EnsureCloudSyncSubscriptionAsync(id);
             return model;
         });
-        await fixture.WaitUntil(() => device.Connected);
+        await fixture.WaitUntil(() => device.Connected && DeviceStatusService.Instance.IsBridgeReady);
         var host = fixture.Host;
         await fixture.ClosePopups();
         host.HandleLine("//Help");
