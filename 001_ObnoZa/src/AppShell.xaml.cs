@@ -28,6 +28,7 @@ public partial class AppShell : Shell
 		Routing.RegisterRoute("DesignsEdit", typeof(DesignsEditPage));
 		Routing.RegisterRoute("DeveloperLogs", typeof(DeveloperLogsPage));
 		Routing.RegisterRoute("QrCodeSetup", typeof(QrCodeSetupPage));
+		Routing.RegisterRoute("PluginConfig", typeof(PluginConfigPage));
 		Routing.RegisterRoute("PluginInteraction", typeof(PluginInteractionPage));
 		Routing.RegisterRoute("WifiSetup", typeof(WifiSetupPage));
 		Routing.RegisterRoute("SharedDeviceSetup", typeof(SharedDeviceSetupPage));
