@@ -78,6 +78,20 @@ public sealed partial class HostRunner
         return tapped ? true : throw new InvalidOperationException($"{what} takes no tap");
     });
 
+    /// <summary>A secondary-button click: it reaches the nearest view around the match with a gesture for it.</summary>
+    public void RightClick(string what) => OnMain(() =>
+    {
+        for (var e = Find(what); e is not null and not Page; e = e.Parent)
+        {
+            if (e is View view && view.GestureRecognizers.OfType<TapGestureRecognizer>().Where(t => t.Buttons.HasFlag(ButtonsMask.Secondary)).ToList() is { Count: > 0 } taps)
+            {
+                taps.ForEach(tap => SendTapped.Invoke(tap, [view, null]));
+                return true;
+            }
+        }
+        throw new InvalidOperationException($"{what} takes no right click");
+    });
+
     /// <summary>Types the text into the entry, editor or search bar, which takes the focus.</summary>
     public void Type(string what, string text) => OnMain(() =>
     {
@@ -311,6 +325,7 @@ public sealed partial class HostRunner
         switch (verb)
         {
             case "tap": Tap(Unquote(line[3..].Trim())); break;
+            case "rightclick": RightClick(Unquote(line[10..].Trim())); break;
             case "enter": Enter(Unquote(line[5..].Trim())); break;
             case "type": Type(first, Unquote(rest)); break;
             case "set": Set(first, Unquote(rest)); break;

@@ -1,9 +1,7 @@
 using System.IO.Compression;
-using System.Reflection;
 using CommunityToolkit.Maui.Views;
 using Microsoft.Maui.Controls;
 using SkiaSharp;
-using ObnoZa.Controls;
 using ObnoZa.Lib;
 using ObnoZa.Model.DataModel;
 using ObnoZa.Model.Enum;
@@ -24,18 +22,13 @@ public class PluginTests(HostFixture fixture)
     [Fact]
     public async Task PluginInstalledFromZipIsListedReadsOnlyItsAllowedFilesAndUninstalls()
     {
-        var page = await OpenIntegrationsAsync(AddDevice());
+        await OpenIntegrationsAsync(AddDevice());
         var zip = MakeZip("notes-test", ("data/today.json", "{\"note\":1}"));
         fixture.Host.Answers.Enqueue(zip);
-        await OnMain(() =>
-        {
-            var tabs = page.FindByName<CustomTabView>("pluginTabView");
-            tabs.SelectedTab = tabs.Tabs[1];
-        });
-        await fixture.WaitUntil(() => Find<Button>(page, IsInstallZip) != null);
-        await OnMain(() => Click(Find<Button>(page, IsInstallZip)!));
+        fixture.Host.Tap("Add integrations");
+        fixture.Host.Tap("Install from ZIP file");
         await fixture.WaitUntil(() => Popup.OpenPopups.OfType<InstallPluginPopup>().Any());
-        await OnMain(() => Click(Popup.OpenPopups.OfType<InstallPluginPopup>().Single().FindByName<Button>("InstallButton")));
+        fixture.Host.Tap("InstallButton");
         await fixture.WaitUntil(() => PluginManager.Instance.AvailablePlugins.Any(t => t.Id == "notes-test"));
 
         // The instance reads inside its folder what the manifest allows, and nothing else.
@@ -47,17 +40,9 @@ public class PluginTests(HostFixture fixture)
 
         // Uninstall through the template's context menu removes the plugin and its instance.
         fixture.Host.Answers.Enqueue("y");
-        await OnMain(() =>
-        {
-            var card = Find<Border>(page, b => b.BindingContext == template && b.GestureRecognizers.Count > 0)!;
-            Tap(card, card.GestureRecognizers.OfType<TapGestureRecognizer>().Single());
-        });
+        fixture.Host.RightClick("notes-test");
         await fixture.WaitUntil(() => Popup.OpenPopups.OfType<PluginTemplateContextMenuPopup>().Any());
-        await OnMain(() =>
-        {
-            var item = Popup.OpenPopups.OfType<PluginTemplateContextMenuPopup>().Single().FindByName<Grid>("UninstallMenuItem");
-            Tap(item, (TapGestureRecognizer)item.GestureRecognizers[0]);
-        });
+        fixture.Host.Tap("Uninstall");
         await fixture.WaitUntil(() => PluginManager.Instance.AvailablePlugins.All(t => t.Id != "notes-test"));
         Assert.False(Directory.Exists(Path.Combine(PluginsDir, "notes-test")));
         Assert.DoesNotContain(PluginManager.Instance.MyPlugins, i => i.Id == instance.Id);
@@ -82,21 +67,18 @@ public class PluginTests(HostFixture fixture)
     public async Task InstanceAddedAndConfiguredIsSavedAndComesBackAfterRestart()
     {
         var device = AddDevice();
-        var page = await OpenIntegrationsAsync(device);
+        await OpenIntegrationsAsync(device);
         var name = "Kitchen " + Guid.NewGuid().ToString("N")[..6];
         fixture.Host.Answers.Enqueue(name);
-        await OnMain(() =>
-        {
-            var tabs = page.FindByName<CustomTabView>("pluginTabView");
-            tabs.SelectedTab = tabs.Tabs[1];
-        });
-        await fixture.WaitUntil(() => Find<Button>(page, b => b.BindingContext is PluginTemplate { Id: "clock" } && IsImage(b, "plus.png")) != null);
-        await OnMain(() => Click(Find<Button>(page, b => b.BindingContext is PluginTemplate { Id: "clock" } && IsImage(b, "plus.png"))!));
+        fixture.Host.Tap("Add integrations");
+        fixture.Host.Tap("Install");
         await fixture.WaitUntil(() => PluginManager.Instance.MyPlugins.Any(i => i.Name == name));
         var instance = PluginManager.Instance.MyPlugins.Single(i => i.Name == name);
 
         // The settings page sends its settings back when Save asks for them.
-        await OnMain(() => Shell.Current.GoToAsync("PluginConfig", new ShellNavigationQueryParameters { { "pluginId", instance.Id }, { "port", device.Key } }));
+        fixture.Host.Tap("My integrations");
+        fixture.Host.Tap($"{name} > More options");
+        fixture.Host.Tap("Configure integration");
         await fixture.WaitUntil(() => Shell.Current.CurrentPage is PluginConfigPage config && Find<WebView>(config, _ => true) != null);
         await OnMain(() => fixture.Host.NavigateWebView("obnoza://saveconfig?data=" + Uri.EscapeDataString("{\"color\":\"#FF0000\"}")));
         await fixture.WaitUntil(() => Shell.Current.CurrentPage is PluginsPage);
@@ -118,17 +100,13 @@ public class PluginTests(HostFixture fixture)
         {
             await fixture.WaitUntil(() => UserSettings.Instance.GetDeviceModel(standIn.Port)?.SerialInitComplete == true);
             var device = UserSettings.Instance.GetDeviceModel(standIn.Port)!;
-            var page = await OpenIntegrationsAsync(device);
+            await OpenIntegrationsAsync(device);
             var clock = PluginManager.Instance.AvailablePlugins.Single(t => t.Id == "clock");
             var first = await fixture.Host.Invoke(() => PluginManager.Instance.CreatePluginInstance(clock, "First"));
             var second = await fixture.Host.Invoke(() => PluginManager.Instance.CreatePluginInstance(clock, "Second"));
 
             // Opening the instance activates it; its image request goes to the device.
-            await OnMain(() =>
-            {
-                var card = Find<Border>(page, b => b.BindingContext == first && b.GestureRecognizers.Count > 0)!;
-                Tap(card, (TapGestureRecognizer)card.GestureRecognizers[0]);
-            });
+            fixture.Host.Tap("First");
             await fixture.WaitUntil(() => PluginManager.Instance.IsPluginActive(first.Id));
             using var bitmap = new SKBitmap(48, 48);
             bitmap.Erase(SKColors.Red);
@@ -157,9 +135,9 @@ public class PluginTests(HostFixture fixture)
             foreach (var instance in PluginManager.Instance.MyPlugins)
                 instance.IsEnabled = instance == first || instance == second;
             first.DisplayDurationSeconds = 1;
-            await OnMain(() => Click(page.FindByName<Button>("PlaylistButton")));
+            fixture.Host.Tap("Start playlist");
             await fixture.WaitUntil(() => PluginManager.Instance.ActivePluginId == second.Id);
-            await OnMain(() => Click(page.FindByName<Button>("StopPlaylistButton")));
+            fixture.Host.Tap("Pause playlist");
             Assert.True(PluginManager.Instance.IsPlaylistPaused);
         }
         finally
@@ -210,17 +188,4 @@ public class PluginTests(HostFixture fixture)
 
     private static T? Find<T>(Element root, Func<T, bool> match) where T : Element =>
         root.GetVisualTreeDescendants().OfType<T>().FirstOrDefault(match);
-
-    private static bool IsImage(Button button, string file) => button.ImageSource is FileImageSource f && f.File == file;
-
-    private static bool IsInstallZip(Button button) => IsImage(button, "upload_white.png");
-
-    private static void Click(Button button) => ((IButtonController)button).SendClicked();
-
-    private static void Click(ImageButton button) => ((IButtonController)button).SendClicked();
-
-    /// <summary>A tap on the view, as the platform's gesture handler reports it.</summary>
-    private static void Tap(View view, TapGestureRecognizer tap) =>
-        typeof(TapGestureRecognizer).GetMethod("SendTapped", BindingFlags.Instance | BindingFlags.NonPublic)!
-            .Invoke(tap, [view, null]);
 }
