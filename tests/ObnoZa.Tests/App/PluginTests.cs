@@ -1,4 +1,6 @@
 using System.IO.Compression;
+using System.Net.Http.Json;
+using System.Text.Json;
 using CommunityToolkit.Maui.Views;
 using Microsoft.Maui.Controls;
 using SkiaSharp;
@@ -8,6 +10,7 @@ using ObnoZa.Model.Enum;
 using ObnoZa.Pages;
 using ObnoZa.Plugins;
 using ObnoZa.Popups;
+using ObnoZa.Services;
 using ObnoZa.Tests.Device;
 using ObnoZa.Utils;
 using Xunit;
@@ -108,12 +111,18 @@ public class PluginTests(HostFixture fixture)
             // Opening the instance activates it; its image request goes to the device.
             fixture.Host.Tap("First");
             await fixture.WaitUntil(() => PluginManager.Instance.IsPluginActive(first.Id));
-            using var bitmap = new SKBitmap(48, 48);
-            bitmap.Erase(SKColors.Red);
-            var png = Convert.ToBase64String(bitmap.Encode(SKEncodedImageFormat.Png, 100).ToArray());
-            await OnMain(() => fixture.Host.NavigateWebView("obnoza://setimage?data=" + Uri.EscapeDataString(png)));
+            await OnMain(() => fixture.Host.NavigateWebView("obnoza://setimage?data=" + Uri.EscapeDataString(RedPng())));
             await fixture.WaitUntil(() => standIn.State.GetProperty("ShownPicture").GetString()?.StartsWith("pl_first") == true, seconds: 30);
             Assert.True(File.Exists(Path.Combine(standIn.StateDir, "files", standIn.State.GetProperty("ShownPicture").GetString()!)));
+
+            // The frames of an animation (which setanimation reads from the page) become one GIF on the device.
+            await OnMain(() =>
+            {
+                PluginManager.Instance.StartAnimationSequence("First");
+                PluginManager.Instance.AddAnimationFrames([new() { ImageData = RedPng(), Delay = 200 }, new() { ImageData = RedPng(), Delay = 200 }]);
+                return PluginManager.Instance.FinalizeAnimation(true, 0);
+            });
+            await fixture.WaitUntil(() => standIn.State.GetProperty("ShownPicture").GetString()?.EndsWith(".gif") == true, seconds: 30);
 
             // A file request outside the plugin's folder is answered with a refusal.
             var output = new StringWriter();
@@ -147,6 +156,47 @@ public class PluginTests(HostFixture fixture)
             // The next stand-in may get the same pseudo-terminal: it must be found as a new device.
             await OnMain(() => UserSettings.Instance.RemoveDeviceModel(standIn.Port));
         }
+    }
+
+    [Fact]
+    public async Task ActivePluginImageForCloudDeviceIsUploadedAndShownThroughTheCloud()
+    {
+        var id = "dev-" + Guid.NewGuid().ToString("N")[..8];
+        Assert.True(await ControllerEnrollment.TryEnrollAsync(id, "Shelf", "3.2.0"));
+        var device = await fixture.Host.Invoke(async () =>
+        {
+            var model = new DeviceModel(id, DeviceEnum.ObnoZaDevice, "Shelf", null, ConnectionTypeEnum.Cloud, "obnoza_device.png") { DeviceId = id };
+            UserSettings.Instance.DeviceList.Add(model);
+            await ((AppShell)Shell.Current).EnsureCloudSyncSubscriptionAsync(id);
+            return model;
+        });
+        await fixture.WaitUntil(() => device.Connected);
+        await OpenIntegrationsAsync(device);
+        var clock = PluginManager.Instance.AvailablePlugins.Single(t => t.Id == "clock");
+        var instance = await fixture.Host.Invoke(() => PluginManager.Instance.CreatePluginInstance(clock, "Shelf"));
+        fixture.Host.Tap("Shelf");
+        await fixture.WaitUntil(() => PluginManager.Instance.IsPluginActive(instance.Id));
+
+        await OnMain(() => fixture.Host.NavigateWebView("obnoza://setimage?data=" + Uri.EscapeDataString(RedPng())));
+        using var http = new HttpClient { BaseAddress = new Uri(fixture.Server.Url) };
+        // The cloud keeps the upload and the bridge's show command sets the device's picture.
+        var shown = "";
+        for (var i = 0; i < 100 && !shown.StartsWith("+SP: pl_shelf"); i++)
+        {
+            await Task.Delay(200);
+            var reply = await (await http.PostAsJsonAsync($"/api/v1/device/{id}/commands", new { command = "AT+SP?" })).Content.ReadFromJsonAsync<JsonElement>();
+            shown = reply.GetProperty("response").GetString()!;
+        }
+        var latest = await http.GetFromJsonAsync<JsonElement>($"/api/v1/device/{id}/image/latest");
+        Assert.StartsWith($"+SP: {latest.GetProperty("filename").GetString()}", shown);
+        await OnMain(() => Shell.Current.GoToAsync(".."));
+    }
+
+    private static string RedPng()
+    {
+        using var bitmap = new SKBitmap(48, 48);
+        bitmap.Erase(SKColors.Red);
+        return Convert.ToBase64String(bitmap.Encode(SKEncodedImageFormat.Png, 100).ToArray());
     }
 
     private DeviceModel AddDevice()
