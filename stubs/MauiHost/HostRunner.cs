@@ -183,12 +183,12 @@ public sealed partial class HostRunner
     private void GoTo(string route) => Invoke(() => Shell.Current.GoToAsync(route)).GetAwaiter().GetResult();
 
     /// <summary>
-    /// Navigates the web view the user sees on the current page, or else the active plugin's, to
+    /// Navigates the web view the user sees last opened on the current page, or else the active plugin's, to
     /// the URL, as the plugin's script would.
     /// </summary>
     public bool NavigateWebView(string url)
     {
-        var webView = _webViews.FirstOrDefault(IsShown)
+        var webView = _webViews.LastOrDefault(IsShown)
             ?? _webViews.FirstOrDefault(w => w.ClassId == ObnoZa.Plugins.PluginManager.Instance.ActivePluginId);
         if (webView == null)
         {
