@@ -112,8 +112,10 @@ public class PluginTests(HostFixture fixture)
             fixture.Host.Tap("First");
             await fixture.WaitUntil(() => PluginManager.Instance.IsPluginActive(first.Id));
             await OnMain(() => fixture.Host.NavigateWebView("obnoza://setimage?data=" + Uri.EscapeDataString(RedPng())));
-            await fixture.WaitUntil(() => standIn.State.GetProperty("ShownPicture").GetString()?.StartsWith("pl_first") == true, seconds: 30);
-            Assert.True(File.Exists(Path.Combine(standIn.StateDir, "files", standIn.State.GetProperty("ShownPicture").GetString()!)));
+            // The app has its confirmation too, so the next upload is not queued behind it.
+            await fixture.WaitUntil(() => Shown(standIn)?.StartsWith("pl_first") == true
+                && (device.SerialDevice as ObnoZaDevice)?.CurrentImageName?.StartsWith("pl_first") == true, seconds: 30);
+            Assert.True(File.Exists(Path.Combine(standIn.StateDir, "files", Shown(standIn)!)));
 
             // The frames of an animation (which setanimation reads from the page) become one GIF on the device.
             await OnMain(() =>
@@ -122,7 +124,7 @@ public class PluginTests(HostFixture fixture)
                 PluginManager.Instance.AddAnimationFrames([new() { ImageData = RedPng(), Delay = 200 }, new() { ImageData = RedPng(), Delay = 200 }]);
                 return PluginManager.Instance.FinalizeAnimation(true, 0);
             });
-            await fixture.WaitUntil(() => standIn.State.GetProperty("ShownPicture").GetString()?.EndsWith(".gif") == true, seconds: 30);
+            await fixture.WaitUntil(() => Shown(standIn)?.EndsWith(".gif") == true, seconds: 30);
 
             // A file request outside the plugin's folder is answered with a refusal.
             var output = new StringWriter();
@@ -154,6 +156,7 @@ public class PluginTests(HostFixture fixture)
             Environment.SetEnvironmentVariable(ObnoZaManager.PortsVariable, null);
             standIn.Kill();
             // The next stand-in may get the same pseudo-terminal: it must be found as a new device.
+            await fixture.WaitUntil(() => UserSettings.Instance.GetDeviceModel(standIn.Port)?.Connected != true);
             await OnMain(() => UserSettings.Instance.RemoveDeviceModel(standIn.Port));
         }
     }
@@ -190,6 +193,19 @@ public class PluginTests(HostFixture fixture)
         var latest = await http.GetFromJsonAsync<JsonElement>($"/api/v1/device/{id}/image/latest");
         Assert.StartsWith($"+SP: {latest.GetProperty("filename").GetString()}", shown);
         await OnMain(() => Shell.Current.GoToAsync(".."));
+    }
+
+    /// <summary>The picture the device shows; null also while the stand-in rewrites its state.</summary>
+    private static string? Shown(StandIn standIn)
+    {
+        try
+        {
+            return standIn.State.GetProperty("ShownPicture").GetString();
+        }
+        catch (JsonException)
+        {
+            return null;
+        }
     }
 
     private static string RedPng()
