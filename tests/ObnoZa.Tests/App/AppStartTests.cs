@@ -1,7 +1,10 @@
 using MauiHost;
 using Microsoft.Maui.Controls;
+using ObnoZa.Model.DataModel;
+using ObnoZa.Model.Enum;
 using ObnoZa.Pages;
 using ObnoZa.Services;
+using ObnoZa.Utils;
 using Xunit;
 
 // The app's USB scan runs while the app tests do: the device tests' stand-ins must not be
@@ -42,6 +45,21 @@ public sealed class HostFixture : IDisposable
             Assert.True(DateTime.UtcNow < deadline, "timed out");
             await Task.Delay(200);
         }
+    }
+
+    /// <summary>Enrolls a new cloud device, lists and saves it, and subscribes to it over the bridge.</summary>
+    public async Task<DeviceModel> AddCloudDeviceAsync(string name)
+    {
+        var id = "dev-" + Guid.NewGuid().ToString("N")[..8];
+        Assert.True(await ControllerEnrollment.TryEnrollAsync(id, name, "3.2.0"));
+        return await Host.Invoke(async () =>
+        {
+            var model = new DeviceModel(id, DeviceEnum.ObnoZaDevice, name, null, ConnectionTypeEnum.Cloud, "obnoza_device.png") { DeviceId = id };
+            UserSettings.Instance.DeviceList.Add(model);
+            UserSettings.Instance.SaveDeviceList();
+            await ((AppShell)Shell.Current).EnsureCloudSyncSubscriptionAsync(id);
+            return model;
+        });
     }
 
     public void Dispose()

@@ -48,17 +48,8 @@ public class DeviceLayerTests(HostFixture fixture)
     [Fact]
     public async Task CloudDeviceIsMarkedOnlineOverTheBridgeAndKeptAcrossRestart()
     {
-        var id = "dev-" + Guid.NewGuid().ToString("N")[..8];
-        Assert.True(await ControllerEnrollment.TryEnrollAsync(id, "Desk", "3.2.0"));
-
-        var device = await fixture.Host.Invoke(async () =>
-        {
-            var model = new DeviceModel(id, DeviceEnum.ObnoZaDevice, "Desk", null, ConnectionTypeEnum.Cloud, "obnoza_device.png") { DeviceId = id };
-            UserSettings.Instance.DeviceList.Add(model);
-            UserSettings.Instance.SaveDeviceList();
-            await ((AppShell)Shell.Current).EnsureCloudSyncSubscriptionAsync(id);
-            return model;
-        });
+        var device = await fixture.AddCloudDeviceAsync("Desk");
+        var id = device.DeviceId;
         await fixture.WaitUntil(() => device.Connected);
         Assert.True(DeviceStatusService.Instance.IsBridgeReady);
 

@@ -99,15 +99,8 @@ public class GalleryTests(HostFixture fixture)
     [Fact]
     public async Task ImageSentToACloudDeviceIsUploadedAndShownOverTheBridgeInItsColour()
     {
-        var id = "dev-" + Guid.NewGuid().ToString("N")[..8];
-        Assert.True(await ControllerEnrollment.TryEnrollAsync(id, "Wall", "3.2.0"));
-        var device = await fixture.Host.Invoke(async () =>
-        {
-            var model = new DeviceModel(id, DeviceEnum.ObnoZaDevice, "Wall", null, ConnectionTypeEnum.Cloud, "obnoza_device.png") { DeviceId = id };
-            UserSettings.Instance.DeviceList.Add(model);
-            await ((AppShell)Shell.Current).EnsureCloudSyncSubscriptionAsync(id);
-            return model;
-        });
+        var device = await fixture.AddCloudDeviceAsync("Wall");
+        var id = device.DeviceId;
         await fixture.WaitUntil(() => device.Connected);
         var page = await OpenAsync(id);
         await fixture.WaitUntil(() => Sections(page).ContainsKey("Shapes"));

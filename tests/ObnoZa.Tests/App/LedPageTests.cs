@@ -60,15 +60,8 @@ public class LedPageTests(HostFixture fixture)
     [Fact]
     public async Task CloudColourIsShownAsUpdatedAndACloudThatIsDownGivesTheFailedStatus()
     {
-        var id = "dev-" + Guid.NewGuid().ToString("N")[..8];
-        Assert.True(await ControllerEnrollment.TryEnrollAsync(id, "Shelf", "3.2.0"));
-        var device = await fixture.Host.Invoke(async () =>
-        {
-            var model = new DeviceModel(id, DeviceEnum.ObnoZaDevice, "Shelf", null, ConnectionTypeEnum.Cloud, "obnoza_device.png") { DeviceId = id };
-            UserSettings.Instance.DeviceList.Add(model);
-            await ((AppShell)Shell.Current).EnsureCloudSyncSubscriptionAsync(id);
-            return model;
-        });
+        var device = await fixture.AddCloudDeviceAsync("Shelf");
+        var id = device.DeviceId;
         await fixture.WaitUntil(() => device.Connected && DeviceStatusService.Instance.IsBridgeReady);
         var host = fixture.Host;
         await fixture.ClosePopups();

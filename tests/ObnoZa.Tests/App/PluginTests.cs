@@ -164,15 +164,8 @@ public class PluginTests(HostFixture fixture)
     [Fact]
     public async Task ActivePluginImageForCloudDeviceIsUploadedAndShownThroughTheCloud()
     {
-        var id = "dev-" + Guid.NewGuid().ToString("N")[..8];
-        Assert.True(await ControllerEnrollment.TryEnrollAsync(id, "Shelf", "3.2.0"));
-        var device = await fixture.Host.Invoke(async () =>
-        {
-            var model = new DeviceModel(id, DeviceEnum.ObnoZaDevice, "Shelf", null, ConnectionTypeEnum.Cloud, "obnoza_device.png") { DeviceId = id };
-            UserSettings.Instance.DeviceList.Add(model);
-            await ((AppShell)Shell.Current).EnsureCloudSyncSubscriptionAsync(id);
-            return model;
-        });
+        var device = await fixture.AddCloudDeviceAsync("Shelf");
+        var id = device.DeviceId;
         await fixture.WaitUntil(() => device.Connected);
         await OpenIntegrationsAsync(device);
         var clock = PluginManager.Instance.AvailablePlugins.Single(t => t.Id == "clock");
