@@ -1,8 +1,6 @@
 namespace ObnoZa.Model.DataModel;
 
+/// <summary>Named by the first commit's Giphy and Pexels models; nothing reads its members.</summary>
 public class GiphyGif
 {
-    public string Id { get; set; } = string.Empty;
-    public string Title { get; set; } = string.Empty;
-    public GiphyImages Images { get; set; } = new();
 }

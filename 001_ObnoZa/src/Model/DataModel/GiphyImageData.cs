@@ -1,8 +1,6 @@
 namespace ObnoZa.Model.DataModel;
 
+/// <summary>Named by the first commit's Giphy and Pexels models; nothing reads its members.</summary>
 public class GiphyImageData
 {
-    public string Url { get; set; } = string.Empty;
-    public string Width { get; set; } = string.Empty;
-    public string Height { get; set; } = string.Empty;
 }

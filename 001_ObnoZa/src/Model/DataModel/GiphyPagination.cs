@@ -1,8 +1,6 @@
 namespace ObnoZa.Model.DataModel;
 
+/// <summary>Named by the first commit's Giphy and Pexels models; nothing reads its members.</summary>
 public class GiphyPagination
 {
-    public int TotalCount { get; set; }
-    public int Count { get; set; }
-    public int Offset { get; set; }
 }

@@ -1,11 +1,6 @@
 namespace ObnoZa.Model.DataModel;
 
-/// <summary>A Pexels photo as a search result shows it.</summary>
+/// <summary>Named by the first commit's Giphy and Pexels models; nothing reads its members.</summary>
 public class PexelsImage
 {
-    public int Id { get; set; }
-    public string Title { get; set; } = string.Empty;
-    public string Photographer { get; set; } = string.Empty;
-    public string OriginalUrl { get; set; } = string.Empty;
-    public string PreviewUrl { get; set; } = string.Empty;
 }

@@ -1,8 +1,6 @@
 namespace ObnoZa.Model.DataModel;
 
+/// <summary>Named by the first commit's Giphy and Pexels models; nothing reads its members.</summary>
 public class PexelsPhotoSrc
 {
-    public string Original { get; set; } = string.Empty;
-    public string Medium { get; set; } = string.Empty;
-    public string Small { get; set; } = string.Empty;
 }
