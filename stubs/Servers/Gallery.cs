@@ -3,6 +3,7 @@
 // (/api/v1/{app key}/{gifs|stickers|clips}/search, paged, any key). Its pictures are a few samples it
 // draws itself with SkiaSharp when they are fetched: PNGs for the library, small animated GIFs for Klipy.
 // POST /api/v1/gallery/rate-limit?requests=N makes the next N category image lists answer 429.
+using ObnoZa.Utils;
 using SkiaSharp;
 
 namespace Servers;
@@ -86,7 +87,7 @@ public sealed class Gallery
             return Results.Json(new { result = true, data = new { data = items, current_page = number, per_page = size, has_next = found.Count > number * size } });
         });
         app.MapGet("/klipy/{name}", (string name) => Gifs.FirstOrDefault(g => g.FileName == name) is { } gif
-            ? Results.File(EncodeGif(Enumerable.Range(0, 4).Select(f => Draw(gif, 60, 70, f)).ToList(), 20), "image/gif")
+            ? Results.File(EncodeGif(Enumerable.Range(0, 4).Select(f => Draw(gif, 60, 70, f)).ToList(), 200), "image/gif")
             : Results.NotFound());
     }
 
@@ -140,66 +141,11 @@ public sealed class Gallery
         return surface.Snapshot();
     }
 
-    /// <summary>
-    /// A looping GIF89a of the frames in one 3-3-2 bit palette. The pixel codes are written without
-    /// compression, 9 bits each with a clear code before the table would grow to 10 bits, which
-    /// every decoder reads.
-    /// </summary>
-    private static byte[] EncodeGif(List<SKImage> frames, ushort delayCentiseconds)
+    /// <summary>A looping GIF of the frames, through the app's own encoder.</summary>
+    private static byte[] EncodeGif(List<SKImage> frames, int delayMs)
     {
-        int width = frames[0].Width, height = frames[0].Height;
         using var stream = new MemoryStream();
-        var w = new BinaryWriter(stream);
-        w.Write("GIF89a"u8);
-        w.Write((ushort)width);
-        w.Write((ushort)height);
-        w.Write([0xF7, 0, 0]);
-        for (var i = 0; i < 256; i++)
-            w.Write([(byte)((i >> 5) * 255 / 7), (byte)((i >> 2 & 7) * 255 / 7), (byte)((i & 3) * 255 / 3)]);
-        w.Write([0x21, 0xFF, 11, .. "NETSCAPE2.0"u8, 3, 1, 0, 0, 0]);
-        foreach (var image in frames)
-        {
-            using var bitmap = SKBitmap.FromImage(image);
-            w.Write([0x21, 0xF9, 4, 0]);
-            w.Write(delayCentiseconds);
-            w.Write([0, 0, 0x2C, 0, 0, 0, 0]);
-            w.Write((ushort)width);
-            w.Write((ushort)height);
-            w.Write([0, 8]);
-
-            var data = new List<byte>();
-            int bits = 0, count = 0, sinceClear = 0;
-            void Code(int code)
-            {
-                bits |= code << count;
-                for (count += 9; count >= 8; count -= 8, bits >>= 8)
-                    data.Add((byte)bits);
-            }
-            Code(256);
-            for (var y = 0; y < height; y++)
-            {
-                for (var x = 0; x < width; x++)
-                {
-                    var p = bitmap.GetPixel(x, y);
-                    Code(p.Red >> 5 << 5 | p.Green >> 5 << 2 | p.Blue >> 6);
-                    if (++sinceClear == 254)
-                    {
-                        sinceClear = 0;
-                        Code(256);
-                    }
-                }
-            }
-            Code(257);
-            if (count > 0)
-                data.Add((byte)bits);
-            foreach (var block in data.Chunk(255))
-            {
-                w.Write((byte)block.Length);
-                w.Write(block);
-            }
-            w.Write((byte)0);
-        }
-        w.Write((byte)0x3B);
+        SimpleGifEncoder.EncodeAnimated(frames.Select(f => new SimpleGifEncoder.GifFrame { Bitmap = SKBitmap.FromImage(f), DelayMs = delayMs }).ToList(), stream);
         return stream.ToArray();
     }
 }
