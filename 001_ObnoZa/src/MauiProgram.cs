@@ -17,9 +17,12 @@ public static class MauiProgram
 			SentrySdk.Init(options =>
 			{
 				options.Dsn = dsn;
-				// The dialog waits for the main thread, so an event raised there is sent without it.
+				// The dialog waits for the main thread, so an event raised there is sent without it. So is
+				// an unobserved task's: it crashed nothing, and the finalizer thread that raises it must not
+				// wait, since the runtime needs that thread to end the process.
 				options.SetBeforeSend((sentryEvent, _) =>
-					MainThread.IsMainThread ? sentryEvent : SentryHelper.HandleCrashWithDialog(sentryEvent).GetAwaiter().GetResult());
+					MainThread.IsMainThread || sentryEvent.SentryExceptions?.Any(e => e.Mechanism?.Type == "UnobservedTaskException") == true
+						? sentryEvent : SentryHelper.HandleCrashWithDialog(sentryEvent).GetAwaiter().GetResult());
 			});
 
 		var builder = MauiApp.CreateBuilder();

@@ -23,9 +23,11 @@ public sealed partial class HostRunner
     private IView? _focused;
     private MenuFlyout? _menu;
 
-    /// <summary>What the screen shows, front first, one line each (what '?' prints).</summary>
+    /// <summary>What the screen shows, front first, one line each (what '?' prints), then the further windows.</summary>
     public IReadOnlyList<string> Read() => OnMain(() =>
         Screen(out var flyout).Select(Line).Concat(flyout.Count > 0 ? ["FLYOUT"] : []).Concat(flyout.Select(Line))
+            .Concat(((Application)Application).Windows.Where(w => w != Window && w.Page != null)
+                .SelectMany(w => Walk(w.Page!).Select(Line).Prepend($"WINDOW {w.Page!.GetType().Name}")))
             .OfType<string>().ToList());
 
     /// <summary>
@@ -86,6 +88,15 @@ public sealed partial class HostRunner
             }
         }
         return tapped ? true : throw new InvalidOperationException($"{what} takes no tap");
+    });
+
+    /// <summary>A click beside the newest popup: it closes the popup when the popup allows that.</summary>
+    public void TapOutside() => OnMain(() =>
+    {
+        var popup = Popup.OpenPopups.LastOrDefault() ?? throw new InvalidOperationException("no popup is open");
+        if (popup.CanBeDismissedByTappingOutsideOfPopup)
+            popup.Close();
+        return true;
     });
 
     /// <summary>A secondary-button click: it reaches the nearest view around the match with a gesture for it.</summary>
@@ -340,7 +351,7 @@ public sealed partial class HostRunner
     }
 
     /// <summary>
-    /// tap WHAT, type WHAT TEXT, enter WHAT, set WHAT VALUE, drag FROM TO; a WHAT with spaces is
+    /// tap WHAT, tapoutside, type WHAT TEXT, enter WHAT, set WHAT VALUE, drag FROM TO; a WHAT with spaces is
     /// quoted, except as the last argument. Returns false for any other line.
     /// </summary>
     private bool Command(string line)
@@ -350,6 +361,7 @@ public sealed partial class HostRunner
         switch (verb)
         {
             case "tap": Tap(Unquote(line[3..].Trim())); break;
+            case "tapoutside": TapOutside(); break;
             case "rightclick": RightClick(Unquote(line[10..].Trim())); break;
             case "enter": Enter(Unquote(line[5..].Trim())); break;
             case "type": Type(first, Unquote(rest)); break;

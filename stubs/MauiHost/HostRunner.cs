@@ -31,6 +31,9 @@ public sealed partial class HostRunner
 
     public Window Window { get; private set; } = null!;
 
+    /// <summary>Raised when the app quits (Application.Quit), after its window has closed.</summary>
+    public event Action? Quit;
+
     public static HostRunner Start()
     {
         var host = new HostRunner();
@@ -70,7 +73,11 @@ public sealed partial class HostRunner
         _context = new MauiContext(services);
 
         Application = app.Services.GetRequiredService<IApplication>();
-        ((Application)Application).Handler = new HostAppHandler(_context);
+        ((Application)Application).Handler = new HostAppHandler(_context, () =>
+        {
+            Close();
+            Quit?.Invoke();
+        });
         Window = (Window)Application.CreateWindow(null);
         Window.Handler = new HostHandler(_context);
         Window.DescendantAdded += (_, e) =>
@@ -239,15 +246,17 @@ public sealed partial class HostRunner
     public Task Invoke(Func<Task> func) => Invoke(async () => { await func(); return true; });
 
     /// <summary>Closes the window as the platform does at exit, so Destroying and OnSleep run.</summary>
-    public void Stop()
+    public void Stop() => Invoke(() =>
     {
-        Invoke(() =>
-        {
-            ((IWindow)Window).Deactivated();
-            ((IWindow)Window).Stopped();
-            ((IWindow)Window).Destroying();
-            return Task.CompletedTask;
-        }).GetAwaiter().GetResult();
+        Close();
+        return Task.CompletedTask;
+    }).GetAwaiter().GetResult();
+
+    private void Close()
+    {
+        ((IWindow)Window).Deactivated();
+        ((IWindow)Window).Stopped();
+        ((IWindow)Window).Destroying();
     }
 
     /// <summary>Handlers with no native view, so MAUI finds the host's services.</summary>
@@ -258,11 +267,13 @@ public sealed partial class HostRunner
         protected override object CreatePlatformElement() => new();
     }
 
-    /// <summary>Opens and closes the app's further windows, as the platform does; prints each one.</summary>
+    /// <summary>Opens and closes the app's further windows, as the platform does; prints each one. Quitting closes the app.</summary>
     private sealed class HostAppHandler : ElementHandler<IApplication, object>
     {
-        public HostAppHandler(IMauiContext context) : base(new PropertyMapper<IElement>(), new CommandMapper<IApplication, HostAppHandler>
+        public HostAppHandler(IMauiContext context, Action quit) : base(new PropertyMapper<IElement>(), new CommandMapper<IApplication, HostAppHandler>
         {
+            // Application.Quit invokes this command (ApplicationHandler.TerminateCommandKey, internal).
+            ["Terminate"] = (_, _, _) => quit(),
             [nameof(IApplication.OpenWindow)] = (handler, app, request) => handler.Open(app, (OpenWindowRequest)request!),
             [nameof(IApplication.CloseWindow)] = (_, _, window) =>
             {

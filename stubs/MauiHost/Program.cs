@@ -3,6 +3,7 @@
 using MauiHost;
 
 var host = HostRunner.Start();
+host.Quit += () => Environment.Exit(0);
 Console.CancelKeyPress += (_, e) =>
 {
     e.Cancel = true;

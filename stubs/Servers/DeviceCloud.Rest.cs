@@ -38,6 +38,8 @@ public sealed partial class DeviceCloud
                     Devices[id] = d = new DeviceRecord { Id = id, PublicKey = [] };
                 (d.Online, d.Name, d.FirmwareVersion) = (body.Online, body.Name ?? d.Name, body.FirmwareVersion ?? d.FirmwareVersion);
             }
+            // The controllers subscribed to the device hear of it over the bridge.
+            await BroadcastAsync(id, new ServerDeviceEvent { DeviceStatusChanged = new DeviceStatusChanged { Online = body.Online } });
             return Results.Ok();
         });
         api.MapGet("/device/{id}/status", (string id) => OnDevice(id, d =>

@@ -331,13 +331,14 @@ public sealed partial class DeviceCloud
                 // The identity queries answer from the record: "AT+GFV" → "+FV: version".
                 if (t is "AT+GFV" or "AT+GDN" or "AT+GID")
                     return $"+{t[4..]}: {(t[4] == 'F' ? d.FirmwareVersion : t[4] == 'D' ? d.Name : d.Id)}\r\nOK";
-                // The images uploaded for the device are its files; a factory reset clears the settings.
+                // The images uploaded for the device are its files; a factory reset clears the settings, a format the files.
                 switch (t)
                 {
                     case "AT+GTSS": return $"+TSS: {DeviceRecord.Capacity}\r\nOK";
                     case "AT+GFSS": return $"+FSS: {DeviceRecord.Capacity - d.Images.Values.Sum(i => (long)i.Length)}\r\nOK";
                     case "AT+FL?": return string.Concat(d.Images.Select(i => $"+FL: {i.Value.Length},{i.Key}\r\n")) + "OK";
                     case "AT+FR": d.Settings.Clear(); d.Settings["DB"] = "100"; return "OK";
+                    case "AT+FMT": d.Images.Clear(); d.LatestImage = null; d.Settings.Remove("SP"); return "OK";
                     case var _ when t.StartsWith("AT+DF="):
                         if (!d.Images.Remove(t[6..])) return "ERROR";
                         if (d.LatestImage == t[6..]) d.LatestImage = null;
