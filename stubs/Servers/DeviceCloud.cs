@@ -322,7 +322,11 @@ public sealed partial class DeviceCloud
         {
             case DeviceCommand.IntentOneofCase.SetImage: d.Settings["SP"] = c.SetImage.Image?.FileName ?? ""; return "OK";
             case DeviceCommand.IntentOneofCase.SetBrightness: d.Settings["DB"] = c.SetBrightness.Value.ToString(); return "OK";
-            case DeviceCommand.IntentOneofCase.SetLedColor: d.Settings["SC"] = $"{c.SetLedColor.LedBits},{c.SetLedColor.Rgb:x6}"; return "OK";
+            case DeviceCommand.IntentOneofCase.SetLedColor:
+                d.Settings["SC"] = $"{c.SetLedColor.LedBits},{c.SetLedColor.Rgb:x6}";
+                // A solid colour ends the pattern that plays ("AT+PP=1,loops" becomes "0,loops"), as the firmware does.
+                if (d.Settings.TryGetValue("PP", out var pattern) && pattern.StartsWith('1')) d.Settings["PP"] = "0" + pattern[1..];
+                return "OK";
             case DeviceCommand.IntentOneofCase.RestartDevice: Console.WriteLine($"RESTART {d.Id}"); d.Restarts++; return "OK";
             case DeviceCommand.IntentOneofCase.RawAtCommand:
                 // "AT+NAME=value" stores a setting; "AT+NAME?" reads it back as "+NAME: value".

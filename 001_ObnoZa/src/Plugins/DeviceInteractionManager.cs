@@ -277,7 +277,7 @@ public class DeviceInteractionManager
     /// </summary>
     public void StopPattern()
     {
-        if (_currentDevice == null || _obnoZaDevice == null)
+        if (_currentDevice == null || (_obnoZaDevice == null && _currentDevice.ConnectionType != ConnectionTypeEnum.Cloud))
         {
             return;
         }

@@ -12,18 +12,22 @@ namespace ObnoZa.Plugins;
 public class FileAccessProvider
 {
     private readonly ConcurrentDictionary<string, List<Regex>> _rules = new();
+    private readonly ConcurrentDictionary<string, List<Regex>> _folderRules = new();
 
     public void Register(string instanceId, List<PluginManifest.FileAccessRule> rules)
     {
-        _rules[instanceId] = (rules ?? [])
+        var patterns = (rules ?? [])
             .Where(r => !string.IsNullOrWhiteSpace(r.Pattern))
-            .Select(r => GlobToRegex(r.Pattern.Trim()))
+            .Select(r => r.Pattern.Trim().Replace('\\', '/'))
             .ToList();
+        _rules[instanceId] = patterns.Select(GlobToRegex).ToList();
+        _folderRules[instanceId] = patterns.SelectMany(FolderGlobs).Select(GlobToRegex).ToList();
     }
 
     public void Unregister(string instanceId)
     {
         _rules.TryRemove(instanceId, out _);
+        _folderRules.TryRemove(instanceId, out _);
     }
 
     public Task<string> ReadTextAsync(string instanceId, string path) =>
@@ -45,7 +49,7 @@ public class FileAccessProvider
         var dir = Resolve(instanceId, path, true);
         var entries = Directory.GetFileSystemEntries(dir)
             .Select(e => (Relative: Path.GetRelativePath(root, e).Replace('\\', '/'), IsDir: Directory.Exists(e)))
-            .Where(e => IsAllowed(instanceId, e.IsDir ? e.Relative + "/." : e.Relative))
+            .Where(e => IsAllowed(instanceId, e.Relative, e.IsDir))
             .Select(e => Path.GetFileName(e.Relative) + (e.IsDir ? "/" : ""))
             .Order(StringComparer.Ordinal);
         return JsonSerializer.Serialize(entries);
@@ -59,13 +63,25 @@ public class FileAccessProvider
         if (relative == ".." || relative.StartsWith("../", StringComparison.Ordinal) || Path.IsPathRooted(relative))
             throw new UnauthorizedAccessException($"{path} is outside the plugin folder.");
         // A folder is open when something inside it may be read.
-        if (!IsAllowed(instanceId, isDir ? (relative == "." ? "" : relative + "/") + "." : relative))
+        if (!IsAllowed(instanceId, isDir && relative == "." ? "" : relative, isDir))
             throw new UnauthorizedAccessException($"The plugin's manifest does not allow {path}.");
         return fullPath;
     }
 
-    private bool IsAllowed(string instanceId, string relative) =>
-        _rules.TryGetValue(instanceId, out var rules) && rules.Any(r => r.IsMatch(relative));
+    private bool IsAllowed(string instanceId, string relative, bool isDir = false) =>
+        (isDir ? _folderRules : _rules).TryGetValue(instanceId, out var rules) && rules.Any(r => r.IsMatch(relative));
+
+    /// <summary>
+    /// The folders a pattern reads files in: each folder on the way ("data/*.json": the root and "data"),
+    /// and with "**" every folder below the part before it.
+    /// </summary>
+    private static IEnumerable<string> FolderGlobs(string pattern)
+    {
+        var segments = pattern.Split('/');
+        var globstar = pattern.IndexOf("**", StringComparison.Ordinal);
+        return Enumerable.Range(0, segments.Length).Select(n => string.Join('/', segments.Take(n)))
+            .Concat(globstar < 0 ? [] : [pattern[..globstar] + "**"]);
+    }
 
     private static string PluginRoot(string instanceId)
     {

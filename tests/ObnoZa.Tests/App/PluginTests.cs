@@ -162,7 +162,7 @@ public class PluginTests(HostFixture fixture)
     }
 
     [Fact]
-    public async Task ActivePluginImageForCloudDeviceIsUploadedAndShownThroughTheCloud()
+    public async Task ActivePluginImageForCloudDeviceIsUploadedAndShownThroughTheCloudAndItsPatternStops()
     {
         var device = await fixture.AddCloudDeviceAsync("Shelf");
         var id = device.DeviceId;
@@ -175,16 +175,28 @@ public class PluginTests(HostFixture fixture)
 
         await OnMain(() => fixture.Host.NavigateWebView("obnoza://setimage?data=" + Uri.EscapeDataString(RedPng())));
         using var http = new HttpClient { BaseAddress = new Uri(fixture.Server.Url) };
-        // The cloud keeps the upload and the bridge's show command sets the device's picture.
-        var shown = "";
-        for (var i = 0; i < 100 && !shown.StartsWith("+SP: pl_shelf"); i++)
+        // The device's answer to an AT query, asked until it starts as expected.
+        async Task<string> Ask(string command, string expected)
         {
-            await Task.Delay(200);
-            var reply = await (await http.PostAsJsonAsync($"/api/v1/device/{id}/commands", new { command = "AT+SP?" })).Content.ReadFromJsonAsync<JsonElement>();
-            shown = reply.GetProperty("response").GetString()!;
+            var answer = "";
+            for (var i = 0; i < 100 && !answer.StartsWith(expected); i++)
+            {
+                await Task.Delay(200);
+                var reply = await (await http.PostAsJsonAsync($"/api/v1/device/{id}/commands", new { command })).Content.ReadFromJsonAsync<JsonElement>();
+                answer = reply.GetProperty("response").GetString()!;
+            }
+            return answer;
         }
+        // The cloud keeps the upload and the bridge's show command sets the device's picture.
+        var shown = await Ask("AT+SP?", "+SP: pl_shelf");
         var latest = await http.GetFromJsonAsync<JsonElement>($"/api/v1/device/{id}/image/latest");
         Assert.StartsWith($"+SP: {latest.GetProperty("filename").GetString()}", shown);
+
+        // The plugin's pattern plays through the cloud, and stopping it re-sends the colour, which ends it.
+        await OnMain(() => fixture.Host.NavigateWebView("obnoza://playpattern?name=Default"));
+        Assert.StartsWith("+PP: 1", await Ask("AT+PP?", "+PP: 1"));
+        await OnMain(() => fixture.Host.NavigateWebView("obnoza://stoppattern"));
+        Assert.StartsWith("+PP: 0", await Ask("AT+PP?", "+PP: 0"));
         await OnMain(() => Shell.Current.GoToAsync(".."));
     }
 
