@@ -77,13 +77,11 @@ var obnoza = {
   fileBridge: {
     readText: function (path) { return obnozaCall("filebridge", { action: "readtext", path: path }); },
     readBytes: function (path) { return obnozaCall("filebridge", { action: "readbytes", path: path }); },
-    exists: function (path) {
-      return obnozaCall("filebridge", { action: "exists", path: path }).then(function (value) { return value === "true"; });
-    },
-    listDir: function (path) { return obnozaCall("filebridge", { action: "listdir", path: path }).then(JSON.parse); }
+    exists: function (path) { return obnozaCall("filebridge", { action: "exists", path: path }); },
+    listDir: function (path) { return obnozaCall("filebridge", { action: "listdir", path: path }); }
   },
-  // request: { url, method, headers, body }; the answer: { status, statusText, headers, body }.
+  // request: { url, method, headers, body }; the answer: { status, statusText, headers, body } as JSON.
   httpBridge: {
-    request: function (request) { return obnozaCall("httpbridge", { payload: JSON.stringify(request) }).then(JSON.parse); }
+    request: function (request) { return obnozaCall("httpbridge", { payload: JSON.stringify(request) }); }
   }
 };
