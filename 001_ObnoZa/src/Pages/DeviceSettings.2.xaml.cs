@@ -692,11 +692,18 @@ public partial class DeviceSettings : ContentPage
 			}
 
 			// If device is in Station mode, enforce cloud-enabled: enable cloud (app setting) and show WiFi section
-			if (mode == WifiMode.Station && _deviceModel != null && !_deviceModel.CloudSyncEnabled)
+			// cloudEnabled, read before the awaits, is tested rather than the model: another call
+			// running at once (OnAppearing and UpdateDeviceInfoUi) may have enabled it meanwhile.
+			if (mode == WifiMode.Station && _deviceModel != null && !cloudEnabled)
 			{
 				_deviceModel.CloudSyncEnabled = true;
 				UserSettings.Instance.SaveDeviceList();
 				cloudEnabled = true;
+				_suppressCloudSyncToggle = true;
+				CloudSyncSwitch.IsToggled = true;
+				_suppressCloudSyncToggle = false;
+				UpdateCloudSyncStatusLabel(true);
+				ShareDeviceButton.IsVisible = true;
 				WifiSectionTitle.IsVisible = true;
 				WifiSectionBorder.IsVisible = true;
 			}

@@ -206,7 +206,7 @@ public class DeviceSettingsTests(HostFixture fixture)
     }
 
     [Fact]
-    public async Task WiFiSettingsConnectsToAScannedNetworkAndKeepsThePassword()
+    public async Task WiFiSettingsConnectsToAScannedNetworkAndKeepsThePasswordAndTheReopenedSettingsKeepItOn()
     {
         var device = new StandIn();
         try
@@ -227,6 +227,12 @@ public class DeviceSettingsTests(HostFixture fixture)
             await WaitForDevice(device, s => s.GetProperty("WifiSsid").GetString() == "ObnoZa-Lab" && s.GetProperty("WifiMode").GetInt32() == 1 &&
                                             s.GetProperty("WifiPassword").GetString() == "obnoza-lab");
             Assert.Equal("obnoza-lab", await WifiCredentialStore.GetPasswordAsync("ObnoZa-Lab"));
+
+            // A station turns cloud sync on; the settings' two Wi-Fi updates must not turn it off.
+            var (model, page) = await OpenAsync(device);
+            await fixture.WaitUntil(() => page.FindByName<Switch>("CloudSyncSwitch").IsToggled && page.FindByName<Label>("WifiModeLabel").Text == "Mode: Station");
+            Assert.True(model.CloudSyncEnabled);
+            Assert.Equal(1, device.State.GetProperty("WifiMode").GetInt32());
         }
         finally
         {
