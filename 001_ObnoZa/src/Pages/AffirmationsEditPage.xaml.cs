@@ -330,12 +330,16 @@ public partial class AffirmationsEditPage : ContentPage
             // not reported one.
             ObnoZaDisplay.LedByte = (byte)deviceModel.LedBits;
         }
+        // Detaching first means handlers are never attached twice, since both the Port setter and
+        // OnAppearing run InitDeviceModel for the same device.
+        deviceModel.ConnectionStateChanged -= ConnectionStateChanged;
         deviceModel.ConnectionStateChanged += ConnectionStateChanged;
         if (deviceModel.SerialDevice is not ObnoZaDevice device)
         {
             return;
         }
         _obnoZa = device;
+        DeInitObnoZaCallbacks(_obnoZa);
         InitObnoZaCallbacks(_obnoZa);
     }
 
