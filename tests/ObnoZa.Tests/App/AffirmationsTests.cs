@@ -88,6 +88,21 @@ public class AffirmationsTests(HostFixture fixture)
     }
 
     [Fact]
+    public async Task PhraseChosenFromTheListIsPutInTheTextBoxEachTime()
+    {
+        await fixture.ClosePopups();
+        fixture.Host.HandleLine("//Affirmations");
+        NewAffirmation("Stay calm");
+        fixture.Host.Tap("arrow_square_right.png");
+        for (var time = 0; time < 2; time++)
+        {
+            fixture.Host.Type("TextEntry", "Something else");
+            fixture.Host.Tap("Stay calm");
+            Assert.Contains("ENTRY Enter your text here | TextEntry: Stay calm", fixture.Host.Read());
+        }
+    }
+
+    [Fact]
     public async Task VideoBecomesAGifUnderOneMegabyteThatTheEditorSavesAsItsBackground()
     {
         var video = Path.Combine(Directory.CreateTempSubdirectory().FullName, "clip.mp4");

@@ -111,9 +111,10 @@ public partial class DisplayTabContent
             return;
         }
 
-        _textImageSettings.Text = affirmation.Text;
-
-        GenerateNewImage(_imageSource);
+        // The entry's TextChanged stores the text and renders it. Clearing the selection lets the
+        // same phrase be chosen again.
+        TextEntry.Text = affirmation.Text;
+        AffirmationListView.SelectedItem = null;
     }
 
     private void OnAffirmationListItemDeleteClicked(object? sender, AffirmationListItem? e)
