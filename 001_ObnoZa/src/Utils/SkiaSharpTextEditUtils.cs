@@ -30,8 +30,8 @@ public static class SkiaSharpTextEditUtils
     public static OptimizationInfo? LastOptimizationInfo { get; private set; }
 
     /// <summary>
-    /// Draws the text on the picture at filePath (or on the background colour when it is empty)
-    /// and returns the path of the saved PNG. With useOriginalSizeAndPosition the picture keeps its
+    /// Draws the text on the picture at filePath (or on the background colour when it is empty or
+    /// the file is gone) and returns the path of the saved PNG. With useOriginalSizeAndPosition the picture keeps its
     /// own size and place, so the output has the picture's size; otherwise it is scaled onto the
     /// 240×280 canvas as scaleMode says. Progress runs from 0 to 100.
     /// </summary>
@@ -54,7 +54,7 @@ public static class SkiaSharpTextEditUtils
         ImageScaleMode scaleMode = ImageScaleMode.Fit)
     {
         // A GIF gives its first frame here.
-        using var source = string.IsNullOrEmpty(filePath)
+        using var source = string.IsNullOrEmpty(filePath) || !File.Exists(filePath)
             ? null
             : SKBitmap.Decode(filePath) ?? throw new InvalidDataException($"Cannot decode {filePath}");
         progress?.Report(10);

@@ -88,6 +88,34 @@ public class DesignsTests(HostFixture fixture)
     }
 
     [Fact]
+    public async Task BackgroundThatCannotBeReadStopsNoLaterPreviewAndOneThatIsGoneIsSavedAsNoPicture()
+    {
+        var folder = Directory.CreateTempSubdirectory().FullName;
+        var broken = Path.Combine(folder, "broken.png");
+        File.WriteAllText(broken, "not a picture");
+        var picture = Path.Combine(folder, "picture.png");
+        File.Copy(Designs.First(d => d.ImagePath.EndsWith(".png") && File.Exists(d.ImagePath)).ImagePath, picture);
+        await OpenDesigns();
+        fixture.Host.Tap("Create a new design");
+        await fixture.WaitUntil(() => fixture.Host.Read().Any(line => line.StartsWith("TEXT SkiaSharpExample")));
+        var rendering = await fixture.Host.Invoke(() => Task.FromResult(((DesignsEditPage)Shell.Current.CurrentPage).FindByName<ActivityIndicator>("PreviewLoadingIndicator")));
+
+        fixture.Host.Answers.Enqueue(broken);
+        fixture.Host.Tap("Drag and drop an image here");
+        // The failed render ends as any other does, so the later ones still run.
+        await fixture.WaitUntil(() => !rendering.IsRunning);
+        fixture.Host.Tap("Remove image");
+        fixture.Host.Answers.Enqueue(picture);
+        fixture.Host.Tap("Drag and drop an image here");
+        await fixture.WaitUntil(() => !rendering.IsRunning);
+        File.Delete(picture);
+        fixture.Host.Type("TextEntry", "Picture gone");
+        fixture.Host.Tap("Save design changes");
+        fixture.Host.Tap("SaveButton");
+        await fixture.WaitUntil(() => Designs.Any(d => d.Name == "Picture gone"));
+    }
+
+    [Fact]
     public async Task ExportOfTwoDesignsImportsBackSkippingOrCopyingDuplicates()
     {
         var host = fixture.Host;

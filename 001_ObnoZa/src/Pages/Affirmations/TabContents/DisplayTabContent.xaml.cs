@@ -79,9 +79,9 @@ public partial class DisplayTabContent
         // preview.
         _textImageSettings.ImageSource = _imageSource;
 
-        // Only a case-insensitive "gif" ending sends the picture down the animated path; anything
-        // else, including an empty source, is rendered as a still image.
-        if (_textImageSettings.ImageSource.EndsWith("gif", StringComparison.OrdinalIgnoreCase))
+        // Only a case-insensitive "gif" ending of a file that exists sends the picture down the
+        // animated path; anything else, including an empty source, is rendered as a still image.
+        if (_textImageSettings.ImageSource.EndsWith("gif", StringComparison.OrdinalIgnoreCase) && File.Exists(_textImageSettings.ImageSource))
         {
             return await SkiaSharpTextEditUtils.DealWithGif(_textImageSettings.ImageSource,
                 _textImageSettings.Text,
@@ -283,20 +283,27 @@ public partial class DisplayTabContent
         ImageGenerationStarted?.Invoke(this, EventArgs.Empty);
         Task.Run(() =>
         {
-            // Settings are read when the task runs, not when the call was made, so it uses
-            // whatever values are current at that moment.
-            var imageSource = SkiaSharpTextEditUtils.DealWithImage(fileName, _textImageSettings.Text,
-                _textImageSettings.TextColor, _textImageSettings.BackgroundColor, _textImageSettings.FontFamily,
-                _textImageSettings.TextAlign, _textImageSettings.FontSize, _textImageSettings.PaddingTop,
-                _textImageSettings.PaddingLeftRight,
-                _textImageSettings.IsBoldText, _textImageSettings.IsItalicText, _textImageSettings.IsUnderlineText,
-                null);
-            // Raised on a thread-pool thread, so subscribers must switch to the UI thread
-            // themselves.
-            ImageSourceChanged?.Invoke(this, imageSource);
-            // Cleared only after the subscribers return, so renders stay blocked until then.
-            _generatingNewImage = false;
-            MainThread.BeginInvokeOnMainThread(() => ImageGenerationCompleted?.Invoke(this, EventArgs.Empty));
+            try
+            {
+                // Settings are read when the task runs, not when the call was made, so it uses
+                // whatever values are current at that moment.
+                var imageSource = SkiaSharpTextEditUtils.DealWithImage(fileName, _textImageSettings.Text,
+                    _textImageSettings.TextColor, _textImageSettings.BackgroundColor, _textImageSettings.FontFamily,
+                    _textImageSettings.TextAlign, _textImageSettings.FontSize, _textImageSettings.PaddingTop,
+                    _textImageSettings.PaddingLeftRight,
+                    _textImageSettings.IsBoldText, _textImageSettings.IsItalicText, _textImageSettings.IsUnderlineText,
+                    null);
+                // Raised on a thread-pool thread, so subscribers must switch to the UI thread
+                // themselves.
+                ImageSourceChanged?.Invoke(this, imageSource);
+            }
+            finally
+            {
+                // Cleared only after the subscribers return, so renders stay blocked until then,
+                // and also when the render throws, so later renders still run.
+                _generatingNewImage = false;
+                MainThread.BeginInvokeOnMainThread(() => ImageGenerationCompleted?.Invoke(this, EventArgs.Empty));
+            }
         });
     }
 }
