@@ -31,9 +31,9 @@ public static class SkiaSharpTextEditUtils
 
     /// <summary>
     /// Draws the text on the picture at filePath (or on the background colour when it is empty or
-    /// the file is gone) and returns the path of the saved PNG. With useOriginalSizeAndPosition the picture keeps its
-    /// own size and place, so the output has the picture's size; otherwise it is scaled onto the
-    /// 240×280 canvas as scaleMode says. Progress runs from 0 to 100.
+    /// the file is gone) and returns the path of the saved 240×280 PNG. With
+    /// useOriginalSizeAndPosition the picture keeps its own size, centred on the canvas; otherwise
+    /// it is scaled onto the canvas as scaleMode says. Progress runs from 0 to 100.
     /// </summary>
     public static string DealWithImage(
         string filePath,
@@ -187,9 +187,7 @@ public static class SkiaSharpTextEditUtils
 
         return source =>
         {
-            var (width, height) = useOriginalSizeAndPosition && source != null
-                ? (source.Width, source.Height)
-                : (CanvasWidth, CanvasHeight);
+            var (width, height) = (CanvasWidth, CanvasHeight);
             var bitmap = new SKBitmap(width, height);
             using var canvas = new SKCanvas(bitmap);
             // Transparent parts of the picture show the background colour.
@@ -198,9 +196,10 @@ public static class SkiaSharpTextEditUtils
             if (source != null)
             {
                 // Fit shows the whole picture centred on the background; Fill and CropToFill cover
-                // the canvas and crop the overflow equally on both sides. With the original size
-                // the scale is 1 either way.
-                var scale = scaleMode == ImageScaleMode.Fit
+                // the canvas and crop the overflow equally on both sides. With
+                // useOriginalSizeAndPosition the scale is 1 whatever the mode.
+                var scale = useOriginalSizeAndPosition ? 1f
+                    : scaleMode == ImageScaleMode.Fit
                     ? Math.Min((float)width / source.Width, (float)height / source.Height)
                     : Math.Max((float)width / source.Width, (float)height / source.Height);
                 var w = source.Width * scale;

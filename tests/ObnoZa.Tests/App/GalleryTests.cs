@@ -65,7 +65,7 @@ public class GalleryTests(HostFixture fixture)
     }
 
     [Fact]
-    public async Task ImageSentToTheDeviceIsShownThereInItsColourAndCounted()
+    public async Task ImageSentToTheDeviceIsShownThereInItsColourAndCountedAndAGifAtTheScreensSize()
     {
         using var standIn = new StandIn();
         Environment.SetEnvironmentVariable(ObnoZaManager.PortsVariable, standIn.Port);
@@ -85,6 +85,15 @@ public class GalleryTests(HostFixture fixture)
             using var http = new HttpClient();
             var counted = await http.GetFromJsonAsync<JsonElement>($"{fixture.Server.Url}/api/v1/gallery/images/1/downloads");
             Assert.True(counted.GetProperty("downloads").GetInt32() > 0);
+
+            // The gallery's GIFs are 60×70.
+            fixture.Host.Type("GallerySearchBar", "ball");
+            fixture.Host.Enter("GallerySearchBar");
+            await fixture.WaitUntil(() => Titles(page.FindByName<FlexLayout>("GifsResults")).Count > 0);
+            fixture.Host.Tap("GifsResults > Play");
+            await fixture.WaitUntil(() => standIn.State.GetProperty("ShownPicture").GetString()!.EndsWith(".gif"), seconds: 60);
+            using (var gif = SKBitmap.Decode(Path.Combine(standIn.StateDir, "files", standIn.State.GetProperty("ShownPicture").GetString()!)))
+                Assert.Equal((240, 280), (gif.Width, gif.Height));
         }
         finally
         {
