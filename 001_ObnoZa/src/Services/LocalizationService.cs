@@ -21,8 +21,12 @@ public class LocalizationService : ILocalizationService
             ApplyCulture(saved);
     }
 
+    // Without a choice, the system's language if it has strings, else English ("iv", the
+    // invariant culture of the C/POSIX locale, has none).
     public string CurrentLanguage =>
-        Preferences.Get(LanguageKey, null) ?? CultureInfo.CurrentUICulture.TwoLetterISOLanguageName;
+        Preferences.Get(LanguageKey, null)
+        ?? GetAvailableLanguages().FirstOrDefault(code => code == CultureInfo.CurrentUICulture.TwoLetterISOLanguageName)
+        ?? NeutralLanguage;
 
     // A change applies at once, so none waits for a restart.
     public bool HasPendingLanguageChange => false;

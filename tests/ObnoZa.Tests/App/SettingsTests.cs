@@ -29,7 +29,7 @@ public class SettingsTests(HostFixture fixture)
     }
 
     [Fact]
-    public async Task ChosenLanguageRebuildsTheShellAndIsKeptForTheNextStart()
+    public async Task ChosenLanguageRebuildsTheShellAndIsKeptForTheNextStartAndWithoutOneALanguageWithNoStringsIsEnglish()
     {
         var host = fixture.Host;
         // Saved by a build that had Latvian strings; this one offers English only.
@@ -50,6 +50,11 @@ public class SettingsTests(HostFixture fixture)
         CultureInfo.DefaultThreadCurrentUICulture = null;
         Assert.Equal("en", new LocalizationService().CurrentLanguage);
         Assert.Equal("en", CultureInfo.DefaultThreadCurrentUICulture?.Name);
+
+        // With no choice saved, a system language without strings ("iv" under the C locale) is English.
+        Preferences.Remove("AppLanguage");
+        CultureInfo.CurrentUICulture = CultureInfo.InvariantCulture;
+        Assert.Equal("en", new LocalizationService().CurrentLanguage);
     }
 
     [Fact]
