@@ -16,6 +16,8 @@ public partial class AppShell : Shell
 	private static readonly ObnoZaManager SharedManager = new();
 	private static readonly HashSet<string> Connecting = [];
 	private static bool _started;
+	// The routes whose pages act on one device, taken from their "port" query.
+	private static readonly string[] DeviceRoutes = ["OnlineGallery", "LED", "Affirmations", "Designs", "Integrations"];
 
 	private DeviceModel? _selectedDevice;
 
@@ -36,7 +38,7 @@ public partial class AppShell : Shell
 		Routing.RegisterRoute("DeviceSettings", typeof(DeviceSettings));
 		Routing.RegisterRoute("WiFiSettings", typeof(WiFiSettingsPage));
 
-		_selectedDevice = UserSettings.Instance.DeviceList.FirstOrDefault(d => d.Connected) ?? UserSettings.Instance.DeviceList.FirstOrDefault();
+		SelectedDevice = UserSettings.Instance.DeviceList.FirstOrDefault(d => d.Connected) ?? UserSettings.Instance.DeviceList.FirstOrDefault();
 
 		if (!_started)
 		{
@@ -56,6 +58,10 @@ public partial class AppShell : Shell
 		{
 			_selectedDevice = value;
 			OnPropertyChanged();
+			// The open page acts on the chosen device at once; the others lose their port and take
+			// the chosen one when they are gone to again.
+			foreach (var page in DevicePages())
+				HandPort(page, page == CurrentPage ? value?.Key : null);
 		}
 	}
 
@@ -88,7 +94,29 @@ public partial class AppShell : Shell
 	{
 		base.OnNavigated(args);
 		AnalyticsClient.Instance.FireAndForgetVisitRoute(args.Current.Location.OriginalString);
+		// Gone to without a port (the menu, GoToAsync("//Designs")), a device page takes the header's device.
+		if (SelectedDevice != null && DevicePages().Contains(CurrentPage) && CurrentPage.GetType().GetProperty("Port")!.GetValue(CurrentPage) == null)
+			HandPort(CurrentPage, SelectedDevice.Key);
 	}
+
+	/// <summary>
+	/// Sets a device page's port; a shown page disappears and appears again around it, so that it
+	/// lets go of the old device and takes up the new one as when it is opened.
+	/// </summary>
+	private void HandPort(Page page, string? port)
+	{
+		var shown = page == CurrentPage;
+		if (shown)
+			((IPageController)page).SendDisappearing();
+		page.GetType().GetProperty("Port")!.SetValue(page, port);
+		if (shown)
+			((IPageController)page).SendAppearing();
+	}
+
+	/// <summary>The pages made so far of the routes that act on one device.</summary>
+	private IEnumerable<Page> DevicePages() =>
+		Items.SelectMany(i => i.Items).SelectMany(s => s.Items).Where(c => DeviceRoutes.Contains(c.Route))
+			.Select(c => ((IShellContentController)c).Page).OfType<Page>();
 
 	/// <summary>
 	/// A device the scan finds in normal mode is connected and listed as a USB device keyed by its

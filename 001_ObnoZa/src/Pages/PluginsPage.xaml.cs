@@ -85,8 +85,6 @@ public partial class PluginsPage : ContentPage
     protected override async void OnAppearing()
     {
         base.OnAppearing();
-        // Opened from the menu without a port, the page works with the device chosen in the shell.
-        _deviceModel ??= (Shell.Current as AppShell)?.SelectedDevice;
         PluginManager.Instance.AllPluginsDeactivated = false;
         PluginManager.Instance.ResumeAfterConfiguration();
 
@@ -144,7 +142,7 @@ public partial class PluginsPage : ContentPage
             await Shell.Current.GoToAsync("PluginConfig", new ShellNavigationQueryParameters
             {
                 { "pluginId", instance.Id },
-                { "port", _port ?? _deviceModel?.Key }
+                { "port", _port }
             });
         }
         catch (Exception ex)

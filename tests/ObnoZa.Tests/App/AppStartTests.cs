@@ -1,9 +1,11 @@
 using MauiHost;
 using Microsoft.Maui.Controls;
+using ObnoZa.Lib;
 using ObnoZa.Model.DataModel;
 using ObnoZa.Model.Enum;
 using ObnoZa.Pages;
 using ObnoZa.Services;
+using ObnoZa.Tests.Device;
 using ObnoZa.Utils;
 using Xunit;
 
@@ -91,5 +93,48 @@ public class AppStartTests(HostFixture fixture)
             return Shell.Current.CurrentPage;
         });
         Assert.IsType<HelpPage>(page);
+    }
+
+    [Fact]
+    public async Task MenuPageActsOnTheDeviceChosenInTheHeader()
+    {
+        using var first = new StandIn();
+        using var second = new StandIn();
+        Environment.SetEnvironmentVariable(ObnoZaManager.PortsVariable, $"{first.Port}:{second.Port}");
+        var host = fixture.Host;
+        try
+        {
+            await fixture.WaitUntil(() => new[] { first, second }.All(d => UserSettings.Instance.GetDeviceModel(d.Port)?.IsDeviceConnected == true));
+            await fixture.ClosePopups();
+            host.HandleLine("//Help");
+            host.HandleLine("//MyDevices");
+            host.Tap(UserSettings.Instance.GetDeviceModel(first.Port)!.Name);
+            await fixture.WaitUntil(() => Shell.Current.CurrentPage is DesignsOverviewPage);
+
+            host.Tap("LED");
+            await fixture.WaitUntil(() => Shell.Current.CurrentPage is LedPage);
+            host.Tap("Set LEDs to green");
+            await fixture.WaitUntil(() => first.State.GetProperty("LedColor").GetString() == "008000");
+
+            host.Tap("Selected device panel");
+            host.Tap(UserSettings.Instance.GetDeviceModel(second.Port)!.Name);
+            host.Tap("Set LEDs to blue");
+            await fixture.WaitUntil(() => second.State.GetProperty("LedColor").GetString() == "0000ff");
+            Assert.Equal("008000", first.State.GetProperty("LedColor").GetString());
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable(ObnoZaManager.PortsVariable, null);
+            first.Kill();
+            second.Kill();
+            await fixture.WaitUntil(() => new[] { first, second }.All(d => !UserSettings.Instance.GetDeviceModel(d.Port)!.Connected));
+            await host.Invoke(() =>
+            {
+                UserSettings.Instance.RemoveDeviceModel(first.Port);
+                UserSettings.Instance.RemoveDeviceModel(second.Port);
+                ((AppShell)Shell.Current).RefreshDeviceList();
+                return Task.CompletedTask;
+            });
+        }
     }
 }
