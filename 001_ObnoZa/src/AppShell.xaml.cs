@@ -10,16 +10,15 @@ using ObnoZa.Utils.Analytics;
 
 namespace ObnoZa;
 
-public partial class AppShell : Shell
+public partial class AppShell : Shell, IQueryAttributable
 {
 	// One USB scan for the whole run: a recreated shell takes over the same one.
 	private static readonly ObnoZaManager SharedManager = new();
 	private static readonly HashSet<string> Connecting = [];
 	private static bool _started;
-	// The routes whose pages act on one device, taken from their "port" query.
-	private static readonly string[] DeviceRoutes = ["OnlineGallery", "LED", "Affirmations", "Designs", "Integrations"];
 
 	private DeviceModel? _selectedDevice;
+	private bool _portGiven;
 
 	public AppShell()
 	{
@@ -58,10 +57,7 @@ public partial class AppShell : Shell
 		{
 			_selectedDevice = value;
 			OnPropertyChanged();
-			// The open page acts on the chosen device at once; the others lose their port and take
-			// the chosen one when they are gone to again.
-			foreach (var page in DevicePages())
-				HandPort(page, page == CurrentPage ? value?.Key : null);
+			HandPort(value);
 		}
 	}
 
@@ -90,33 +86,45 @@ public partial class AppShell : Shell
 			SelectedDevice = UserSettings.Instance.DeviceList.FirstOrDefault();
 	}
 
+	protected override void OnNavigating(ShellNavigatingEventArgs args)
+	{
+		base.OnNavigating(args);
+		_portGiven = args.Target.Location.OriginalString.Contains("port=");
+	}
+
+	/// <summary>
+	/// Shell hands each ShellContent's query to its BindingContext, this shell, before the page:
+	/// a port passed with GoToAsync(route, parameters) comes as one-time parameters. The menu
+	/// instead hands a page the query it was last opened with again.
+	/// </summary>
+	void IQueryAttributable.ApplyQueryAttributes(IDictionary<string, object> query) =>
+		_portGiven |= query is ShellNavigationQueryParameters && query.ContainsKey("port");
+
 	protected override void OnNavigated(ShellNavigatedEventArgs args)
 	{
 		base.OnNavigated(args);
 		AnalyticsClient.Instance.FireAndForgetVisitRoute(args.Current.Location.OriginalString);
-		// Gone to without a port (the menu, GoToAsync("//Designs")), a device page takes the header's device.
-		if (SelectedDevice != null && DevicePages().Contains(CurrentPage) && CurrentPage.GetType().GetProperty("Port")!.GetValue(CurrentPage) == null)
-			HandPort(CurrentPage, SelectedDevice.Key);
+		// Gone to without a port (the menu, GoToAsync("//Designs")), the page acts on the header's device.
+		if (!_portGiven)
+			HandPort(SelectedDevice);
 	}
 
 	/// <summary>
-	/// Sets a device page's port; a shown page disappears and appears again around it, so that it
-	/// lets go of the old device and takes up the new one as when it is opened.
+	/// Gives the open page, when it acts on one device, this device's key as its port. The page
+	/// disappears and appears again around it, so that it lets go of its old device and takes up
+	/// the new one as when it is opened.
 	/// </summary>
-	private void HandPort(Page page, string? port)
+	private void HandPort(DeviceModel? device)
 	{
-		var shown = page == CurrentPage;
-		if (shown)
-			((IPageController)page).SendDisappearing();
-		page.GetType().GetProperty("Port")!.SetValue(page, port);
-		if (shown)
-			((IPageController)page).SendAppearing();
+		var port = CurrentPage is OnlineGalleryPage or LedPage or AffirmationsOverviewPage or DesignsOverviewPage or PluginsPage
+			? CurrentPage.GetType().GetProperty("Port")
+			: null;
+		if (device == null || port == null || Equals(port.GetValue(CurrentPage), device.Key))
+			return;
+		((IPageController)CurrentPage).SendDisappearing();
+		port.SetValue(CurrentPage, device.Key);
+		((IPageController)CurrentPage).SendAppearing();
 	}
-
-	/// <summary>The pages made so far of the routes that act on one device.</summary>
-	private IEnumerable<Page> DevicePages() =>
-		Items.SelectMany(i => i.Items).SelectMany(s => s.Items).Where(c => DeviceRoutes.Contains(c.Route))
-			.Select(c => ((IShellContentController)c).Page).OfType<Page>();
 
 	/// <summary>
 	/// A device the scan finds in normal mode is connected and listed as a USB device keyed by its

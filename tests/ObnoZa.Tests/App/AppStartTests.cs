@@ -112,7 +112,7 @@ public class AppStartTests(HostFixture fixture)
             await fixture.WaitUntil(() => Shell.Current.CurrentPage is DesignsOverviewPage);
 
             host.Tap("LED");
-            await fixture.WaitUntil(() => Shell.Current.CurrentPage is LedPage);
+            await fixture.WaitUntil(() => Shell.Current.CurrentPage is LedPage led && led.Port == first.Port);
             host.Tap("Set LEDs to green");
             await fixture.WaitUntil(() => first.State.GetProperty("LedColor").GetString() == "008000");
 
