@@ -10,7 +10,7 @@ using ObnoZa.Utils.Analytics;
 
 namespace ObnoZa;
 
-public partial class AppShell : Shell
+public partial class AppShell : Shell, IQueryAttributable
 {
 	// One USB scan for the whole run: a recreated shell takes over the same one.
 	private static readonly ObnoZaManager SharedManager = new();
@@ -18,6 +18,7 @@ public partial class AppShell : Shell
 	private static bool _started;
 
 	private DeviceModel? _selectedDevice;
+	private bool _portGiven;
 
 	public AppShell()
 	{
@@ -36,7 +37,7 @@ public partial class AppShell : Shell
 		Routing.RegisterRoute("DeviceSettings", typeof(DeviceSettings));
 		Routing.RegisterRoute("WiFiSettings", typeof(WiFiSettingsPage));
 
-		_selectedDevice = UserSettings.Instance.DeviceList.FirstOrDefault(d => d.Connected) ?? UserSettings.Instance.DeviceList.FirstOrDefault();
+		SelectedDevice = UserSettings.Instance.DeviceList.FirstOrDefault(d => d.Connected) ?? UserSettings.Instance.DeviceList.FirstOrDefault();
 
 		if (!_started)
 		{
@@ -56,6 +57,7 @@ public partial class AppShell : Shell
 		{
 			_selectedDevice = value;
 			OnPropertyChanged();
+			HandPort(value);
 		}
 	}
 
@@ -84,10 +86,44 @@ public partial class AppShell : Shell
 			SelectedDevice = UserSettings.Instance.DeviceList.FirstOrDefault();
 	}
 
+	protected override void OnNavigating(ShellNavigatingEventArgs args)
+	{
+		base.OnNavigating(args);
+		_portGiven = args.Target.Location.OriginalString.Contains("port=");
+	}
+
+	/// <summary>
+	/// Shell hands each ShellContent's query to its BindingContext, this shell, before the page:
+	/// a port passed with GoToAsync(route, parameters) comes as one-time parameters. The menu
+	/// instead hands a page the query it was last opened with again.
+	/// </summary>
+	void IQueryAttributable.ApplyQueryAttributes(IDictionary<string, object> query) =>
+		_portGiven |= query is ShellNavigationQueryParameters && query.ContainsKey("port");
+
 	protected override void OnNavigated(ShellNavigatedEventArgs args)
 	{
 		base.OnNavigated(args);
 		AnalyticsClient.Instance.FireAndForgetVisitRoute(args.Current.Location.OriginalString);
+		// Gone to without a port (the menu, GoToAsync("//Designs")), the page acts on the header's device.
+		if (!_portGiven)
+			HandPort(SelectedDevice);
+	}
+
+	/// <summary>
+	/// Gives the open page, when it acts on one device, this device's key as its port. The page
+	/// disappears and appears again around it, so that it lets go of its old device and takes up
+	/// the new one as when it is opened.
+	/// </summary>
+	private void HandPort(DeviceModel? device)
+	{
+		var port = CurrentPage is OnlineGalleryPage or LedPage or AffirmationsOverviewPage or DesignsOverviewPage or PluginsPage
+			? CurrentPage.GetType().GetProperty("Port")
+			: null;
+		if (device == null || port == null || Equals(port.GetValue(CurrentPage), device.Key))
+			return;
+		((IPageController)CurrentPage).SendDisappearing();
+		port.SetValue(CurrentPage, device.Key);
+		((IPageController)CurrentPage).SendAppearing();
 	}
 
 	/// <summary>
