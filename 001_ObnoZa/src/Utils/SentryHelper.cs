@@ -254,12 +254,14 @@ public static class SentryHelper
             // If user chose ignore, tag the event accordingly
             if (!result.ShouldExit)
             {
-                // Ignoring only adds a tag, and the event is still returned and sent. Exiting
-                // returns it with no tag, and nothing here quits the app.
+                // Ignoring only adds a tag, and the event is still returned and sent.
                 sentryEvent.SetTag("user_action", "ignored");
                 return sentryEvent;
             }
 
+            // Exiting quits on the main thread once the event is returned, so it is still sent
+            // on the way out.
+            MainThread.BeginInvokeOnMainThread(() => Application.Current?.Quit());
             return sentryEvent;
         }
         catch (Exception)

@@ -1,9 +1,12 @@
+using System.Runtime.CompilerServices;
+using CommunityToolkit.Maui.Views;
 using MauiHost;
 using Microsoft.Maui.Controls;
 using ObnoZa.Lib;
 using ObnoZa.Model.DataModel;
 using ObnoZa.Model.Enum;
 using ObnoZa.Pages;
+using ObnoZa.Popups;
 using ObnoZa.Services;
 using ObnoZa.Tests.Device;
 using ObnoZa.Utils;
@@ -94,6 +97,27 @@ public class AppStartTests(HostFixture fixture)
         });
         Assert.IsType<HelpPage>(page);
     }
+
+    [Fact]
+    public async Task UnobservedTaskFaultLeavesTheFinalizerThreadFreeToEndTheProcess()
+    {
+        // The runtime raises it on the finalizer thread, which it needs again to end the process.
+        LeaveUnobservedFault();
+        GC.Collect();
+        var finalized = Task.Run(GC.WaitForPendingFinalizers);
+        var free = await Task.WhenAny(finalized, Task.Delay(TimeSpan.FromSeconds(10))) == finalized;
+        // A crash dialog would hold that thread until it is answered: close it, so the run goes on.
+        await fixture.Host.Invoke(() =>
+        {
+            Popup.OpenPopups.OfType<CrashReportPopup>().ToList().ForEach(p => p.Close());
+            return Task.CompletedTask;
+        });
+        Assert.True(free);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private static void LeaveUnobservedFault() =>
+        Task.Run(() => throw new InvalidOperationException("unobserved")).ContinueWith(_ => { }).Wait();
 
     [Fact]
     public async Task MenuPageActsOnTheDeviceChosenInTheHeader()
