@@ -76,7 +76,7 @@ public class AffirmationsTests(HostFixture fixture)
     });
 
     [Fact]
-    public async Task PhraseAddedToTheListComesBackAfterARestart()
+    public async Task PhraseAddedToTheListComesBackAfterARestartAndIsPutInTheTextBoxEachTimeItIsChosen()
     {
         await fixture.ClosePopups();
         fixture.Host.HandleLine("//Affirmations");
@@ -85,20 +85,11 @@ public class AffirmationsTests(HostFixture fixture)
 
         var restarted = (UserSettings)Activator.CreateInstance(typeof(UserSettings), nonPublic: true)!;
         Assert.Contains(restarted.AffirmationsList, a => a.Text == "Breathe");
-    }
-
-    [Fact]
-    public async Task PhraseChosenFromTheListIsPutInTheTextBoxEachTime()
-    {
-        await fixture.ClosePopups();
-        fixture.Host.HandleLine("//Affirmations");
-        NewAffirmation("Stay calm");
-        fixture.Host.Tap("arrow_square_right.png");
         for (var time = 0; time < 2; time++)
         {
             fixture.Host.Type("TextEntry", "Something else");
-            fixture.Host.Tap("Stay calm");
-            Assert.Contains("ENTRY Enter your text here | TextEntry: Stay calm", fixture.Host.Read());
+            fixture.Host.Tap("Breathe");
+            Assert.Contains("ENTRY Enter your text here | TextEntry: Breathe", fixture.Host.Read());
         }
     }
 
