@@ -36,6 +36,8 @@ public partial class AppShell : Shell, IQueryAttributable
 		Routing.RegisterRoute("ManualDeviceSetup", typeof(ManualDeviceSetupPage));
 		Routing.RegisterRoute("DeviceSettings", typeof(DeviceSettings));
 		Routing.RegisterRoute("WiFiSettings", typeof(WiFiSettingsPage));
+		foreach (var content in Items.SelectMany(i => i.Items).SelectMany(s => s.Items))
+			content.Appearing += OnContentAppearing;
 
 		SelectedDevice = UserSettings.Instance.DeviceList.FirstOrDefault(d => d.Connected) ?? UserSettings.Instance.DeviceList.FirstOrDefault();
 
@@ -104,10 +106,28 @@ public partial class AppShell : Shell, IQueryAttributable
 	{
 		base.OnNavigated(args);
 		AnalyticsClient.Instance.FireAndForgetVisitRoute(args.Current.Location.OriginalString);
-		// Gone to without a port (the menu, GoToAsync("//Designs")), the page acts on the header's device.
+		// Gone to again without a port while it shows, the page acts on the header's device too.
 		if (!_portGiven)
 			HandPort(SelectedDevice);
 	}
+
+	/// <summary>
+	/// A page gone to without a port takes the header's device as its port before it appears, so
+	/// that it appears once, as when it is opened with one.
+	/// </summary>
+	private void OnContentAppearing(object? sender, EventArgs e)
+	{
+		var page = ((IShellContentController)sender!).Page;
+		var port = PortOf(page);
+		if (!_portGiven && SelectedDevice != null && port != null && !Equals(port.GetValue(page), SelectedDevice.Key))
+			port.SetValue(page, SelectedDevice.Key);
+	}
+
+	/// <summary>The page's port, when the page acts on one device.</summary>
+	private static System.Reflection.PropertyInfo? PortOf(Page? page) =>
+		page is OnlineGalleryPage or LedPage or AffirmationsOverviewPage or DesignsOverviewPage or PluginsPage
+			? page.GetType().GetProperty("Port")
+			: null;
 
 	/// <summary>
 	/// Gives the open page, when it acts on one device, this device's key as its port. The page
@@ -116,9 +136,7 @@ public partial class AppShell : Shell, IQueryAttributable
 	/// </summary>
 	private void HandPort(DeviceModel? device)
 	{
-		var port = CurrentPage is OnlineGalleryPage or LedPage or AffirmationsOverviewPage or DesignsOverviewPage or PluginsPage
-			? CurrentPage.GetType().GetProperty("Port")
-			: null;
+		var port = PortOf(CurrentPage);
 		if (device == null || port == null || Equals(port.GetValue(CurrentPage), device.Key))
 			return;
 		((IPageController)CurrentPage).SendDisappearing();

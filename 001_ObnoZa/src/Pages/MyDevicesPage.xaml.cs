@@ -18,6 +18,26 @@ namespace ObnoZa.Pages
         protected override void OnAppearing()
         {
             base.OnAppearing();
+            ShowDevices();
+            // Detaching first means the handler is never attached twice.
+            UserSettings.Instance.DeviceList.CollectionChanged -= OnDeviceListChanged;
+            UserSettings.Instance.DeviceList.CollectionChanged += OnDeviceListChanged;
+
+            Shell.SetFlyoutBehavior(this, FlyoutBehavior.Disabled);
+            Shell.SetNavBarIsVisible(this, true);
+        }
+
+        protected override void OnDisappearing()
+        {
+            base.OnDisappearing();
+            UserSettings.Instance.DeviceList.CollectionChanged -= OnDeviceListChanged;
+        }
+
+        // A device the USB scan adds while the page shows is listed at once.
+        private void OnDeviceListChanged(object? sender, System.Collections.Specialized.NotifyCollectionChangedEventArgs e) => ShowDevices();
+
+        private void ShowDevices()
+        {
             // Rebuilt on every appearance so devices added or reconnected elsewhere show up on
             // return. Null entries and Unknown types are dropped; OrderByDescending on the bool
             // puts connected devices first, and the sort is stable so order within each group is
@@ -31,9 +51,6 @@ namespace ObnoZa.Pages
             bool hasDevices = devices.Count > 0;
             // The "choose how" subtitle shows only when the filtered list is empty.
             AddDeviceSubtitle.IsVisible = !hasDevices;
-
-            Shell.SetFlyoutBehavior(this, FlyoutBehavior.Disabled);
-            Shell.SetNavBarIsVisible(this, true);
         }
 
         private async void OnDeviceItemTapped(object? sender, TappedEventArgs e)

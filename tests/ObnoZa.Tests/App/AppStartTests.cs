@@ -135,16 +135,21 @@ public class AppStartTests(HostFixture fixture)
             host.Tap(UserSettings.Instance.GetDeviceModel(first.Port)!.Name);
             await fixture.WaitUntil(() => Shell.Current.CurrentPage is DesignsOverviewPage);
 
+            // The page appears once, on the header's device: one colour picker takes the typed colour.
             host.Tap("LED");
-            await fixture.WaitUntil(() => Shell.Current.CurrentPage is LedPage led && led.Port == first.Port);
-            host.Tap("Set LEDs to green");
-            await fixture.WaitUntil(() => first.State.GetProperty("LedColor").GetString() == "008000");
+            await fixture.WaitUntil(() => Shell.Current.CurrentPage is LedPage led && led.Port == first.Port && host.Read().Any(l => l.StartsWith("ENTRY #FF0000")));
+            // The page drops a change within 300 ms of setting the picker itself.
+            await Task.Delay(1000);
+            host.Type("Hex color code", "#00FFFF");
+            host.Tap("Apply color");
+            await fixture.WaitUntil(() => first.State.GetProperty("LedColor").GetString() == "00ffff");
+            Assert.Single(host.Read(), l => l.StartsWith("ENTRY #FF0000"));
 
             host.Tap("Selected device panel");
             host.Tap(UserSettings.Instance.GetDeviceModel(second.Port)!.Name);
             host.Tap("Set LEDs to blue");
             await fixture.WaitUntil(() => second.State.GetProperty("LedColor").GetString() == "0000ff");
-            Assert.Equal("008000", first.State.GetProperty("LedColor").GetString());
+            Assert.Equal("00ffff", first.State.GetProperty("LedColor").GetString());
         }
         finally
         {

@@ -17,6 +17,12 @@ public class DeviceLayerTests(HostFixture fixture)
     public async Task UsbDeviceFoundByScanIsListedAndMarkedDisconnectedWhenUnplugged()
     {
         var standIn = new StandIn();
+        // My devices shows while the scan finds the device.
+        var page = await fixture.Host.Invoke(async () =>
+        {
+            await Shell.Current.GoToAsync("//MyDevices");
+            return Assert.IsType<MyDevicesPage>(Shell.Current.CurrentPage);
+        });
         Environment.SetEnvironmentVariable(ObnoZaManager.PortsVariable, standIn.Port);
         try
         {
@@ -24,16 +30,7 @@ public class DeviceLayerTests(HostFixture fixture)
             var device = UserSettings.Instance.GetDeviceModel(standIn.Port)!;
             Assert.Equal(standIn.State.GetProperty("Name").GetString(), device.Name);
             Assert.Equal(standIn.State.GetProperty("Firmware").GetString(), device.FirmwareVersion);
-
-            var listed = await fixture.Host.Invoke(async () =>
-            {
-                // The list is built when the page appears.
-                await Shell.Current.GoToAsync("//Help");
-                await Shell.Current.GoToAsync("//MyDevices");
-                var page = Assert.IsType<MyDevicesPage>(Shell.Current.CurrentPage);
-                return BindableLayout.GetItemsSource(page.FindByName<VerticalStackLayout>("DeviceListView")).Cast<DeviceModel>().ToList();
-            });
-            Assert.Contains(device, listed);
+            await fixture.WaitUntil(() => BindableLayout.GetItemsSource(page.FindByName<VerticalStackLayout>("DeviceListView")).Cast<DeviceModel>().Contains(device));
 
             standIn.Kill();
             await fixture.WaitUntil(() => !device.Connected);
