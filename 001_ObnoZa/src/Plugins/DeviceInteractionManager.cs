@@ -285,7 +285,7 @@ public class DeviceInteractionManager
         try
         {
             // Restore solid color
-            _ = _currentDevice.SetLedColor(_currentDevice.Color);
+            _ = _currentDevice.SetLedColor(_currentDevice.UnadjustedColor ?? _currentDevice.Color);
         }
         catch (Exception)
         {

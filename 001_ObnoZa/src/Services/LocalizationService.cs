@@ -44,10 +44,16 @@ public class LocalizationService : ILocalizationService
 
     public string GetString(string key) => AppResources.ResourceManager.GetString(key, AppResources.Culture) ?? key;
 
-    /// <summary>The languages that have strings: the English resx and each satellite resx built.</summary>
-    public string[] GetAvailableLanguages() =>
-        KnownLanguages.Where(code => code == NeutralLanguage
-            || AppResources.ResourceManager.GetResourceSet(CultureInfo.GetCultureInfo(code), true, false) != null).ToArray();
+    /// <summary>
+    /// The languages that have strings: the English resx and each satellite resx built. A language
+    /// whose strings were read without one has the English set kept under its name.
+    /// </summary>
+    public string[] GetAvailableLanguages()
+    {
+        var neutral = AppResources.ResourceManager.GetResourceSet(CultureInfo.InvariantCulture, true, false);
+        return KnownLanguages.Where(code => code == NeutralLanguage
+            || AppResources.ResourceManager.GetResourceSet(CultureInfo.GetCultureInfo(code), true, false) is { } set && set != neutral).ToArray();
+    }
 
     public string GetLanguageDisplayName(string languageCode)
     {

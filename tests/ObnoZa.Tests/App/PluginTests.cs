@@ -192,11 +192,15 @@ public class PluginTests(HostFixture fixture)
         var latest = await http.GetFromJsonAsync<JsonElement>($"/api/v1/device/{id}/image/latest");
         Assert.StartsWith($"+SP: {latest.GetProperty("filename").GetString()}", shown);
 
-        // The plugin's pattern plays through the cloud, and stopping it re-sends the colour, which ends it.
+        // The plugin's colour at LED brightness 50; its pattern plays through the cloud, and stopping
+        // it re-sends that colour at that brightness, which ends it.
+        await OnMain(() => { device.LedBrightness = 50; fixture.Host.NavigateWebView("obnoza://setledcolor?color=%230000FF&ledBits=7"); });
+        Assert.StartsWith("+SC: 7,00007f", await Ask("AT+SC?", "+SC: 7,00007f"));
         await OnMain(() => fixture.Host.NavigateWebView("obnoza://playpattern?name=Default"));
         Assert.StartsWith("+PP: 1", await Ask("AT+PP?", "+PP: 1"));
         await OnMain(() => fixture.Host.NavigateWebView("obnoza://stoppattern"));
         Assert.StartsWith("+PP: 0", await Ask("AT+PP?", "+PP: 0"));
+        Assert.StartsWith("+SC: 7,00007f", await Ask("AT+SC?", "+SC:"));
         await OnMain(() => Shell.Current.GoToAsync(".."));
     }
 

@@ -55,6 +55,16 @@ public class SettingsTests(HostFixture fixture)
         Preferences.Remove("AppLanguage");
         CultureInfo.CurrentUICulture = CultureInfo.InvariantCulture;
         Assert.Equal("en", new LocalizationService().CurrentLanguage);
+
+        // Nor is one whose strings were read without a resx of its own (the system's de_DE).
+        Preferences.Set("AppLanguage", "de");
+        var german = new LocalizationService();
+        german.GetString("Nav_LED");
+        Preferences.Remove("AppLanguage");
+        Assert.Equal(["en"], german.GetAvailableLanguages());
+        Assert.Equal("en", german.CurrentLanguage);
+        german.ChangeLanguage("en");
+        Preferences.Remove("AppLanguage");
     }
 
     [Fact]
