@@ -184,48 +184,11 @@ namespace ObnoZa.Controls
                 BorderColor = (Color)Application.Current.Resources["White500"];
         }
 
-        private void OnDrop(object? sender, DropEventArgs e)
-        {
-            // Intentionally left blank - dropped files are handled in OnDragLeave
-        }
-
-#pragma warning disable CA1416 // Platform-specific API: Microsoft.UI.Xaml.DragUIOverride is WinUI-only
-        private void OnDragOver(object? sender, DragEventArgs e)
-        {
-            // Suppress the drag visual effect and highlight entire area
-            if (IsUploadingMode)
-                return;
-#if WINDOWS
-            // Hide the drag caption and glyph
-            var args = e.PlatformArgs?.DragEventArgs;
-            if (args?.DragUIOverride is Microsoft.UI.Xaml.DragUIOverride dragUIOverride && dragUIOverride.IsContentVisible)
-            {
-                dragUIOverride.IsCaptionVisible = false;
-                dragUIOverride.IsGlyphVisible = false;
-            }
-#endif
-            e.AcceptedOperation = DataPackageOperation.None;
-            IsUploadMode = true;
-            IsInvalidMode = false;
-            if (Application.Current != null)
-                BorderColor = (Color)Application.Current.Resources["Gray500"];
-        }
-
-        private async void OnDragLeave(object? sender, DragEventArgs e)
+        private async void OnDrop(object? sender, DropEventArgs e)
         {
             // Do not change state if we're uploading
             if (IsUploadingMode)
                 return;
-#if WINDOWS
-            // Hide the drag caption and glyph
-            var args = e.PlatformArgs?.DragEventArgs;
-            if (args?.DragUIOverride is Microsoft.UI.Xaml.DragUIOverride dragUIOverride && dragUIOverride.IsContentVisible)
-            {
-                dragUIOverride.IsCaptionVisible = false;
-                dragUIOverride.IsGlyphVisible = false;
-            }
-#endif
-            e.AcceptedOperation = DataPackageOperation.None;
             if (Application.Current != null)
                 BorderColor = (Color)Application.Current.Resources["White500"];
 
@@ -252,6 +215,47 @@ namespace ObnoZa.Controls
                 }
             }
 #endif
+        }
+
+#pragma warning disable CA1416 // Platform-specific API: Microsoft.UI.Xaml.DragUIOverride is WinUI-only
+        private void OnDragOver(object? sender, DragEventArgs e)
+        {
+            // Suppress the drag visual effect and highlight entire area
+            if (IsUploadingMode)
+                return;
+#if WINDOWS
+            // Hide the drag caption and glyph
+            var args = e.PlatformArgs?.DragEventArgs;
+            if (args?.DragUIOverride is Microsoft.UI.Xaml.DragUIOverride dragUIOverride && dragUIOverride.IsContentVisible)
+            {
+                dragUIOverride.IsCaptionVisible = false;
+                dragUIOverride.IsGlyphVisible = false;
+            }
+#endif
+            e.AcceptedOperation = DataPackageOperation.Copy;
+            IsUploadMode = true;
+            IsInvalidMode = false;
+            if (Application.Current != null)
+                BorderColor = (Color)Application.Current.Resources["Gray500"];
+        }
+
+        private void OnDragLeave(object? sender, DragEventArgs e)
+        {
+            // Do not change state if we're uploading
+            if (IsUploadingMode)
+                return;
+#if WINDOWS
+            // Hide the drag caption and glyph
+            var args = e.PlatformArgs?.DragEventArgs;
+            if (args?.DragUIOverride is Microsoft.UI.Xaml.DragUIOverride dragUIOverride && dragUIOverride.IsContentVisible)
+            {
+                dragUIOverride.IsCaptionVisible = false;
+                dragUIOverride.IsGlyphVisible = false;
+            }
+#endif
+            e.AcceptedOperation = DataPackageOperation.None;
+            if (Application.Current != null)
+                BorderColor = (Color)Application.Current.Resources["White500"];
         }
 #pragma warning restore CA1416
 
