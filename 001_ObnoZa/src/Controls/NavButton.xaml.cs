@@ -12,6 +12,7 @@ namespace ObnoZa.Controls
     public partial class NavButton : ContentView, INotifyPropertyChanged
     {
         public event EventHandler ButtonClicked;
+        private bool _pointerPressWired;
         /// <summary>
         /// Holds weak references so that registering a button never keeps a detached page alive;
         /// entries whose target was collected are pruned on read.
@@ -185,8 +186,9 @@ namespace ObnoZa.Controls
                 DeviceInfo.Platform == DevicePlatform.macOS || 
                 DeviceInfo.Platform == DevicePlatform.MacCatalyst)
             {
-                // Pointer hover and press are wired only on desktop platforms; there both
-                // PointerPressed and Tapped can fire for one click, raising ButtonClicked twice.
+                // Pointer hover and press are wired only on desktop platforms; there PointerPressed
+                // raises ButtonClicked and Tapped is ignored, so one click raises it once.
+                _pointerPressWired = true;
                 var pointerGesture = new PointerGestureRecognizer();
                 pointerGesture.PointerEntered += OnPointerEntered;
                 pointerGesture.PointerExited += OnPointerExited;
@@ -250,7 +252,8 @@ namespace ObnoZa.Controls
 
         private void OnTapped(object sender, TappedEventArgs e)
         {
-            // Handle tap for all platforms
+            // Handle tap on platforms where pointer press is not wired
+            if (_pointerPressWired) return;
             IsSelected = true;
             ButtonClicked?.Invoke(this, EventArgs.Empty);
         }
