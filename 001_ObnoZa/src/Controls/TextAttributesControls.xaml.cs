@@ -27,7 +27,7 @@ public partial class TextAttributesControls
     /// <summary>
     ///     The is bold property
     /// </summary>
-    private static readonly BindableProperty IsBoldProperty = BindableProperty.Create
+    public static readonly BindableProperty IsBoldProperty = BindableProperty.Create
     (
         nameof (IsBold),
         typeof (bool),
@@ -49,7 +49,7 @@ public partial class TextAttributesControls
     /// <summary>
     ///     The is italic property
     /// </summary>
-    private static readonly BindableProperty IsItalicProperty = BindableProperty.Create
+    public static readonly BindableProperty IsItalicProperty = BindableProperty.Create
     (
         nameof (IsItalic),
         typeof (bool),
@@ -71,7 +71,7 @@ public partial class TextAttributesControls
     /// <summary>
     ///     The is underline property
     /// </summary>
-    private static readonly BindableProperty IsUnderlineProperty = BindableProperty.Create
+    public static readonly BindableProperty IsUnderlineProperty = BindableProperty.Create
     (
         nameof (IsUnderline),
         typeof (bool),
