@@ -111,6 +111,7 @@ public class AppVersionChecker
 #if WINDOWS
             if (autoInstall)
             {
+                await fileStream.DisposeAsync();
                 TriggerInstallation(downloadPath);
             }
 #endif
