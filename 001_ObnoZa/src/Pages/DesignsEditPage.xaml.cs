@@ -470,60 +470,68 @@ public partial class DesignsEditPage : ContentPage
                 popup.SetProgressMessage(string.Format(AppResources.Progress_SavingImage, value.ToString("0")));
             });
 
-            var previewImagePath = await _displayTabContent?.GetFullImageSourceAsync(progress)!;
-            _imagePath = previewImagePath;
-            ObnoZaDisplay.ImageSource = FileImageSource.FromFile(_imagePath);
-            FileDetailsView.FilePath = _imagePath;
-            FileInfo fileInfo = new(_imagePath);
-            // An image over MaxSize is not saved: the warning appears in the status view and the
-            // popup closes without touching the design list.
-            if (fileInfo.Length > MaxSize)
+            try
             {
-                FileUploadStatusView.SetWarningMessage(string.Format(AppResources.Warning_FileSizeTooLarge, 
-                    ByteSize.FromBytes(fileInfo.Length), ByteSize.FromBytes(MaxSize)),
-                    true);
-                _ = popup.CloseAsync();
-                return;
-            }
-
-            var ext = Path.GetExtension(_imagePath);
-            string appendedText = StringUtils.RandomString(8);
-            var filename = StringUtils.TruncateFilename(StringUtils.SanitizeForFilename(arg, 10) + "_" + appendedText + ext, 30);
-            var finalDestination = Path.Combine(CustomAppInfoService.CustomAppDataDirectory(), filename);
-
-            File.Copy(_imagePath, finalDestination, true);
-
-            if (_selectedImage != null)
-            {
-                // Delete the old image file if it is not located in the Thumbnails folder
-                if (!Path.GetDirectoryName(_selectedImage.ImagePath)!.EndsWith("Thumbnails"))
+                var previewImagePath = await _displayTabContent?.GetFullImageSourceAsync(progress)!;
+                _imagePath = previewImagePath;
+                ObnoZaDisplay.ImageSource = FileImageSource.FromFile(_imagePath);
+                FileDetailsView.FilePath = _imagePath;
+                FileInfo fileInfo = new(_imagePath);
+                // An image over MaxSize is not saved: the warning appears in the status view and the
+                // popup closes without touching the design list.
+                if (fileInfo.Length > MaxSize)
                 {
-                    File.Delete(_selectedImage.ImagePath);
+                    FileUploadStatusView.SetWarningMessage(string.Format(AppResources.Warning_FileSizeTooLarge, 
+                        ByteSize.FromBytes(fileInfo.Length), ByteSize.FromBytes(MaxSize)),
+                        true);
+                    _ = popup.CloseAsync();
+                    return;
                 }
 
-                _selectedImage.Name = arg;
-                _selectedImage.ImagePath = finalDestination;
-                _selectedImage.LedColor = _ledColor.ToRgbaHex();
-                // The settings are cloned so later edits in the tab do not change the saved
-                // design.
-                _selectedImage.TextImageParameters = _displayTabContent!.TextImageSettings.Clone();
-            }
-            else
-            {
-                // A new design starts with 127 as its fourth constructor argument.
-                ObnoZaImageModel model = new(arg, finalDestination, _ledColor.ToRgbaHex(), 127)
-                {
-                    TextImageParameters = _displayTabContent!.TextImageSettings.Clone(),
-                };
-                UserSettings.Instance.DesignsImageList.Add(model);
-            }
+                var ext = Path.GetExtension(_imagePath);
+                string appendedText = StringUtils.RandomString(8);
+                var filename = StringUtils.TruncateFilename(StringUtils.SanitizeForFilename(arg, 10) + "_" + appendedText + ext, 30);
+                var finalDestination = Path.Combine(CustomAppInfoService.CustomAppDataDirectory(), filename);
 
-            // The list is persisted after both the update and the add paths, so renaming,
-            // recolouring and new designs all reach storage before navigating back.
-            UserSettings.Instance.SaveDesignsImageList();
-            popup.SetProgressMessageVisibility(false);
-            _ = popup.CloseAsync();
-            GoBack();
+                File.Copy(_imagePath, finalDestination, true);
+
+                if (_selectedImage != null)
+                {
+                    // Delete the old image file if it is not located in the Thumbnails folder
+                    if (!Path.GetDirectoryName(_selectedImage.ImagePath)!.EndsWith("Thumbnails"))
+                    {
+                        File.Delete(_selectedImage.ImagePath);
+                    }
+
+                    _selectedImage.Name = arg;
+                    _selectedImage.ImagePath = finalDestination;
+                    _selectedImage.LedColor = _ledColor.ToRgbaHex();
+                    // The settings are cloned so later edits in the tab do not change the saved
+                    // design.
+                    _selectedImage.TextImageParameters = _displayTabContent!.TextImageSettings.Clone();
+                }
+                else
+                {
+                    // A new design starts with 127 as its fourth constructor argument.
+                    ObnoZaImageModel model = new(arg, finalDestination, _ledColor.ToRgbaHex(), 127)
+                    {
+                        TextImageParameters = _displayTabContent!.TextImageSettings.Clone(),
+                    };
+                    UserSettings.Instance.DesignsImageList.Add(model);
+                }
+
+                // The list is persisted after both the update and the add paths, so renaming,
+                // recolouring and new designs all reach storage before navigating back.
+                UserSettings.Instance.SaveDesignsImageList();
+                popup.SetProgressMessageVisibility(false);
+                _ = popup.CloseAsync();
+                GoBack();
+            }
+            catch (Exception ex)
+            {
+                popup.SetProgressMessageVisibility(false);
+                SentryHelper.CaptureManualException(ex, null, true);
+            }
         };
         this.ShowPopup(popup);
     }
