@@ -51,14 +51,14 @@ public partial class DeviceSettings
                         ((DeviceSettingsViewModel)BindingContext).Devices.Add(new(ObnoZa.DevicesState, device.IpAddress, device.Hostname, device.ModelName, device.MacAddress, device.ApiKey, device.CloudDeviceId, ((DeviceSettingsViewModel)BindingContext).AllFiles));
 
                     // Bit 1 of Scanned makes this run at most once, for the first device, and it
-                    // stays set for later calls; the state is Detected only when the MAC is
+                    // stays set for later calls; the state is Saved only when the MAC is
                     // already a key in DevicesState.
                     if ((Scanned & 1) == 0)
                     {
                         NetworkService_UdpLocalDeviceChecked(null!,
                             (ObnoZa.DevicesState.Devices.ContainsKey(device.MacAddress))
-                            ? new UdpLocalDeviceCheckedEventArgs(device.IpAddress!, device.Hostname, UdpLocalDeviceCheckedArgs.DeviceFoundStates.Detected, device.MacAddress)
-                            : new UdpLocalDeviceCheckedEventArgs(device.IpAddress!, device.Hostname, UdpLocalDeviceCheckedArgs.DeviceFoundStates.Saved, device.MacAddress)
+                            ? new UdpLocalDeviceCheckedEventArgs(device.IpAddress!, device.Hostname, UdpLocalDeviceCheckedArgs.DeviceFoundStates.Saved, device.MacAddress)
+                            : new UdpLocalDeviceCheckedEventArgs(device.IpAddress!, device.Hostname, UdpLocalDeviceCheckedArgs.DeviceFoundStates.Detected, device.MacAddress)
                         );
                         Scanned |= 1;
                     }
