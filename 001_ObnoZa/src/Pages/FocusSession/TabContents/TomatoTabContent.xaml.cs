@@ -7,13 +7,16 @@ public partial class TomatoTabContent : ContentView
     /// two-way so edits can flow back to the page.
     /// </summary>
     public static readonly BindableProperty MinutesProperty =
-        BindableProperty.Create(nameof(Minutes), typeof(int), typeof(TomatoTabContent), 25, BindingMode.TwoWay);
+        BindableProperty.Create(nameof(Minutes), typeof(int), typeof(TomatoTabContent), 25, BindingMode.TwoWay,
+            propertyChanged: (b, o, n) => ((TomatoTabContent)b).EditableTime.Minutes = (int)n);
 
     public static readonly BindableProperty SecondsProperty =
-        BindableProperty.Create(nameof(Seconds), typeof(int), typeof(TomatoTabContent), 0, BindingMode.TwoWay);
+        BindableProperty.Create(nameof(Seconds), typeof(int), typeof(TomatoTabContent), 0, BindingMode.TwoWay,
+            propertyChanged: (b, o, n) => ((TomatoTabContent)b).EditableTime.Seconds = (int)n);
 
     public static readonly BindableProperty IsEditAllowedProperty =
-        BindableProperty.Create(nameof(IsEditAllowed), typeof(bool), typeof(TomatoTabContent), true, BindingMode.TwoWay);
+        BindableProperty.Create(nameof(IsEditAllowed), typeof(bool), typeof(TomatoTabContent), true, BindingMode.TwoWay,
+            propertyChanged: (b, o, n) => ((TomatoTabContent)b).EditableTime.IsEditAllowed = (bool)n);
 
     public event EventHandler<int> MinutesChanged;
     public event EventHandler<int> SecondsChanged;
@@ -26,8 +29,8 @@ public partial class TomatoTabContent : ContentView
     public int Minutes
     {
         get => (int)GetValue(MinutesProperty);
-        // The editor is pushed only when this CLR setter runs. A binding or SetValue call on
-        // MinutesProperty skips it and leaves EditableTime showing the old value. The same holds
+        // The editor is also pushed from the property-changed callback, so a binding or SetValue
+        // call on MinutesProperty updates EditableTime too. The same holds
         // for Seconds and IsEditAllowed.
         set
         {
