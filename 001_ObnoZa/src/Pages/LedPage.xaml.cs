@@ -159,7 +159,8 @@ public partial class LedPage : ContentPage
                 {
                     _ledColorChooser = new HsvColorPicker();
                     ColorPickerContainer.Children.Add(_ledColorChooser);
-                    SetColorPickerSilently(_currentColor);
+                    // Off-white for white, as in InitDeviceModel, or the picker will not draw it
+                    SetColorPickerSilently(_currentColor.Equals(Colors.White) ? Color.FromRgb(254, 254, 254) : _currentColor);
                     // The handler is attached after the first silent set. That set's ColorChanged
                     // fires before any handler is attached and cannot send a colour.
                     _ledColorChooser.ColorChanged += OnColorChanged;
@@ -644,7 +645,10 @@ public partial class LedPage : ContentPage
                 // if white, change it to off-white or the color picker will not draw it
                 SetColorPickerSilently(Color.FromRgb(254, 254, 254));
             }
-            SetColorPickerSilently(_currentColor);
+            else
+            {
+                SetColorPickerSilently(_currentColor);
+            }
         }
 
         _ledBrightness = deviceModel.LedBrightness;
