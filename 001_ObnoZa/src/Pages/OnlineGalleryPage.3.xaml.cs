@@ -507,9 +507,17 @@ public partial class OnlineGalleryPage : ContentPage
         }
         else
         {
-            if (fileUploadFinishedArgs.Success)
-                // Defer showing the picture until device confirms storage write is finished
-                _pendingStorageWriteFileName = _playFileName;
+            if (!fileUploadFinishedArgs.Success)
+            {
+                MainThread.BeginInvokeOnMainThread(() =>
+                {
+                    ProgressStatus.SetProgressVisibility(false);
+                    ReleaseLock();
+                });
+                return;
+            }
+            // Defer showing the picture until device confirms storage write is finished
+            _pendingStorageWriteFileName = _playFileName;
             // Keep busy panel until storage write completes; watchdog extends timeout while "writing in storage" arrives
             RestartLockReleaseTimer();
             MainThread.BeginInvokeOnMainThread(() =>
