@@ -235,7 +235,7 @@ public partial class OnlineGalleryPage : ContentPage
                 color = ColorUtils.GetDominantColor(tempPath);
 
 
-            await MainThread.InvokeOnMainThreadAsync(() =>
+            await MainThread.InvokeOnMainThreadAsync(async () =>
             {
                 // Restart the timeout timer (in case device is locked for contition checks)
                 RestartLockReleaseTimer();
@@ -259,7 +259,7 @@ public partial class OnlineGalleryPage : ContentPage
                     // uses _designModel as it stands.
                     _designModel ??= new DesignModel();
                     _designModel.SetColor(color);
-                    _designModel.SaveAsAsync(destinationFilePath, tempPath, createDefaultDesignsIfEmpty: false);
+                    await _designModel.SaveAsAsync(destinationFilePath, tempPath, createDefaultDesignsIfEmpty: false);
                 }
                 else
                 {
@@ -277,11 +277,10 @@ public partial class OnlineGalleryPage : ContentPage
                     }
 
                     _designModel.SetColor(color);
-                    _designModel.SaveAsAsync(destinationFilePath, tempPath);
+                    await _designModel.SaveAsAsync(destinationFilePath, tempPath);
                 }
 
-                // Shown once the save has been started, not after it finishes, because SaveAsAsync
-                // is not awaited.
+                // Shown after SaveAsAsync has finished.
                 var infoPopup = new InfoPopup(string.Format(AppResources.Gallery_DesignSaved, designName));
                 this.ShowPopup(infoPopup);
 
