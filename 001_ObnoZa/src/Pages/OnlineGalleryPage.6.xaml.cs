@@ -114,8 +114,9 @@ namespace ObnoZa.Pages
 
                 await MainThread.InvokeOnMainThreadAsync(() => OnDesignSaved(designName));
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                await MainThread.InvokeOnMainThreadAsync(() => DisplayAlertAsync(AppResources.Common_Error, ex.Message, AppResources.Button_OK));
             }
         }
 
