@@ -100,7 +100,7 @@ public partial class PluginConfigPage : ContentPage
     }
 
     // Covers a return to the page after PluginId was already set. It only loads when no instance
-    // was found yet, so an instance loaded earlier is not loaded twice.
+    // is currently held, so an instance loaded earlier is not loaded twice.
     if (_pluginId != null && _pluginInstance == null) LoadPlugin();
 
     MainThread.BeginInvokeOnMainThread(() =>
@@ -133,10 +133,12 @@ public partial class PluginConfigPage : ContentPage
       configPlugin.ConfigSaved -= OnConfigSaved;
       configPlugin.UpdatePreview -= OnUpdatePreview;
       configPlugin.UpdateLedPreview -= OnUpdateLedPreview;
+      _configPlugin = null;
+      _pluginInstance = null;
       MainThread.BeginInvokeOnMainThread(async () =>
       {
         await PluginManager.Instance.DisposeConfigInstance(configPlugin);
-        _configPlugin = null;
+        if (_configPlugin == configPlugin) _configPlugin = null;
       });
     }
 
