@@ -368,7 +368,7 @@ public partial class PluginInteractionPage : ContentPage
     protected override bool OnBackButtonPressed()
     {
         // Intercept hardware back button
-        _ = Task.Run(async () => await GoBack());
+        MainThread.BeginInvokeOnMainThread(async () => await GoBack());
         // Returning true stops the platform's default back navigation. GoBack then returns the
         // WebView and resumes the playlist before it navigates.
         return true;
