@@ -70,55 +70,49 @@ public class AppVersionChecker
     {
         if (string.IsNullOrEmpty(DownloadUrl)) return;
 
-        try
+        var uri = new Uri(DownloadUrl);
+        var fileName = Path.GetFileName(uri.AbsolutePath);
+
+        // Set the download path to the user's Downloads folder
+        var downloadPath = Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),
+            "Downloads",
+            fileName
+        );
+
+        Directory.CreateDirectory(Path.GetDirectoryName(downloadPath)!);
+        using var response = await _httpClient.GetAsync(DownloadUrl, HttpCompletionOption.ResponseHeadersRead);
+        response.EnsureSuccessStatusCode();
+
+        var totalBytes = response.Content.Headers.ContentLength ?? 0L;
+        var downloadedBytes = 0L;
+
+        await using var fileStream =
+            new FileStream(downloadPath, FileMode.Create, FileAccess.Write, FileShare.None);
+        await using var contentStream = await response.Content.ReadAsStreamAsync();
+
+        var buffer = new byte[8192];
+        int bytesRead;
+
+        while ((bytesRead = await contentStream.ReadAsync(buffer)) > 0)
         {
-            var uri = new Uri(DownloadUrl);
-            var fileName = Path.GetFileName(uri.AbsolutePath);
+            await fileStream.WriteAsync(buffer.AsMemory(0, bytesRead));
+            downloadedBytes += bytesRead;
 
-            // Set the download path to the user's Downloads folder
-            var downloadPath = Path.Combine(
-                Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),
-                "Downloads",
-                fileName
-            );
-
-            Directory.CreateDirectory(Path.GetDirectoryName(downloadPath)!);
-            using var response = await _httpClient.GetAsync(DownloadUrl, HttpCompletionOption.ResponseHeadersRead);
-            response.EnsureSuccessStatusCode();
-
-            var totalBytes = response.Content.Headers.ContentLength ?? 0L;
-            var downloadedBytes = 0L;
-
-            await using var fileStream =
-                new FileStream(downloadPath, FileMode.Create, FileAccess.Write, FileShare.None);
-            await using var contentStream = await response.Content.ReadAsStreamAsync();
-
-            var buffer = new byte[8192];
-            int bytesRead;
-
-            while ((bytesRead = await contentStream.ReadAsync(buffer)) > 0)
+            // Report progress
+            if (totalBytes > 0)
             {
-                await fileStream.WriteAsync(buffer.AsMemory(0, bytesRead));
-                downloadedBytes += bytesRead;
-
-                // Report progress
-                if (totalBytes > 0)
-                {
-                    progress?.Report((double)downloadedBytes / totalBytes * 100);
-                }
+                progress?.Report((double)downloadedBytes / totalBytes * 100);
             }
+        }
 
 #if WINDOWS
-            if (autoInstall)
-            {
-                await fileStream.DisposeAsync();
-                TriggerInstallation(downloadPath);
-            }
-#endif
-        }
-        catch (Exception)
+        if (autoInstall)
         {
+            await fileStream.DisposeAsync();
+            TriggerInstallation(downloadPath);
         }
+#endif
     }
 
     private static void TriggerInstallation(string downloadedFilePath)

@@ -206,9 +206,13 @@ public partial class SettingsPage
             await _appVersionChecker.DownloadNewVersionAsync(autoInstall: true, progress);
 
         }
-        catch (Exception)
+        catch (Exception ex)
         {
-            // Download failures are ignored
+            // A failed download is reported and the button is restored so the user can retry
+            DownloadProgressBar.IsVisible = false;
+            DownloadProgressLabel.IsVisible = false;
+            DownloadImageButton.IsVisible = true;
+            await DisplayAlertAsync(AppResources.Settings_AppInfo, ex.Message, AppResources.Button_OK);
         }
     }
 
