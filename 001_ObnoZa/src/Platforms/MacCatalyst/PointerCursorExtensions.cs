@@ -273,10 +273,12 @@ namespace ObnoZa.Platforms.MacCatalyst
 
             var recognizer = new ScrollbarHoverRecognizer(r =>
             {
-                // During a drag the timer owns the cursor; hover callbacks are ignored so a
-                // pointer leaving the indicator mid-drag does not reset it to the arrow.
+                // During a drag the timer owns the cursor; hover callbacks only update hovering so
+                // a pointer leaving the indicator mid-drag does not reset it to the arrow.
                 if (grabbing)
                 {
+                    hovering = (r.State == UIGestureRecognizerState.Began || r.State == UIGestureRecognizerState.Changed)
+                        && IsOverScrollIndicator(scrollView, r.LocationInView(scrollView));
                     return;
                 }
 
@@ -303,11 +305,13 @@ namespace ObnoZa.Platforms.MacCatalyst
                     case UIGestureRecognizerState.Failed:
                         // A press often ends the hover gesture. If the pointer was over the
                         // indicator at that moment, this is the start of a drag rather than an
-                        // exit, so the state moves to grabbing and skips the reset below.
+                        // exit, so the state moves to grabbing and skips the arrow cursor below.
                         if (hovering && IsMousePressed())
                         {
                             grabbing = true;
                             GrabbingScrollbar = true;
+                            // The hover has ended; a hover report during the drag sets it again.
+                            hovering = false;
                             SetCursor("closedHandCursor");
                             StartTimer();
                             break;
@@ -386,6 +390,7 @@ namespace ObnoZa.Platforms.MacCatalyst
             {
                 if (grabbing)
                 {
+                    hovering = r.State == UIGestureRecognizerState.Began || r.State == UIGestureRecognizerState.Changed;
                     return;
                 }
 
@@ -413,6 +418,7 @@ namespace ObnoZa.Platforms.MacCatalyst
                         if (hovering && IsMousePressed())
                         {
                             grabbing = true;
+                            hovering = false;
                             SetCursor("closedHandCursor");
                             StartTimer();
                             break;
