@@ -68,7 +68,7 @@ public class ConfigWebViewPlugin : BaseWebViewPlugin
                 InitializeConfigWithExistingSettings(webView);
             }
         }
-        else if (e.Result != WebNavigationResult.Failure || !IsWebViewReady)
+        else if (e.Result != WebNavigationResult.Cancel || !IsWebViewReady)
         {
             IsWebViewReady = false;
             JsBridge.SetReady(false);

@@ -70,7 +70,7 @@ namespace ObnoZa.Plugins
                 return;
             }
 
-            if (e.Result != WebNavigationResult.Failure || !IsWebViewReady)
+            if (e.Result != WebNavigationResult.Cancel || !IsWebViewReady)
             {
                 IsWebViewReady = false;
                 JsBridge.SetReady(false);
