@@ -532,6 +532,17 @@ namespace ObnoZa.Plugins
             }
             catch (Exception)
             {
+                // Keep a copy of the file that could not be loaded, since the next save replaces it.
+                try
+                {
+                    if (File.Exists(MyPluginInstancesPath))
+                    {
+                        File.Copy(MyPluginInstancesPath, MyPluginInstancesPath + ".bak", true);
+                    }
+                }
+                catch (Exception)
+                {
+                }
             }
         }
         
