@@ -217,7 +217,8 @@ public partial class UpdateFirmwarePopup : Popup
                             using var timeoutCts = new CancellationTokenSource(TimeSpan.FromSeconds(30));
                             using var linkedCts = CancellationTokenSource.CreateLinkedTokenSource(ct, timeoutCts.Token);
                             await using var ctr = linkedCts.Token.Register(() => tcs.TrySetCanceled());
-                            await tcs.Task;
+                            try { await tcs.Task; }
+                            catch (OperationCanceledException) when (!ct.IsCancellationRequested) { /* Timed out waiting; continue */ }
                         }
                         finally { obnoZa.WritingInStorage -= OnWritingInStorage; }
                     }
@@ -294,7 +295,8 @@ public partial class UpdateFirmwarePopup : Popup
                                 using var timeoutCts = new CancellationTokenSource(TimeSpan.FromSeconds(30));
                                 using var linkedCts = CancellationTokenSource.CreateLinkedTokenSource(ct, timeoutCts.Token);
                                 await using var ctr = linkedCts.Token.Register(() => tcs.TrySetCanceled());
-                                await tcs.Task;
+                                try { await tcs.Task; }
+                                catch (OperationCanceledException) when (!ct.IsCancellationRequested) { /* Timed out waiting; continue */ }
                             }
                             finally { obnoZa.WritingInStorage -= OnWritingInStorage; }
                         }
