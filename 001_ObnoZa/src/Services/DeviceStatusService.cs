@@ -934,15 +934,16 @@ public class DeviceStatusService : IDisposable
 		_statusCheckTimer = null;
 
 		// Dispose realtime bridge connection
+		var oldClient = _bridgeClient;
+		_bridgeClient = null;
+		_bridgeSubscribed.Clear();
 		_ = Task.Run(async () =>
 		{
 			try
 			{
-				if (_bridgeClient != null)
+				if (oldClient != null)
 				{
-					await _bridgeClient.DisposeAsync();
-					_bridgeClient = null;
-					_bridgeSubscribed.Clear();
+					await oldClient.DisposeAsync();
 				}
 			}
 			catch (Exception ex)
