@@ -30,15 +30,15 @@ public class CrashInfo
     public string SessionId { get; set; }
     
     /// <summary>
-    /// These three read live device and app values, so a record loaded later reports the current
-    /// version, not the version that crashed. Having no setter, they are never read back from JSON.
+    /// These three take the device and app values when the record is created, so a record loaded
+    /// later reports the version that crashed. They are read back from JSON when a saved record loads.
     /// </summary>
     [JsonPropertyName("appVersion")]
-    public string AppVersion => AppInfo.VersionString;
+    public string AppVersion { get; set; } = AppInfo.VersionString;
     
     [JsonPropertyName("deviceModel")]
-    public string DeviceModel => DeviceInfo.Model;
+    public string DeviceModel { get; set; } = DeviceInfo.Model;
     
     [JsonPropertyName("platform")]
-    public string Platform => DeviceInfo.Platform.ToString();
+    public string Platform { get; set; } = DeviceInfo.Platform.ToString();
 }
