@@ -68,6 +68,8 @@ public static class MagickTextEditUtils
             image.Resize(240, 280);
         }
 
+        using var imageLifetime = image;
+
         // These font settings must be in place before WrapText runs, because wrapping measures the
         // text with this image's settings.
         image.Settings.FontPointsize = textSize;
@@ -163,7 +165,13 @@ public static class MagickTextEditUtils
                 // reused on every frame.
                 using var tempImage = new MagickImage(backgroundColor, 240, 280)
                 {
-                    Settings = { FontPointsize = textSize }
+                    Settings =
+                    {
+                        FontPointsize = textSize,
+                        FontWeight = isBoldText ? FontWeight.Bold : FontWeight.Normal,
+                        FontStyle = isItalicText ? FontStyleType.Italic : FontStyleType.Normal,
+                        FontFamily = fontFamily
+                    }
                 };
 
                 lines = WrapText(tempImage, text, 240 - (int)(paddingLeftRight * 2));
@@ -172,6 +180,7 @@ public static class MagickTextEditUtils
             // Unlike DealWithImage, an empty filePath is not replaced by a background, so a source
             // file is required here.
             using var image = new MagickImageCollection(filePath);
+            image.Coalesce();
 
             // Calculate total frames
             int totalFrames = image.Count;
