@@ -111,7 +111,7 @@ public static class SentryHelper
                 result = await CrashReportPopup.ShowCrashReportAsync(exception, canIgnore: true);
             }
 
-            SentrySdk.ConfigureScope(scope =>
+            SentrySdk.CaptureException(exception, scope =>
             {
                 scope.SetTag(ManualCaptureTag, "true");
 
@@ -147,10 +147,6 @@ public static class SentryHelper
                     scope.SetExtra("default_action", defaultAction);
                 }
             });
-
-            // Sends with the scope set above, so the tag, extras and user e-mail travel with this
-            // event.
-            SentrySdk.CaptureException(exception);
 
             // Handle user action from popup
             if (result != null && result.ShouldExit)
