@@ -101,7 +101,8 @@ public static class VideoFrameExtractor
         try
         {
             imageStream.Seek(0);
-            using var stream = imageStream.AsStreamForRead();
+            // The adapter is left undisposed: disposing it would close imageStream, which the caller owns.
+            var stream = imageStream.AsStreamForRead();
             return SKBitmap.Decode(stream);
         }
         catch
