@@ -220,6 +220,8 @@ public sealed class BridgeRegistrationClient : IDisposable
             $"{_apiBase}/devices/{Uri.EscapeDataString(deviceId)}/controllers");
         req.Headers.Add(signerIsDevice ? "X-Device-Sig" : "X-Controller-Sig", sigBase64);
         req.Headers.Add(signerIsDevice ? "X-Device-Timestamp" : "X-Controller-Timestamp", timestamp);
+        if (!signerIsDevice)
+            req.Headers.Add("X-Controller-Id", signerIdHex!);
         var resp = await _http.SendAsync(req, ct).ConfigureAwait(false);
         // Any non-success status returns an empty list, so callers cannot tell a refused signature
         // from a device with no controllers.
