@@ -83,6 +83,11 @@ public class PluginTests(HostFixture fixture)
         fixture.Host.Tap($"{name} > More options");
         fixture.Host.Tap("Configure integration");
         await fixture.WaitUntil(() => Shell.Current.CurrentPage is PluginConfigPage config && Find<WebView>(config, _ => true) != null);
+        // Gone to another page from the menu and come back to, the settings page loads them again.
+        fixture.Host.Tap("Settings");
+        await fixture.WaitUntil(() => Shell.Current.CurrentPage is SettingsPage);
+        fixture.Host.Tap("Integrations");
+        await fixture.WaitUntil(() => Shell.Current.CurrentPage is PluginConfigPage config && Find<WebView>(config, _ => true) != null);
         await OnMain(() => fixture.Host.NavigateWebView("obnoza://saveconfig?data=" + Uri.EscapeDataString("{\"color\":\"#FF0000\"}")));
         await fixture.WaitUntil(() => Shell.Current.CurrentPage is PluginsPage);
         Assert.Equal("{\"color\":\"#FF0000\"}", instance.ConfigurationJson);

@@ -7,6 +7,7 @@ using ObnoZa.Pages;
 using ObnoZa.Services;
 using ObnoZa.Utils;
 using ObnoZa.Utils.Diagnostics;
+using Sentry;
 using Xunit;
 
 namespace ObnoZa.Tests.App;
@@ -92,6 +93,14 @@ public class SettingsTests(HostFixture fixture)
             await OpenSettings();
             await fixture.WaitUntil(() => fixture.Host.Read().Contains("TEXT New version available: 1.1.0"));
 
+            // A download that fails is told, and can be tried again.
+            var downloads = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads");
+            File.WriteAllText(downloads, "not a folder");
+            fixture.Host.Answers.Enqueue("OK");
+            fixture.Host.Tap("Download the new version");
+            await fixture.WaitUntil(() => fixture.Host.Answers.IsEmpty && fixture.Host.Read().Contains("TAP Download the new version | download.png"));
+            File.Delete(downloads);
+
             fixture.Host.Tap("Download the new version");
             await fixture.WaitUntil(() => fixture.Host.Read().Contains("TEXT Download complete"));
             var file = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads", "ObnoZa-1.1.0-win.exe");
@@ -125,16 +134,43 @@ public class SettingsTests(HostFixture fixture)
         var logger = MauiProgram.Services.GetRequiredService<CrashLogger>();
         var message = "crash " + Guid.NewGuid();
         logger.LogException(new InvalidOperationException(message));
+        // Saved by the version before this one, which the report names.
+        var saved = Directory.GetFiles(Path.Combine(FileSystem.CacheDirectory, "CrashLogs")).Single(f => File.ReadAllText(f).Contains(message));
+        File.WriteAllText(saved, File.ReadAllText(saved).Replace("\"appVersion\": \"1.0.0\"", "\"appVersion\": \"0.9.0\""));
 
         // The next start.
         MauiProgram.CreateMauiApp();
         var deadline = DateTime.UtcNow.AddSeconds(20);
-        while (!(await Records("/crash-reports")).ToJsonString().Contains(message))
+        string? report;
+        while ((report = (await Records("/crash-reports")).Select(r => (string?)r!["body"]).FirstOrDefault(b => b!.Contains(message))) == null)
         {
             Assert.True(DateTime.UtcNow < deadline, "not sent");
             await Task.Delay(200);
         }
+        Assert.Contains("\"AppVersion\":\"0.9.0\"", report);
         Assert.Empty(await logger.GetCrashLogsAsync());
+    }
+
+    [Fact]
+    public async Task ManualCaptureTagsItsOwnReportAndNotALaterCrash()
+    {
+        var manual = "manual " + Guid.NewGuid();
+        var later = "later " + Guid.NewGuid();
+        await fixture.Host.Invoke(() =>
+        {
+            SentryHelper.CaptureManualException(new InvalidOperationException(manual), showPopup: false);
+            SentrySdk.CaptureException(new ApplicationException(later));
+            return Task.CompletedTask;
+        });
+        var deadline = DateTime.UtcNow.AddSeconds(20);
+        List<string> bodies;
+        while (!((bodies = (await Records("/crash-reports")).Select(r => (string)r!["body"]!).ToList()).Any(b => b.Contains(manual)) && bodies.Any(b => b.Contains(later))))
+        {
+            Assert.True(DateTime.UtcNow < deadline, "not sent");
+            await Task.Delay(200);
+        }
+        Assert.Contains("manual_capture", bodies.First(b => b.Contains(manual)));
+        Assert.DoesNotContain("manual_capture", bodies.First(b => b.Contains(later)));
     }
 
     [Fact]
