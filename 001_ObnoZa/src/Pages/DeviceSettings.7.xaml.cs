@@ -9,7 +9,7 @@ namespace ObnoZa.Pages;
 
 public partial class DeviceSettings: ContentPage
 {
-    private sealed partial class ys
+    private sealed partial class FileListItemTemplate
     {
         internal DeviceSettings root;
 

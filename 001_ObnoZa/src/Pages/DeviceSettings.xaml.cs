@@ -65,7 +65,7 @@ public partial class DeviceSettings
     {
         InitializeComponent();
         FileListView.ItemsSource = _fileListsItems;
-        FileListView.ItemTemplate = new DataTemplate(() => new ys { root = this }.LoadDataTemplate());
+        FileListView.ItemTemplate = new DataTemplate(() => new FileListItemTemplate { root = this }.LoadDataTemplate());
         BarOpacityLabel.Text = string.Format(AppResources.DeviceSettings_BarOpacity, 0);
         ApplyDeveloperModeVisibility();
     }

@@ -8,7 +8,7 @@ namespace ObnoZa.Pages;
 
 public partial class SettingsPage : ContentPage
 {
-    private object LoadDeviceItemTemplate() => new aew { root = this }.LoadDataTemplate();
+    private object LoadDeviceItemTemplate() => new DeviceItemTemplate { root = this }.LoadDataTemplate();
 
     /// <summary>A row of the recovery list: the port of a device in boot mode.</summary>
     private object LoadBootDeviceItemTemplate()
@@ -18,7 +18,7 @@ public partial class SettingsPage : ContentPage
         return label;
     }
 
-    private sealed partial class aew
+    private sealed partial class DeviceItemTemplate
     {
         internal SettingsPage root = null!;
 
