@@ -90,7 +90,7 @@ public partial class OnlineGalleryPage : ContentPage
 
     public OnlineGalleryPage()
     {
-        // The Klipy card is built in code (OnlineGalleryPage.8.xaml.cs); the XAML finds it here.
+        // The Klipy card is built in code (OnlineGalleryPage.KlipyCardTemplate.cs); the XAML finds it here.
         Resources.Add("KlipyCardTemplate", new DataTemplate(() => new KlipyCardTemplate { root = this }.LoadDataTemplate()));
         InitializeComponent();
 
