@@ -133,9 +133,9 @@ public partial class ColorChooser : ContentView
         {
         }
         
-        var bR = (float)baseColor.Red;
-        var bG = (float)baseColor.Green;
-        var bB = (float)baseColor.Blue;
+        var bR = baseColor.Red;
+        var bG = baseColor.Green;
+        var bB = baseColor.Blue;
 
         // X and Y are read as fractions of the field. Example: base red (1,0,0) with y=0.5 and
         // x=0.8 gives r=1*0.8=0.8, g=0.5*0.8=0.4, b=0.4.

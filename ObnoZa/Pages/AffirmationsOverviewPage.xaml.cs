@@ -288,7 +288,7 @@ public partial class AffirmationsOverviewPage : ContentPage
     {
         deviceModel.ConnectionStateChanged += ConnectionStateChanged;
 
-        _obnoZa = deviceModel.SerialDevice as ObnoZaDevice;
+        _obnoZa = deviceModel.SerialDevice;
         if (_obnoZa == null) return;
 
         // Detaching first means handlers are never attached twice, since both the Port setter and

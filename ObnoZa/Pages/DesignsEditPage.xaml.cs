@@ -472,8 +472,7 @@ public partial class DesignsEditPage : ContentPage
 
             try
             {
-                var previewImagePath = await _displayTabContent?.GetFullImageSourceAsync(progress)!;
-                _imagePath = previewImagePath;
+                _imagePath = await _displayTabContent?.GetFullImageSourceAsync(progress)!;
                 ObnoZaDisplay.ImageSource = FileImageSource.FromFile(_imagePath);
                 FileDetailsView.FilePath = _imagePath;
                 FileInfo fileInfo = new(_imagePath);

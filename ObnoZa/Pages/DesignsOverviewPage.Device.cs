@@ -490,7 +490,7 @@ namespace ObnoZa.Pages
                 // Each restart replaces the timer, so the 10 seconds count from the latest
                 // activity. When it fires, it only clears the lock and hides progress; it does not
                 // reset the pending file names.
-                _lockReleaseTimer.Interval = TimeSpan.FromSeconds(10);
+                _lockReleaseTimer.Interval = TimeSpan.FromSeconds(LockReleaseTimeoutSeconds);
                 _lockReleaseTimer.Tick += (_, _) =>
                 {
                     OperationInProgress = false;
@@ -544,7 +544,7 @@ namespace ObnoZa.Pages
 
             // A timeout for confirmation that the picture changed. It is shorter than the
             // 10-second inactivity timer.
-            _switchImageTimeoutTimer.Interval = TimeSpan.FromSeconds(8);
+            _switchImageTimeoutTimer.Interval = TimeSpan.FromSeconds(ImageSwitchTimeoutSeconds);
             _switchImageTimeoutTimer.Tick += (_, _) =>
             {
                 ReleaseLock();

@@ -600,7 +600,7 @@ public partial class DeviceSettings : ContentPage
     {
         try
         {
-            var obnoZa = _deviceModel?.SerialDevice as ObnoZaDevice;
+            var obnoZa = _deviceModel?.SerialDevice;
             if (obnoZa == null) return;
 
             // Subscribe to upload progress events

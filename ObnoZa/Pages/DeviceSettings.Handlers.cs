@@ -569,8 +569,8 @@ public partial class DeviceSettings : ContentPage
 			// Check if this is a USB WiFi-capable device
 			var usbWifiDevice = _deviceModel?.ConnectionType == ConnectionTypeEnum.USB 
 				&& _deviceModel.IsDeviceConnected
-				&& (_deviceModel.SerialDevice as Lib.ObnoZaDevice)?.IsWifiCapable == true
-				? _deviceModel.SerialDevice as Lib.ObnoZaDevice
+				&& _deviceModel.SerialDevice?.IsWifiCapable == true
+				? _deviceModel.SerialDevice
 				: null;
 			var isCloudDevice = _deviceModel?.ConnectionType == ConnectionTypeEnum.Cloud && !string.IsNullOrEmpty(_deviceModel.DeviceId);
 			// Only WiFi-capable USB devices and cloud devices are factory reset on disconnect;
@@ -664,7 +664,7 @@ public partial class DeviceSettings : ContentPage
 		{
 			// Only for WiFi-capable USB devices
 			var device = _deviceModel?.ConnectionType == ConnectionTypeEnum.USB
-				? (_deviceModel?.SerialDevice as Lib.ObnoZaDevice)
+				? _deviceModel?.SerialDevice
 				: null;
 			bool isWifiCapable = device is not null && device.IsWifiCapable;
 			bool cloudEnabled = _deviceModel?.CloudSyncEnabled ?? false;

@@ -203,7 +203,7 @@ public partial class DeviceSettings
 
     private ObnoZaDevice UsbDeviceOrNull()
         => _deviceModel?.ConnectionType == ConnectionTypeEnum.USB
-            ? _deviceModel.SerialDevice as ObnoZaDevice
+            ? _deviceModel.SerialDevice
             : null;
 
     private async Task SendOverlaySetAsync(Func<ObnoZaDevice, Task> typedSetter, string atCommand)

@@ -214,7 +214,7 @@ namespace ObnoZa.Pages
             var firstIndex = _nextCategoryIndex;
             // Never more than four. With 10 categories and index 0 this gives 4; with 2 remaining
             // it gives 2.
-            var count = Math.Min(4, _categories.Count - firstIndex);
+            var count = Math.Min(InitialParallelBatch, _categories.Count - firstIndex);
 
             IgLoadMoreIndicator.IsVisible = true;
 

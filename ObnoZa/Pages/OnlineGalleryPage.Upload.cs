@@ -163,7 +163,7 @@ public partial class OnlineGalleryPage : ContentPage
                 RestartLockReleaseTimer();
 
                 // Represent main field text for active page
-                _playFileName = fileName; ;
+                _playFileName = fileName;
 
                 // For cloud devices, upload image to cloud service and set device to cloud mode
                 if (_deviceModel?.ConnectionType == ConnectionTypeEnum.Cloud && !string.IsNullOrEmpty(_deviceModel.DeviceId))
@@ -395,7 +395,7 @@ public partial class OnlineGalleryPage : ContentPage
             _lockReleaseTimer = Application.Current?.Dispatcher.CreateTimer();
             if (_lockReleaseTimer == null)
                 return;
-            _lockReleaseTimer.Interval = TimeSpan.FromSeconds(10);
+            _lockReleaseTimer.Interval = TimeSpan.FromSeconds(LockReleaseTimeoutSeconds);
             // The tick only clears the busy flag and stops; it leaves the progress panel alone and
             // keeps the pending file names.
             _lockReleaseTimer.Tick += (_, _) =>
@@ -433,7 +433,7 @@ public partial class OnlineGalleryPage : ContentPage
         _switchImageTimeoutTimer = Application.Current?.Dispatcher.CreateTimer();
         if (_switchImageTimeoutTimer != null)
         {
-            _switchImageTimeoutTimer.Interval = TimeSpan.FromSeconds(8);
+            _switchImageTimeoutTimer.Interval = TimeSpan.FromSeconds(ImageSwitchTimeoutSeconds);
             _switchImageTimeoutTimer.Tick += (_, _) =>
             {
                 MainThread.BeginInvokeOnMainThread(() =>

@@ -423,7 +423,7 @@ public partial class SettingsPage
         if (device == null)
             return;
 
-        var obnoZaDevice = device.SerialDevice as ObnoZaDevice;
+        var obnoZaDevice = device.SerialDevice;
         if (obnoZaDevice == null)
             return;
 

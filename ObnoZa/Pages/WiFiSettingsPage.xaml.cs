@@ -235,7 +235,7 @@ public partial class WiFiSettingsPage : ContentPage
     private ObnoZaDevice GetDevice()
     {
         if (_deviceModel is not { ConnectionType: ConnectionTypeEnum.USB }) return null;
-        return _deviceModel.SerialDevice as ObnoZaDevice;
+        return _deviceModel.SerialDevice;
     }
 
     private async Task RefreshAllAsync()

@@ -54,7 +54,7 @@ public class DeviceInteractionManager
     public void Initialize(DeviceModel device)
     {
         _currentDevice = device;
-        _obnoZaDevice = device.SerialDevice as ObnoZaDevice;
+        _obnoZaDevice = device.SerialDevice;
 
         // If using direct BLE and we have a device, register for relevant events
         if (_obnoZaDevice != null)
@@ -445,8 +445,7 @@ public class DeviceInteractionManager
                     return imageData;
                 }
 
-                var result = encodedData.ToArray();
-                return result;
+                return encodedData.ToArray();
             }
             catch (Exception)
             {

@@ -222,8 +222,7 @@ public partial class UpdateFirmwarePopup : Popup
                         }
                         finally { obnoZa.WritingInStorage -= OnWritingInStorage; }
                     }
-                    var active = await obnoZa.ActivateFileStorageScanAsync();
-                    _afssSent = active;
+                    _afssSent = await obnoZa.ActivateFileStorageScanAsync();
                 }
 
                 CurrentStep = AppResources.FwUpdate_CleaningUpDevice;
@@ -300,8 +299,7 @@ public partial class UpdateFirmwarePopup : Popup
                             }
                             finally { obnoZa.WritingInStorage -= OnWritingInStorage; }
                         }
-                        var active = await obnoZa.ActivateFileStorageScanAsync();
-                        _afssSent = active;
+                        _afssSent = await obnoZa.ActivateFileStorageScanAsync();
                     }
 
                     try

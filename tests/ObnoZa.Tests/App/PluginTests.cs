@@ -119,7 +119,7 @@ public class PluginTests(HostFixture fixture)
             await OnMain(() => fixture.Host.NavigateWebView("obnoza://setimage?data=" + Uri.EscapeDataString(RedPng())));
             // The app has its confirmation too, so the next upload is not queued behind it.
             await fixture.WaitUntil(() => Shown(standIn)?.StartsWith("pl_first") == true
-                && (device.SerialDevice as ObnoZaDevice)?.CurrentImageName?.StartsWith("pl_first") == true, seconds: 30);
+                && device.SerialDevice?.CurrentImageName?.StartsWith("pl_first") == true, seconds: 30);
             Assert.True(File.Exists(Path.Combine(standIn.StateDir, "files", Shown(standIn)!)));
 
             // The frames of an animation (which setanimation reads from the page) become one GIF on the device.
