@@ -118,7 +118,7 @@ public abstract class BundledFileHelper
         }
     }
 
-    public static async Task CopyFileToAppDataDirectory(string filename, Stream targetStream)
+    public static async Task CopyFileToAppDataDirectory(string filename, Stream sourceStream)
     {
         InitializeDir(BundledFilesDirName);
         
@@ -131,7 +131,7 @@ public abstract class BundledFileHelper
 
         await using var outputStream = File.Create(path);
 
-        await targetStream.CopyToAsync(outputStream);
+        await sourceStream.CopyToAsync(outputStream);
     }
 
     public static string GetFullPath(string filename)

@@ -207,7 +207,7 @@ namespace ObnoZa.Pages
                 }
 
                 // Use the filename returned by the cloud API (strip trailing delimiters)
-                var scsFileName = (uploadResponse.FileName ?? fileName).TrimEnd(';');
+                var cloudFileName = (uploadResponse.FileName ?? fileName).TrimEnd(';');
 
                 // Check if device is currently online
                 var deviceOnline = _deviceModel.Connected;
@@ -223,7 +223,7 @@ namespace ObnoZa.Pages
                     );
 
                     // Set pending show filename - lock is released when the device confirms the shown picture
-                    _pendingShowFileName = scsFileName;
+                    _pendingShowFileName = cloudFileName;
                 }
 
                 // Ask the device to show the uploaded image
@@ -236,7 +236,7 @@ namespace ObnoZa.Pages
                     // below still releases the lock. When online, the lock is left to
                     // OnDevicePictureShown, OnDeviceDownloadStateChanged or the inactivity timer.
                     await ObnoZa.Services.DeviceStatusService.Instance.ShowPictureAsync(
-                        _deviceModel.DeviceId, scsFileName);
+                        _deviceModel.DeviceId, cloudFileName);
                 }
                 catch (Exception)
                 {

@@ -393,12 +393,12 @@ public partial class DeviceSettings : ContentPage
 
 							// Free space is read again through "AT+GFSS" after a delete; an empty
 							// reply leaves the storage labels as they were.
-							string rssCommandId = await Services.DeviceStatusService.Instance.SendRawCommandAsync(
+							string freeStorageCommandId = await Services.DeviceStatusService.Instance.SendRawCommandAsync(
 								_deviceModel.DeviceId, "AT+GFSS", CancellationToken.None);
-							var rssResult = await Services.DeviceStatusService.Instance.WaitForCommandAsync(
-								rssCommandId, TimeSpan.FromSeconds(10), CancellationToken.None);
+							var freeStorageResult = await Services.DeviceStatusService.Instance.WaitForCommandAsync(
+								freeStorageCommandId, TimeSpan.FromSeconds(10), CancellationToken.None);
 
-							if (rssResult is (_, string storageInfo) && storageInfo.Length > 0)
+							if (freeStorageResult is (_, string storageInfo) && storageInfo.Length > 0)
 							{
 								ParseStorageInfoFromResponse(storageInfo);
 							}

@@ -71,11 +71,11 @@ namespace ObnoZa.Pages
                 // replaced.
                 File.Copy(formatted, designFilePath, true);
 
-                var bt = new ObnoZaImageModel(designName, designFilePath, ledColorHex, 127, false);
-                bt.TextImageParameters.ImageSource = designFilePath;
-                bt.TextImageParameters.ImageScaleMode = ImageScaleMode.Fill;
+                var design = new ObnoZaImageModel(designName, designFilePath, ledColorHex, 127, false);
+                design.TextImageParameters.ImageSource = designFilePath;
+                design.TextImageParameters.ImageScaleMode = ImageScaleMode.Fill;
 
-                UserSettings.Instance.DesignsImageList.Add(bt);
+                UserSettings.Instance.DesignsImageList.Add(design);
                 UserSettings.Instance.SaveDesignsImageList();
 
                 await MainThread.InvokeOnMainThreadAsync(() =>

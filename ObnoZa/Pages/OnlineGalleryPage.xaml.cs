@@ -7,7 +7,7 @@ using ObnoZa.Utils;
 using CommunityToolkit.Maui.Storage;
 using SkiaSharp;
 using System.Collections.ObjectModel;
-using MiscColors = Microsoft.Maui.Graphics.Colors;
+using MauiColors = Microsoft.Maui.Graphics.Colors;
 
 namespace ObnoZa.Pages;
 
@@ -524,7 +524,7 @@ public partial class OnlineGalleryPage : ContentPage
 
         // The fallback color is only an output value. The method returns false, so callers that
         // check it leave the stroke unchanged.
-        color = MiscColors.Gray;
+        color = MauiColors.Gray;
         return false;
     }
 

@@ -594,7 +594,7 @@ public class CustomSchemeHandler
                     {
                         // The set call is not awaited, so a failure while saving never reaches the
                         // catch below, and JS gets no reply for setitem in any case.
-                        _host.SecureStorageSetItemAsync(instanceId, key, value);
+                        _host.SecureStorageSetItem(instanceId, key, value);
                     }
                     break;
                 case "getitem":

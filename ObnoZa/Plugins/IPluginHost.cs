@@ -55,7 +55,7 @@ public interface IPluginHost
     /// Every secure storage entry is keyed by both instance id and key, so plugin instances don't
     /// share entries.
     /// </summary>
-    public void SecureStorageSetItemAsync(string instanceId, string key, string value);
+    public void SecureStorageSetItem(string instanceId, string key, string value);
     public string? SecureStorageGetItem(string instanceId, string key);
     public void SecureStorageRemoveItem(string instanceId, string key);
     // Common async agnostic methods working with string (file reading, bytes encoded to base64)

@@ -1000,7 +1000,7 @@ namespace ObnoZa.Plugins
         }
 
         // Device API
-        public void SecureStorageSetItemAsync(string instanceId, string key, string value)
+        public void SecureStorageSetItem(string instanceId, string key, string value)
         {
             _secureStorage.SetItem(instanceId, key, value);
         }

@@ -34,7 +34,7 @@ public sealed class Gallery
 
     private readonly object _gate = new();
     private readonly Dictionary<int, int> _downloads = new();
-    private int _limited;
+    private int _rateLimitedRequestsLeft;
 
     public void Map(WebApplication app)
     {
@@ -44,9 +44,9 @@ public sealed class Gallery
         {
             lock (_gate)
             {
-                if (_limited > 0)
+                if (_rateLimitedRequestsLeft > 0)
                 {
-                    _limited--;
+                    _rateLimitedRequestsLeft--;
                     return Results.StatusCode(StatusCodes.Status429TooManyRequests);
                 }
             }
@@ -68,7 +68,7 @@ public sealed class Gallery
         library.MapPost("/rate-limit", (int requests) =>
         {
             lock (_gate)
-                _limited = requests;
+                _rateLimitedRequestsLeft = requests;
             return Results.Ok();
         });
         library.MapGet("/files/{name}", (string name) => Images.FirstOrDefault(i => i.FileName == name) is { } image

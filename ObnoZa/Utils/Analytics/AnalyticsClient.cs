@@ -58,7 +58,7 @@ public class AnalyticsClient
             ProjectId = ProjectId,
             RoutePath = path,
             AppName = AppName,
-            DeviceId = GetDeviceIdAsync(),
+            DeviceId = GetDeviceId(),
             DeviceOs = GetDeviceInfo(),
             ScreenSize = await GetScreenSizeAsync()
         };
@@ -88,7 +88,7 @@ public class AnalyticsClient
             RoutePath = path,
             AppName = AppName,
             EventName = name,
-            DeviceId = GetDeviceIdAsync(),
+            DeviceId = GetDeviceId(),
             DeviceOs = GetDeviceInfo(),
             ScreenSize = await GetScreenSizeAsync(),
             Data = data
@@ -110,7 +110,7 @@ public class AnalyticsClient
             ProjectId = ProjectId,
             RoutePath = path,
             AppName = AppName,
-            DeviceId = GetDeviceIdAsync(),
+            DeviceId = GetDeviceId(),
             DeviceOs = GetDeviceInfo(),
             ScreenSize = await GetScreenSizeAsync(),
             Data = data
@@ -143,7 +143,7 @@ public class AnalyticsClient
         }
     }
 
-    private static string GetDeviceIdAsync()
+    private static string GetDeviceId()
     {
         try
         {

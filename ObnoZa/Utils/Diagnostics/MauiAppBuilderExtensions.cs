@@ -74,7 +74,7 @@ public static class MauiAppBuilderExtensions
         });
 
         // Crash logs saved at an earlier run are sent now.
-        CheckForCrashReportsAsync(serviceProvider, appInsightsConnectionString);
+        CheckForCrashReports(serviceProvider, appInsightsConnectionString);
 
         return builder;
     }    
@@ -97,7 +97,7 @@ public static class MauiAppBuilderExtensions
         }
     }
 
-    private static void CheckForCrashReportsAsync(IServiceProvider services, string appInsightsConnectionString)
+    private static void CheckForCrashReports(IServiceProvider services, string appInsightsConnectionString)
     {
         if (string.IsNullOrEmpty(appInsightsConnectionString)) return;
 

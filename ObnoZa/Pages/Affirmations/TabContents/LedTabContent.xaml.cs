@@ -1,7 +1,7 @@
 using ObnoZa.Lib.Util;
 using ObnoZa.Model.DataModel;
 using System.Collections.ObjectModel;
-using SkiaToMaui = SkiaSharp.Views.Maui.Extensions;
+using SkiaMauiExtensions = SkiaSharp.Views.Maui.Extensions;
 using MauiColors = Microsoft.Maui.Graphics.Colors;
 using ObnoZa.Controls;
 using static ObnoZa.Lib.Util.PatternListCommands;
@@ -23,7 +23,7 @@ public partial class LedTabContent : ContentView
             _ledColor = value;
             // Pushes the colour into the wheel as an SKColor; the wheel's own ColorChanged handler
             // is what reports user picks onward.
-            LedColorChooser.SelectedColor = SkiaToMaui.ToSKColor(value);
+            LedColorChooser.SelectedColor = SkiaMauiExtensions.ToSKColor(value);
         }
     }
     private readonly ObservableCollection<DefaultPatternListItem> _patternList = [];
