@@ -151,7 +151,7 @@ public partial class LedPage : ContentPage
         {
             // The picker is null until this posted work runs about 100 ms later. OnColorChanged
             // and SetColorPickerSilently both check for null. Until then, InitDeviceModel only
-            // updates _currentColor, and line 160 applies that colour once the picker exists.
+            // updates _currentColor, and the silent set below applies that colour once the picker exists.
             Task.Run(async () =>
             {
                 await Task.Delay(100);

@@ -263,7 +263,7 @@ public partial class QrCodeSetupPage : ContentPage, INotifyPropertyChanged, IQue
             // Fixed 2 s pause so the prompt is shown before the first request to the device.
             await Task.Delay(2000);
 
-            // Step 2: Create HTTP client to device (hardcoded - ESP32 AP is always this IP)
+            // Step 2: Create HTTP client to device (the ESP32 AP's address, ApiConfig.DeviceAp)
             // Can't use mDNS resolution since the connection is from the app side, not device side
             string deviceHost = ObnoZa.Utils.ApiConfig.DeviceAp.Host;
             httpClient = new ObnoZaHttpClient(deviceHost, ObnoZa.Utils.ApiConfig.DeviceAp.Port);

@@ -36,7 +36,7 @@ public class CustomSchemeHandler
     public event Action? GetPatterns;
 
     /// <summary>
-    /// ObnoZaLib.js 库加载完成回调
+    /// pluginlibrary.js 库加载完成回调
     /// </summary>
     public event Action? LibraryLoaded;
 
@@ -425,7 +425,7 @@ public class CustomSchemeHandler
     }
 
     /// <summary>
-    /// 处理 ObnoZaLib.js 库加载完成回调
+    /// 处理 pluginlibrary.js 库加载完成回调
     /// </summary>
     private void HandleLibraryLoaded()
     {

@@ -83,7 +83,7 @@ public sealed partial class PluginsContextMenuPopup : Popup
         MoveDownMenuItem.GestureRecognizers.Add(CreateTapGesture("Move Down"));
         DeleteMenuItem.GestureRecognizers.Add(CreateTapGesture("Delete"));
 
-        // Setting SelectedIndex on line 76 raises SelectedIndexChanged before this handler is
+        // Setting SelectedIndex above raises SelectedIndexChanged before this handler is
         // attached, so the initial selection never reports a change or closes the popup.
         DurationPicker.SelectedIndexChanged += async (_, _) =>
         {
@@ -216,7 +216,7 @@ public sealed partial class PluginsContextMenuPopup : Popup
     }
 
     /// <summary>
-    /// A new dictionary is built on every access, so the lookup on line 220 reads a second
+    /// A new dictionary is built on every access, so each lookup in ShowIconColorPickerAsync reads a new
     /// instance; duplicate translated colour names would throw when it is built.
     /// </summary>
     private static Dictionary<string, string> IconColorOptions => new Dictionary<string, string>

@@ -437,7 +437,7 @@ public partial class UpdateFirmwarePopup : Popup
                 downloadResponse.EnsureSuccessStatusCode();
                 var stream = await downloadResponse.Content.ReadAsStreamAsync(ct);
 
-                //Save firmware to "AppData.LocalFolder"
+                //Save firmware to the app data folder's BundledFiles
                 await BundledFileHelper.CopyFileToAppDataDirectory(FileServerName, stream);
             }
             catch (OperationCanceledException) { throw; }
