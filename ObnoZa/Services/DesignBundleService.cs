@@ -419,7 +419,7 @@ public static class DesignBundleService
             }
 
             // Schema gate — newer bundles must be rejected cleanly.
-            if (manifest.SchemaVersion > CurrentDeepLinkVersion)
+            if (manifest.SchemaVersion > DesignBundleManifest.CurrentSchemaVersion)
             {
                 return new DesignBundleImportResult { Error = DesignBundleImportError.UnsupportedSchema };
             }
