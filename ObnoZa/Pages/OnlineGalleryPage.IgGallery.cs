@@ -86,6 +86,7 @@ namespace ObnoZa.Pages
             }
             catch (Exception ex)
             {
+                await MainThread.InvokeOnMainThreadAsync(() => DisplayAlertAsync(AppResources.Common_Error, ex.Message, AppResources.Button_OK));
             }
         }
 
@@ -120,7 +121,15 @@ namespace ObnoZa.Pages
                 _igLoadFailed = false;
                 renderedFromCache = true;
 
-                await LoadNextCategoryAsync();
+                // A newer call cancels the rate-limit pause in LoadNextCategoryAsync; the check
+                // below then ends this run.
+                try
+                {
+                    await LoadNextCategoryAsync();
+                }
+                catch (OperationCanceledException)
+                {
+                }
             }
             else
             {

@@ -154,6 +154,26 @@ public class GalleryTests(HostFixture fixture)
         var design = saved.DesignsImageList.Last();
         Assert.Equal(("My ball", "00FF00"), (design.Name, design.LedColor));
         Assert.True(File.Exists(design.ImagePath));
+
+        // A GIF that cannot be downloaded is not saved, and says why.
+        fixture.Host.Type("GallerySearchBar", "ball");
+        fixture.Host.Enter("GallerySearchBar");
+        await fixture.WaitUntil(() => Titles(page.FindByName<FlexLayout>("GifsResults")).Count > 0);
+        await fixture.Server.DisposeAsync();
+        var console = Console.Out;
+        var output = new StringWriter();
+        Console.SetOut(TextWriter.Synchronized(output));
+        try
+        {
+            fixture.Host.Answers.Enqueue("OK");
+            fixture.Host.Tap("GifsResults > Save as new design");
+            await fixture.WaitUntil(() => output.ToString().Contains("ALERT Error: Connection refused"));
+        }
+        finally
+        {
+            Console.SetOut(console);
+            await fixture.Server.RestartAsync();
+        }
     }
 
     [Fact]
@@ -184,6 +204,27 @@ public class GalleryTests(HostFixture fixture)
 
         await ScrollAsync(page);
         await fixture.WaitUntil(() => Sections(page).ContainsKey("Shapes"));
+
+        // With the categories cached and their images not, a reload during the pause after a 429 ends the first load quietly.
+        foreach (var file in Directory.GetFiles(cache, "category_*.json"))
+            File.Delete(file);
+        (await http.PostAsync($"{fixture.Server.Url}/api/v1/gallery/rate-limit?requests=4", null)).EnsureSuccessStatusCode();
+        var console = Console.Out;
+        var output = new StringWriter();
+        Console.SetOut(TextWriter.Synchronized(output));
+        try
+        {
+            fixture.Host.Tap("Reload");
+            await Task.Delay(250);
+            fixture.Host.Tap("Reload");
+            await Task.Delay(1000);
+            Assert.DoesNotContain("TaskCanceledException", output.ToString());
+        }
+        finally
+        {
+            Console.SetOut(console);
+            (await http.PostAsync($"{fixture.Server.Url}/api/v1/gallery/rate-limit?requests=0", null)).EnsureSuccessStatusCode();
+        }
     }
 
     /// <summary>Opens the gallery with no search, loaded again.</summary>
