@@ -633,13 +633,19 @@ public partial class DeviceSettings : ContentPage
             obnoZa.FileUploadFinished += finishedHandler;
             // The device applies the uploaded image on a storage scan (OnFirmwareUploadFinished).
             obnoZa.FileUploadFinished += OnFirmwareUploadFinished;
+            // The status alert opens once; later steps only update the label and the progress bar.
+            var statusAlertShown = false;
             void OnFirmwareUpdateStatusChanged(object? sender, float statusPercentage)
             {
                 MainThread.BeginInvokeOnMainThread(() =>
                 {
                     SystemInfoLabel.Text = $"Firmware update: {statusPercentage:F0}%";
-                    DisplayAlertAsync("Firmware Update Status", $"Firmware update is {statusPercentage:F0}% complete. Please wait...", "OK");
-                    FirmwareDropArea.SetUploadingState( true, statusPercentage);
+                    if (!statusAlertShown)
+                    {
+                        statusAlertShown = true;
+                        DisplayAlertAsync("Firmware Update Status", $"Firmware update is {statusPercentage:F0}% complete. Please wait...", "OK");
+                    }
+                    FirmwareDropArea.SetUploadingState( true, statusPercentage / 100);
 
                 });
             }
