@@ -266,7 +266,10 @@ public partial class DragDropArea
 
         // Files are only handled when the pointer leaves the area, since OnDrop is empty and
         // drag-over accepts no operation. Each dropped file is handled in turn, so a later file
-        // replaces the preview and raises another event.
+        // replaces the preview and raises another event. Text or other content without files
+        // has no storage items to read.
+        if (args?.DataView.Contains(Windows.ApplicationModel.DataTransfer.StandardDataFormats.StorageItems) != true)
+            return;
         var items = await args.DataView.GetStorageItemsAsync();
         foreach (var item in items)
         {
